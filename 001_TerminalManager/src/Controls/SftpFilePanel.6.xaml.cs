@@ -23,7 +23,6 @@ using Renci.SshNet.Sftp;
 using Timer = System.Threading.Timer;
 using MessageBox = TerminalManager.Views.AppDialog;
 using TerminalManager.Localization;
-using TerminalManager.Rdp;
 using TerminalManager.Services;
 using TerminalManager.Views;
 using Version = TerminalManager.Version;

@@ -8,10 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
-using TerminalManager.ConnectionProtocol;
 using TerminalManager.Localization;
 using TerminalManager.Models;
-using TerminalManager.Security;
 using TerminalManager.Services;
 using TerminalManager.Views;
 

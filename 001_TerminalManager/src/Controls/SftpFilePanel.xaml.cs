@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TerminalManager.Models;
-using TerminalManager.Util;
 using TerminalManager.Services;
 using Renci.SshNet;
 

@@ -12,8 +12,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Data;
 using TerminalManager.Models;
-using TerminalManager.Ipc;
-using TerminalManager.ManagedFileTransfer;
 
 namespace TerminalManager.Services
 {

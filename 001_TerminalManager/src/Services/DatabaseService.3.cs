@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using TerminalManager.Models;
-using TerminalManager.Security;
 
 namespace TerminalManager.Services
 {

@@ -10,7 +10,6 @@ using Renci.SshNet;
 
 using TerminalManager.Localization;
 using TerminalManager.Models;
-using TerminalManager.Networking;
 
 namespace TerminalManager.Services;
 

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using TerminalManager.Localization;
 using TerminalManager.Services;
 using TerminalManager.Services.LocalServers;
-using TerminalManager.Startup;
 using LocalServerManager = TerminalManager.Services.LocalServers.LocalServerManager;
 using LocalServerState = TerminalManager.Services.LocalServers.LocalServerState;
 

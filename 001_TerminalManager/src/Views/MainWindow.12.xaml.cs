@@ -8,7 +8,6 @@ using TerminalManager.Converters;
 using TerminalManager.Localization;
 using TerminalManager.Models;
 using TerminalManager.Services;
-using TerminalManager.Views.ExtraPanels;
 
 namespace TerminalManager.Views;
 

@@ -12,7 +12,7 @@ using TerminalManager.Localization;
 using TerminalManager.Models;
 using TerminalManager.Services;
 using TerminalManager.Services.BraromexLink;
-using TerminalManager.Services.WebTabRules;
+using static TerminalManager.Services.WebTabRules;
 using TerminalManager.ViewModels;
 
 namespace TerminalManager.Views;

@@ -18,7 +18,6 @@ using TerminalManager.Services;
 using TerminalManager.Services.Ai;
 using TerminalManager.Services.BraromexLink;
 using TerminalManager.Services.PamGateway;
-using TerminalManager.Services.Updater;
 using TerminalManager.Services.WinRm;
 using TerminalManager.ViewModels;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Threading;
-using BraromexArd;
 using TerminalManager.ViewModels;
 using TerminalManager.Controls;
 using TerminalManager.Models;

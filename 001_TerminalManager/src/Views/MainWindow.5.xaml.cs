@@ -1,8 +1,6 @@
 using TerminalManager.Controls;
-using TerminalManager.Devices;
 using TerminalManager.Localization;
 using TerminalManager.Models;
-using TerminalManager.MobaTouch;
 using TerminalManager.Services;
 using TerminalManager.ViewModels;
 using Microsoft.Win32;

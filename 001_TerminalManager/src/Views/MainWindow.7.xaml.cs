@@ -16,10 +16,7 @@ using TerminalManager.Localization;
 using TerminalManager.Models;
 using TerminalManager.Services;
 using TerminalManager.Services.PamGateway;
-using TerminalManager.Services.Setup;
-using TerminalManager.Utils;
 using TerminalManager.ViewModels;
-using BraromexArd;
 namespace TerminalManager.Views;
 
 /// <summary>What connecting a server involves.</summary>

@@ -9,12 +9,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using TerminalManager.Controls;
-using TerminalManager.Helpers;
 using TerminalManager.Localization;
 using TerminalManager.Models;
 using TerminalManager.Services;
 using TerminalManager.Services.Ai;
-using TerminalManager.Services.Backup;
 using TerminalManager.Services.PamGateway;
 using TerminalManager.ViewModels;
 

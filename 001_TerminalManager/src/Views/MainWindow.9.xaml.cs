@@ -10,16 +10,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Npgsql;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
 using TerminalManager.Models;
 using TerminalManager.Controls;
 using TerminalManager.Converters;
 using TerminalManager.Localization;
 using TerminalManager.Services;
-using TerminalManager.Services.SftpTransfers;
 using TerminalManager.ViewModels;
-using TerminalManager.Windows;
 
 namespace TerminalManager.Views
 {

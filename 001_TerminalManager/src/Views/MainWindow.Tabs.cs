@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ICSharpCode.AvalonEdit.Document;
 using TerminalManager.Controls;
 using TerminalManager.Localization;
 using TerminalManager.Models;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TerminalManager.Controls;
-using TerminalManager.DataModels;
 using TerminalManager.Localization;
 using TerminalManager.Services;
 using System.Windows;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BraromexArd;
 
 namespace TerminalManager.Services.BraromexLink;
 

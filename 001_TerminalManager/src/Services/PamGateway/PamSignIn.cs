@@ -1,4 +1,3 @@
-using BraromexArd.Services.Interaction;
 
 namespace TerminalManager.Services.PamGateway;
 

@@ -1,5 +1,3 @@
-using BraromexArd.Models;
-using BraromexArd.Services.Connect;
 
 namespace TerminalManager.Services.PamGateway;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using TerminalManager.Localization;
-using TerminalManager.Services.Seams;
 
 namespace TerminalManager.Services.PamWeb;
 
