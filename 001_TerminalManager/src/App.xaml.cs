@@ -21,7 +21,13 @@ public partial class App : Application
         WinForms.Application.SetHighDpiMode(WinForms.HighDpiMode.PerMonitorV2);
     }
 
-    /// <summary>Reports an unhandled failure to the trace listeners.</summary>
-    public static void LogCrash(string where, Exception ex) =>
+    /// <summary>Reports an unhandled failure to the trace listeners and the crash log.</summary>
+    public static void LogCrash(string where, Exception ex)
+    {
         Trace.TraceError($"{where}: {ex}");
+        CaptureCrash(where, ex);
+    }
+
+    /// <summary>Writes the failure to the crash log (App.Log.cs).</summary>
+    static partial void CaptureCrash(string where, Exception ex);
 }
