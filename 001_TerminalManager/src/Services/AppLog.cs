@@ -105,17 +105,18 @@ public static class AppLog
     }
 
     /// <summary>
-    /// Records an unexpected failure in crash.log with its full exception, even while logging is
-    /// off, so a crash can still be reported; swallows its own failures.
+    /// Records an unexpected failure in crash.log beside the profile files (where a problem
+    /// report reads it), with its full exception, even while logging is off; swallows its own
+    /// failures.
     /// </summary>
     public static void CaptureCrash(string where, Exception ex)
     {
         try
         {
-            System.IO.Directory.CreateDirectory(Directory);
+            var path = Path.Combine(ProfileFiles.Root, "crash.log");
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             lock (Gate)
             {
-                var path = PathFor("crash");
                 RotateIfNeeded(path);
                 File.AppendAllText(path, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {OneEntry(where + ": " + ex)}{Environment.NewLine}");
             }
