@@ -251,7 +251,7 @@ public partial class ConnectionPickerDialog : Window
     {
         // Built with no filter and nothing folded, so folders inside folded or filtered-out
         // folders are also listed and folded.
-        foreach (var row in ConnectionPickerRows.Build(_source, null, []))
+        foreach (var row in ConnectionPickerRows.Build(_source, null, new HashSet<string>()))
             if (row.IsFolder)
                 _collapsed.Add(row.Path);
         var keep = Selected?.Row;
@@ -420,7 +420,7 @@ public partial class ConnectionPickerDialog : Window
                 return;
             // Built from the whole tree with no filter or folding, so ticks hidden by a search or
             // a folded folder are still returned, in tree order.
-            ChosenMany = ConnectionPickerRows.Build(_source, null, [])
+            ChosenMany = ConnectionPickerRows.Build(_source, null, new HashSet<string>())
                 .Where(r => r.Client != null && _ticked.Contains(r.Client.Id))
                 .Select(r => r.Client!).ToList();
             DialogResult = true;

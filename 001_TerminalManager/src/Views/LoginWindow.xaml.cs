@@ -456,7 +456,7 @@ public partial class LoginWindow : Window
 
     static void OpenMainWindow()
     {
-        var main = new MainWindow(needsInitialPageSize: false);
+        var main = new MainWindow(deferredAutoLogin: false);
         if (Application.Current != null) Application.Current.MainWindow = main;
         main.Show();
     }

@@ -486,7 +486,7 @@ namespace TerminalManager.Views
                 {
                     WelcomeVaultText.Text = LocalizationService.T("PAM Gateway");
                     WelcomeVaultSubText.Text = LocalizationService.T("Signed in until {0}", pam.ExpiresAt.ToLocalTime().ToString("HH:mm"));
-                    WelcomeVaultIcon.Foreground = Res("Brush.Primary");
+                    WelcomeVaultIcon.Foreground = ThemeResource.Brush("Brush.Primary");
                     WelcomeSecurityBtn.Tag = "settings";
                 }
                 else
@@ -504,7 +504,7 @@ namespace TerminalManager.Views
                             : LocalizationService.T("Unlock in Settings to reveal saved passwords."))
                         : LocalizationService.T("Passwords are not saved in this database.");
                     WelcomeVaultIcon.Foreground = enabled && !VaultService.IsUnlocked
-                        ? Res("Brush.Favorite") : Res("Brush.Primary");
+                        ? ThemeResource.Brush("Brush.Favorite") : ThemeResource.Brush("Brush.Primary");
                 }
             }
             catch

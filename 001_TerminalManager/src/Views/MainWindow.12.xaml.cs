@@ -347,24 +347,24 @@ public partial class MainWindow
             case "rdp":
             // "app" shares the RDP accent, and "sftp" shares the FTP accent below.
             case "app":
-                return Res("Brush.AccentRDP");
+                return ThemeResource.Brush("Brush.AccentRDP");
             case "telnet":
-                return Res("Brush.AccentTelnet");
+                return ThemeResource.Brush("Brush.AccentTelnet");
             case "serial":
-                return Res("Brush.AccentSerial");
+                return ThemeResource.Brush("Brush.AccentSerial");
             case "web":
-                return Res("Brush.AccentWeb");
+                return ThemeResource.Brush("Brush.AccentWeb");
             case "ftp":
             case "sftp":
-                return Res("Brush.AccentFtp");
+                return ThemeResource.Brush("Brush.AccentFtp");
             case "vnc":
-                return Res("Brush.AccentVnc");
+                return ThemeResource.Brush("Brush.AccentVnc");
             case "winrm":
-                return Res("Brush.AccentWinRm");
+                return ThemeResource.Brush("Brush.AccentWinRm");
             case "ard":
-                return Res("Brush.AccentArd");
+                return ThemeResource.Brush("Brush.AccentArd");
             default:
-                return Res("Brush.AccentSSH");
+                return ThemeResource.Brush("Brush.AccentSSH");
         }
     }
 

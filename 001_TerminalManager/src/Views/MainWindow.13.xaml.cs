@@ -15,7 +15,7 @@ using TerminalManager.Localization;
 
 namespace TerminalManager.Views;
 
-public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class MainWindow : Window
 {
     private void EnsureRdpAiAgent(ConnectionTabState state)
     {

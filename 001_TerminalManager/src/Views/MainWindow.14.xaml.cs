@@ -510,8 +510,8 @@ public partial class MainWindow
 
     private static bool SameOrigin(string connectionHost, string popupUrl)
     {
-        var connection = ToUri(connectionHost);
-        var popup = ToUri(popupUrl);
+        var connection = ParseWebAddress(connectionHost);
+        var popup = ParseWebAddress(popupUrl);
         // If either address cannot be parsed, the two are never treated as the same origin.
         if (connection is null || popup is null) return false;
         return string.Equals(connection.Scheme, popup.Scheme, StringComparison.OrdinalIgnoreCase)

@@ -344,18 +344,18 @@ public partial class MainWindow : Window
       var src = e.OriginalSource as DependencyObject;
 
       // A focused button on the tab's own overlay keeps its Enter.
-      if ( src is ButtonBase && e.Key == Key.Enter && Within( st.ReconnectOverlay, src ) )
+      if ( src is ButtonBase && e.Key == Key.Enter && IsWithin( st.ReconnectOverlay, src ) )
       {
          return false;
       }
 
       // Keys typed inside the split pane belong to the pane.
-      if ( Within( st.Second?.Container, src ) )
+      if ( IsWithin( st.Second?.Container, src ) )
       {
          return false;
       }
 
-      var inOverlay = Within( st.ReconnectOverlay, src );
+      var inOverlay = IsWithin( st.ReconnectOverlay, src );
 
       // While a pane holds the whole tab, only keys typed on the overlay count.
       if ( PaneHoldsTheTab( st.Second ) )
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
 
       // Otherwise keys from anywhere in the tab, or with no source, or from the window or the tab
       // strip itself, drive the card.
-      return inOverlay || Within( st.Body, src ) || Within( st.TabItem, src ) || src == null || ReferenceEquals( src, from ) || ( Equals( from, this ) && ReferenceEquals( src, ConnectionTabsCtrl ) );
+      return inOverlay || IsWithin( st.Body, src ) || IsWithin( st.TabItem, src ) || src == null || ReferenceEquals( src, from ) || ( Equals( from, this ) && ReferenceEquals( src, ConnectionTabsCtrl ) );
    }
 
    private void OverlayKey( ConnectionTabState st, KeyEventArgs e, Window from )

@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         {
             // A move with the button up or no pressed tab ends any drag still marked active,
             // covering a release the up handler missed.
-            if (_tabDragActive) EndTabDrag(released: true);
+            if (_tabDragActive) EndTabDrag(letGo: true);
             return;
         }
         var pos = TabDragScreen.PositionIn(e, ConnectionTabsCtrl);
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
         StripDragMoved(_tabDragItem);
     }
 
-    private void TabStrip_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e) => EndTabDrag(released: true);
+    private void TabStrip_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e) => EndTabDrag(letGo: true);
 
     private void Fullscreen_Click(object sender, RoutedEventArgs e)
     {

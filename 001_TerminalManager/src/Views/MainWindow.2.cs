@@ -453,11 +453,11 @@ namespace TerminalManager.Views
                 var dots = new Dictionary<int, SessionDot>();
                 foreach (var tab in _tabs)
                 {
-                    MarkOpen(tab.Client, DotOf(tab.BarStatus, tab.Client), dots);
+                    AddDot(tab.Client, DotOf(tab.BarStatus, tab.Client), ref dots);
                     // A tab's second session gets its own mark as well.
                     var second = tab.Second;
                     if (second != null)
-                        MarkOpen(second.Client, DotOf(second.Status, second.Client), dots);
+                        AddDot(second.Client, DotOf(second.Status, second.Client), ref dots);
                 }
                 _vm.SetOpenClients(dots);
                 RefreshHomeIfShown();

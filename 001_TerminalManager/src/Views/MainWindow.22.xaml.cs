@@ -41,7 +41,7 @@ namespace TerminalManager.Views
             panel.Children.Add(button);
             OverflowToolbarPanel.SetKeep(button, keep);
             if (icon != null)
-                Icon.SetData(button, IconOf(icon));
+                TerminalManager.Controls.Icon.SetData(button, IconOf(icon));
         }
 
         #region Session windows

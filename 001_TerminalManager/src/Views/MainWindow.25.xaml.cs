@@ -155,7 +155,7 @@ public partial class MainWindow : Window
             {
                 message += "\n\n" + LocalizationService.N("This Mac did not answer for {0} second while this computer tried to wake it — it may be switched off, or on a network the wake-up packet cannot reach.|This Mac did not answer for {0} seconds while this computer tried to wake it — it may be switched off, or on a network the wake-up packet cannot reach.", 60L);
             }
-            CloseFailedTabThenSay(state, message, endpoint, MessageBoxImage.Error, _ => _ = ConnectArdAsync(c));
+            CloseFailedTabThenSay(state, message, endpoint, MessageBoxImage.Error, s => { _ = ConnectArdAsync(c); });
             return;
         }
 

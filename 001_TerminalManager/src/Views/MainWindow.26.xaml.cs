@@ -103,7 +103,7 @@ namespace TerminalManager.Views
 
             var ssh = new SshTerminalService();
             state.SshSession = ssh;
-            ssh.Disconnected += byServer => OnSshDisconnected(state, byServer);
+            ssh.Disconnected += clean => OnShellSessionEnded(state, ssh, clean);
             if (SettingsService.Load().LogSessionOutput && (c.Protocol?.LogSession ?? false))
                 state.SessionLog = new SessionLogService(c.Name);
 

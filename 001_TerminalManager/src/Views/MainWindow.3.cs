@@ -134,7 +134,7 @@ namespace TerminalManager.Views
                         SizeToContent = SizeToContent.Height,
                         WindowStartupLocation = WindowStartupLocation.CenterOwner,
                         Owner = DialOwner, ResizeMode = ResizeMode.NoResize,
-                        Background = Res("Brush.Bg"),
+                        Background = ThemeResource.Brush("Brush.Bg"),
                         FontFamily = ThemeResource.UiFont, FontSize = 13,
                         Icon = this.Icon
                     };
@@ -189,14 +189,14 @@ namespace TerminalManager.Views
                     panel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                     panel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                     panel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                    panel.Children.Add(new TextBlock { Text = LocalizationService.T("Connect to {0}", c.Name), Foreground = Res("Brush.TextPrimary"), FontSize = 17, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 16) });
+                    panel.Children.Add(new TextBlock { Text = LocalizationService.T("Connect to {0}", c.Name), Foreground = ThemeResource.Brush("Brush.TextPrimary"), FontSize = 17, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 16) });
                     Grid.SetRow(panel.Children[^1], 0);
-                    panel.Children.Add(new TextBlock { Text = LocalizationService.T("Username"), Foreground = Res("Brush.TextMuted"), FontSize = 11, Margin = new Thickness(0, 0, 0, 4) });
+                    panel.Children.Add(new TextBlock { Text = LocalizationService.T("Username"), Foreground = ThemeResource.Brush("Brush.TextMuted"), FontSize = 11, Margin = new Thickness(0, 0, 0, 4) });
                     Grid.SetRow(panel.Children[^1], 1);
                     panel.Children.Add(usernameShell);
                     Grid.SetRow(panel.Children[^1], 2);
                     usernameShell.Margin = new Thickness(0, 0, 0, 12);
-                    panel.Children.Add(new TextBlock { Text = LocalizationService.T("Password"), Foreground = Res("Brush.TextMuted"), FontSize = 11, Margin = new Thickness(0, 0, 0, 4) });
+                    panel.Children.Add(new TextBlock { Text = LocalizationService.T("Password"), Foreground = ThemeResource.Brush("Brush.TextMuted"), FontSize = 11, Margin = new Thickness(0, 0, 0, 4) });
                     Grid.SetRow(panel.Children[^1], 3);
                     panel.Children.Add(passShell);
                     Grid.SetRow(panel.Children[^1], 4);
@@ -210,7 +210,7 @@ namespace TerminalManager.Views
                         saveCheck = new CheckBox
                         {
                             Content = LocalizationService.T("Save these credentials for this connection"),
-                            Foreground = Res("Brush.TextMuted"), FontSize = 12,
+                            Foreground = ThemeResource.Brush("Brush.TextMuted"), FontSize = 12,
                             Margin = new Thickness(0, 0, 0, 4)
                         };
                         panel.Children.Add(saveCheck);
@@ -227,7 +227,7 @@ namespace TerminalManager.Views
                             Text = policy.Allowed
                                 ? LocalizationService.T("The username and password will be encrypted and stored in the database.\nYou won't need to enter them again on any computer that uses this database.")
                                 : LocalizationService.T(policy.Hint),
-                            Foreground = Res("Brush.TextHint"), FontSize = 11, TextWrapping = TextWrapping.Wrap,
+                            Foreground = ThemeResource.Brush("Brush.TextHint"), FontSize = 11, TextWrapping = TextWrapping.Wrap,
                             Margin = new Thickness(0, 0, 0, 12)
                         });
                         Grid.SetRow(panel.Children[^1], 6);

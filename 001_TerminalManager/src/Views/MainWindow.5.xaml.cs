@@ -36,7 +36,6 @@ using WinDragDropEffects = System.Windows.DragDropEffects;
 using TextTrimming = System.Windows.TextTrimming;
 using WindowState  = System.Windows.WindowState;
 using Window        = System.Windows.Window;
-using ThemeResource = TerminalManager.Controls.ThemeResource;
 
 namespace TerminalManager.Views;
 

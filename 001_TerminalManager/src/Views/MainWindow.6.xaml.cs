@@ -198,13 +198,13 @@ public partial class MainWindow : Window
                 yield return new()
                 {
                     Group = g, Title = LocalizationService.T("New connection"), Shortcut = "Ctrl+T",
-                    Glyph = cxx("plus"), GlyphBrush = glyphBrush,
+                    Glyph = IconGeometry("plus"), GlyphBrush = glyphBrush,
                     Run = () => AddClient(null)
                 };
                 yield return new()
                 {
                     Group = g, Title = LocalizationService.T("New folder"),
-                    Glyph = cxx("folder-plus"), GlyphBrush = glyphBrush,
+                    Glyph = IconGeometry("folder-plus"), GlyphBrush = glyphBrush,
                     Run = () => { if (EnsureCanEditConnection()) CreateFolder(null); }
                 };
             }
@@ -213,14 +213,14 @@ public partial class MainWindow : Window
         yield return new()
         {
             Group = g, Title = LocalizationService.T("Home"),
-            Glyph = cxx("home"), GlyphBrush = glyphBrush,
+            Glyph = IconGeometry("home"), GlyphBrush = glyphBrush,
             Run = () => HomeNav_Click(this, new RoutedEventArgs())
         };
 
         yield return new()
         {
             Group = g, Title = LocalizationService.T("Settings"),
-            Glyph = cxx("gear"), GlyphBrush = glyphBrush,
+            Glyph = IconGeometry("gear"), GlyphBrush = glyphBrush,
             Run = () => OpenSettings()
         };
 
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
             yield return new()
             {
                 Group = g, Title = LocalizationService.T("Lock the vault"),
-                Shortcut = "Ctrl+L", Glyph = cxx("lock"), GlyphBrush = glyphBrush,
+                Shortcut = "Ctrl+L", Glyph = IconGeometry("lock"), GlyphBrush = glyphBrush,
                 Run = () => LockVaultNow()
             };
         }

@@ -169,15 +169,15 @@ public partial class MainWindow
         var fb = active?.FilesButton;
         if (fb != null)
         {
-            right.Children.Add(ToolbarBtn(TerminalManager.Localization.LocalizationService.T("SFTP Browser"), 12,
-                TerminalManager.Localization.LocalizationService.T("Open the full SFTP browser in a new tab"), null, (_, _) => OpenSftpBrowserButton_Click(null, null)));
-            right.Children.Add(ToolbarBtn(TerminalManager.Localization.LocalizationService.T("Files"), 12,
-                TerminalManager.Localization.LocalizationService.T("Show or hide the files side panel"), null, (_, _) => ToggleBtn_Click(fb, null)));
+            right.Children.Add(MakeFullscreenBarButton(TerminalManager.Localization.LocalizationService.T("SFTP Browser"), 12,
+                TerminalManager.Localization.LocalizationService.T("Open the full SFTP browser in a new tab"), null, darkStyle, (_, _) => OpenSftpBrowserButton_Click(null, null)));
+            right.Children.Add(MakeFullscreenBarButton(TerminalManager.Localization.LocalizationService.T("Files"), 12,
+                TerminalManager.Localization.LocalizationService.T("Show or hide the files side panel"), null, darkStyle, (_, _) => ToggleBtn_Click(fb, null)));
         }
-        right.Children.Add(ToolbarBtn(TerminalManager.Localization.LocalizationService.T("Exit Full Screen"), 12,
-            TerminalManager.Localization.LocalizationService.T("Exit full screen (F11)"), null, (_, _) => ExitExtraFullscreen()));
-        right.Children.Add(ToolbarBtn("−", 10, TerminalManager.Localization.LocalizationService.T("Minimize"), "win-min", (_, _) => WindowState = WindowState.Minimized));
-        _fsPinBtn = ToolbarBtn("＋", 12, TerminalManager.Localization.LocalizationService.T("Keep toolbar visible"), _fsBarPinned ? "unpin" : "pin", (_, _) => ToggleFsBarPin());
+        right.Children.Add(MakeFullscreenBarButton(TerminalManager.Localization.LocalizationService.T("Exit Full Screen"), 12,
+            TerminalManager.Localization.LocalizationService.T("Exit full screen (F11)"), null, darkStyle, (_, _) => ExitExtraFullscreen()));
+        right.Children.Add(MakeFullscreenBarButton("−", 10, TerminalManager.Localization.LocalizationService.T("Minimize"), "win-min", darkStyle, (_, _) => WindowState = WindowState.Minimized));
+        _fsPinBtn = MakeFullscreenBarButton("＋", 12, TerminalManager.Localization.LocalizationService.T("Keep toolbar visible"), _fsBarPinned ? "unpin" : "pin", darkStyle, (_, _) => ToggleFullscreenBarPin());
         right.Children.Add(_fsPinBtn);
 
         _fsTabsPanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
@@ -186,7 +186,7 @@ public partial class MainWindow
         var order = (_fsDragActive && _fsOrder.Count > 0) ? _fsOrder : SessionOrderFromItems();
         foreach (var st in order)
             _fsTabsPanel.Children.Add(BuildFsTab(st, st == active));
-        var fsAdd = ToolbarBtn("＋", 12, TerminalManager.Localization.LocalizationService.T("Open connection"), "plus", (_, _) => NewTabButton_Click(null, null));
+        var fsAdd = MakeFullscreenBarButton("＋", 12, TerminalManager.Localization.LocalizationService.T("Open connection"), "plus", darkStyle, (_, _) => NewTabButton_Click(null, null));
         fsAdd.Margin = new Thickness(4, 0, 0, 0);
         fsAdd.VerticalAlignment = VerticalAlignment.Center;
         _fsTabsPanel.Children.Add(fsAdd);
@@ -302,7 +302,7 @@ public partial class MainWindow
         panel.Children.Add(new TextBlock
         {
             Text = (!string.IsNullOrWhiteSpace(c?.Name) ? c!.Name : (c?.Host ?? "session")) + RdpEngineSuffix(c),
-            Foreground = active ? Res("Brush.TextPrimary") : Res("Brush.TextMuted"), FontSize = 12,
+            Foreground = active ? ThemeResource.Brush("Brush.TextPrimary") : ThemeResource.Brush("Brush.TextMuted"), FontSize = 12,
             FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0),
             MaxWidth = 220, TextTrimming = TextTrimming.CharacterEllipsis,
         });
@@ -319,8 +319,8 @@ public partial class MainWindow
         var tab = new Border
         {
             CornerRadius = new CornerRadius(0),
-            Background = active ? Res("Brush.Bg") : Brushes.Transparent,
-            BorderBrush = active ? Res("Brush.Border") : Brushes.Transparent,
+            Background = active ? ThemeResource.Brush("Brush.Bg") : Brushes.Transparent,
+            BorderBrush = active ? ThemeResource.Brush("Brush.Border") : Brushes.Transparent,
             BorderThickness = new Thickness(1, 1, 1, 0),
             Padding = new Thickness(11, 7, 8, 7), Margin = new Thickness(0, 4, 2, 0),
             Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Bottom,

@@ -155,7 +155,7 @@ public partial class MainWindow
         var close = new Button
         {
             Content = Glyph("close", 10, "Brush.TextMuted"),
-            Foreground = Res("Brush.TextMuted"),
+            Foreground = ThemeResource.Brush("Brush.TextMuted"),
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             Padding = new Thickness(6, 2, 6, 2),
@@ -165,7 +165,7 @@ public partial class MainWindow
         var flip = new Button
         {
             Content = Glyph("split", 12, "Brush.TextMuted"),
-            Foreground = Res("Brush.TextMuted"),
+            Foreground = ThemeResource.Brush("Brush.TextMuted"),
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             Padding = new Thickness(6, 0, 6, 0),

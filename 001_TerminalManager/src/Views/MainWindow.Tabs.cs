@@ -118,7 +118,7 @@ public partial class MainWindow
         actions.Children.Add(reconnectBtn);
         // The Keep values rank the buttons for folding into the More menu as the toolbar narrows.
         OverflowToolbarPanel.SetKeep(reconnectBtn, 10);
-        Icon.SetData(reconnectBtn, IconOf("refresh"));
+        TerminalManager.Controls.Icon.SetData(reconnectBtn, IconOf("refresh"));
 
         Button? sftpMoreBtn = null;
         ToggleButton? filesBtn = null;
@@ -155,7 +155,7 @@ public partial class MainWindow
                 Visibility = aiEnabled ? Visibility.Visible : Visibility.Collapsed };
             actions.Children.Add(aiBtn);
             OverflowToolbarPanel.SetKeep(aiBtn, 9);
-            Icon.SetData(aiBtn, IconOf("spark"));
+            TerminalManager.Controls.Icon.SetData(aiBtn, IconOf("spark"));
             aiPanel = new AiChatPanel();
             // Auto-open needs three things: the assistant switched on, an active key for the
             // current user (id 0 when nobody is signed in), and this connection's key in the
@@ -173,7 +173,7 @@ public partial class MainWindow
                 Visibility = aiEnabled ? Visibility.Visible : Visibility.Collapsed };
             actions.Children.Add(aiBtn);
             OverflowToolbarPanel.SetKeep(aiBtn, 9);
-            Icon.SetData(aiBtn, IconOf("spark"));
+            TerminalManager.Controls.Icon.SetData(aiBtn, IconOf("spark"));
             aiPanel = new AiChatPanel();
             autoOpenAi = aiEnabled && _vm.Db.HasActiveAiKey(AuthService.CurrentUser?.Id ?? 0)
                 && SettingsService.Load().AiPinnedConnectionUids.Contains(aiPanelKey);
@@ -182,13 +182,13 @@ public partial class MainWindow
         {
             actions.Children.Add(filesBtn);
             OverflowToolbarPanel.SetKeep(filesBtn, 8);
-            Icon.SetData(filesBtn, IconOf("folder"));
+            TerminalManager.Controls.Icon.SetData(filesBtn, IconOf("folder"));
         }
         if (sftpMoreBtn != null)
         {
             actions.Children.Add(sftpMoreBtn);
             OverflowToolbarPanel.SetKeep(sftpMoreBtn, 4);
-            Icon.SetData(sftpMoreBtn, IconOf("sftp"));
+            TerminalManager.Controls.Icon.SetData(sftpMoreBtn, IconOf("sftp"));
         }
         Button? pamFilesBtn = null;
         if (pamGateway && terminalTools)
@@ -216,7 +216,7 @@ public partial class MainWindow
             };
             actions.Children.Add(pamFilesBtn);
             OverflowToolbarPanel.SetKeep(pamFilesBtn, 8);
-            Icon.SetData(pamFilesBtn, IconOf("folder"));
+            TerminalManager.Controls.Icon.SetData(pamFilesBtn, IconOf("folder"));
         }
 
         // Opens the same connection in a second pane beside this one.
@@ -234,7 +234,7 @@ public partial class MainWindow
             };
             actions.Children.Add(splitBtn);
             OverflowToolbarPanel.SetKeep(splitBtn, 3);
-            Icon.SetData(splitBtn, IconOf("split"));
+            TerminalManager.Controls.Icon.SetData(splitBtn, IconOf("split"));
         }
 
         ToggleButton? broadcastBtn = null;
@@ -254,7 +254,7 @@ public partial class MainWindow
             _broadcastButtons.Add(broadcastBtn);
             actions.Children.Add(broadcastBtn);
             OverflowToolbarPanel.SetKeep(broadcastBtn, 2);
-            Icon.SetData(broadcastBtn, IconOf("broadcast"));
+            TerminalManager.Controls.Icon.SetData(broadcastBtn, IconOf("broadcast"));
 
             // Snippets send a saved command to the terminal; not offered for gateway or WinRM sessions.
             if (!pamGateway && !string.Equals(c.Type, "winrm", StringComparison.OrdinalIgnoreCase))
@@ -268,7 +268,7 @@ public partial class MainWindow
                 };
                 actions.Children.Add(snippetsBtn);
                 OverflowToolbarPanel.SetKeep(snippetsBtn, 1);
-                Icon.SetData(snippetsBtn, IconOf("code"));
+                TerminalManager.Controls.Icon.SetData(snippetsBtn, IconOf("code"));
             }
         }
         actions.Children.Add(fullscreenBtn);
@@ -276,9 +276,9 @@ public partial class MainWindow
         actions.Children.Add(toolbarDisconnectBtn);
         actions.Children.Add(minimizeBtn);
         OverflowToolbarPanel.SetKeep(fullscreenBtn, 6);
-        Icon.SetData(fullscreenBtn, IconOf("full-window"));
+        TerminalManager.Controls.Icon.SetData(fullscreenBtn, IconOf("full-window"));
         OverflowToolbarPanel.SetKeep(extraFullscreenBtn, 5);
-        Icon.SetData(extraFullscreenBtn, IconOf("full-screen"));
+        TerminalManager.Controls.Icon.SetData(extraFullscreenBtn, IconOf("full-screen"));
         // Disconnect and Minimize get int.MaxValue, the top rank of all.
         OverflowToolbarPanel.SetKeep(toolbarDisconnectBtn, int.MaxValue);
         OverflowToolbarPanel.SetKeep(minimizeBtn, int.MaxValue);
@@ -300,7 +300,7 @@ public partial class MainWindow
             // Insert at index 0 so Debug comes before every action already added.
             actions.Children.Insert(0, ardDebugBtn);
             OverflowToolbarPanel.SetKeep(ardDebugBtn, 7);
-            Icon.SetData(ardDebugBtn, IconOf("debug"));
+            TerminalManager.Controls.Icon.SetData(ardDebugBtn, IconOf("debug"));
         }
 
         // Gateway indicator chips beside the caption, both collapsed at first: command control

@@ -64,11 +64,11 @@ public partial class MainWindow
                 window.InitialPlacement, MonitorWorkAreas.InWorkspaceCoordinates());
 
         window.BindTo(state.TitleText, state.StatusDot, state.ToolbarTitle);
-        window.ReturnRequested += () => ReattachTabAskedFor(state);
+        window.ReturnRequested += () => ReturnWindowTab(window);
         window.CloseRequested += () => CloseTabAsked(state);
         window.StopBroadcastRequested += () =>
-            BroadcastRequest.StopFor(BroadcastGroup.Of(this), this.QuestionOwner());
-        window.CaptionDragMoved += cursor => OfferDock(window, cursor);
+            ToggleBroadcast(false);
+        window.CaptionDragMoved += cursor => SessionWindowDragged(window, cursor);
         window.CaptionDragEnded += cursor => SessionWindowDropped(window, cursor);
         // A left press while nothing holds the mouse lets go of any native capture.
         window.PreviewMouseDown += (_, e) =>
@@ -88,13 +88,13 @@ public partial class MainWindow
         window.SizeChanged += SessionWindowPageResized;
         // Maximizing, restoring and full screen change the frame without a move, so they are
         // treated as a move.
-        window.StateChanged += (_, _) => WindowMoved(window);
-        window.FullScreenChanged += () => WindowMoved(window);
-        window.PreviewKeyDown += (_, e) => AppShortcuts.DispatchFromWindow
-        (
-            e,
-            BindingDef.FromKeyPreviewCycle(e.Key, Keyboard.Modifiers),
-            BindingDef.FromKeyInTerminal(ctrl: Keyboard.Modifiers.HasFlag(ModifierKeys.Control)));
+        window.StateChanged += (_, _) => SessionWindowMovedOrShown(window);
+        window.FullScreenChanged += () => SessionWindowMovedOrShown(window);
+        window.PreviewKeyDown += (_, e) =>
+        {
+            DetachedOverlayKey(window, e);
+            DetachedHotkeys(window, e);
+        };
         window.PreviewKeyDown += (_, e) =>
         {
             // Caps Lock alone pastes; with any modifier held, the key goes on as usual.

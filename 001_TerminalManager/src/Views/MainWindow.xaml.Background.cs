@@ -215,7 +215,7 @@ public partial class MainWindow
         var pamFilesRow = state.PamFiles != null ? _vm.Db.PamRowFor(c) : null;
         var pamFilesAccount = pamFilesRow?.Accounts.FirstOrDefault(a => a.AccountId == state.PamAccountId.ToString());
         if (automatic) PreserveAutoReconnectLogin(c, state);
-        if (automatic && state.PamFiles != null) { ReconnectPamFilesTab(state, pamFilesRow, pamFilesAccount); return; }
+        if (automatic && state.PamFiles != null) { ReopenPamFilesTab(state.Client, pamFilesRow, pamFilesAccount); return; }
         // Automatic reconnects skip confirmation and the in-place placement below. They only open
         // a new connection.
         if (automatic) { HandleConnect(c, wasSftpFile); return; }
@@ -253,7 +253,7 @@ public partial class MainWindow
         if (reopenWindow != null) DialWindow.Value = reopenWindow;  // this reconnect's dial lands in the held window
         try
         {
-            if (state.PamFiles != null) ReconnectPamFilesTab(state, pamFilesRow, pamFilesAccount);
+            if (state.PamFiles != null) ReopenPamFilesTab(state.Client, pamFilesRow, pamFilesAccount);
             else if (reopenWindow != null && _vm.Db.IsPamGateway)
                 WatchDialOfWindow(reopenWindow, ConnectPamAsync(c));
             else
@@ -269,8 +269,8 @@ public partial class MainWindow
             .FirstOrDefault(i => !before.Contains(i) && i is TabItem t && Equals(t.Tag, c.Id)) as TabItem;
         // The dial may finish asynchronously. In that case placement is deferred until a tab with
         // this client id appears.
-        if (placed != null) PlaceReopenedIn(placed);
-        else _pendingTabPlacement[c.Id] = PlaceReopenedIn; // placed once the dial builds the tab
+        if (placed != null) RestoreTabPlacement(placed, dest, wasPinned);
+        else _pendingTabPlacement[c.Id] = t => RestoreTabPlacement(t, dest, wasPinned); // placed once the dial builds the tab
     }
 
     private void SetTabStatus(ConnectionTabState state, TabStatus status)

@@ -26,7 +26,7 @@ namespace TerminalManager.Views
         private int _selectionPutBackPending;
         private bool _viewedTabPosted;
         private int? _winRmDialStartedFor;
-        private BraromexLink.LinkEndpointResolver? _linkResolver;
+        private Services.BraromexLink.LinkEndpointResolver? _linkResolver;
         private DateTime _linkInfoAttemptUtc;
         private bool _dialQuestionsWatched;
         private bool _windowClosed;

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             // A local write refused: offline work WILL be lost (the change was discarded in memory and the tree reverted).
             // This has to shout — the master password only lasts until the app closes.
             PaintSyncBanner(Color.FromRgb(0xC6, 0x28, 0x28), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.warning");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.warning");
             SyncBannerText.Text = Localization.LocalizationService.T(st.StorageProblem);
             ApplySyncStripeButtons(st);
             SyncBanner.Visibility = Visibility.Visible;
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         {
             // RED tone: offline access is a real drawback of this build — maximum visual priority
             PaintSyncBanner(Color.FromRgb(0xC6, 0x28, 0x28), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.warning");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.warning");
             // With an expired session, the offline reason and pending count are left out; the only
             // useful action is signing in again.
             SyncBannerText.Text = st.AuthRequired
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             // AMBER tone so the transition is visible at a glance (amber = transient/in-progress), but NOT
             // red: the connection is already restored, this isn't operational alarm — it's a neutral notice.
             PaintSyncBanner(Color.FromRgb(0xF9, 0xA8, 0x25), true);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.refresh");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.refresh");
             SyncBannerText.Text = Localization.LocalizationService.T("Connection restored — synchronizing…")
                                   + (st.Pending > 0 ? "  " + Localization.LocalizationService.T("Offline changes:") + " " + st.Pending : "");
             ApplySyncStripeButtons(st);
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             // typed offline are HELD at the head of the queue until the vault is unlocked. NOT grey — a sensitive
             // data issue warrants visual priority (amber, non-red: something to do, without alarm).
             PaintSyncBanner(Color.FromRgb(0xB4, 0x53, 0x09), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.warning");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.warning");
             SyncBannerText.Text = Localization.LocalizationService.T(
                 "Saved passwords in these changes can't be sent: they are encrypted with this database's master password, which was turned off on another device. Enter these passwords again.")
                 + "  " + Localization.LocalizationService.T("Offline changes:") + " " + st.Pending;
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         {
             // The database has a master password: not grey — a sensitive data issue warrants visual priority (amber, non-red).
             PaintSyncBanner(Color.FromRgb(0xB4, 0x53, 0x09), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.warning");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.warning");
             SyncBannerText.Text = Localization.LocalizationService.T(
                 "Changes made offline are waiting for the master password. Unlock the vault to send them.")
                 + "  " + Localization.LocalizationService.T("Offline changes:") + " " + st.Pending;
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         {
             // Still legible, but it gives notice that part of the edit was not saved — don't carry "everything is fine".
             PaintSyncBanner(Color.FromRgb(0xB4, 0x53, 0x09), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.warning");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.warning");
             SyncBannerText.Text = Localization.LocalizationService.T(
                 "The password was not saved: this database has no master password. The other changes were saved.");
             ApplySyncStripeButtons(st);
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         else if (st.LayoutRefused)
         {
             PaintSyncBanner(Color.FromRgb(0xB4, 0x53, 0x09), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.warning");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.warning");
             SyncBannerText.Text = Localization.LocalizationService.T(
                 "The server did not accept the folder layout (which folders are folded and the order of items): it was not saved and goes back to the saved one at the next synchronization.");
             ApplySyncStripeButtons(st);
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
         {
             // Neutral notice: does NOT use the Offline red (there is a connection)
             PaintSyncBanner(Color.FromRgb(0xB4, 0x53, 0x09), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.warning");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.warning");
             SyncBannerText.Text = Localization.LocalizationService.T("Some changes conflict with the server.");
             ApplySyncStripeButtons(st);
             SyncBanner.Visibility = Visibility.Visible;
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         {
             // Green: synchronization completed — stays ~3 s and fades on its own
             PaintSyncBanner(Color.FromRgb(0x2E, 0x7D, 0x32), false);
-            SyncBannerIcon.SetResourceReference(Icon.DataProperty, "Icon.check");
+            SyncBannerIcon.SetResourceReference(TerminalManager.Controls.Icon.DataProperty, "Icon.check");
             SyncBannerText.Text = Localization.LocalizationService.T("Synchronized");
             ApplySyncStripeButtons(st);
             SyncBanner.Visibility = Visibility.Visible;
