@@ -184,6 +184,34 @@ public sealed class AppleSrtcpReceiver : IDisposable
         return true;
     }
 
+    /// <summary>
+    /// Checks the tag, the replay window and the encryption flag of one SRTCP packet and returns the
+    /// plain RTCP; null when it fails any of them.
+    /// </summary>
+    public byte[]? Unprotect(ReadOnlySpan<byte> packet)
+    {
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (packet.Length < 8 + 4 + 10 || packet[0] >> 6 != 2) return null;
+            var rtcpLength = packet.Length - 14;
+            var tag = HMACSHA1.HashData(_authenticationKey, packet[..(rtcpLength + 4)]);
+            if (!CryptographicOperations.FixedTimeEquals(tag.AsSpan(0, 10), packet[(rtcpLength + 4)..]))
+                return null;
+            var word = BinaryPrimitives.ReadUInt32BigEndian(packet[rtcpLength..]);
+            var index = word & 0x7FFF_FFFFu;
+            if (!AcceptIndex(index)) return null;
+            var rtcp = packet[..rtcpLength].ToArray();
+            if ((word & 0x8000_0000u) != 0 && rtcpLength > 8)
+            {
+                var ssrc = BinaryPrimitives.ReadUInt32BigEndian(rtcp.AsSpan(4));
+                var iv = AppleSrtcpSender.CreatePacketIv(_salt, ssrc, index);
+                SrtpKeyDerivation.TransformAesCtr(_encryptionKey, iv, rtcp.AsSpan(8));
+            }
+            return rtcp;
+        }
+    }
+
     public void Dispose()
     {
         if (_disposed)

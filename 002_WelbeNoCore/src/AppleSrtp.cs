@@ -38,6 +38,35 @@ public sealed class AppleSrtpSender : IDisposable
         _salt = SrtpKeyDerivation.Derive(masterKey, masterSalt, 0x02, 14);
     }
 
+    /// <summary>
+    /// Encrypts and tags one RTP payload as the next packet of this stream: a 12-byte header with
+    /// the given payload type, marker and timestamp step, the AES-CTR payload, then an 80-bit
+    /// HMAC-SHA1 tag over header, payload and rollover counter.
+    /// </summary>
+    public byte[] Protect(byte payloadType, bool marker, uint timestampStep, ReadOnlySpan<byte> payload)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        var sequence = _sequence;
+        var index = ((ulong)_roc << 16) | sequence;
+        var packet = new byte[checked(12 + payload.Length + 10)];
+        packet[0] = 0x80;
+        packet[1] = (byte)((marker ? 0x80 : 0) | (payloadType & 0x7F));
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), sequence);
+        BinaryPrimitives.WriteUInt32BigEndian(packet.AsSpan(4), _timestamp);
+        BinaryPrimitives.WriteUInt32BigEndian(packet.AsSpan(8), _ssrc);
+        payload.CopyTo(packet.AsSpan(12));
+        SrtpKeyDerivation.TransformAesCtr(_encryptionKey, CreatePacketIv(_salt, _ssrc, index), packet.AsSpan(12, payload.Length));
+        var authenticated = new byte[12 + payload.Length + 4];
+        packet.AsSpan(0, 12 + payload.Length).CopyTo(authenticated);
+        BinaryPrimitives.WriteUInt32BigEndian(authenticated.AsSpan(12 + payload.Length), _roc);
+        var tag = HMACSHA1.HashData(_authenticationKey, authenticated);
+        tag.AsSpan(0, 10).CopyTo(packet.AsSpan(12 + payload.Length));
+        // The rollover counter advances when the 16-bit sequence wraps.
+        _sequence++;
+        if (_sequence == 0) _roc++;
+        _timestamp += timestampStep;
+        return packet;
+    }
 
     public void Dispose()
     {
@@ -124,6 +153,71 @@ public sealed class AppleSrtpReceiver : IDisposable
         _encryptionKey = SrtpKeyDerivation.Derive(masterKey, masterSalt, 0x00, 32);
         _authenticationKey = SrtpKeyDerivation.Derive(masterKey, masterSalt, 0x01, 20);
         _salt = SrtpKeyDerivation.Derive(masterKey, masterSalt, 0x02, 14);
+    }
+
+    /// <summary>
+    /// Checks, replay-filters and decrypts one SRTP packet; null when it is too short, not RTP
+    /// version 2, fails its tag or was already seen. Streams past <see cref="MaximumStreams"/> push
+    /// out the least recently used one, whose counters are kept so it cannot start over.
+    /// </summary>
+    public DecryptedRtpPacket? TryUnprotect(ReadOnlySpan<byte> packet)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (packet.Length < 12 + 10 || packet[0] >> 6 != 2) return null;
+        var csrcCount = packet[0] & 0x0F;
+        var headerLength = 12 + csrcCount * 4;
+        if ((packet[0] & 0x10) != 0)
+        {
+            if (packet.Length < headerLength + 4 + 10) return null;
+            headerLength += 4 + BinaryPrimitives.ReadUInt16BigEndian(packet[(headerLength + 2)..]) * 4;
+        }
+        var bodyEnd = packet.Length - 10;
+        if (headerLength > bodyEnd) return null;
+        var sequence = BinaryPrimitives.ReadUInt16BigEndian(packet[2..]);
+        var timestamp = BinaryPrimitives.ReadUInt32BigEndian(packet[4..]);
+        var ssrc = BinaryPrimitives.ReadUInt32BigEndian(packet[8..]);
+
+        var known = _streams.TryGetValue(ssrc, out var state);
+        if (!known)
+        {
+            state = _retired.Remove(ssrc, out var retired) ? StreamState.Resume(retired.State) : new StreamState();
+        }
+        var roc = state!.EstimateRoc(sequence);
+        var index = ((ulong)roc << 16) | sequence;
+        if (state.IsReplay(index)) return Keep(known, ssrc, state, null);
+
+        var authenticated = new byte[bodyEnd + 4];
+        packet[..bodyEnd].CopyTo(authenticated);
+        BinaryPrimitives.WriteUInt32BigEndian(authenticated.AsSpan(bodyEnd), roc);
+        var tag = HMACSHA1.HashData(_authenticationKey, authenticated);
+        if (!CryptographicOperations.FixedTimeEquals(tag.AsSpan(0, 10), packet[bodyEnd..]))
+            return Keep(known, ssrc, state, null);
+
+        var payload = packet[headerLength..bodyEnd].ToArray();
+        SrtpKeyDerivation.TransformAesCtr(_encryptionKey, CreatePacketIv(_salt, ssrc, index), payload);
+        // Padding, when flagged, is counted by the payload's last byte.
+        if ((packet[0] & 0x20) != 0 && payload.Length > 0)
+        {
+            var padding = payload[^1];
+            if (padding == 0 || padding > payload.Length) return Keep(known, ssrc, state, null);
+            payload = payload[..^padding];
+        }
+        state.Accept(index, sequence, roc);
+        return Keep(known, ssrc, state, new DecryptedRtpPacket(
+            (byte)(packet[1] & 0x7F), (packet[1] & 0x80) != 0, sequence, timestamp, ssrc, index, payload));
+    }
+
+    /// <summary>Tracks a stream that produced a packet; an unknown stream whose packet failed is not tracked.</summary>
+    private DecryptedRtpPacket? Keep(bool known, uint ssrc, StreamState state, DecryptedRtpPacket? result)
+    {
+        if (!known && result is null) return null;
+        if (!known)
+        {
+            if (_streams.Count >= MaximumStreams) EvictLeastRecentlyUsed();
+            _streams[ssrc] = state;
+        }
+        state.LastUsed = ++_useCounter;
+        return result;
     }
 
     public void Dispose()

@@ -111,6 +111,35 @@ public static class FfmpegRuntime
         return $"FFMPEG_VIDEO_READY hevc={hevc.Name} h264={h264.Name} hardware={hardware}";
     }
 
+    /// <summary>
+    /// Opens a decoder for <paramref name="id"/> on the preferred device (software when that fails),
+    /// one thread, and frame buffers refused past the size ceiling.
+    /// </summary>
+    internal static unsafe CodecContext OpenDecoder(CodecID id)
+    {
+        Initialize();
+        var codec = Codec.FindDecoder(id)
+                    ?? throw new NotSupportedException($"The bundled FFmpeg build has no {id} decoder.");
+        var options = new Dictionary<string, string> { ["threads"] = "1" };
+        CodecContext context;
+        try
+        {
+            context = CodecContext.Open(codec, options, FfmpegHardwareDecode.PreferredDevice());
+        }
+        catch (Exception) when (FfmpegHardwareDecode.PreferredDevice() is not null)
+        {
+            context = CodecContext.Open(codec, options, null);
+        }
+
+        if (CodecPointerProperty?.GetValue(context) is { } value)
+        {
+            var native = (_AVCodecContext*)Pointer.Unbox(value);
+            delegate* unmanaged[Cdecl]<_AVCodecContext*, _AVFrame*, int, int> hook = &GetBufferWithinCeiling;
+            native->get_buffer2 = new AVCodecContext_get_buffer2_func { Pointer = (nint)hook };
+        }
+        return context;
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static unsafe int GetBufferWithinCeiling(_AVCodecContext* context, _AVFrame* frame, int flags)
     {

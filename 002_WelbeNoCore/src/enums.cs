@@ -11,6 +11,26 @@ public enum AppleSecurityType : byte
     RsaSrp = 33,
     Kerberos = 35,
     DirectSrp = 36,
+
+    // Names the probe, the router and the program use for the same four types.
+
+    /// <summary>The user name and password login of <see cref="DiffieHellman"/>.</summary>
+    Vnc = DiffieHellman,
+
+    /// <summary>The RSA identity envelope that carries the SRP login.</summary>
+    Rsa = RsaSrp,
+
+    /// <summary>The user name and password login the program verifies the Mac's RSA key for.</summary>
+    AppleAuthUserPass = RsaSrp,
+
+    /// <summary>Single sign-on with a ticket.</summary>
+    SsLogin = Kerberos,
+
+    /// <summary>SRP straight after the type choice.</summary>
+    Srp = DirectSrp,
+
+    /// <summary>Offered by a Mac that serves the High Performance media stream.</summary>
+    AppleHighPerformance = DirectSrp,
 }
 
 public enum AppleVideoCodec

@@ -1,5 +1,3 @@
-using BraromexArd.Vnc;
-
 namespace TerminalManager.Controls;
 
 /// <summary>

@@ -783,7 +783,7 @@ public sealed class ArdVideoHost : HwndHost
 
         _yTexture = CreateTexture(width, height, Format.R8_UNorm);
         _ySrv = _device!.CreateShaderResourceView(_yTexture);
-        if (layout == VideoPixelLayout.Biplanar)
+        if (layout == VideoPixelLayout.Biplanar420)
         {
             _uvTexture = CreateTexture(chromaWidth, chromaHeight, Format.R8G8_UNorm);
             _uvSrv = _device.CreateShaderResourceView(_uvTexture);
@@ -799,11 +799,11 @@ public sealed class ArdVideoHost : HwndHost
     }
 
     /// <summary>
-    /// Every layout other than Bgra halves chroma in both directions, rounding up. For example, a
+    /// Every layout other than Planar444 halves chroma in both directions, rounding up. For example, a
     /// 1921x1081 canvas gives 961x541 chroma.
     /// </summary>
     public static int ChromaExtent(int size, VideoPixelLayout layout) =>
-        layout != VideoPixelLayout.Bgra ? (size + 1) / 2 : size;
+        layout != VideoPixelLayout.Planar444 ? (size + 1) / 2 : size;
 
     private ID3D11Texture2D CreateTexture(int width, int height, Format format) =>
         _device!.CreateTexture2D(format, (uint)width, (uint)height, 1, 1,
@@ -821,7 +821,7 @@ public sealed class ArdVideoHost : HwndHost
         var context = _context!;
         // Full-resolution layouts keep chroma rows aligned with luma; 4:2:0 chroma rows are
         // half-resolution and start at a chroma-row boundary because the raw cropped canvas height is even.
-        var luma = tile.Layout == VideoPixelLayout.Bgra;
+        var luma = tile.Layout == VideoPixelLayout.Planar444;
         // For 4:2:0 the chroma origin is half the luma origin. For example, a tile at row 544
         // writes chroma from row 272.
         var chromaY = luma ? originY : originY / 2;
@@ -875,7 +875,7 @@ public sealed class ArdVideoHost : HwndHost
             _context.PSSetShader(_framebufferShader);
             _context.PSSetShaderResources(0, new[] { _framebufferSrv! });
         }
-        else if (_layout == VideoPixelLayout.Biplanar)
+        else if (_layout == VideoPixelLayout.Biplanar420)
         {
             _context.PSSetShader(_biplanarShader);
             _context.PSSetShaderResources(0, new[] { _ySrv!, _uvSrv! });

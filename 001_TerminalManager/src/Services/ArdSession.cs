@@ -283,7 +283,7 @@ public sealed class ArdSession : IAsyncDisposable
         }
 
         await StartFramebufferSessionAsync(options, cancellationToken).ConfigureAwait(false);
-        return ArdRoute.Rfb;
+        return ArdRoute.RfbApple;
     }
 
     private static OperationCanceledException ClosedWhileConnecting(CancellationToken cancellationToken)
@@ -437,8 +437,8 @@ public sealed class ArdSession : IAsyncDisposable
             AdvertiseHeight = advertiseHeight,
             HidpiScale = hidpiScale,
             VideoCodec = ArdOptions.NormalizeVideoCodec(ard.VideoCodec) == "hevc"
-                ? AppleVideoCodec.Hevc
-                : AppleVideoCodec.Jpeg,
+                ? AppleVideoCodec.Hevc444
+                : AppleVideoCodec.Avc420,
             Audio = ard.Audio,
             RefreshRate = ArdOptions.NormalizeRefreshRate(ard.RefreshRate),
             MaxBitrateMbps = ArdOptions.NormalizeMaxBitrateMbps(ard.MaxBitrateMbps),

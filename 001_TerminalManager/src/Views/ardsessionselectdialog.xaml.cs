@@ -40,10 +40,9 @@ namespace TerminalManager.Views
             CancelBtn.Content = LocalizationService.T("Cancel");
             ConnectBtn.Content = LocalizationService.T("Connect");
             // Offer only what the Mac said is possible right now.
-            if (!prompt.Allows(SessionSelectChoice.Share)) ShareCard.Visibility = Visibility.Collapsed;
-            if (!prompt.Allows(SessionSelectChoice.Login)) SeparateCard.Visibility = Visibility.Collapsed;
-            SeparateCard.Visibility = Visibility.Collapsed;
-            var shareOnly = false;
+            if (!prompt.Allows(SessionSelectChoice.AskToShare)) ShareCard.Visibility = Visibility.Collapsed;
+            if (!prompt.Allows(SessionSelectChoice.SeparateSession)) SeparateCard.Visibility = Visibility.Collapsed;
+            var shareOnly = SeparateCard.Visibility == Visibility.Visible;
             if (shareOnly && ShareCard.Visibility != Visibility.Visible)
                 SeparateRadio.IsChecked = true;
             ConnectBtn.IsEnabled = ShareCard.Visibility == Visibility.Visible || shareOnly;
@@ -90,7 +89,7 @@ namespace TerminalManager.Views
         {
             // Only an explicitly checked SeparateRadio gives Login. Every other state, including
             // neither radio checked, sends Share.
-            Choice = SeparateRadio.IsChecked == true ? SessionSelectChoice.Login : SessionSelectChoice.Share;
+            Choice = SeparateRadio.IsChecked == true ? SessionSelectChoice.SeparateSession : SessionSelectChoice.AskToShare;
             DialogResult = true;
             Close();
         }

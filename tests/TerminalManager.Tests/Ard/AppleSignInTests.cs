@@ -1,0 +1,84 @@
+using System.Security.Cryptography;
+using WelbeNo.Core;
+
+namespace TerminalManager.Tests.Ard;
+
+/// <summary>The Mac sign-in, session select and records against the screen-sharing stand-in on 127.0.0.1.</summary>
+public class AppleSignInTests
+{
+    private static ConnectionOptions Options(ScreenShareHost.ScreenShareHost host, string password = "right-pw")
+        => ConnectionOptions.Create("127.0.0.1", host.Port, "alice", password);
+
+    [Fact]
+    public async Task SignInStartsEncryptedRecords()
+    {
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw");
+        var client = new AppleScreenShareClient();
+        var discovery = await client.DiscoverRsaKeyAsync(Options(host));
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(host.PublicKey)),
+            discovery.ServerKey.Sha256Fingerprint.Replace(":", ""));
+
+        var options = Options(host) with { ExpectedServerFingerprint = discovery.ServerKey.Sha256Fingerprint };
+        await using var session = await client.ConnectAsync(options);
+        Assert.Equal("Stand-in", session.Info.DesktopName);
+        Assert.Equal((ushort)1280, session.Info.Width);
+        Assert.True(session.Info.Capabilities!.ControlPrivilege);
+
+        await session.StartSecureTransportAsync(false);
+        byte[] body = [4, 1, 0, 0, 0, 0, 0, 0x61];
+        await session.SendRecordAsync(body);
+        Assert.Equal(body, await session.ReadRecordAsync());
+    }
+
+    [Fact]
+    public async Task WrongPasswordEndsAtTheSecurityResult()
+    {
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw");
+        var error = await Assert.ThrowsAsync<AppleAuthenticationException>(
+            () => new AppleScreenShareClient().ConnectAsync(Options(host, "wrong-pw")));
+        Assert.Equal("SecurityResult", error.Stage);
+        Assert.IsType<UnauthorizedAccessException>(error.InnerException);
+    }
+
+    [Fact]
+    public async Task AnotherKeyThanThePinnedOneGetsNoIdentity()
+    {
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw");
+        var options = Options(host) with { ExpectedServerFingerprint = "00:11" };
+        await Assert.ThrowsAsync<AppleHostKeyMismatchException>(() => new AppleScreenShareClient().ConnectAsync(options));
+    }
+
+    [Fact]
+    public async Task SessionSelectAnswersWithTheChosenSessionAndReportsARefusal()
+    {
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw") { CapabilityFlags = 1u << 2 };
+        SessionSelectPrompt? asked = null;
+        var options = Options(host) with
+        {
+            SessionSelect = (prompt, _) => { asked = prompt; return Task.FromResult(SessionSelectChoice.SeparateSession); },
+        };
+        await using (var session = await new AppleScreenShareClient().ConnectAsync(options))
+        {
+            Assert.True(session.SeparateSession);
+            Assert.False(session.SharedByConsoleUser);
+        }
+        Assert.Equal("console", asked!.ConsoleUser);
+        Assert.True(asked.Allows(SessionSelectChoice.AskToShare));
+        Assert.False(asked.Allows(SessionSelectChoice.Cancel));
+        Assert.Equal((byte)2, host.SessionSelectAnswer);
+
+        host.SessionSelectStatus = 2;
+        var error = await Assert.ThrowsAsync<AppleAuthenticationException>(
+            () => new AppleScreenShareClient().ConnectAsync(options));
+        Assert.Equal("SessionSelect", error.Stage);
+        Assert.True(Assert.IsType<SessionSelectRefusedException>(error.InnerException).NobodyAnswered);
+
+        // A separate session takes at most 64 bytes of password, checked before anything is sent.
+        var longPassword = new string('p', 65);
+        await using var strict = new ScreenShareHost.ScreenShareHost("alice", longPassword) { CapabilityFlags = 1u << 2 };
+        error = await Assert.ThrowsAsync<AppleAuthenticationException>(
+            () => new AppleScreenShareClient().ConnectAsync(Options(strict, longPassword) with { SessionSelect = options.SessionSelect }));
+        Assert.IsType<ArgumentException>(error.InnerException);
+        Assert.Null(strict.SessionSelectAnswer);
+    }
+}
