@@ -11,13 +11,15 @@ namespace WelbeNo.Core;
 internal sealed class FfmpegVideoDecoder : IDisposable
 {
     private readonly CodecContext _context;
-    private readonly AVFrame _frame = new();
+    private readonly AVFrame _frame;
     private readonly PlaneBuffers _buffers = new();
     private bool _disposed;
 
     public FfmpegVideoDecoder(AppleVideoCodec codec)
     {
+        // Opening loads FFmpeg, which the frame needs.
         _context = FfmpegRuntime.OpenDecoder(codec == AppleVideoCodec.Avc420 ? CodecID.H264 : CodecID.Hevc);
+        _frame = new AVFrame();
     }
 
     /// <summary>What FFmpeg said it lost during the last <see cref="Decode"/>.</summary>

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             SettingsWrite.BindToggle(debugButton, on => ard.ShowDiagnosticsOverlay = on,
                 (AppSettings s, bool on) => s.ArdDiagnosticsOverlay = on, "Settings");
         }
-        ard.StatusChanged += status => SetTabStatus(state, status);
+        ard.StatusChanged += status => OnArdStatus(state, status);
         ard.Closed += reason => OnSessionClosed(state, reason);
         ConnectionTabsCtrl.Items.Add(state.TabItem);
         _tabs.Add(state);

@@ -23,17 +23,19 @@ public class VideoDecoderTests
     }
 
     [Fact]
-    public void HevcFourFourFourDecodesToFullChromaPlanes()
+    public void HevcFourFourFourDecodesToFullChromaPlanesOfTheCroppedSize()
     {
         var clip = Clip("TM_TEST_HEVC_CLIP");
         Assert.StartsWith("FFMPEG_VIDEO_READY hevc=hevc h264=h264 hardware=software", FfmpegRuntime.ProbeVideoCodecs());
+        // The SPS codes 320x240 and cuts it to 318x238 with its conformance window.
+        Assert.Equal((318, 238), HevcSpsGeometry.Read(Nal(clip, nal => (nal[0] >> 1 & 0x3F) == 33)));
         using var decoder = new FfmpegVideoDecoder(AppleVideoCodec.Hevc444);
         var planes = decoder.Decode(clip);
         Assert.NotNull(planes);
-        Assert.Equal((320, 240, VideoPixelLayout.Planar444), (planes.Width, planes.Height, planes.Layout));
-        Assert.Equal((320, 240), (planes.ChromaWidth, planes.ChromaHeight));
+        Assert.Equal((318, 238, VideoPixelLayout.Planar444), (planes.Width, planes.Height, planes.Layout));
+        Assert.Equal((318, 238), (planes.ChromaWidth, planes.ChromaHeight));
         Assert.False(planes.Corrupt);
-        Assert.True(planes.Y.Length >= planes.YStride * 240);
+        Assert.True(planes.Y.Length >= planes.YStride * 238);
     }
 
     [Fact]
@@ -51,6 +53,22 @@ public class VideoDecoderTests
         var sliceOnly = clip.AsSpan(IndexOfSlice(clip)).ToArray();
         fresh.Decode(sliceOnly);
         Assert.Equal(FfmpegLogSignal.SliceDiscarded, fresh.LastSignal);
+    }
+
+    /// <summary>The first NAL unit (header included, start code not) that <paramref name="match"/> accepts.</summary>
+    private static byte[] Nal(byte[] stream, Func<byte[], bool> match)
+    {
+        var starts = new List<int>();
+        for (var i = 0; i + 3 < stream.Length; i++)
+            if (stream[i] == 0 && stream[i + 1] == 0 && stream[i + 2] == 1) starts.Add(i + 3);
+        for (var n = 0; n < starts.Count; n++)
+        {
+            var end = n + 1 < starts.Count ? starts[n + 1] - 3 : stream.Length;
+            while (end > starts[n] && stream[end - 1] == 0) end--;
+            var nal = stream[starts[n]..end];
+            if (match(nal)) return nal;
+        }
+        throw new InvalidDataException("No such NAL unit in the clip.");
     }
 
     /// <summary>Where the first coded slice's start code begins.</summary>

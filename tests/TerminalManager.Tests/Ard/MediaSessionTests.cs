@@ -1,0 +1,43 @@
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
+using WelbeNo.Core;
+
+namespace TerminalManager.Tests.Ard;
+
+/// <summary>The High Performance media socket against a UDP peer on 127.0.0.1 standing in for the Mac.</summary>
+public class MediaSessionTests
+{
+    [Fact]
+    public async Task TheSessionReportsToTheMacAndCountsOnlyAuthenticVideo()
+    {
+        using var mac = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)mac.Client.LocalEndPoint!).Port;
+        var (media, offer) = await AppleAdaptiveMediaSession.CreateAsync(IPAddress.Loopback, port, AppleVideoCodec.Hevc444,
+            false, default, null, false, null, null, false, false, null);
+        await using var _ = media;
+        var seen = new List<VideoDatagramSummary>();
+        media.DatagramObserver = summary => { lock (seen) seen.Add(summary); };
+        media.StartFirewallPunch();
+
+        // The punch is a receiver report under the offer's video send key, from the offer's SSRC.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var punch = await mac.ReceiveAsync(timeout.Token);
+        using var feedback = new AppleSrtcpReceiver(offer.Keys.VideoSend);
+        var report = feedback.Unprotect(punch.Buffer);
+        Assert.NotNull(report);
+        Assert.Equal(201, report[1]);
+        Assert.Equal(offer.VideoSsrc, BinaryPrimitives.ReadUInt32BigEndian(report.AsSpan(4)));
+
+        // Video under the key the Mac sends with is counted; the same under another key is not.
+        Assert.Equal(-1, media.LastRtpClockMs);
+        using var video = new AppleSrtpSender(offer.Keys.VideoReceive, 0x5151);
+        using var forged = new AppleSrtpSender(offer.Keys.AudioReceive, 0x5252);
+        await mac.SendAsync(forged.Protect(100, true, 0, [0x40, 0x01]), punch.RemoteEndPoint);
+        await mac.SendAsync(video.Protect(100, true, 0, [0x40, 0x01]), punch.RemoteEndPoint);
+        while (media.Diagnostics.VideoDatagrams < 2 && !timeout.IsCancellationRequested) await Task.Delay(20);
+        Assert.Equal(1, media.Diagnostics.AuthenticatedVideoPackets);
+        Assert.True(media.LastRtpClockMs >= 0);
+        lock (seen) Assert.Equal([false, true], seen.Where(s => !s.IsRtcp).Select(s => s.Authenticated));
+    }
+}
