@@ -6,7 +6,7 @@ need_packages ffmpeg
 clip_dir="$TM_TEST_RUN/ffmpeg"
 mkdir -p "$clip_dir"
 export TM_TEST_FFMPEG_LIBS TM_TEST_HEVC_CLIP="$clip_dir/frame.hevc" TM_TEST_H264_CLIP="$clip_dir/frame.h264"
-TM_TEST_FFMPEG_LIBS=$(dirname "$(ldconfig -p | awk '/libavcodec\.so\.[0-9]+ .*x86-64/ {print $NF; exit}')")
+TM_TEST_FFMPEG_LIBS=$(dirname "$(ls /usr/lib/*-linux-gnu/libavcodec.so.[0-9]* | head -1)")
 ffmpeg -v error -y -f lavfi -i testsrc=size=318x238:rate=1 -frames:v 1 -pix_fmt yuv444p \
   -c:v libx265 -x265-params bframes=0:log-level=error -f hevc "$TM_TEST_HEVC_CLIP"
 ffmpeg -v error -y -f lavfi -i testsrc=size=320x240:rate=1 -frames:v 1 -pix_fmt yuv420p \

@@ -8,7 +8,9 @@ export TM_TEST_VNC_PORT
 TM_TEST_VNC_PORT=$(free_port)
 printf '%s\n' "$TM_TEST_VNC_PASSWORD" | tigervncpasswd -f >"$vnc_dir/passwd"
 chmod 600 "$vnc_dir/passwd"
-vnc_display=$((TM_TEST_VNC_PORT % 1000 + 100))
+# The first display number no X server holds yet.
+vnc_display=100
+while [ -e "/tmp/.X$vnc_display-lock" ] || [ -e "/tmp/.X11-unix/X$vnc_display" ]; do vnc_display=$((vnc_display + 1)); done
 Xtigervnc ":$vnc_display" -rfbport "$TM_TEST_VNC_PORT" -interface 127.0.0.1 -localhost -nolisten tcp \
   -geometry 640x480 -depth 24 -SecurityTypes VncAuth,None -rfbauth "$vnc_dir/passwd" \
   -AlwaysShared >"$vnc_dir/log" 2>&1 &

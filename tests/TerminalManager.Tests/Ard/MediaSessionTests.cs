@@ -40,4 +40,38 @@ public class MediaSessionTests
         Assert.True(media.LastRtpClockMs >= 0);
         lock (seen) Assert.Equal([false, true], seen.Where(s => !s.IsRtcp).Select(s => s.Authenticated));
     }
+
+    [Fact]
+    public async Task FourTileStreamsDecodeIntoOnePicture()
+    {
+        var clip = VideoDecoderTests.Clip("TM_TEST_HEVC_CLIP");
+        using var mac = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var (media, offer) = await AppleAdaptiveMediaSession.CreateAsync(IPAddress.Loopback,
+            ((IPEndPoint)mac.Client.LocalEndPoint!).Port, AppleVideoCodec.Hevc444,
+            false, default, null, false, null, null, false, false, null);
+        await using var _ = media;
+        var pictures = new TaskCompletionSource<DecodedPlanesUpdate>(TaskCreationOptions.RunContinuationsAsynchronously);
+        media.PlanesDecoded += update => pictures.TrySetResult(update);
+        media.StartFirewallPunch();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var client = (await mac.ReceiveAsync(timeout.Token)).RemoteEndPoint;
+
+        // Each tile is its own SSRC carrying the clip as one access unit: a single-NAL packet per NAL
+        // unit with its decoding order number, the marker on the last.
+        var nals = VideoDecoderTests.Nals(clip).ToArray();
+        for (uint tile = 0; tile < 4; tile++)
+        {
+            using var sender = new AppleSrtpSender(offer.Keys.VideoReceive, 0x1000 + tile);
+            for (var i = 0; i < nals.Length; i++)
+            {
+                byte[] payload = [nals[i][0], nals[i][1], 0, (byte)i, .. nals[i][2..]];
+                await mac.SendAsync(sender.Protect(100, i == nals.Length - 1, 0, payload), client);
+            }
+        }
+
+        var update = await pictures.Task.WaitAsync(timeout.Token);
+        Assert.Equal(4, update.Tiles.Count);
+        Assert.All(update.Tiles, tile => Assert.Equal((318, 238, VideoPixelLayout.Planar444), (tile.Width, tile.Height, tile.Layout)));
+        Assert.Equal(4, media.Diagnostics.DecodedTiles);
+    }
 }

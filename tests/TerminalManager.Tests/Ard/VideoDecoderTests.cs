@@ -5,7 +5,7 @@ namespace TerminalManager.Tests.Ard;
 /// <summary>Real decoding through the FFmpeg stand-in with Debian's libavcodec (tests/services/ffmpeg.sh).</summary>
 public class VideoDecoderTests
 {
-    private static byte[] Clip(string variable)
+    internal static byte[] Clip(string variable)
     {
         var libraries = Environment.GetEnvironmentVariable("TM_TEST_FFMPEG_LIBS")
                         ?? throw new InvalidOperationException("TM_TEST_FFMPEG_LIBS is not set: ffmpeg.sh did not run.");
@@ -56,7 +56,10 @@ public class VideoDecoderTests
     }
 
     /// <summary>The first NAL unit (header included, start code not) that <paramref name="match"/> accepts.</summary>
-    private static byte[] Nal(byte[] stream, Func<byte[], bool> match)
+    internal static byte[] Nal(byte[] stream, Func<byte[], bool> match) => Nals(stream).First(match);
+
+    /// <summary>The NAL units of an Annex B stream, headers included, start codes not.</summary>
+    internal static IEnumerable<byte[]> Nals(byte[] stream)
     {
         var starts = new List<int>();
         for (var i = 0; i + 3 < stream.Length; i++)
@@ -65,10 +68,8 @@ public class VideoDecoderTests
         {
             var end = n + 1 < starts.Count ? starts[n + 1] - 3 : stream.Length;
             while (end > starts[n] && stream[end - 1] == 0) end--;
-            var nal = stream[starts[n]..end];
-            if (match(nal)) return nal;
+            yield return stream[starts[n]..end];
         }
-        throw new InvalidDataException("No such NAL unit in the clip.");
     }
 
     /// <summary>Where the first coded slice's start code begins.</summary>
