@@ -13,8 +13,6 @@ namespace WelbeNo.Core;
 /// </summary>
 public sealed class AppleAdaptiveMediaSession : IAsyncDisposable
 {
-    private const byte VideoPayloadType = 100;
-    private const byte AudioPayloadType = 96;
     private const int FirewallPunches = 5;
     private static readonly TimeSpan PunchInterval = TimeSpan.FromMilliseconds(200);
     private static readonly TimeSpan SilenceBeforeRestart = TimeSpan.FromSeconds(3);
@@ -38,6 +36,7 @@ public sealed class AppleAdaptiveMediaSession : IAsyncDisposable
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private readonly CancellationTokenSource _stop = new();
     private readonly object _decodeGate = new();
+    private (byte[] Sps, byte[] Pps)? _avcParameters;
     private FdkAacEldDecoder? _audioDecoder;
     private bool _audioUnavailable;
     private Task? _receive;
@@ -116,7 +115,7 @@ public sealed class AppleAdaptiveMediaSession : IAsyncDisposable
     /// <summary>Raised on the receive thread with each decoded block of interleaved float PCM.</summary>
     public event Action<float[]>? AudioDecoded;
 
-    /// <summary>Called for every datagram that reached the media socket.</summary>
+    /// <summary>Called for every RTCP datagram and every datagram that is not audio.</summary>
     public Action<VideoDatagramSummary>? DatagramObserver { get; set; }
 
     /// <summary>Asks the control session to offer the stream again; false when it declined.</summary>
@@ -233,12 +232,12 @@ public sealed class AppleAdaptiveMediaSession : IAsyncDisposable
             DatagramObserver?.Invoke(new VideoDatagramSummary(datagram.Length, datagram.Length > 1 ? datagram[1] : (byte)0, true, rtcp is not null));
             return;
         }
+        // Audio and video travel under different keys, so the key that authenticates a packet says
+        // which stream it belongs to.
         var payloadType = datagram.Length > 1 ? (byte)(datagram[1] & 0x7F) : (byte)0;
-        if (payloadType == AudioPayloadType)
+        var packet = _videoReceiver.TryUnprotect(datagram);
+        if (packet is null && _audioReceiver.TryUnprotect(datagram) is { } audio)
         {
-            var audio = _audioReceiver.TryUnprotect(datagram);
-            DatagramObserver?.Invoke(new VideoDatagramSummary(datagram.Length, payloadType, false, audio is not null));
-            if (audio is null) return;
             Interlocked.Increment(ref _audioPackets);
             Interlocked.Exchange(ref _lastRtpClockMs, ClockMs);
             DecodeAudio(audio.Payload);
@@ -246,7 +245,6 @@ public sealed class AppleAdaptiveMediaSession : IAsyncDisposable
         }
 
         Interlocked.Increment(ref _videoDatagrams);
-        var packet = _videoReceiver.TryUnprotect(datagram);
         DatagramObserver?.Invoke(new VideoDatagramSummary(datagram.Length, payloadType, false, packet is not null));
         if (packet is null) return;
         Interlocked.Increment(ref _videoPackets);
@@ -262,7 +260,18 @@ public sealed class AppleAdaptiveMediaSession : IAsyncDisposable
             }
             else if (_avc is not null)
             {
-                if (_avc.Push(packet) is { } unit) DecodeAvc(unit);
+                if (packet.Payload.Length > 0 && packet.Payload[0] == AppleAvcConfig.Marker)
+                {
+                    // A configuration packet carries the parameter sets key frames are decoded with;
+                    // the SPS is rewritten to promise no reordering, so pictures come out at once.
+                    if (AppleAvcConfig.Parse(packet.Payload) is { } config)
+                        _avcParameters = (AvcSpsPatcher.PatchForLowDelay(config.Sps), config.Pps);
+                    _avc.SkipConfigPacket(packet);
+                }
+                else if (_avc.Push(packet) is { } unit)
+                {
+                    DecodeAvc(unit);
+                }
                 while (_avc.TryTakeReady(out var ready)) DecodeAvc(ready);
             }
         }
@@ -280,7 +289,7 @@ public sealed class AppleAdaptiveMediaSession : IAsyncDisposable
     }
 
     private void DecodeAvc(AvcAccessUnit unit) =>
-        DecodeTile(unit.TileIndex, AvcAnnexB.Build(unit.Units, null, null, false));
+        DecodeTile(unit.TileIndex, AvcAnnexB.Build(unit.Units, _avcParameters?.Sps, _avcParameters?.Pps, AvcAnnexB.IsKey(unit.Units)));
 
     private void DecodeTile(int tile, byte[] annexB)
     {

@@ -396,11 +396,15 @@ public sealed class ArdControl : WpfControl, IDisposable
         if (!_showOverlay) return;
         var session = _session;
         var lines = new List<string> { OnHighPerformance ? "High Performance" : "Standard" };
-        if (session?.Media is { } media)
+        // The lease keeps the media session from closing while its counters are read.
+        using (var lease = session?.TryUseMedia())
         {
-            var d = media.Diagnostics;
-            lines.Add($"video {d.VideoDatagrams} datagrams, {d.AuthenticatedVideoPackets} packets, {d.DecodedFrameGroups} pictures");
-            lines.Add($"audio {d.AudioPackets} packets, {d.AudioFrames} frames, buffered {_audio?.BufferedMs ?? 0} ms");
+            if (lease is not null && session!.Media is { } media)
+            {
+                var d = media.Diagnostics;
+                lines.Add($"video {d.VideoDatagrams} datagrams, {d.AuthenticatedVideoPackets} packets, {d.DecodedFrameGroups} pictures");
+                lines.Add($"audio {d.AudioPackets} packets, {d.AudioFrames} frames, buffered {_audio?.BufferedMs ?? 0} ms");
+            }
         }
         if (session?.Control is { } control)
         {

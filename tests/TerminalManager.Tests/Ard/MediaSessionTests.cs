@@ -29,10 +29,10 @@ public class MediaSessionTests
         Assert.Equal(201, report[1]);
         Assert.Equal(offer.VideoSsrc, BinaryPrimitives.ReadUInt32BigEndian(report.AsSpan(4)));
 
-        // Video under the key the Mac sends with is counted; the same under another key is not.
+        // Video under the key the Mac sends with is counted; the same under an unknown key is not.
         Assert.Equal(-1, media.LastRtpClockMs);
         using var video = new AppleSrtpSender(offer.Keys.VideoReceive, 0x5151);
-        using var forged = new AppleSrtpSender(offer.Keys.AudioReceive, 0x5252);
+        using var forged = new AppleSrtpSender(System.Security.Cryptography.RandomNumberGenerator.GetBytes(46), 0x5252);
         await mac.SendAsync(forged.Protect(100, true, 0, [0x40, 0x01]), punch.RemoteEndPoint);
         await mac.SendAsync(video.Protect(100, true, 0, [0x40, 0x01]), punch.RemoteEndPoint);
         while (media.Diagnostics.VideoDatagrams < 2 && !timeout.IsCancellationRequested) await Task.Delay(20);
