@@ -11,9 +11,6 @@ public static class FFmpegLoader
     private static readonly Regex WindowsName = new(@"^(\w+?)-(\d+)\.dll$", RegexOptions.CultureInvariant);
     private static readonly Regex MacName = new(@"^lib(\w+?)\.(\d+)\.dylib$", RegexOptions.CultureInvariant);
 
-    /// <summary>The folder the libraries were bound from, once bound.</summary>
-    public static string? LoadedPath { get; private set; }
-
     /// <summary>
     /// Points the bindings at <paramref name="path"/> and takes each library's major version from the
     /// file names there, so a build other than the one the bindings were generated for still loads.
@@ -42,7 +39,6 @@ public static class FFmpegLoader
         DynamicallyLoadedBindings.ThrowErrorIfFunctionNotFound = throwOnMissingFunction
             && !OlderThanBindings();
         DynamicallyLoadedBindings.Initialize();
-        LoadedPath = path;
     }
 
     /// <summary>The avcodec major the bindings were generated for.</summary>
