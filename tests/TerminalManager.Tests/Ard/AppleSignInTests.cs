@@ -81,4 +81,24 @@ public class AppleSignInTests
         Assert.IsType<ArgumentException>(error.InnerException);
         Assert.Null(strict.SessionSelectAnswer);
     }
+
+    [Fact]
+    public async Task KeysGoOutAsRecordsAndTheMacsClipboardReachesTheObserver()
+    {
+        // The host sends clipboard records back as they came, and keeps everything else.
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw") { OnRecord = body => body[0] == 31 ? body : null };
+        await using var session = await new AppleScreenShareClient().ConnectAsync(Options(host));
+        await session.StartSecureTransportAsync(false);
+        var clipboard = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var loop = session.RunAdaptiveControlLoopAsync(null, text => clipboard.TrySetResult(text), stop.Token);
+
+        await session.SendKeyAsync(0x61, true);
+        await session.SendClipboardTextAsync("one\ntwo é");
+        Assert.Equal("one\ntwo é", (await clipboard.Task.WaitAsync(stop.Token)).Replace('\r', '\n'));
+        lock (host.Records)
+            Assert.Contains(host.Records, body => body.SequenceEqual(new byte[] { 4, 1, 0, 0, 0, 0, 0, 0x61 }));
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => loop);
+    }
 }
