@@ -14,6 +14,10 @@ public sealed class AppleScreenShareClient
     private const int ClientRandomLength = 16;
     private const byte Shared = 1;
 
+    // Learned from the Mac's model record on an earlier attempt: an Intel Mac gets no virtual
+    // display and serves a separate session only on the standard route.
+    private bool _intelMac;
+
     /// <summary>Reads the Mac's banner and security types and hangs up.</summary>
     public async Task<ProbeResult> ProbeAsync(ConnectionOptions options, CancellationToken cancellationToken = default)
     {
@@ -145,7 +149,8 @@ public sealed class AppleScreenShareClient
             var control = await ConnectAsync(options, cancellationToken).ConfigureAwait(false);
             try
             {
-                if (control.SeparateSession && options.IntelMac)
+                var intelMac = options.IntelMac || _intelMac;
+                if (control.SeparateSession && intelMac)
                     throw new SeparateSessionNeedsStandardRouteException();
                 progress?.Report(new AdaptiveConnectionProgress(attempt, maximumAttempts, "secure transport"));
                 using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
@@ -154,7 +159,7 @@ public sealed class AppleScreenShareClient
                     try
                     {
                         await control.StartSecureTransportAsync(true, deadline.Token, options.Curtain,
-                            options.AdvertiseWidth, options.AdvertiseHeight, options.HidpiScale, options.IntelMac,
+                            options.AdvertiseWidth, options.AdvertiseHeight, options.HidpiScale, intelMac,
                             options.RefreshRate).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
@@ -166,6 +171,15 @@ public sealed class AppleScreenShareClient
                 var (media, negotiation) = await control.StartAdaptiveMediaAsync(cancellationToken, recordObserver,
                     options.VideoCodec, options.Audio, options.Client, options.MediaEndpoint,
                     options.DeclareLocalPort, options.ForgetLocalPort, false, options.MaxBitrateMbps).ConfigureAwait(false);
+                if (AppleMacModel.IsIntel(media.MacModel))
+                {
+                    _intelMac = true;
+                    if (control.SeparateSession)
+                    {
+                        await media.DisposeAsync().ConfigureAwait(false);
+                        throw new SeparateSessionNeedsStandardRouteException();
+                    }
+                }
                 if (!negotiation.Canvas.IsReady)
                 {
                     await media.DisposeAsync().ConfigureAwait(false);

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Input;
@@ -9,6 +10,7 @@ using TerminalManager.Localization;
 using TerminalManager.Models;
 using TerminalManager.Services;
 using TerminalManager.Views;
+using NAudio.CoreAudioApi;
 using WelbeNo.Core;
 using WpfControl = System.Windows.Controls.UserControl;
 using WpfClipboard = System.Windows.Clipboard;
@@ -32,11 +34,15 @@ public sealed class ArdControl : WpfControl, IDisposable
     private readonly ArdKeyboard _keyboard;
     private readonly AppleCursorCache _cursors = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
+    private readonly WheelScrollPolicy _wheel = new();
+    private readonly WheelScrollPolicy _horizontalWheel = new();
     // Sends leave in the order the input arrived.
     private readonly Channel<Func<AppleSession, CancellationToken, Task>> _sends =
         Channel.CreateUnbounded<Func<AppleSession, CancellationToken, Task>>(new UnboundedChannelOptions { SingleReader = true });
     private ArdSession? _session;
     private ArdAudioPlayback? _audio;
+    private MMDeviceEnumerator? _devices;
+    private MMDeviceNotificationClient? _deviceWatch;
     private ArdOptions _options = new();
     private FramebufferSurface? _surface;
     private AdaptiveCanvasInfo? _canvas;
@@ -72,6 +78,12 @@ public sealed class ArdControl : WpfControl, IDisposable
         _video.KeyInput += OnKey;
         _video.FocusLost += (_, _) => ReleaseHeldKeys();
         GotKeyboardFocus += (_, _) => PushLocalClipboard();
+        LostKeyboardFocus += (_, e) =>
+        {
+            var inside = e.NewFocus is Visual target && (target == this || IsAncestorOf(target));
+            if (ArdFocusRules.ReleaseOnWpfFocusLoss(inside, _video.IsTakingFocus, _video.Handle != 0 && GetFocus() == _video.Handle))
+                ReleaseHeldKeys();
+        };
         SizeChanged += (_, _) => ScheduleResize();
     }
 
@@ -201,12 +213,40 @@ public sealed class ArdControl : WpfControl, IDisposable
 
     private void StartAudio(AppleAdaptiveMediaSession media)
     {
+        media.AudioDecoded += pcm => _audio?.Push(pcm);
+        OpenAudio();
+        // Playback follows the default output device when the user switches it.
+        try
+        {
+            _devices = new MMDeviceEnumerator();
+            // Created on the UI thread, so its events arrive there.
+            _deviceWatch = _devices.CreateNotificationClient(true);
+            _deviceWatch.DefaultDeviceChanged += (_, e) =>
+            {
+                if (ArdAudioDeviceRules.FollowsDefaultChange(e.Flow, e.Role)) OpenAudio();
+            };
+        }
+        catch (Exception error)
+        {
+            AppLog.Write("ard", $"audio device changes not followed: {error.Message}");
+        }
+    }
+
+    /// <summary>(Re)opens playback on the current default device; the old player is closed.</summary>
+    private void OpenAudio()
+    {
+        if (_closed != 0) return;
+        _audio?.Dispose();
+        _audio = null;
         try
         {
             var audio = new ArdAudioPlayback();
-            audio.DeviceLost += (_, error) => AppLog.Write("ard", $"audio device lost: {error.Message}");
+            audio.DeviceLost += (_, error) =>
+            {
+                AppLog.Write("ard", $"audio device lost: {error.Message}");
+                Dispatcher.InvokeAsync(OpenAudio);
+            };
             _audio = audio;
-            media.AudioDecoded += pcm => _audio?.Push(pcm);
         }
         catch (Exception error)
         {
@@ -315,10 +355,14 @@ public sealed class ArdControl : WpfControl, IDisposable
         switch (e.Action)
         {
             case NativePointerAction.Wheel:
+                // A notch away from the user scrolls up, which the Mac takes as a negative step.
+                var up = _wheel.Feed(e.Delta / 120.0, _clock.ElapsedMilliseconds);
+                if (up != 0) Enqueue((s, token) => s.SendScrollAsync(0, up, x, y, token, held));
+                return;
             case NativePointerAction.HorizontalWheel:
-                var notches = e.Delta / 120.0;
-                var (dx, dy) = e.Action == NativePointerAction.Wheel ? (0.0, notches) : (notches, 0.0);
-                Enqueue((s, token) => s.SendScrollAsync(dx, dy, x, y, token, held));
+                // A tilt to the right is a positive delta and scrolls right.
+                var right = -_horizontalWheel.Feed(e.Delta / 120.0, _clock.ElapsedMilliseconds);
+                if (right != 0) Enqueue((s, token) => s.SendScrollAsync(right, 0, x, y, token, held));
                 return;
             case NativePointerAction.Down:
                 // A Ctrl still held back reaches the Mac before the click it modifies.
@@ -454,6 +498,8 @@ public sealed class ArdControl : WpfControl, IDisposable
         _session = null;
         var audio = _audio;
         _audio = null;
+        _deviceWatch?.Dispose();
+        _devices?.Dispose();
         _ = Task.Run(async () =>
         {
             try { if (session is not null) await session.DisposeAsync().ConfigureAwait(false); }
@@ -468,4 +514,7 @@ public sealed class ArdControl : WpfControl, IDisposable
         Shutdown();
         _video.Dispose();
     }
+
+    [DllImport("user32.dll")]
+    private static extern nint GetFocus();
 }
