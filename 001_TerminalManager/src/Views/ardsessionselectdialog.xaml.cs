@@ -42,10 +42,10 @@ namespace TerminalManager.Views
             // Offer only what the Mac said is possible right now.
             if (!prompt.Allows(SessionSelectChoice.AskToShare)) ShareCard.Visibility = Visibility.Collapsed;
             if (!prompt.Allows(SessionSelectChoice.SeparateSession)) SeparateCard.Visibility = Visibility.Collapsed;
-            var shareOnly = SeparateCard.Visibility == Visibility.Visible;
-            if (shareOnly && ShareCard.Visibility != Visibility.Visible)
+            var separateOffered = SeparateCard.Visibility == Visibility.Visible;
+            if (separateOffered && ShareCard.Visibility != Visibility.Visible)
                 SeparateRadio.IsChecked = true;
-            ConnectBtn.IsEnabled = ShareCard.Visibility == Visibility.Visible || shareOnly;
+            ConnectBtn.IsEnabled = ShareCard.Visibility == Visibility.Visible || separateOffered;
             UpdateSelection();
         }
 
@@ -87,8 +87,8 @@ namespace TerminalManager.Views
 
         private void Connect_Click(object sender, RoutedEventArgs e)
         {
-            // Only an explicitly checked SeparateRadio gives Login. Every other state, including
-            // neither radio checked, sends Share.
+            // Only an explicitly checked SeparateRadio gives SeparateSession. Every other state, including
+            // neither radio checked, sends AskToShare.
             Choice = SeparateRadio.IsChecked == true ? SessionSelectChoice.SeparateSession : SessionSelectChoice.AskToShare;
             DialogResult = true;
             Close();
