@@ -9,14 +9,6 @@ public enum ArdHostDecision
     Refuse,
 }
 
-/// <summary>What to do with a size change of the remote view.</summary>
-public enum ArdResizeDecision
-{
-    Skip,
-    Defer,
-    Send,
-}
-
 /// <summary>Decides whether the Mac at <paramref name="host"/>:<paramref name="port"/> with this RSA key is trusted.</summary>
 public delegate ArdHostDecision ArdHostVerification(string host, int port, string fingerprint, int keySizeBits);
 
