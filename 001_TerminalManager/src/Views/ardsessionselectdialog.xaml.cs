@@ -40,13 +40,12 @@ namespace TerminalManager.Views
             CancelBtn.Content = LocalizationService.T("Cancel");
             ConnectBtn.Content = LocalizationService.T("Connect");
             // Offer only what the Mac said is possible right now.
-            if (!prompt.Allows(SessionSelectChoice.Share)) ShareCard.Visibility = Visibility.Collapsed;
-            if (!prompt.Allows(SessionSelectChoice.Login)) SeparateCard.Visibility = Visibility.Collapsed;
-            SeparateCard.Visibility = Visibility.Collapsed;
-            var shareOnly = false;
-            if (shareOnly && ShareCard.Visibility != Visibility.Visible)
+            if (!prompt.Allows(SessionSelectChoice.AskToShare)) ShareCard.Visibility = Visibility.Collapsed;
+            if (!prompt.Allows(SessionSelectChoice.SeparateSession)) SeparateCard.Visibility = Visibility.Collapsed;
+            var separateOffered = SeparateCard.Visibility == Visibility.Visible;
+            if (separateOffered && ShareCard.Visibility != Visibility.Visible)
                 SeparateRadio.IsChecked = true;
-            ConnectBtn.IsEnabled = ShareCard.Visibility == Visibility.Visible || shareOnly;
+            ConnectBtn.IsEnabled = ShareCard.Visibility == Visibility.Visible || separateOffered;
             UpdateSelection();
         }
 
@@ -88,9 +87,9 @@ namespace TerminalManager.Views
 
         private void Connect_Click(object sender, RoutedEventArgs e)
         {
-            // Only an explicitly checked SeparateRadio gives Login. Every other state, including
-            // neither radio checked, sends Share.
-            Choice = SeparateRadio.IsChecked == true ? SessionSelectChoice.Login : SessionSelectChoice.Share;
+            // Only an explicitly checked SeparateRadio gives SeparateSession. Every other state, including
+            // neither radio checked, sends AskToShare.
+            Choice = SeparateRadio.IsChecked == true ? SessionSelectChoice.SeparateSession : SessionSelectChoice.AskToShare;
             DialogResult = true;
             Close();
         }
