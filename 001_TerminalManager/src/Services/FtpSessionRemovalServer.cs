@@ -27,7 +27,7 @@ public sealed class FtpSessionRemovalServer : FtpMovedRemoval.IServer
     /// On these server types the PWD reply is taken to name the physical directory rather than a
     /// path through links.
     /// </summary>
-    public bool PwdIsPhysical => _client.ServerType is FtpServer.uftpd or FtpServer.PIX;
+    public bool PwdIsPhysical => _client.ServerType is FtpServer.BFTPd or FtpServer.MikroTik;
 
     /// <summary>
     /// The listing options for walking a tree: hidden entries always, and a recursive
@@ -58,7 +58,7 @@ public sealed class FtpSessionRemovalServer : FtpMovedRemoval.IServer
     {
         // MLST on the entry itself first for this server type; every absent answer
         // falls through to the next ask.
-        if (_client.ServerType == FtpServer.NetwareNds && _client.HasFeature(FtpCapability.MLSD))
+        if (_client.ServerType == FtpServer.IBMOS400FTP && _client.HasFeature(FtpCapability.MLSD))
         {
             // The root parent is special-cased so the target reads "/name" rather than "//name".
             var target = parent == "/" ? "/" + name : parent + "/" + name;

@@ -6,7 +6,7 @@ using Renci.SshNet;
 
 namespace TerminalManager.Services
 {
-    /// <summary>SSH session service — same interface as <see cref="TelnetService"/>.</summary>
+    /// <summary>SSH session service — same interface as <see cref="TelnetTerminalService"/>.</summary>
     public class SshTerminalService : IDisposable
     {
         /// <summary>
@@ -183,14 +183,16 @@ namespace TerminalManager.Services
             if (_jumpTunnel != null)
             {
                 // A copy, so the caller's options keep the real host, port and jump host.
-                m = opt with { };
-                m.Host = _jumpTunnel.LocalHost;
-                m.Port = (int)_jumpTunnel.LocalPort;
-                m.HostKeyHost = opt.Host;
-                m.HostKeyPort = opt.Port;
-                // Cleared so the connection factory does not try to tunnel a second time through
-                // the jump host.
-                m.JumpHost = null;
+                m = opt with
+                {
+                    Host = _jumpTunnel.LocalHost,
+                    Port = (int)_jumpTunnel.LocalPort,
+                    HostKeyHost = opt.Host,
+                    HostKeyPort = opt.Port,
+                    // Cleared so the connection factory does not try to tunnel a second time through
+                    // the jump host.
+                    JumpHost = null,
+                };
             }
             else
             {
@@ -462,8 +464,8 @@ namespace TerminalManager.Services
             // Returns the default detection when disconnected or disposed; Judge receives the
             // state again after the await.
             if (_disposed || client?.IsConnected != true) return default;
-            string uname = await ServerOsProbe.ProbeAsync(client, ct).ConfigureAwait(false);
-            return ServerOsProbe.Judge(uname, _disposed, client.IsConnected);
+            var found = await ServerOsProbe.ProbeAsync(client, ct).ConfigureAwait(false);
+            return ServerOsProbe.Judge(found, _disposed, client.IsConnected);
         }
 
         /// <summary>
@@ -533,11 +535,11 @@ namespace TerminalManager.Services
                         // Late lines go in at the cut Through returns: the text before the cut,
                         // then the late lines, then the rest.
                         var printed = _lateLines.Through(text);
-                        if (printed is { } split && split.before != null)
+                        if (printed is { } split && split.Out != null)
                         {
-                            if (split.cut > 0) DataReceived?.Invoke(text[..split.cut]);
-                            DataReceived?.Invoke(split.before);
-                            if (split.cut < text.Length) DataReceived?.Invoke(text[split.cut..]);
+                            if (split.Hold > 0) DataReceived?.Invoke(text[..split.Hold]);
+                            DataReceived?.Invoke(split.Out);
+                            if (split.Hold < text.Length) DataReceived?.Invoke(text[split.Hold..]);
                         }
                         else
                         {

@@ -320,7 +320,7 @@ namespace TerminalManager.Services
                 tlsEstablished, hasPassword, SettingsService.Load().VncPlaintextWarningSuppressed,
                 dispatcher != null);
             AppLog.Write("vnc", $"server asked for classic VNC authentication (tls={tlsEstablished}, savedPassword={hasPassword}) -> {exposure}");
-            if (exposure == VncPasswordExposure.SendSilently)
+            if (exposure == VncPasswordExposure.Send)
             {
                 return hasPassword ? _password.ToCharArray() : Array.Empty<char>();
             }

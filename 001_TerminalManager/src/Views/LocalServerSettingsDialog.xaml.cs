@@ -225,7 +225,7 @@ public partial class LocalServerSettingsDialog : Window
             return;
         }
         // The protocol's no-login servers ignore the stored user, so an empty box is not an error.
-        string user = LocalServerDefaults.HasLogin(_kind) ? UserBox.Text.Trim() : LocalServerOptions.DefaultFor(_kind).User;
+        string user = LocalServerDefaults.HasLogin(_kind) ? UserBox.Text.Trim() : LocalServerOptions.Default(_kind).User;
         if (LocalServerDefaults.HasLogin(_kind) && user.Length == 0)
         {
             Fail(LocalizationService.T("Enter a user name."));

@@ -45,7 +45,7 @@ namespace TerminalManager.Views
                 // The tab may have been closed, or a reconnect may have started, while the
                 // catalogue was read. Acting then would start a second countdown or show a stale
                 // dialog.
-                if (!_tabs.Contains(state) || (state.AutoReconnect?.Machine is { Phase: AutoReconnectPhase.Waiting or AutoReconnectPhase.Reconnecting or AutoReconnectPhase.Prompting })) return;
+                if (!_tabs.Contains(state) || (state.AutoReconnect?.Machine is { Phase: AutoReconnectPhase.Counting or AutoReconnectPhase.Attempting or AutoReconnectPhase.Prompting })) return;
                 // If the session ended during the wait, the session-end notice takes over, so no
                 // loss dialog is shown on top of it.
                 if (_vm.Db is not { PamSession: { IsEnded: false } } || _pamEndShown) return;

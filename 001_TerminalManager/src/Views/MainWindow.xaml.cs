@@ -355,7 +355,7 @@ namespace TerminalManager.Views
             // The timer is stopped once no entry is counting down or checking, and EnsureAutoTimer
             // starts it again on the next loss.
             if (!_autoEntries.Any(e => e.Machine.Phase is
-                AutoReconnectPhase.Countdown or AutoReconnectPhase.Checking))
+                AutoReconnectPhase.Counting or AutoReconnectPhase.Attempting))
             {
                 _autoTimer?.Stop();
                 _autoTimer = null;

@@ -105,7 +105,7 @@ public partial class SshKeyInstallWindow : Window
                     _rows[i].Set(state, detail);
                     // Only final states count; Waiting and Installing are intermediate and a row
                     // reaches a final state once per run.
-                    if (state is not (KeyInstallState.Waiting or KeyInstallState.Installing)) _done++;
+                    if (state is not (KeyInstallState.Waiting or KeyInstallState.Working)) _done++;
                     ShowProgress();
                 }, _stop.Token);
         }

@@ -94,7 +94,7 @@ public partial class StartupCommandPromptDialog : Window
 
     void Run_Click(object sender, RoutedEventArgs e)
     {
-        Answer = StartupCommandAnswer.RunAndRemember;
+        Answer = StartupCommandAnswer.Always;
         DialogResult = true;
         Close();
     }

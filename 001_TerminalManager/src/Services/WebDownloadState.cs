@@ -1,0 +1,11 @@
+namespace TerminalManager.Services;
+
+/// <summary>Where a browser download stands.</summary>
+public enum WebDownloadState
+{
+    InProgress,
+    Paused,
+    Completed,
+    Cancelled,
+    Failed,
+}
