@@ -1,0 +1,9 @@
+# A serial line made of a socat pty pair. The program refuses /dev/pts/* (a terminal, not a serial
+# port), so the two ends are linked under /dev. Exports TM_TEST_SERIAL_PORT (the end the program
+# opens) and TM_TEST_SERIAL_PEER (the other end, which the test reads and writes).
+need_packages socat
+export TM_TEST_SERIAL_PORT=/dev/ttyTM0 TM_TEST_SERIAL_PEER=/dev/ttyTM1
+socat pty,raw,echo=0,link="$TM_TEST_SERIAL_PORT" pty,raw,echo=0,link="$TM_TEST_SERIAL_PEER" 2>"$TM_TEST_RUN/serial.log" &
+STOPS+=("kill $!")
+for _ in $(seq 1 50); do [ -e "$TM_TEST_SERIAL_PEER" ] && break; sleep 0.1; done
+[ -e "$TM_TEST_SERIAL_PEER" ] || { echo "socat made no pty pair" >&2; return 1; }
