@@ -58,7 +58,7 @@ public sealed class FtpSessionRemovalServer : FtpMovedRemoval.IServer
     {
         // MLST on the entry itself first for this server type; every absent answer
         // falls through to the next ask.
-        if (_client.ServerType == FtpServer.IBMOS400FTP && _client.HasFeature(FtpCapability.MLSD))
+        if (_client.ServerType == FtpServer.IBMOS400FTP && _client.HasFeature(FtpCapability.MLST))
         {
             // The root parent is special-cased so the target reads "/name" rather than "//name".
             var target = parent == "/" ? "/" + name : parent + "/" + name;
@@ -66,7 +66,7 @@ public sealed class FtpSessionRemovalServer : FtpMovedRemoval.IServer
             if (said != null) return said.Value;
         }
 
-        if (_client.HasFeature(FtpCapability.MLSD))
+        if (_client.HasFeature(FtpCapability.MLST))
         {
             List<string>? lines = null;
             // A refused MLSD leaves lines null and falls through to the fresh listing entry

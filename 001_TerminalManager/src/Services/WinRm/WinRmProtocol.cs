@@ -587,7 +587,7 @@ public sealed partial class WinRmProtocol: IDisposable
 
   /// <summary>Builds and sends one SOAP envelope, and returns the decoded
   /// answer document.</summary>
-  internal async Task<XDocument> CallAsync(string action, XElement selectorSet, XElement body, XElement optionSet, CancellationToken token)
+  internal async Task<XDocument> CallAsync(string action, XElement selectors = null, XElement body = null, XElement options = null, CancellationToken token = default)
   {
     // Header order: wsa:To, wsman:ResourceURI, wsa:ReplyTo, wsa:Action,
     // wsman:MaxEnvelopeSize, wsa:MessageID, wsman:Locale,
@@ -602,11 +602,11 @@ public sealed partial class WinRmProtocol: IDisposable
       new XElement(Wsman + "Locale", new XAttribute(XNamespace.Xml + "lang", "en-US"), new XAttribute(S + "mustUnderstand", "false")),
       new XElement(Wsman + "OperationTimeout", $"PT{_operationTimeoutSeconds}.000S"));
 
-    if (selectorSet != null)
-      wsmanHeader.Add(selectorSet);
+    if (selectors != null)
+      wsmanHeader.Add(selectors);
 
-    if (optionSet != null)
-      wsmanHeader.Add(optionSet);
+    if (options != null)
+      wsmanHeader.Add(options);
 
     XDocument request = new(
       new XElement(S + "Envelope",

@@ -399,7 +399,7 @@ public sealed class PsrpRunspace : IDisposable
         // A pool's answer is a runspace-pool message; a pipeline's answer is
         // addressed to that pipeline.
         var message = PsrpWire.Message(
-            pipelineId is null ? PsrpMessageType.RunspaceHostResponse
+            pipelineId is null ? PsrpMessageType.RunspacePoolHostResponse
                                : PsrpMessageType.PipelineHostResponse,
             RunspacePoolId, pipelineId, responseClixml);
         // The connection is chosen once, so all fragments of one answer go on the same connection
