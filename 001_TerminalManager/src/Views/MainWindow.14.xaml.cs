@@ -206,12 +206,12 @@ public partial class MainWindow
         {
             // Input is dropped once the tab is closed or the session is down. The send is not
             // awaited, so keystrokes are never held up.
-            if (_tabs.Contains(state) && rmSession.IsConnected) _ = rmSession.SendInputAsync(text);
+            if (_tabs.Contains(state) && rmSession.IsConnected) rmSession.SendInput(text);
         };
         state.InputHandler  = data => state.WinRmInput?.Invoke(data);
         state.ResizeHandler = (col, row) =>
         { if (_tabs.Contains(state) && rmSession.IsConnected)
-              _ = rmSession.ResizeAsync((int)col, (int)row); };
+              rmSession.Resize(col, row); };
         terminal.InputReceived  += state.InputHandler;
         terminal.ResizeReceived += state.ResizeHandler;
 

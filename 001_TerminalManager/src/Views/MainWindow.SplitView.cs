@@ -374,7 +374,7 @@ public partial class MainWindow
         // Interception: the panel's input/resize events route through these handlers,
         // which forward to whichever transport the pane's current session is. Retarget
         // .Session on each — never re-add — see RetargetInput.
-        pane.WinRmInput = data => _ = session.WriteAsync(data);
+        pane.WinRmInput = data => session.SendInput(data);
         pane.InputHandler = data => RetargetInput(pane, data);
         pane.ResizeHandler = (cols, rows) => _ = RetargetResize(pane, cols, rows);
         pane.Terminal.InputReceived += pane.InputHandler;
