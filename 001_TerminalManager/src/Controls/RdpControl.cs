@@ -49,6 +49,9 @@ public sealed class RdpControl : UserControl, IRemoteDisplaySession, IDisposable
     // remote side, so a host can dispose automatically.
     public event EventHandler? Disconnected;
     public bool LastDisconnectWasClean => true;
+    // The ActiveX gives no reason of its own; a host may always try again.
+    public bool LastDisconnectRetryable => true;
+    public string? LastDisconnectReason => null;
 
     // Raised once per session, the first time the ActiveX reports connected —
     // even for a session that returns to a login screen rather than a logged-in

@@ -680,7 +680,7 @@ public sealed class RenlaNiaControl : UserControl, IRemoteDisplaySession, IDispo
         }
 
         var tick = _legs.Frame(w, h);
-        if (tick != RdpLegTick.Quiet) SettleFrameSize(tick, w, h);
+        if (tick != RdpLegTick.Same) SettleFrameSize(tick, w, h);
 
         ApplyRemotePointer(session);
 
@@ -789,8 +789,8 @@ public sealed class RenlaNiaControl : UserControl, IRemoteDisplaySession, IDispo
     {
         int stride = target.BackBufferStride;
         ReadOnlySpan<byte> current = new((void*)target.BackBuffer, stride * h);
-        if (_picture.Reference == RdpFrameReference.Uniform)
-            return RdpFramePixels.IsUniform(current, w, h, stride);
+        if (_picture.Reference == RdpPictureReference.EngineFill)
+            return RdpFramePixels.IsUniform(current, w, h, stride, RdpPictureGate.EngineFillPixel);
         byte[]? snap = _snapshot;
         return snap is not null && RdpFramePixels.OverlapEquals(snap, _snapshotW,
             _snapshotH, _snapshotStride, current, w, h, stride);
