@@ -320,13 +320,13 @@ public partial class WebTabControl : UserControl
         core.BasicAuthenticationRequested += OnPamAuthentication;
         core.NavigationStarting += (_, e) =>
         {
-            if (PamWebTabRules.IsAllowedNavigation(e.Uri, isFrame: false)) return;
+            if (PamWebTabRules.IsAllowedNavigation(e.Uri, frame: false)) return;
             e.Cancel = true;
             PamNavigationsRefused++;
         };
         core.FrameNavigationStarting += (_, e) =>
         {
-            if (PamWebTabRules.IsAllowedNavigation(e.Uri, isFrame: true)) return;
+            if (PamWebTabRules.IsAllowedNavigation(e.Uri, frame: true)) return;
             e.Cancel = true;
             PamNavigationsRefused++;
         };
@@ -430,7 +430,7 @@ public partial class WebTabControl : UserControl
         if (Volatile.Read(ref _pamTeardown) != 0 || _pamEnvironment is null ||
             sender is not CoreWebView2 { } ||
             (!string.IsNullOrEmpty(e.Uri) &&
-             !PamWebTabRules.IsAllowedNavigation(e.Uri, isFrame: false)) ||
+             !PamWebTabRules.IsAllowedNavigation(e.Uri, frame: false)) ||
             _popups.Count >= 5 || _allPopups >= 10) { e.Handled = true; return; }
         // The deferral is completed in finally on every path. Otherwise the engine would wait
         // forever for the new window.
@@ -1299,7 +1299,7 @@ public partial class WebTabControl : UserControl
         {
             // A field holding exactly what was shown never navigates:
             // the page is reloaded instead.
-            if (WebTabRules.EnterAction(AddressBox.Text, _shownAtFocus, _pageShown) == WebTabRules.EnterResult.Reload)
+            if (WebTabRules.EnterAction(AddressBox.Text, _shownAtFocus, _pageShown) == WebTabRules.EnterKind.Reload)
                 ReloadFromField();
             else
                 Navigate(AddressBox.Text);
@@ -1453,8 +1453,8 @@ public partial class WebTabControl : UserControl
         var focus = WebView.IsKeyboardFocusWithin || ReferenceEquals(e.OriginalSource, WebView)
             ? KeyFocus.Page
             : AddressBox.IsKeyboardFocusWithin || FindBox.IsKeyboardFocusWithin
-                ? KeyFocus.Field
-                : KeyFocus.Other;
+                ? KeyFocus.TextBox
+                : KeyFocus.Toolbar;
         // A shortcut is handled only where the rules allow it for the focus it came from. Typing
         // in the address or find field keeps its own meaning.
         if (!WebTabRules.TabHandles(action, focus)) return;
@@ -1797,7 +1797,7 @@ public partial class WebTabControl : UserControl
         try { sourceUri = e.OriginalSourceFrameInfo?.Source; } catch { }
         bool openerTrusted = sender is CoreWebView2 opener
             && IsTrustedOrigin(opener.Source) && IsTrustedOrigin(sourceUri ?? opener.Source);
-        if (WebTabRules.DecidePopup(e.Uri, features.HasSize, features.HasPosition) == NewWindowAction.NewTab)
+        if (WebTabRules.DecidePopup(e.Uri, features.HasSize, features.HasPosition) == PopupKind.Tab)
         {
             e.Handled = true;
             var uri = e.Uri;

@@ -164,9 +164,10 @@ namespace TerminalManager.Services
         }
 
         /// <summary>
-        /// What the engine said of a page’s certificate when it settled
+        /// What the engine said of a page’s certificate when it settled;
+        /// Unobserved while it has said nothing yet
         /// </summary>
-        public enum EngineCertState { Clean, ErrorPage, Passed }
+        public enum EngineCertState { Clean, ErrorPage, Passed, Unobserved }
 
         /// <summary>
         /// What the engine said about this page’s certificate: no error, an
