@@ -10,9 +10,6 @@ namespace TerminalManager.Controls
 {
     public partial class SftpFilePanel : UserControl, IDisposable
     {
-        public enum AltShortcut { None, FindFiles, Properties, Back, Forward }
-        enum ActivePane { Local, Remote }
-
         internal enum FtpsCertOutcome { Accept, Reject, Ask }
 
         async Task ExpandRemoteToJobsAsync(RemoteEntry item, string localDir, List<Job> jobs, int depth, bool deleteSource, DirectoryMove? group, bool directoryReplacementConsented)

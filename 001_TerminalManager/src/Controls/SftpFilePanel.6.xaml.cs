@@ -29,7 +29,7 @@ using Version = TerminalManager.Version;
 
 namespace TerminalManager.Controls
 {
-    public partial class SftpFilePanel : UserControl, IDisposable, System.Windows.Markup.IComponentConnector
+    public partial class SftpFilePanel : UserControl, IDisposable
     {
         async Task SettleMoveGroupAsync(int? groupId, long jobId, bool succeeded)
         {
