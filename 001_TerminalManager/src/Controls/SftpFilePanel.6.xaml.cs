@@ -93,7 +93,7 @@ namespace TerminalManager.Controls
                 case MoveDecision.DeleteLocal local:
                 {
                     int linked = 0;
-                    int left = await Task.Run(() => FileOperationService.DeleteDirectory(local.Path,
+                    int left = await Task.Run(() => FileOperationService.DeleteDirectory(group.Path,
                         (dir, e) => Counted(() => LocalPhysicalRemove(dir, e, local.Changed), ref linked)));
                     ReportMoveLeftovers(group, left, true, local.Changed.Count, linked);
                     break;
@@ -104,7 +104,7 @@ namespace TerminalManager.Controls
                     var check = new MovedSourceCheck(group.Path);
                     int linked = 0;
                     int left = await Task.Run(() => RemoteDeleteDirectoryCore(
-                        remote.RemotePath,
+                        group.Path,
                         dirRemove: (dir, e, stat) => Counted(
                             () => RemoteDirectoryPhysicalRemove(dir, e, stat, check, () => changed++), ref linked),
                         fileRemove: (path, e, stat) => Counted(

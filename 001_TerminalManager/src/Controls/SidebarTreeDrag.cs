@@ -453,7 +453,12 @@ public sealed class SidebarTreeDrag
         /// <summary>
         /// Not hit-testable, so the overlay never becomes the target of its own hit tests.
         /// </summary>
-        public DropAdorner(UIElement adorned) : base(adorned) => IsHitTestVisible = false;
+        public DropAdorner(UIElement adorned) : base(adorned)
+        {
+            IsHitTestVisible = false;
+            // Its colours are read while it draws, so a theme switch mid-drag repaints it.
+            ThemeRepaint.Register(this);
+        }
 
         public void Set(double? lineY, double? lineX, Rect? box, Point at, string label, string? second, bool refused)
         {

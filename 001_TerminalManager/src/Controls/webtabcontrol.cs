@@ -163,6 +163,55 @@ public partial class WebTabControl : UserControl
         UpdateLock(_initialUrl);
     }
 
+    /// <summary>
+    /// A web application reached through the access gateway: the page goes through the session's
+    /// relay, with the gateway's bar on top and the account panel on the side.
+    /// </summary>
+    public WebTabControl(PamWebSession session) : this(session.StartUrl, ignoreCertErrors: false)
+    {
+        _pam = session;
+        _pamProxy = new PamProxyAnswer(session.RelayPort);
+        _pamCredentials = new PamCredentialPanelModel(session.Username, session.AccountName,
+            session.RequestCredentialAsync, new PamClipboard(), ScheduleOnUi);
+        _pamPanel = new PamCredentialPanel(_pamCredentials);
+        _pamBar = new PamWebTopBar(session.ServerName, session.AccountName, session.Notice,
+            session.FilesHint, session.ClipboardHint, () => session.Elapsed, session.MaxLength,
+            new PamWebLimitNotices(session));
+        _pamBar.AccountToggled += () =>
+        {
+            bool open = PamPanelHost.Visibility != Visibility.Visible;
+            PamPanelHost.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+            if (!open) _pamCredentials.Hide();
+        };
+        PamBarHost.Content = _pamBar;
+        PamBarHost.Visibility = Visibility.Visible;
+        PamPanelHost.Content = _pamPanel;
+        ApplyPamTexts();
+        // The session ends on its own thread; the tab is torn down on its own.
+        session.Ended += end => Dispatcher.BeginInvoke(new Action(() => OnPamEnded(end)));
+        // A revealed password is hidden again as soon as the window loses the focus.
+        Loaded += (_, _) =>
+        {
+            if (_pamWindow is not null || Volatile.Read(ref _pamTeardown) != 0) return;
+            _pamWindow = Window.GetWindow(this);
+            if (_pamWindow is not null) _pamWindow.Deactivated += OnPamWindowDeactivated;
+        };
+    }
+
+    /// <summary>Runs <paramref name="action"/> once on this tab's thread after <paramref name="delay"/>.</summary>
+    private IDisposable ScheduleOnUi(TimeSpan delay, Action action)
+    {
+        var timer = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher) { Interval = delay };
+        timer.Tick += (_, _) => { timer.Stop(); action(); };
+        timer.Start();
+        return new ScheduledTick(timer);
+    }
+
+    private sealed class ScheduledTick(DispatcherTimer timer) : IDisposable
+    {
+        public void Dispose() => timer.Stop();
+    }
+
     private void OnPamWindowDeactivated(object? sender, EventArgs e)
         => _pamCredentials?.FocusLost();
 
