@@ -176,8 +176,9 @@ public static class VaultRecoveryKey
 public enum VaultRecoveryFailure
 {
     NoRecoveryKey,
-    WrongRecoveryKey,
+    DoesNotOpen,
     NotARecoveryKey,
+    VerifierMismatch,
 }
 
 public sealed class VaultRecoveryException : InvalidOperationException
@@ -195,7 +196,7 @@ public sealed class VaultRecoveryException : InvalidOperationException
         "This recovery key does not open this database. It may belong to an earlier master password setup. If you can still unlock the database, issue a new recovery key in Settings > Security.";
 
     /// <summary>
-    /// Anything not matched, including WrongRecoveryKey, gets the "does not open" text.
+    /// Anything not matched, DoesNotOpen and VerifierMismatch included, gets the "does not open" text.
     /// </summary>
     public static string TextOf(VaultRecoveryFailure failure) => failure switch
     {
