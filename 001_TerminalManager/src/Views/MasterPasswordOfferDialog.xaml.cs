@@ -31,9 +31,9 @@ namespace TerminalManager.Views
             // why and forget texts.
             var asksOwner  = kind != MasterPasswordPromptKind.AskOwner;
             Title = LocalizationService.T("Master password");
-            // DirectDatabase and LegacyDatabase count as local. Every other mode gets the cloud
+            // A local file and a PostgreSQL database count as local. Every other mode gets the cloud
             // wording.
-            bool local = mode == MasterPasswordPromptMode.DirectDatabase || mode == MasterPasswordPromptMode.LegacyDatabase;
+            bool local = mode == MasterPasswordPromptMode.Local || mode == MasterPasswordPromptMode.PostgreSql;
             NoVaultText.Text = local
                 ? LocalizationService.T("This database has no master password yet, so passwords are not saved in it - you type them each time you connect.")
                 : LocalizationService.T("This cloud database has no master password yet, so passwords are not saved in it - you type them each time you connect.");
