@@ -30,7 +30,7 @@ public static class LastUsedText
     /// <summary>
     /// An Unspecified time is taken as already UTC and only relabelled, never shifted.
     /// </summary>
-    public static DateTime AsUtc(DateTime at) =>
+    public static DateTime AsUtc(this DateTime at) =>
         at.Kind == DateTimeKind.Local ? at.ToUniversalTime() : DateTime.SpecifyKind(at, DateTimeKind.Utc);
 
     /// <summary>

@@ -3287,7 +3287,7 @@ public static class VaultService
     private static string? EnableCloud(string masterPassword, DatabaseService db)
     {
         CloudSecretCells cells = db.GetCloudSecretCells();
-        MigrationPlan plan = CloudSecretSeal.Plan(cells, SecretMigration.ThisMachine, approved: false);
+        MigrationPlan plan = CloudSecretSeal.Plan(cells, SecretMigration.ThisMachine, vaultOn: false);
         byte[] salt2 = RandomNumberGenerator.GetBytes(CloudWrapTagBytes);
         byte[] key = CryptoService.DeriveKey(masterPassword, salt2, 600000);
         string saltHex = Convert.ToHexString(salt2);

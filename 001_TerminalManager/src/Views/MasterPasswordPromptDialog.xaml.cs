@@ -128,8 +128,8 @@ namespace TerminalManager.Views
             }
             if (ok)
             {
-                // remember is the inverse of the checkbox, so an unchecked box passes true.
-                VaultPersonLock.End(remember: RememberCheck.IsChecked != true);
+                // An unchecked box passes true.
+                VaultPersonLock.End(rememberUnticked: RememberCheck.IsChecked != true);
                 DialogResult = true;
                 return;
             }

@@ -241,7 +241,9 @@ namespace TerminalManager.Views
                     if (outcome == SecretClearOutcome.Cleared) main?.ReloadAfterSecretMove();
                     return outcome;
                 },
-                StillUnreadable = info => SecretMoveRows.StillUnreadable(db, info.Slot, info.Id)
+                StillUnreadable = info => SecretMoveRows.StillUnreadable(db, info.Slot, info.Id),
+                // None given: the dialog shows the copy in Explorer itself.
+                ShowInFolder = null!
             };
         }
 
