@@ -141,6 +141,52 @@ internal static class FirstRunPostgreSqlSetup
                  onRecoveryKey: onRecoveryKey);
 
     /// <summary>
+    /// What <see cref="LoadMasterPasswordVault"/> answers when the database holds no vault: not a
+    /// text to show, but the sign for the caller to go round and create one.
+    /// </summary>
+    internal const string VaultMissingMarker = "vault-missing";
+
+    /// <summary>
+    /// Creates the vault of a database being switched to, sealed under <paramref name="password"/>;
+    /// a vault already there is opened instead. Only an administrator may create one. Null on
+    /// success, with the new recovery key; otherwise the refusal to show.
+    /// </summary>
+    internal static string? CreateMasterPasswordVault(DatabaseService db, AppUser? user, string password, out string? recoveryKey)
+    {
+        recoveryKey = null;
+        try
+        {
+            if (VaultService.IsEnabledFor(db))
+                return LoadMasterPasswordVault(db, password);
+            if (user?.IsAdmin != true)
+                return TerminalManager.Localization.LocalizationService.T("Only an administrator can manage database import/export and master passwords.");
+            VaultService.RequireStrongMasterPassword(password);
+            recoveryKey = VaultService.Enable(password, db);
+            return null;
+        }
+        catch (System.InvalidOperationException ex) { return TerminalManager.Localization.LocalizationService.T(ex.Message); }
+        catch (System.Exception ex) { return ConnectionFailure(ex); }
+    }
+
+    /// <summary>
+    /// Opens the vault of a database being switched to. <see cref="VaultMissingMarker"/> when it
+    /// has none, null when the password opens it, otherwise the refusal to show.
+    /// </summary>
+    internal static string? LoadMasterPasswordVault(DatabaseService db, string password)
+    {
+        try
+        {
+            if (!VaultService.IsEnabledFor(db))
+                return VaultMissingMarker;
+            return VaultService.Unlock(db, password)
+                ? null
+                : TerminalManager.Localization.LocalizationService.T("The master password of this database is wrong.");
+        }
+        catch (System.InvalidOperationException ex) { return TerminalManager.Localization.LocalizationService.T(ex.Message); }
+        catch (System.Exception ex) { return ConnectionFailure(ex); }
+    }
+
+    /// <summary>
     /// Same text as the empty-password warning, but flagged so the caller can tell a missing vault
     /// apart.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows;
 using TerminalManager.Services;
+using Loc = TerminalManager.Localization.LocalizationService;
 
 namespace TerminalManager.Views;
 
