@@ -23,6 +23,4 @@ public sealed record ConnectionMarkSpec(string Glyph, string? ColorKey, bool Fil
 /// These are bit flags combined with '|' and tested with HasFlag, so each value must stay a
 /// distinct power of two.
 /// </summary>
-public enum MarkFields { None = 0, Os = 1, OsManual = 2, Icon = 4, IconColor = 8 }
-
-public sealed record ConnectionMarkValues(string? Os, bool OsManual, string? Icon, string? IconColor);
+public enum MarkFields { None = 0, Os = 1, OsManual = 2, Icon = 4, IconColor = 8, All = Os | OsManual | Icon | IconColor }

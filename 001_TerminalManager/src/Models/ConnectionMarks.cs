@@ -134,6 +134,9 @@ public static class ConnectionMarks
 
 public readonly record struct ConnectionMarkValues(string Os, bool OsManual, string Icon, string IconColor)
 {
+    /// <summary>No system, no icon, no colour: the marks of a connection nobody has marked.</summary>
+    public static ConnectionMarkValues Empty => new(null, false, null, null);
+
     /// <summary>
     /// Null means the field is unset and passes; unlike HoldsUnknownName, an empty string fails
     /// here.

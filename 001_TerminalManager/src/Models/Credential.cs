@@ -15,6 +15,9 @@ public class Credential
     /// </summary>
     [JsonIgnore]
     public bool ViewOnly => Id > 0 && ServerCanEdit == false;
+    /// <summary>The record type the cloud server reports for the credential.</summary>
+    [JsonIgnore]
+    public string Type { get; set; }
     public int? CreatedBy { get; set; }
     public string CreatedByName { get; set; }
     public bool CreatedByExists { get; set; } = true;

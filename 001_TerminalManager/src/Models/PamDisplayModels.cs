@@ -43,6 +43,9 @@ public class Client : INotifyPropertyChanged
     public string Type { get; set; } = "ssh";
     [JsonIgnore]
     public string RowVersion { get; set; }
+    /// <summary>The sign-in name pattern the cloud server reports for the connection (e.g. a domain form).</summary>
+    [JsonIgnore]
+    public string LogonNameTemplate { get; set; }
 
     [JsonIgnore]
     public bool? ServerCanEdit {get;set;}

@@ -17,6 +17,11 @@ public class Snippet
 
     public string? ItemUid { get; set; }
 
+    /// <summary>The account that created the snippet on a cloud database, as the server reports it.</summary>
+    public int? CreatedBy { get; set; }
+    public string? CreatedByName { get; set; }
+    public bool CreatedByExists { get; set; } = true;
+
     // Distinct "{name}" placeholder names in order of first appearance.
     public IReadOnlyList<string> Placeholders()
     {

@@ -513,7 +513,7 @@ public partial class DatabaseService
             case "folder.setcolor":
             {
                 var p = JsonSerializer.Deserialize<FolderOpPayload>(op.PayloadJson);
-                SetFolderColor(p.Kind == "cred" ? FolderTreeKind.Credential : FolderTreeKind.Connection, p.Path, p.Color);
+                SetFolderColor(p.Kind == "cred" ? FolderTreeKind.Credentials : FolderTreeKind.Connections, p.Path, p.Color);
                 break;
             }
             case "folderstate.set":

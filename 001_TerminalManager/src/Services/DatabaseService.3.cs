@@ -352,7 +352,7 @@ namespace TerminalManager.Services
             $sshIsJumpHost,$rightClick,$linkAgent,$rdpOptions,$protocolOptions,$itemUid,$createdBy,$createdByLabel,$sshKey,
             $os,$osManual,$icon,$iconColor)
     RETURNING id",
-                ClientArgs(c).Concat(OwnerArgs(c.CreatedBy, c.CreatedByName, insertOnly: true))
+                ClientArgs(c).Concat(OwnerArgs(c.CreatedBy, c.CreatedByName, isInsert: true))
                              .Concat(MarkArgs(c, MarkFields.All)).ToArray())!, System.Globalization.CultureInfo.InvariantCulture);
             // Queues the create for the server store; the callback can later replace a temporary
             // id with the real one.
@@ -374,7 +374,7 @@ namespace TerminalManager.Services
                     : cat?.Credentials?.FirstOrDefault(x => x.Id == id)?.ItemUid;
                 return string.IsNullOrEmpty(stored) ? fallback : stored;
             }
-            foreach (var r in _sql.Query($"SELECT item_uid FROM {table} WHERE id=$id", new("$id", id)))
+            foreach (var r in _sql.Query($"SELECT item_uid FROM {table} WHERE id=$id", new SqlArg("$id", id)))
                 if (!r.IsNull("item_uid"))
                     {
                         var stored = r.GetString("item_uid");

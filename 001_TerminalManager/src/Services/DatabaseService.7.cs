@@ -427,7 +427,7 @@ public partial class DatabaseService
                         if (string.IsNullOrEmpty(op.PayloadJson)) break;
                         var p = JsonSerializer.Deserialize<FolderOpPayload>(op.PayloadJson);
                         if (p == null) break;
-                        catalog = WithFolderColor(catalog, p.Kind == "cred" ? FolderTreeKind.Cred : FolderTreeKind.Conn,
+                        catalog = WithFolderColor(catalog, p.Kind == "cred" ? FolderTreeKind.Credentials : FolderTreeKind.Connections,
                             p.Path, p.Color);
                         changed = true;
                         break;

@@ -114,15 +114,15 @@ namespace TerminalManager.Services
                 Id: c.Id, Name: c.Name, Type: c.Type, Host: c.Host, Port: c.Port,
                 Username: c.Username, Group: c.Group ?? "", Notes: c.Notes ?? "",
                 CredentialId: c.CredentialId, CredentialName: credName,
-                AuthPassword: pwdState, Password: cPwd,
-                Uid: c.Uid, SecretSlot: credSlot, SecretUid: credUid, KeyPassword: sshKey,
+                PasswordState: pwdState, Password: cPwd,
+                ItemUid: c.Uid, SecretSlot: credSlot, SecretUid: credUid, SshKey: sshKey,
                 IsFavorite: c.IsFavorite, Tags: c.Tags, LastConnectedAt: usagePrior != null ? usagePrior.LastConnectedAt : c.LastConnectedAt?.ToString("O"),
-                SshAuthMethod: c.SshAuthMethod, SshPrivateKeyPath: c.SshPrivateKeyPath, KeyPassphrase: keyPass,
+                SshAuthMethod: c.SshAuthMethod, SshPrivateKeyPath: c.SshPrivateKeyPath, SshKeyPassphrase: keyPass,
                 SshKeepAliveSeconds: c.SshKeepAliveSeconds, SshConnectTimeoutSeconds: c.SshConnectTimeoutSeconds,
                 SshJumpHostId: c.SshJumpHostId, SshIsJumpHost: c.SshIsJumpHost,
                 TerminalRightClickMode: c.TerminalRightClickMode,
-                RdpOptionsJson: System.Text.Json.JsonSerializer.Serialize(c.Rdp ?? new RdpOptions()),
-                ProtocolOptionsJson: System.Text.Json.JsonSerializer.Serialize(c.Protocol ?? new ProtocolOptions()),
+                RdpOptions: System.Text.Json.JsonSerializer.Serialize(c.Rdp ?? new RdpOptions()),
+                ProtocolOptions: System.Text.Json.JsonSerializer.Serialize(c.Protocol ?? new ProtocolOptions()),
                 UpdatedAt: updatedAt, CreatedBy: c.CreatedBy, CreatedByName: c.CreatedByName,
                 CreatedByExists: c.CreatedByExists,
                 Revealed: !Withheld(c.PasswordUnavailable, c.Password, c.ProtectedPassword)
@@ -130,7 +130,6 @@ namespace TerminalManager.Services
                     && !Withheld(c.KeyPassphraseUnavailable, c.SshKeyPassphrase, c.ProtectedKeyPassphrase),
                 LastConnectedBy: usagePrior != null ? usagePrior.LastConnectedBy : c.LastConnectedBy,
                 LinkAgentId: string.IsNullOrWhiteSpace(c.LinkAgentId) ? null : c.LinkAgentId,
-                LinkAgentIdClear: null,
                 Os: Own(MarkFields.Os) ? m.Os : (clearCarriedOs ? null : prior!.Os),
                 OsManual: Own(MarkFields.OsManual) ? m.OsManual : prior!.OsManual,
                 Icon: Own(MarkFields.Icon) ? m.Icon : prior!.Icon,
@@ -181,7 +180,7 @@ namespace TerminalManager.Services
         private static bool? CarriedCredentialRight(BraromexCloudCatalog cat, int id)
             => cat.Credentials is { } l ? l.FirstOrDefault(d => d.Id == id)?.CanEdit : null;
 
-        private static BraromexCloudCredentialDto CredentialToDto(Credential c, string updatedAt)
+        private static BraromexCloudCredentialDto CredentialToDto(Credential c, string updatedAt = null)
         {
             // Mirror connections: a still-locked credential caches nothing new and
             // keeps the previous protected secret, or marks it withheld when that secret
@@ -191,8 +190,8 @@ namespace TerminalManager.Services
                 : SecretStateOf(cPwd);
             return new BraromexCloudCredentialDto(
                 Id: c.Id, Name: c.Name, Username: c.Username, Group: c.Group ?? "",
-                PwdState: pwdState, Password: cPwd, Uid: c.Uid,
-                TotpSecret: CloudCacheSecret(c.TotpSecret, c.ProtectedTotpSecret, c.TotpUnavailable, new("credentials#totp", c.Uid)), UpdatedAt: updatedAt,
+                PasswordState: pwdState, Password: cPwd, ItemUid: c.Uid,
+                TotpSecret: CloudCacheSecret(c.TotpSecret, c.ProtectedTotpSecret, c.TotpUnavailable, new("credentials#totp", c.Uid)), UpdatedAt: updatedAt ?? c.RowVersion,
                 CreatedBy: c.CreatedBy, CreatedByName: c.CreatedByName, CreatedByExists: c.CreatedByExists,
                 Revealed: !Withheld(c.PasswordUnavailable, c.Password, c.ProtectedPassword)
                     && !Withheld(c.TotpUnavailable, c.TotpSecret, c.ProtectedTotpSecret)
@@ -204,7 +203,7 @@ namespace TerminalManager.Services
                 PublicKey: c.PublicKey, Comment: c.Comment);
         }
 
-        private static BraromexCloudSnippetDto SnippetToDto(Snippet s, string updatedAt)
+        private static BraromexCloudSnippetDto SnippetToDto(Snippet s, string updatedAt = null)
             => new(s.Id, s.Name, s.Command, string.IsNullOrWhiteSpace(s.Description) ? null : s.Description,
                 string.IsNullOrWhiteSpace(s.Group) ? null : s.Group, updatedAt,
                 string.IsNullOrEmpty(s.ItemUid) ? null : s.ItemUid);

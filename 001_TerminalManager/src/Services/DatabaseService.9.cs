@@ -43,7 +43,7 @@ public partial class DatabaseService
         // sent counts as sent here.
         if (!ReferencesUnsentRow(c.CredentialId, c.SshJumpHostId) && TryCloudOnline(() =>
         {
-            var dto = RunSync(() => _cloud.CreateConnectionAsync(_cloudDbId, ClientPayload(c)), "CloudInsertClient");
+            var dto = RunSync(() => _cloud.CreateConnectionAsync(_cloudDbId, CloudClientPayload(c)), "CloudInsertClient");
             OwnObject("conn", dto.Id, c);
             c.Id = dto.Id; c.LogonNameTemplate = dto.LogonNameTemplate; c.RowVersion = dto.UpdatedAt; c.CreatedBy = dto.CreatedBy; c.CreatedByName = dto.CreatedByName; c.CreatedByExists = dto.CreatedByExists;
             // The cached row is stamped with the server's UpdatedAt, so the next pull sees it as
@@ -70,7 +70,7 @@ public partial class DatabaseService
     private void SendCloudClientUpdate(Client c)
     {
         var payload = CloudClientPayload(c, false);
-        AddOwnerChange(payload, c);
+        AddOwnerChange(payload, c.Id, false, c.CreatedBy, c.CreatedByName);
         // WithBase attaches the base the edit was made against, so the server can refuse with a
         // 409 when the row changed elsewhere.
         var r = RunSync(() => _cloud.UpdateConnectionAsync(_cloudDbId, c.Id, WithBase(payload, ConnBase(c))), "SendCloudClientUpdate");
@@ -355,7 +355,7 @@ public partial class DatabaseService
             var cloudPayload = CloudCredentialPayload(c);
             var r = RunSync(() => _cloud.UpdateCredentialAsync(_cloudDbId, c.Id, WithBase(cloudPayload, CredBase(c))), "CloudUpdateCredential");
             c.RowVersion = r.UpdatedAt ?? c.RowVersion;
-            AddOwnerChange(cloudPayload, c);
+            AddOwnerChange(cloudPayload, c.Id, true, c.CreatedBy, c.CreatedByName);
             ApplyOnlineWrite(r.UpdatedAt, cat => cat with { Credentials = ReplaceRow(cat.Credentials, CredentialToDto(c, r.UpdatedAt)) });
         })) return;
         RefuseWriteWithoutEditRight();

@@ -25,7 +25,7 @@ public partial class DatabaseService
         // An unchanged owner leaves created_by out entirely, so the payload never resends the
         // owner it already has.
         if (!change.Changed) return;
-        payload["created_by"] = change.NewOwner;
+        payload["created_by"] = change.Chosen;
     }
 
     /* Drops link_agent_id unless the queued payload JSON carried a LinkAgentId property. */

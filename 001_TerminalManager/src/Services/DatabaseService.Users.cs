@@ -80,7 +80,7 @@ public partial class DatabaseService
         // attachGroupPermissions=true: the Users dialog's EFFECTIVE view must
         // reflect group grants too (the GUI mirrors AccessPreferences.
         // ResolveEffective), so one answer renders in both.
-        AttachGroupRights(list, attachGroupPermissions: true);
+        AttachGroupRights(list, everyUser: true);
         return list;
     }
 

@@ -447,9 +447,9 @@ public sealed partial class SyncEngine
                     _secretsDroppedWithoutVault,
                     // Online, work held for the vault, key not readable on this
                     // computer.
-                    VaultReadUnseen: _heldForLockedVault && !keyHere && held > 0
+                    WaitingForVault: _heldForLockedVault && !keyHere && held > 0
                         && State == SyncState.Online,
-                    LayoutProblem: _layoutRefused,
+                    LayoutRefused: _layoutRefused,
                     State == SyncState.Offline && BraromexCloudAccountClient.RedirectSeen ? RedirectReason : null);
             }
         }

@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace TerminalManager.Services;
+
+/// <summary>One AI provider key of the signed-in account on a cloud database; the key itself is sealed.</summary>
+public sealed record BraromexCloudAiKey(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("uid")] string Uid,
+    [property: JsonPropertyName("provider")] string Provider,
+    [property: JsonPropertyName("label")] string? Label,
+    [property: JsonPropertyName("base_url")] string? BaseUrl,
+    [property: JsonPropertyName("model")] string? Model,
+    [property: JsonPropertyName("is_active")] bool IsActive,
+    [property: JsonPropertyName("key_ciphertext")] string? KeyCiphertext);
