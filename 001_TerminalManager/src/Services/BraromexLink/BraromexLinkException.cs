@@ -8,7 +8,7 @@ public sealed class BraromexLinkException : Exception
     /// The message always starts with "BURSUlink:" and the failure name, adding the detail only
     /// when it is non-empty.
     /// </summary>
-    public BraromexLinkException(BraromexLinkFailure failure, string? detail)
+    public BraromexLinkException(BraromexLinkFailure failure, string? detail = null)
         : base($"BURSUlink: {failure}{(string.IsNullOrEmpty(detail) ? "" : ": " + detail)}")
     {
         Failure = failure;

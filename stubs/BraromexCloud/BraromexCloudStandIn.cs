@@ -1,0 +1,184 @@
+// Stands in for the BURSUcloud portal's account API (/api/...) on 127.0.0.1: sign-in with a second factor, databases, members, link agents and passes.
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Stubs.BraromexCloud;
+
+/// <summary>
+/// A small portal: accounts with a password and an optional second-factor code, the hosted
+/// databases each reaches, their members and program users, and link agents with passes. Bodies
+/// are snake_case JSON; the session is a bearer token.
+/// </summary>
+public sealed class BraromexCloudStandIn : IAsyncDisposable
+{
+    private static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+
+    private readonly LoopbackHttp _http;
+    private readonly object _gate = new();
+    private readonly Dictionary<string, Account> _accounts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, Account> _tokens = new();
+    private readonly List<Database> _databases = new();
+    private readonly Dictionary<string, string?> _providerPolls = new();
+    private long _ids;
+
+    public BraromexCloudStandIn()
+    {
+        _http = new LoopbackHttp(null, HandleAsync);
+    }
+
+    public string Url => "http://127.0.0.1:" + _http.Port;
+
+    /// <summary>What members and program users were written, as "database/kind/name".</summary>
+    public List<string> Writes { get; } = new();
+
+    /// <summary>The link nodes registered, by node id.</summary>
+    public Dictionary<string, string> Nodes { get; } = new();
+
+    public void AddAccount(string email, string password, string? twoFactorCode = null)
+    {
+        lock (_gate) _accounts[email] = new Account(++_ids, email, password, twoFactorCode);
+    }
+
+    /// <summary>A database the account reaches with the given role; its link agents are listed with it.</summary>
+    public long AddDatabase(string email, string label, string handle, string role, params string[] agents)
+    {
+        lock (_gate)
+        {
+            var db = new Database(++_ids, label, handle, _accounts[email], role, agents);
+            _databases.Add(db);
+            return db.Id;
+        }
+    }
+
+    /// <summary>The browser side of a provider sign-in finishing as the account.</summary>
+    public void FinishProviderSignIn(string poll, string email)
+    {
+        lock (_gate) _providerPolls[poll] = email;
+    }
+
+    /// <summary>Whether a token is still a live session.</summary>
+    public bool IsLive(string token)
+    {
+        lock (_gate) return _tokens.ContainsKey(token);
+    }
+
+    private Task<LoopbackResponse> HandleAsync(LoopbackRequest request, CancellationToken ct)
+    {
+        var body = request.Body.Length > 0 ? JsonNode.Parse(request.Body) : null;
+        lock (_gate) return Task.FromResult(Handle(request, body));
+    }
+
+    private LoopbackResponse Handle(LoopbackRequest request, JsonNode? body)
+    {
+        switch (request.Method, request.Path)
+        {
+            case ("POST", "/api/auth/login"):
+            {
+                var email = (string?)body?["email"] ?? "";
+                if (!_accounts.TryGetValue(email, out var account) || account.Password != (string?)body?["password"])
+                    return Error(401, "invalid_credentials", "Incorrect e-mail or password.");
+                if (account.Code is not null)
+                {
+                    var code = (string?)body?["code"];
+                    if (code is null) return Error(401, "two_factor_required", "Enter the code from your authenticator.");
+                    if (code != account.Code) return Error(401, "invalid_two_factor_code", "The code is not correct.");
+                }
+                return Ok(Session(account));
+            }
+            case ("POST", "/api/auth/provider/start"):
+            {
+                var poll = Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
+                _providerPolls[poll] = null;
+                return Ok(new { url = Url + "/auth/provider?poll=" + poll, poll });
+            }
+            case ("POST", "/api/auth/provider/poll"):
+            {
+                var poll = (string?)body?["poll"] ?? "";
+                if (!_providerPolls.TryGetValue(poll, out var email)) return Error(404, "not_found", "No such sign-in.");
+                if (email is null) return Ok(new { login = (object?)null });
+                _providerPolls.Remove(poll);
+                return Ok(new { login = Session(_accounts[email]) });
+            }
+        }
+        var auth = request.Header("Authorization");
+        if (auth is null || !auth.StartsWith("Bearer ", StringComparison.Ordinal) || !_tokens.TryGetValue(auth[7..], out var me))
+            return Error(401, "sign_in_required", "Sign in to BURSUcloud first.");
+        var parts = request.Path.Trim('/').Split('/');
+        switch (request.Method, request.Path)
+        {
+            case ("POST", "/api/auth/logout"):
+                _tokens.Remove(auth[7..]);
+                return Ok(new { ok = true });
+            case ("GET", "/api/me"):
+                return Ok(new { user = new { id = me.Id, email = me.Email, auth_provider = "password", session_auth_provider = "password" } });
+            case ("GET", "/api/databases"):
+                return Ok(new
+                {
+                    databases = _databases.Where(d => d.Owner == me).Select(d => new
+                    {
+                        id = d.Id, label = d.Label, db_name = "db" + d.Id, handle = d.Handle, status = "active",
+                        created_at = "2026-01-01T00:00:00Z", role = d.Role, can_edit = d.Role != "viewer", can_reveal_passwords = d.Role == "admin",
+                    }).ToArray(),
+                    two_factor = me.Code is not null,
+                });
+            case ("POST", "/api/link/nodes"):
+                Nodes[(string?)body?["node_id"] ?? ""] = (string?)body?["label"] ?? "";
+                return Ok(new { ok = true });
+        }
+        if (parts.Length >= 4 && parts[1] == "databases" && long.TryParse(parts[2], out var id)
+            && _databases.FirstOrDefault(d => d.Id == id && d.Owner == me) is { } db)
+        {
+            switch (request.Method, parts[3])
+            {
+                case ("PUT", "handle"):
+                    db.Handle = (string?)body?["handle"] ?? db.Handle;
+                    return Ok(new { ok = true });
+                case ("POST", "members" or "program-users"):
+                    Writes.Add($"{db.Id}/{parts[3]}/{(string?)body?["username"]}");
+                    return Ok(new { ok = true });
+                case ("DELETE", "members" or "program-users") when parts.Length == 5:
+                    Writes.Add($"{db.Id}/{parts[3]}/-{Uri.UnescapeDataString(parts[4])}");
+                    return Ok(new { ok = true });
+                case ("GET", "link") when parts.Length == 5 && parts[4] == "agents":
+                    return Ok(new
+                    {
+                        agents = db.Agents.Select(a => new { id = a, name = "agent " + a[..4], mode = "tcp", status = "online", home_relay = Url + "/relay" }).ToArray(),
+                        relay_urls = new[] { Url + "/relay" },
+                    });
+                case ("POST", "link") when parts.Length == 5 && parts[4] == "pass":
+                    var agent = (string?)body?["agent_id"] ?? "";
+                    if (!db.Agents.Contains(agent)) return Error(404, "agent_unknown", "No such agent.");
+                    if (!Nodes.ContainsKey((string?)body?["node_id"] ?? "")) return Error(403, "node_unknown", "Register this node first.");
+                    return Ok(new { pass = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)), expires_at = DateTimeOffset.UtcNow.AddMinutes(1).ToString("O"), agent_id = agent, relay_urls = new[] { Url + "/relay" } });
+            }
+        }
+        return Error(404, "not_found", "No such route.");
+    }
+
+    private object Session(Account account)
+    {
+        var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
+        _tokens[token] = account;
+        return new { user = new { id = account.Id, email = account.Email }, session = new { access_token = token, token_type = "bearer", expires_in_days = 30 } };
+    }
+
+    private static LoopbackResponse Ok(object value) => new(200, JsonSerializer.Serialize(value, Json));
+
+    private static LoopbackResponse Error(int status, string error, string message) =>
+        new(status, JsonSerializer.Serialize(new { message, error }, Json));
+
+    public ValueTask DisposeAsync() => _http.DisposeAsync();
+
+    private sealed record Account(long Id, string Email, string Password, string? Code);
+
+    private sealed class Database(long id, string label, string handle, Account owner, string role, string[] agents)
+    {
+        public long Id { get; } = id;
+        public string Label { get; } = label;
+        public string Handle { get; set; } = handle;
+        public Account Owner { get; } = owner;
+        public string Role { get; } = role;
+        public string[] Agents { get; } = agents;
+    }
+}

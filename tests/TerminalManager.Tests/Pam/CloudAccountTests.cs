@@ -1,0 +1,49 @@
+using Stubs.BraromexCloud;
+using TerminalManager.Services;
+
+namespace TerminalManager.Tests.Pam;
+
+public class CloudAccountTests
+{
+    [Fact]
+    public async Task SignInAsksForTheSecondFactorThenListsTheDatabases()
+    {
+        await using var portal = new BraromexCloudStandIn();
+        portal.AddAccount("ops@example.test", "pw-1", twoFactorCode: "246810");
+        portal.AddDatabase("ops@example.test", "Operations", " ops ", "admin");
+        var client = new BraromexCloudAccountClient(portal.Url);
+
+        var asked = await Assert.ThrowsAsync<BraromexCloudApiException>(() => client.LoginAsync("ops@example.test", "pw-1"));
+        Assert.True(BraromexCloudAccountClient.IsTwoFactorRequired(asked));
+        var wrong = await Assert.ThrowsAsync<BraromexCloudApiException>(() => client.LoginAsync("ops@example.test", "pw-1", "111111"));
+        Assert.True(BraromexCloudAccountClient.IsInvalidTwoFactorCode(wrong));
+        Assert.False(BraromexCloudAccountClient.IsTwoFactorRequired(wrong));
+
+        var login = await client.LoginAsync("ops@example.test", "pw-1", " 246810 ");
+        Assert.Equal("ops@example.test", login.User!.Email);
+        var databases = await client.DatabasesAsync();
+
+        var db = Assert.Single(databases);
+        Assert.Equal("ops", db.LoginHandle);
+        Assert.True(db.CanRevealPasswords);
+        Assert.True(client.AccountTwoFactor);
+        Assert.Equal("password", await client.GetAuthProviderAsync());
+    }
+
+    [Fact]
+    public async Task CallsWithoutASessionAndRevokedTokensAreRefused()
+    {
+        await using var portal = new BraromexCloudStandIn();
+        portal.AddAccount("a@example.test", "pw");
+        var unsigned = new BraromexCloudAccountClient(portal.Url);
+        var local = await Assert.ThrowsAsync<BraromexCloudApiException>(() => unsigned.DatabasesAsync());
+        Assert.Equal("sign_in_required", local.ErrorCode);
+
+        var login = await new BraromexCloudAccountClient(portal.Url).LoginAsync("a@example.test", "pw");
+        var token = login.Session!.AccessToken;
+        await BraromexCloudAccountClient.TryRevokeTokenAsync(portal.Url, token);
+        Assert.False(portal.IsLive(token));
+        var revoked = await Assert.ThrowsAsync<BraromexCloudApiException>(() => new BraromexCloudAccountClient(portal.Url, token).DatabasesAsync());
+        Assert.Equal(401, revoked.StatusCode);
+    }
+}
