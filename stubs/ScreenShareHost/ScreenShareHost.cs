@@ -55,6 +55,18 @@ public sealed class ScreenShareHost : IAsyncDisposable
     /// <summary>The choice byte the client sent in the session-select stage, if it got there.</summary>
     public byte? SessionSelectAnswer { get; private set; }
 
+    /// <summary>
+    /// Serve High Performance: announce the media ports and the model after the rekey, and answer a
+    /// media offer with the display layout and a media answer.
+    /// </summary>
+    public bool HighPerformance { get; set; }
+
+    /// <summary>The model identifier the host names in its 1110 record (High Performance only).</summary>
+    public string MacModel { get; set; } = "Mac14,3";
+
+    /// <summary>The display the host reports in its layout.</summary>
+    public (ushort Width, ushort Height) Display { get; set; } = (1280, 800);
+
     /// <summary>Answers one decrypted record body with another (null: no answer).</summary>
     public Func<byte[], byte[]?> OnRecord { get; set; } = body => body;
 
@@ -217,7 +229,12 @@ public sealed class ScreenShareHost : IAsyncDisposable
         rekey.CopyTo(update, 16);
         await stream.WriteAsync(update, cancellationToken);
         using var records = AppleRecordCipher.FromRekey(wrapKey, rekey);
-        await stream.ReadExactlyAsync(new byte[AppleMessages.SetMode(false).Length + AppleMessages.SetEncryptionFinish().Length], cancellationToken);
+        await SkipPlainMessagesAsync(stream, cancellationToken);
+        if (HighPerformance)
+        {
+            await stream.WriteAsync(records.Encrypt(Update((1010, MediaMessage(1, 24)))), cancellationToken);
+            await stream.WriteAsync(records.Encrypt(Update((1110, ModelPayload()))), cancellationToken);
+        }
 
         var header = new byte[2];
         while (!cancellationToken.IsCancellationRequested)
@@ -228,8 +245,80 @@ public sealed class ScreenShareHost : IAsyncDisposable
             await stream.ReadExactlyAsync(record.AsMemory(2), cancellationToken);
             var received = records.Decrypt(record);
             lock (Records) Records.Add(received);
-            if (OnRecord(received) is { } reply) await stream.WriteAsync(records.Encrypt(reply), cancellationToken);
+            if (HighPerformance && received[0] == 28)
+                await stream.WriteAsync(records.Encrypt(Update((1105, LayoutPayload()), (1010, MediaMessage(2, 8)))), cancellationToken);
+            else if (OnRecord(received) is { } reply)
+                await stream.WriteAsync(records.Encrypt(reply), cancellationToken);
         }
+    }
+
+    /// <summary>
+    /// Reads the client's plain messages up to and including SetEncryptionFinish: SetEncodings (2),
+    /// SetMode (10), the display configuration (29) and the encryption messages (18).
+    /// </summary>
+    private static async Task SkipPlainMessagesAsync(NetworkStream stream, CancellationToken cancellationToken)
+    {
+        var head = new byte[4];
+        while (true)
+        {
+            await stream.ReadExactlyAsync(head, cancellationToken);
+            var rest = head[0] switch
+            {
+                2 => 4 * BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(2)),
+                10 => 0,
+                29 => BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(2)),
+                18 => AppleMessages.SetEncryptionFinish().Length - 4,
+                _ => throw new InvalidDataException($"Unexpected plain message {head[0]}."),
+            };
+            await stream.ReadExactlyAsync(new byte[rest], cancellationToken);
+            if (head[0] == 18) return;
+        }
+    }
+
+    /// <summary>A FramebufferUpdate of pseudo-encoding rectangles, each payload with its 2-byte length.</summary>
+    private static byte[] Update(params (int Encoding, byte[] Payload)[] rectangles)
+    {
+        var update = new List<byte> { 0, 0, 0, (byte)rectangles.Length };
+        foreach (var (encoding, payload) in rectangles)
+        {
+            var header = new byte[12 + 2];
+            BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(8), encoding);
+            BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(12), (ushort)payload.Length);
+            update.AddRange(header);
+            update.AddRange(payload);
+        }
+        return update.ToArray();
+    }
+
+    /// <summary>A media-stream message of <paramref name="kind"/> (1 ports, 2 answer), zero-filled.</summary>
+    private static byte[] MediaMessage(ushort kind, int length)
+    {
+        var message = new byte[length];
+        BinaryPrimitives.WriteUInt16BigEndian(message, kind);
+        return message;
+    }
+
+    /// <summary>A version-4 layout of one display filling the backing store.</summary>
+    private byte[] LayoutPayload()
+    {
+        var layout = new byte[20 + 56];
+        BinaryPrimitives.WriteUInt16BigEndian(layout, 4);
+        BinaryPrimitives.WriteUInt16BigEndian(layout.AsSpan(6), Display.Width);
+        BinaryPrimitives.WriteUInt16BigEndian(layout.AsSpan(8), Display.Height);
+        BinaryPrimitives.WriteUInt16BigEndian(layout.AsSpan(18), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(layout.AsSpan(20 + 32), Display.Height);
+        BinaryPrimitives.WriteUInt16BigEndian(layout.AsSpan(20 + 34), Display.Width);
+        return layout;
+    }
+
+    /// <summary>The 1110 payload after its length: the name length at 10, the name from 16, two bytes after it.</summary>
+    private byte[] ModelPayload()
+    {
+        var name = Encoding.UTF8.GetBytes(MacModel);
+        var payload = new byte[18 + name.Length];
+        BinaryPrimitives.WriteUInt16BigEndian(payload.AsSpan(10), (ushort)name.Length);
+        name.CopyTo(payload, 16);
+        return payload;
     }
 
     private static async Task<byte[]> ReadLengthPrefixedAsync(NetworkStream stream, CancellationToken cancellationToken)

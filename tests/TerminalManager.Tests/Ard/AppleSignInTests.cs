@@ -101,4 +101,26 @@ public class AppleSignInTests
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => loop);
     }
+
+    [Fact]
+    public async Task HighPerformanceNegotiatesItsCanvasAndSendsAnIntelMacsSeparateSessionToTheStandardRoute()
+    {
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw") { HighPerformance = true };
+        var options = Options(host) with { AdvertiseWidth = 1280, AdvertiseHeight = 800 };
+        var client = new AppleScreenShareClient();
+        await using (var connection = await client.ConnectAdaptiveAsync(options, 1, null, null))
+        {
+            // The answer names no canvas, so the layout the Mac reported gives it.
+            Assert.Equal(new AdaptiveCanvasInfo(1280, 800, 4), connection.Negotiation.Canvas);
+            Assert.True(connection.Control.VirtualDisplay);
+            Assert.Equal("Mac14,3", connection.Media.MacModel);
+            lock (host.Records) Assert.Contains(host.Records, body => body[0] == 28);
+        }
+
+        // An Intel Mac serves a separate session only on the standard route.
+        host.MacModel = "MacBookPro16,2";
+        host.CapabilityFlags = 1u << 2;
+        var separate = options with { SessionSelect = (_, _) => Task.FromResult(SessionSelectChoice.SeparateSession) };
+        await Assert.ThrowsAsync<SeparateSessionNeedsStandardRouteException>(() => client.ConnectAdaptiveAsync(separate, 1, null, null));
+    }
 }
