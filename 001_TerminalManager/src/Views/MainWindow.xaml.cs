@@ -26,7 +26,7 @@ namespace TerminalManager.Views
         private int _selectionPutBackPending;
         private bool _viewedTabPosted;
         private int? _winRmDialStartedFor;
-        private BraromexLink.LinkEndpointResolver? _linkResolver;
+        private Services.BraromexLink.LinkEndpointResolver? _linkResolver;
         private DateTime _linkInfoAttemptUtc;
         private bool _dialQuestionsWatched;
         private bool _windowClosed;
@@ -355,7 +355,7 @@ namespace TerminalManager.Views
             // The timer is stopped once no entry is counting down or checking, and EnsureAutoTimer
             // starts it again on the next loss.
             if (!_autoEntries.Any(e => e.Machine.Phase is
-                AutoReconnectPhase.Countdown or AutoReconnectPhase.Checking))
+                AutoReconnectPhase.Counting or AutoReconnectPhase.Attempting))
             {
                 _autoTimer?.Stop();
                 _autoTimer = null;
