@@ -1,9 +1,9 @@
 namespace TerminalManager.Models;
 
 /// <summary>
-/// The state a session's dot shows.
+/// The state a session's dot shows; None (the default) is a row with no open session.
 /// </summary>
-public enum SessionDot { Connected, ViaJumpHost, ViaLink, Connecting, Disconnected }
+public enum SessionDot { None, Connected, ViaJumpHost, ViaLink, Connecting, Disconnected }
 
 public static class SessionDots
 {

@@ -104,6 +104,27 @@ public static class AppLog
         }
     }
 
+    /// <summary>
+    /// Records an unexpected failure in crash.log with its full exception, even while logging is
+    /// off, so a crash can still be reported; swallows its own failures.
+    /// </summary>
+    public static void CaptureCrash(string where, Exception ex)
+    {
+        try
+        {
+            System.IO.Directory.CreateDirectory(Directory);
+            lock (Gate)
+            {
+                var path = PathFor("crash");
+                RotateIfNeeded(path);
+                File.AppendAllText(path, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {OneEntry(where + ": " + ex)}{Environment.NewLine}");
+            }
+        }
+        catch
+        {
+        }
+    }
+
     private static void RotateIfNeeded(string path)
     {
         try

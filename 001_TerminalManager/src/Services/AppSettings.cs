@@ -349,7 +349,7 @@ namespace TerminalManager.Services
                 : null;
         }
 
-        public void SetPamGatewayToken(string? token, DateTimeOffset? expiresUtc)
+        public void SetPamGatewayToken(string? token, DateTimeOffset? expiresUtc = null)
         {
             PamGatewayToken = string.IsNullOrWhiteSpace(token)
                 ? ""
@@ -374,7 +374,7 @@ namespace TerminalManager.Services
                 : null;
         }
 
-        public void SetPamGatewayDevice(string gateway, string? device, DateTimeOffset? expiresUtc)
+        public void SetPamGatewayDevice(string gateway, string? device, DateTimeOffset? expiresUtc = null)
         {
             // A blank gateway clears the device as well, because a device with no gateway could
             // never pass the match in GetPamGatewayDevice. All three fields are reset together.

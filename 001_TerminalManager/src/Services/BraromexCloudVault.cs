@@ -3,8 +3,8 @@ using System.Text.Json.Serialization;
 namespace TerminalManager.Services;
 
 /// <summary>
-/// The master-password vault of a cloud database as the catalog carries it: whether it is on,
-/// its salt, verifier and key derivation, and the recovery wrap of its key.
+/// The hosted database's vault as the portal keeps it: whether it is on, and the salt, verifier and
+/// key-derivation name a device needs to prove it holds the vault key.
 /// </summary>
 public sealed record BraromexCloudVault(
     [property: JsonPropertyName("enabled")] bool Enabled,

@@ -545,7 +545,7 @@ public partial class DatabaseService
                 vaultLess = b;
                 if (!_store!.MarkAttempted(op.Seq, op.PayloadJson)) return;
                 var r = RunSync(() => _cloud!.CreateConnectionAsync(_cloudDbId, CloudClientPayload(c, isCreate: true)), op.Kind);
-                if (r.Id is { } id && op.EntityId < 0) MapTempId("conn", op.EntityId, id, r.UpdatedAt);
+                if (op.EntityId < 0) MapTempId("conn", op.EntityId, r.Id, r.UpdatedAt);
                 break;
             }
             case "conn.update":
@@ -588,7 +588,7 @@ public partial class DatabaseService
                 var s = JsonSerializer.Deserialize<Snippet>(op.PayloadJson)!;
                 if (!_store!.MarkAttempted(op.Seq, op.PayloadJson)) return;
                 var r = RunSync(() => _cloud!.CreateSnippetAsync(_cloudDbId, SnippetCreatePayload(s)), op.Kind);
-                if (r.Id is { } id && op.EntityId < 0) MapTempId("snippet", op.EntityId, id, r.UpdatedAt);
+                if (op.EntityId < 0) MapTempId("snippet", op.EntityId, r.Id, r.UpdatedAt);
                 break;
             }
             case "snippet.update":

@@ -94,6 +94,25 @@ public sealed class PamRequestFlow(
     public Task WatchAsync(Guid id, CancellationToken ct) => WatchAsync(id, ct, null);
 
     /// <summary>
+    /// Files the request and watches it until it is decided. A refusal comes back with the
+    /// gateway's wording, and the form stays; a filed request is followed from its answer.
+    /// </summary>
+    public async Task<PamRequestSendResult> SendAsync(PamRequestDraft draft, CancellationToken ct)
+    {
+        PamCreatedRequest created;
+        try
+        {
+            created = await _api.CreateAsync(draft, ct).ConfigureAwait(false);
+        }
+        catch (PamApiException ex)
+        {
+            return new(PamRequestSendOutcome.Refused, ex.Message, ex.Code);
+        }
+        await WatchAsync(created.Id, ct, Filed(created)).ConfigureAwait(false);
+        return new(PamRequestSendOutcome.Filed);
+    }
+
+    /// <summary>
     /// Stops the current watch, cancels the request and publishes the decided state. When the
     /// cancel fails, the request is read again and, if it is still pending, watched again.
     /// </summary>
@@ -251,15 +270,15 @@ public sealed class PamRequestFlow(
         State: "unknown",
         ServerId: Guid.Empty,
         ServerName: "",
-        RewardId: Guid.Empty,
-        LocalAccount: "",
+        AccountId: Guid.Empty,
         AccountName: "",
-        AccountType: 0,
-        ReasonText: "",
-        StartAt: default,
-        EndAt: default,
-        Sessions: 0,
-        Infrastructure: "");
+        Template: "",
+        Minutes: 0,
+        Reason: "",
+        CreatedAt: default,
+        ExpiresAt: default,
+        Approvals: 0,
+        Etag: "");
 
 
     private void Publish(PamRequestView view, bool force = true)

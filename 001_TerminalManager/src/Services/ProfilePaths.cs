@@ -38,7 +38,7 @@ public static class ProfilePaths
 	];
 
 	private static readonly object Gate = new();
-	private static string _root = "";
+	private static string _root = ProfileFiles.Root;
 	private static string? _current;
 
 	private static readonly HashSet<string> IdentityKeys = new(StringComparer.Ordinal)

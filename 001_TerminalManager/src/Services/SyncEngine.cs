@@ -957,6 +957,150 @@ public sealed partial class SyncEngine
         }
     }
 
+    /// <summary>
+    /// Sends the outbox in queue order through the attached replay, then pulls the server's
+    /// copy when nothing is left owed. A refused change moves to the conflicts and the rest go
+    /// on; a lost connection, an expired sign-in, a locked or changed vault stop the flush with
+    /// the change still queued.
+    /// </summary>
+    private async Task FlushAndPullAsync()
+    {
+        Func<OutboxOp, Task>? replay;
+        Func<Task>? pull;
+        lock (_lock)
+        {
+            replay = _replay;
+            pull = _pull;
+            _secretsHeldWithoutVault = false;
+        }
+        _flushMemo.Value = new FlushMemo();
+        bool stopped = false;
+        try
+        {
+            foreach (var queued in replay == null ? [] : _store.SnapshotOutbox())
+            {
+                if (_disposed || _store.IsDiscarded)
+                {
+                    stopped = true;
+                    break;
+                }
+                // Read again: an earlier replay may have removed or rewritten this op.
+                var op = _store.TryGetOp(queued.Seq);
+                if (op == null)
+                {
+                    continue;
+                }
+                _store.BeginSending();
+                try
+                {
+                    if (BeforeReplayForTests is { } hook)
+                    {
+                        await hook(op);
+                    }
+                    await replay!(op);
+                    _store.Complete(op);
+                }
+                catch (SyncConflictException conflict)
+                {
+                    AppLog.Write("sync", $"CONFLICT {op.Kind} #{op.EntityId} (server {conflict.ServerUpdatedAt})");
+                    _store.MoveToConflicts(op.Seq, conflict.DeletedOnServer);
+                }
+                catch (VaultSecretUnreadableException unreadable)
+                {
+                    _store.MoveToConflicts(op.Seq, false, unreadable.Message);
+                }
+                catch (VaultLockedException)
+                {
+                    lock (_lock)
+                    {
+                        _heldForLockedVault = true;
+                        _heldAtSeq = op.Seq;
+                        _heldAtPayload = op.PayloadJson;
+                    }
+                    AppLog.Write("sync", $"HELD {op.Kind} #{op.EntityId}: the vault is locked");
+                    stopped = true;
+                    break;
+                }
+                catch (SecretHeldWithoutVaultException)
+                {
+                    lock (_lock)
+                    {
+                        _secretsHeldWithoutVault = true;
+                    }
+                    stopped = true;
+                    break;
+                }
+                catch (Exception ex) when (ex is VaultKeyChangedException or OpNotReadyException)
+                {
+                    AppLog.Write("sync", $"{op.Kind} #{op.EntityId} stays queued: {ex.Message}");
+                    stopped = true;
+                    break;
+                }
+                catch (Exception ex) when (IsNetworkError(ex))
+                {
+                    NoteOffline();
+                    stopped = true;
+                    break;
+                }
+                catch (Exception ex) when (DatabaseService.IsSignInRequired(ex))
+                {
+                    NoteSignInRequired("flush");
+                    stopped = true;
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    // The server answered and refused this change: it waits for a person's
+                    // choice with the reason, and the changes after it go on.
+                    AppLog.Write("sync", $"REJECTED {op.Kind} #{op.EntityId}: {ex.GetType().Name}: {ex.Message}");
+                    _store.MoveToConflicts(op.Seq, false, ex.Message);
+                }
+                finally
+                {
+                    _store.EndSending();
+                }
+                RaiseStatus();
+            }
+            // A stop for the network or the sign-in has already left Syncing; any other stop
+            // leaves the server reachable.
+            lock (_lock)
+            {
+                if (State == SyncState.Syncing)
+                {
+                    State = SyncState.Online;
+                }
+            }
+            if (!stopped)
+            {
+                RaiseStatus();
+                if (pull != null && _store.PendingCount == 0)
+                {
+                    try
+                    {
+                        await pull();
+                    }
+                    catch (Exception ex) when (IsNetworkError(ex))
+                    {
+                        NoteOffline();
+                    }
+                    catch (Exception ex) when (DatabaseService.IsSignInRequired(ex))
+                    {
+                        NoteSignInRequired("pull after a flush");
+                    }
+                    catch (Exception ex)
+                    {
+                        AppLog.Write("sync", "pull after a flush failed: " + ex.Message);
+                    }
+                }
+            }
+        }
+        finally
+        {
+            _flushMemo.Value = null!;
+        }
+        RaiseStatus();
+    }
+
     private void RaiseStatus()
     {
         try

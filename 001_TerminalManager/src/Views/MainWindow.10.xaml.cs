@@ -145,9 +145,10 @@ namespace TerminalManager.Views
         }
 
         /// <summary>
-        /// Completes a remembered silent sign-in: checks the saved user, opens the
-        /// data, and asks for the master password if the key is still locked.
-        /// Returns false when nothing works: the caller then falls back to the
+        /// Completes a remembered silent sign-in the way the sign-in screen does it
+        /// (LoginWindow.Login_Click): checks the saved user against its stored hash, switches
+        /// to its profile, opens the data, and asks for the master password if the key is
+        /// still locked. Returns false when nothing works: the caller then falls back to the
         /// sign-in screen.
         /// </summary>
         private async Task<bool> TryDeferredAutoLoginAsync()
@@ -160,100 +161,83 @@ namespace TerminalManager.Views
             if (settings.IsBraromexCloudMode && !string.IsNullOrWhiteSpace(settings.GetBraromexCloudApiToken()))
                 return await TryDeferredCloudAutoLoginAsync(settings);
 
-            // The same order the sign-in screen works in — see
-            // LoginWindow.OpenWorkingDatabaseAsync, which holds the reasons.
-            ProfileFiles.SwitchTo(settings, settings.SavedUsername);
-            // Settings are read again because switching the profile can change which settings file
-            // is in use.
-            settings = SettingsService.Load();
-            Exception? failure = null;
-            var (user, needsMasterPassword, warm) = await Task.Run<(AppUser?, bool, DatabaseService?)>(() =>
+            var username = settings.SavedUsername;
+            var password = CryptoService.UnprotectLocal(settings.SavedPassword);
+            if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
             {
-                string? u = null;
+                StoredSignInFailed(settings, null);
+                return false;
+            }
+
+            Exception? failure = null;
+            var (user, db) = await Task.Run<(AppUser?, DatabaseService?)>(() =>
+            {
                 try
                 {
-                    u = AuthService.RefreshFromDatabase(settings.SavedUsername);
-                    // An unknown user or no saved password ends quietly with no failure recorded,
-                    // so the remembered sign-in is cleared.
-                    if (string.IsNullOrWhiteSpace(u) || !settings.HasSavedPassword) return (null, false, null);
+                    var service = new DatabaseService(settings);
+                    var found = service.GetUserByUsername(username);
+                    // A wrong or changed password, a gone user, or one that must choose a new
+                    // password first is a refusal: the remembered sign-in is switched off.
+                    if (found == null || found.MustChangePassword || !AuthService.ValidatePassword(found, password))
+                        return (null, service);
+                    if (AuthService.NeedsRehash(found))
+                    {
+                        found.Salt = AuthService.GenerateSalt();
+                        found.PasswordHash = AuthService.HashPassword(found.Salt, password);
+                        try { service.UpdateUser(found); } catch { /* keep verified; retry next sign-in */ }
+                    }
+                    return (found, service);
                 }
                 catch (Exception ex)
                 {
-                    // A refusal (wrong password, disabled, gone) is not a server
-                    // problem: the remembered sign-in is switched off instead.
-                    if (SavedSignInRefusal.IsRefusal(ex))
-                    {
-                        AppLog.Write("auth", "deferred sign-in did not restore the previous login: " + u + " — " + ex.Message);
-                        return (null, false, null);
-                    }
-                    // Any other error is kept as the failure, so StoredSignInFailed keeps the
-                    // saved sign-in and shows what went wrong.
+                    // Not a refusal but a database that could not be reached or read: the saved
+                    // sign-in is kept and the failure is shown.
                     AppLog.CaptureCrash("stored sign-in could not be checked", ex);
                     failure = ex;
-                    return (null, false, null);
+                    return (null, null);
                 }
-
-                var login = settings.IsBraromexCloudMode
-                    ? AuthService.LoginToBraromexCloud(u, settings.SavedPassword!, settings, sessionExpires: false)
-                    : AuthService.Login(u, settings.SavedPassword!);
-                // A login that returns no user leaves failure null, so the saved sign-in is
-                // forgotten.
-                if (login.User == null) return (null, false, null);
-
-                // The key is unlocked here without a window; true means the master password must
-                // still be asked on the UI thread.
-                bool master = AuthService.UnlockKeyPairIfNeeded(login.User);
-                DatabaseService? warmDb = null;
-                try
-                {
-                    var f = ProfileFiles.ForUser(settings, login.User.Username);
-                    var db = new DatabaseService();
-                    db.Open(f.sqlitePath);
-                    db.PostgreSqlConnectionString =
-                        ProfileFiles.LocalPostgreSqlConnectionFor(settings, login.User.Username);
-                    // Open the cache before the connection is spoken to, so the
-                    // offline mode is there by the time the catalog is read.
-                    db.Sync?.Open(f.localDataDir);
-                    // The schema is created before the connection test, so a fresh profile file
-                    // has its tables before it is used.
-                    db.CreateSchema();
-                    db.TestConnection();
-                    warmDb = db;
-                }
-                catch (Exception ex)
-                {
-                    AppLog.CaptureCrash("stored sign-in could not open the database", ex);
-                    // A database that fails to open is logged only: the user is still signed in,
-                    // and without a warm database the window opens its data later.
-                    warmDb?.Close();
-                }
-                return (login.User, master, warmDb);
             });
-            // Stored even when null, so a warm database from an earlier try is never reused.
-            _warmDb = warm;
-
             if (user == null)
             {
                 StoredSignInFailed(settings, failure);
                 return false;
             }
 
-            // Login and profile switch run back on the UI thread, after the background work, so
-            // nothing on screen sees a half-signed-in user.
             AuthService.Login(user);
-            ProfileFiles.SwitchTo(settings, user.Username);
-            if (needsMasterPassword)
+            ProfileFiles.SwitchTo(SettingsService.Load(), user.Username);
+            // Settings are read again because switching the profile can change which settings file
+            // is in use, and the data is opened from them.
+            settings = SettingsService.Load();
+            try
             {
-                var mp = new MasterPasswordPromptDialog { Owner = AppQuestionOwner() };
-                mp.ShowDialog();
-                // Cancelling is allowed: sign-in still goes on, with saved secrets locked until
-                // the password is given in Settings.
-                if (mp.DialogResult != true)
-                    AppDialog.Show(LocalizationService.T(
-                        "Master password not entered.\n\n" +
-                        "Encrypted saved passwords will remain locked. You can connect to any server and enter the password manually when prompted. " +
-                        "To unlock saved secrets, go to Settings -> Security and enter the master password."),
-                        LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
+                db = await Task.Run(() => new DatabaseService(settings));
+            }
+            catch (Exception ex)
+            {
+                // The user is signed in; without a warm database the window opens its data later.
+                AppLog.CaptureCrash("stored sign-in could not open the database", ex);
+                db = null;
+            }
+            // Stored even when null, so a warm database from an earlier try is never reused.
+            _warmDb = db;
+
+            if (db != null)
+            {
+                VaultService.HonourSetupRememberIntent(db, user.Username);
+                if (VaultService.IsEnabledFor(db) && !VaultService.IsUnlocked &&
+                    !VaultPersonLock.TryUnlockWithRememberedKey())
+                {
+                    var mp = new MasterPasswordPromptDialog(db) { Owner = AppQuestionOwner() };
+                    mp.ShowDialog();
+                    // Cancelling is allowed: sign-in still goes on, with saved secrets locked until
+                    // the password is given in Settings.
+                    if (mp.DialogResult != true)
+                        AppDialog.Show(LocalizationService.T(
+                            "Master password not entered.\n\n" +
+                            "Encrypted saved passwords will remain locked. You can connect to any server and enter the password manually when prompted. " +
+                            "To unlock saved secrets, go to Settings -> Security and enter the master password."),
+                            LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
+                }
             }
             _vm.SetCurrentUser(user);
             ApplyUserChrome(user);
@@ -261,134 +245,59 @@ namespace TerminalManager.Views
         }
 
         /// <summary>
-        /// The deferred login's BURSUcrm arm — the same engine sign-in: the saved
-        /// CRM session is checked, the catalog opens the bank this profile was
-        /// saved for, and its password comes from security-key unlock if no
-        /// session is left. A network or catalog problem is kept apart from
-        /// "nobody is signed in": the saved sign-in stays where it is.
+        /// The deferred sign-in of a hosted cloud database, the way the sign-in screen completes
+        /// one (LoginWindow.CompleteCloudDatabaseLoginCore): the saved API token opens the saved
+        /// database and its catalog gives the account's rights. A token the server refuses
+        /// forgets the saved sign-in; any other problem keeps it and says what happened.
         /// </summary>
         private async Task<bool> TryDeferredCloudAutoLoginAsync(AppSettings settings)
         {
-            // The hosted account is known before the catalog is asked, so the
-            // profile can be switched to it first.
-            if (!string.IsNullOrWhiteSpace(settings.BraromexCloudAccountEmail) && settings.BraromexCloudDatabaseId > 0)
+            var email = settings.BraromexCloudAccountEmail?.Trim() ?? "";
+            if (email.Length == 0 || settings.BraromexCloudDatabaseId <= 0)
             {
-                // Only when both the account email and a positive database id are saved; otherwise
-                // the profile is chosen later from the catalog.
-                ProfileFiles.SwitchTo(settings, settings.BraromexCloudAccountEmail!);
-                settings = SettingsService.Load();
+                StoredSignInFailed(settings, null);
+                return false;
             }
+            ProfileFiles.SwitchTo(settings, email);
+            settings = SettingsService.Load();
 
             Exception? failure = null;
-            var (user, needsMasterPassword, warmSettings, warm) = await Task.Run<(AppUser?, bool, AppSettings, DatabaseService?)>(async () =>
+            var (user, db) = await Task.Run<(AppUser?, DatabaseService?)>(() =>
             {
-                string? u = null;
                 try
                 {
-                    u = AuthService.RefreshFromCloud(settings);
-                    if (string.IsNullOrWhiteSpace(u) || !settings.HasSavedPassword) return (null, false, settings, null);
-                    var login = AuthService.LoginToBraromexCloud(
-                        u!, settings.SavedPassword!, settings, sessionExpires: false, allowSavedAccess: false);
-                    if (login.User == null) return (null, false, settings, null);
-
-                    var s = SettingsService.Load();
-                    // The prompt is off because this runs on a worker thread; a key still locked
-                    // is reported back and asked for on the UI thread.
-                    bool master = await Db.WaitForUnlockedKeyAsync(() =>
-                        AuthService.UnlockKeyPairIfNeeded(login.User, allowPrompt: false));
-                    var braromexDb = DatabaseLayout.ActiveBursudatabase(s);
-                    string userFolder = AppPaths.LocalProfileFolder(login.User.Username);
-                    var db = new DatabaseService();
-                    // With a saved bank of a positive id, its saved SQLite copy is opened;
-                    // otherwise the database is opened from the catalog with progress messages
-                    // dropped.
-                    var info = braromexDb != null && braromexDb.Id > 0
-                        ? await WindowsStartup.CloudSession.OpenSavedSqliteAsync(db, s, login.User.Username, braromexDb)
-                        : await WindowsStartup.CloudSession.OpenDatabaseAsync(
-                            db, s, login.User.Username, ProfileFiles.ForUser(s, login.User.Username).sqlitePath, userFolder, msg => { });
-                    // The owned-database assignment is tried first; only when it yields null is
-                    // the unreviewed assignment used.
-                    braromexDb = AuthService.SafeAssignOwnedHostedDatabase(s, login.User.Username, db, info)
-                        ?? AuthService.AssignHostedDatabaseUnreviewed(s, login.User.Username, db, info);
-                    return (login.User, master, s, db);
+                    var service = new DatabaseService(settings);
+                    return (CloudSignInUser.Ensure(service, email, null), service);
                 }
                 catch (Exception ex)
                 {
-                    // Any half-started hosted engine is shut down before a fallback opens a
-                    // database of its own.
                     CloudSignInUser.LeaveNoEngineBehind();
-                    // The bank this profile was saved for, with its access from the
-                    // time it was opened, lets a dead connection be answered from
-                    // this machine and its copy. A refusal means nobody is signed in.
-                    try
+                    // A refused token is a refusal: nobody is signed in any more.
+                    if (!DatabaseService.IsSignInRequired(ex))
                     {
-                        var cached = SettingsService.Load();
-                        // The offline copy is used only for a known user, an error that is not a
-                        // refusal, a saved bank id above zero and access found in the cached
-                        // catalog.
-                        if (u != null && !SavedSignInRefusal.IsRefusal(ex) &&
-                            cached.BraromexCloudDatabaseId > 0 && OfflineCloudDbInfo(cached) is { } info)
-                        {
-                            AppLog.Write("auth", "deferred sign-in kept: BURSUcrm-a isn't reachable, login stays: " + ex.Message);
-                            var db = new DatabaseService();
-                            db.OpenOfflineCached(CloudOfflineCopies.For(cached, info.Handle, info.Id, u), ProfileFiles.ForUser(cached, u).sqlitePath);
-                            // The user is rebuilt from the cached role and rights; no master
-                            // password is asked offline.
-                            return (new AppUser
-                            {
-                                Username = u,
-                                Role = info.Role,
-                                CanEdit = info.CanEdit,
-                                CanRevealPasswords = info.CanRevealPasswords,
-                            }, false, cached, db);
-                        }
-                        // With no saved bank handle, a live catalog holding at least one database
-                        // still counts as signed in.
-                        if (u != null && !SavedSignInRefusal.IsRefusal(ex) &&
-                            cached.BraromexCloudDatabaseHandle == null)
-                        {
-                            // Two seconds bound this second try, so a dead network does not hold
-                            // up start-up much longer.
-                            using var engaged = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(2));
-                            var (catalog, _) = await BraromexCloudApi.TryRestoreSessionAsync(cached, engaged.Token);
-                            if (catalog?.Databases.Count > 0)
-                            {
-                                AppLog.Write("auth", "deferred sign-in kept: signed in as " + u + ", without touching one of the banks: " + ex.Message);
-                                // This user is given the Admin role and no database; the user
-                                // picks a bank later.
-                                return (new AppUser { Username = u, Role = "Admin" }, false, cached, null);
-                            }
-                        }
+                        AppLog.CaptureCrash("stored cloud sign-in could not be checked", ex);
+                        failure = ex;
                     }
-                    catch (Exception fallback)
-                    {
-                        AppLog.CaptureCrash("BURSUcrm fallback failed", fallback);
-                    }
-                    // Reached when no fallback applied; the error is kept so StoredSignInFailed
-                    // can tell a refusal from an outage.
-                    AppLog.CaptureCrash("stored BURSUcrm sign-in could not be checked", ex);
-                    failure = ex;
-                    return (null, false, settings, null);
+                    return (null, null);
                 }
             });
-            _warmDb = warm;
+            _warmDb = db;
 
-            if (user == null)
+            if (user == null || db == null)
             {
                 // Called again on the UI thread, so a failed sign-in leaves no hosted engine
                 // running behind the sign-in screen.
                 CloudSignInUser.LeaveNoEngineBehind();
-                StoredSignInFailed(warmSettings, failure);
+                StoredSignInFailed(settings, failure);
                 return false;
             }
 
             AuthService.Login(user);
-            // warmSettings is used because the worker may have reloaded the settings after the
-            // profile switch.
-            ProfileFiles.SwitchTo(warmSettings, user.Username);
-            if (needsMasterPassword)
+            VaultService.HonourSetupRememberIntent(null, email);
+            SyncEngine.TryGet(db.OfflineIdentity)?.NoteReauthenticated();
+            if (VaultService.IsEnabledFor(db) && !VaultService.IsUnlocked && (user.IsAdmin || user.EffectiveCanReveal))
             {
-                var mp = new MasterPasswordPromptDialog { Owner = AppQuestionOwner() };
+                var mp = new MasterPasswordPromptDialog(db) { Owner = AppQuestionOwner() };
                 mp.ShowDialog();
                 if (mp.DialogResult != true)
                     AppDialog.Show(LocalizationService.T(
@@ -434,15 +343,15 @@ namespace TerminalManager.Views
         /// </summary>
         private void StoredSignInFailed(AppSettings settings, Exception? failure)
         {
-            // A null failure means a plain no-user result; like a refusal, it clears the
-            // remembered sign-in.
-            if (failure != null && !SavedSignInRefusal.IsRefusal(failure))
+            // A null failure means a refusal (wrong password, gone user, refused token): it clears
+            // the remembered sign-in. A failure is a store that could not be reached or read.
+            if (failure != null)
             {
                 AppLog.Write("auth", "stored sign-in kept: the start failed with " + failure.GetType().Name);
                 AppDialog.Show(LocalizationService.T(
                     "Your remembered sign-in could not be used just now. It has not been erased.\n\n" +
                     "{0}\n\nCheck the connection and start the program again, or sign in with your password.",
-                    SavedSignInRefusal.Describe(failure)),
+                    LocalizationService.T(failure.Message)),
                     LocalizationService.T("Sign In"), MessageBoxButton.OK, MessageBoxImage.Information);
                 FallBackToLogin(settings, clearSaved: false);
                 return;

@@ -52,7 +52,7 @@ public partial class UsersWindow : Window
         try
         {
             dlg = new UserDialog(null, _availableGroups, _availableCredentialGroups,
-                isCloudMember: true, cloudMode: false, allGroups: _groups,
+                cloudMember: true, lockLogin: false, groups: _groups,
                 collapsed: _collapsed, collapsedCredential: _collapsedCredential)
             { Owner = this };
             // A cancelled dialog or one without a result ends here, with nothing saved.
@@ -135,7 +135,7 @@ public partial class UsersWindow : Window
         UserDialog dlg;
         try
         {
-            dlg = new UserDialog(null, _availableGroups, _availableCredentialGroups, allGroups: _groups,
+            dlg = new UserDialog(null, _availableGroups, _availableCredentialGroups, groups: _groups,
                 collapsed: _collapsed, collapsedCredential: _collapsedCredential) { Owner = this };
             if (dlg.ShowDialog() != true || dlg.Result == null) return;
         }
@@ -206,7 +206,7 @@ public partial class UsersWindow : Window
         try
         {
             dlg = new UserDialog(editCopy, _availableGroups, _availableCredentialGroups,
-                isCloudMember: u.IsCloudMember, cloudMode: _settings.IsBraromexCloudMode, allGroups: _groups,
+                cloudMember: u.IsCloudMember, lockLogin: _settings.IsBraromexCloudMode, groups: _groups,
                 collapsed: _collapsed, collapsedCredential: _collapsedCredential) { Owner = this };
             if (dlg.ShowDialog() != true || dlg.Result == null) return;
         }

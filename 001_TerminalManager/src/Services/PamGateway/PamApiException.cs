@@ -30,6 +30,25 @@ public sealed class PamApiException : Exception
         OffersConsole = PamErrorText.OffersConsole(code, serverMessage, fix);
     }
 
+    /// <summary>A refusal with nothing but its code, raised before any call is made.</summary>
+    public PamApiException(string code) : this(code, 0, "")
+    {
+    }
+
+    /// <summary>A refusal with no HTTP answer behind it when <paramref name="status"/> is null.</summary>
+    public PamApiException(string code, int? status, string? serverMessage, TimeSpan? retryAfter = null,
+        Exception? inner = null)
+        : this(code, status ?? 0, serverMessage ?? "", retryAfter, inner)
+    {
+    }
+
+    /// <summary>The gateway's error answer, with its message, fix, reason and request id.</summary>
+    internal PamApiException(string code, int status, PamErrorBody? body)
+        : this(code, status, body?.Message ?? "", null, null, body?.Fix, body?.Reason,
+            Guid.TryParse(body?.RequestId, out var id) ? id : null)
+    {
+    }
+
     public string Code { get; }
 
     public string? Fix { get; }

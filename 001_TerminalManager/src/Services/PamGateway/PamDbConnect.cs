@@ -1,3 +1,4 @@
+using System.IO;
 using System.Buffers;
 using System.Globalization;
 using System.Net;

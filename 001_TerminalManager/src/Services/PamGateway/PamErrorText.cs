@@ -29,6 +29,8 @@ public static class PamErrorText
     /// Overload with no fix. See the comment on the call below for what that means for
     /// auth.password_change.
     /// </summary>
+    public static string For(string code) => For(code, "", null);
+
     public static string For(string code, string serverMessage)
     {
         // Without a fix, auth.password_change shows the directory's own words when it wrote any,

@@ -47,6 +47,9 @@ public sealed class PamGatewayAddress
     public Uri BaseUri => new($"https://{_hostForUri}:{Port}/");
     public Uri ApiBase => new(BaseUri, "api/v1/");
 
+    /// <summary>The scheme, host and port the API paths are resolved against.</summary>
+    public Uri Origin => BaseUri;
+
     /// <summary>
     /// The certificate's key, always written with the port -- a pin under one
     /// spelling is invisible under the other.

@@ -36,7 +36,7 @@ public sealed class PamGatewayClient : IDisposable
     private readonly PamTlsObservation? _tls;
     private readonly Func<string> _language;
     private readonly Func<HttpMessageHandler>? _kerberosHandler;
-    private readonly Func<PamGatewayAddress, CancellationToken, Task<string>> _preCheck;
+    private readonly Func<PamGatewayAddress, CancellationToken, Task<string?>> _preCheck;
     private HttpClient? _kerberosHttp;
     private readonly object _kerberosLock = new();
     private bool _disposed;
@@ -77,8 +77,8 @@ public sealed class PamGatewayClient : IDisposable
 
     private PamGatewayClient(PamGatewayAddress address, PamCertificatePins pins, Func<string> language,
         PamTlsObservation tls)
-        : this(address, PamTls.CreateHandler(address, pins, tls, kerberos: false), language, tls,
-              () => PamTls.CreateHandler(address, pins, tls, kerberos: true), PamKerberos.PreCheckAsync)
+        : this(address, PamTls.CreateHandler(address, pins, tls, useDefaultCredentials: false), language, tls,
+              () => PamTls.CreateHandler(address, pins, tls, useDefaultCredentials: true), PamKerberos.PreCheckAsync)
     {
     }
 
@@ -95,7 +95,7 @@ public sealed class PamGatewayClient : IDisposable
 
     internal PamGatewayClient(PamGatewayAddress address, HttpMessageHandler handler,
         HttpMessageHandler kerberosHandler, string language,
-        Func<PamGatewayAddress, CancellationToken, Task<string>> preCheck)
+        Func<PamGatewayAddress, CancellationToken, Task<string?>> preCheck)
         : this(address, handler, Fixed(language), null, () => kerberosHandler, preCheck)
     {
     }
@@ -103,7 +103,7 @@ public sealed class PamGatewayClient : IDisposable
     internal PamGatewayClient(PamGatewayAddress address, HttpMessageHandler handler,
         Func<string> language, PamTlsObservation? tls,
         Func<HttpMessageHandler>? kerberosHandler,
-        Func<PamGatewayAddress, CancellationToken, Task<string>> preCheck)
+        Func<PamGatewayAddress, CancellationToken, Task<string?>> preCheck)
     {
         ArgumentNullException.ThrowIfNull(language);
         ArgumentNullException.ThrowIfNull(preCheck);
@@ -164,10 +164,9 @@ public sealed class PamGatewayClient : IDisposable
 
     public async Task<PamKerberosAnswer> KerberosAsync(string device, CancellationToken ct = default)
     {
-        // The pre-check must return exactly "accept" (ordinal comparison) before any Kerberos
-        // request is sent. Any other answer fails with "kerberos.preauth_no" and makes no call to
-        // the gateway.
-        if (!string.Equals(await _preCheck(Address, ct).ConfigureAwait(false), "accept", StringComparison.Ordinal))
+        // The pre-check must find no reason against Kerberos (null) before any Kerberos request is
+        // sent. A reason fails with "kerberos.preauth_no" and makes no call to the gateway.
+        if (await _preCheck(Address, ct).ConfigureAwait(false) is not null)
         {
             throw new PamApiException("kerberos.preauth_no", null, null);
         }
@@ -175,9 +174,10 @@ public sealed class PamGatewayClient : IDisposable
         // InvalidOperationException when the client was built without a Kerberos handler.
         var answer = await SendAsync<PamKerberosAnswer>(HttpMethod.Post, "auth/kerberos",
             new PamKerberosRequest(device), token: null, ct, http: KerberosHttp()).ConfigureAwait(false);
-        if (!string.Equals(answer.Answer, "accept", StringComparison.Ordinal))
+        // An answer that neither signs in nor asks for the second factor is no answer.
+        if (string.IsNullOrEmpty(answer.Token) && !(answer.MfaRequired && !string.IsNullOrEmpty(answer.Challenge)))
         {
-            throw new PamApiException("kerberos.no", (int)answer.Answer!.Length, null);
+            throw new PamApiException("kerberos.no", null, null);
         }
         return answer;
     }
@@ -688,7 +688,7 @@ public sealed class PamGatewayClient : IDisposable
         }
         if (body is not null)
         {
-            request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8,
+            request.Content = new StringContent(JsonSerializer.Serialize(body, PamJson.Options), Encoding.UTF8,
                 "application/json");
         }
         // The linked source lets either the caller's token or CallDeadline stop the call. Its
@@ -697,6 +697,12 @@ public sealed class PamGatewayClient : IDisposable
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(CallDeadline);
         HttpResponseMessage response;
+        if (_tls is not null)
+        {
+            // A connection reused from the pool makes no handshake, so nothing stale may speak for it.
+            _tls.Seen = null;
+            _tls.Verdict = PamTlsVerdict.Refused;
+        }
         try
         {
             // ResponseHeadersRead returns once the headers arrive, so the body is not buffered by
@@ -708,13 +714,26 @@ public sealed class PamGatewayClient : IDisposable
         {
             throw new PamApiException("timeout", null, null, null, e);
         }
+        catch (HttpRequestException e)
+        {
+            // A handshake the pin refused is told as the certificate it presented; any other
+            // failure to reach the gateway is "network".
+            throw _tls?.Seen is { } seen && _tls.Verdict != PamTlsVerdict.Trusted
+                ? new PamCertificateException(_tls.Verdict switch
+                {
+                    PamTlsVerdict.Changed => "tls.changed",
+                    PamTlsVerdict.Unreadable => "tls.pins",
+                    _ => "tls.unknown",
+                }, seen, _tls.Pinned, e)
+                : new PamApiException(PamErrorCodes.Network, null, null, null, e);
+        }
         using (response)
         {
             // A 429 is checked before the general failure branch, so its body is never read and
             // the Retry-After hint reaches the caller.
             if (response.StatusCode == HttpStatusCode.TooManyRequests)
             {
-                throw new PamApiException("rate_limited", (int)response.StatusCode, null,
+                throw new PamApiException(PamErrorCodes.RateLimited, (int)response.StatusCode, null,
                     RetryAfterOf(response));
             }
             if (!response.IsSuccessStatusCode)
@@ -726,13 +745,13 @@ public sealed class PamGatewayClient : IDisposable
                 PamErrorBody? error;
                 try
                 {
-                    error = JsonSerializer.Deserialize<PamErrorBody>(bytes);
+                    error = JsonSerializer.Deserialize<PamErrorBody>(bytes, PamJson.Options);
                 }
                 catch (Exception e) when (e is JsonException or NotSupportedException)
                 {
                     error = null;
                 }
-                throw new PamApiException(error?.Error ?? "protocol", (int)response.StatusCode, error);
+                throw new PamApiException(error?.Code ?? "protocol", (int)response.StatusCode, error);
             }
             if (!expectBody)
             {
@@ -747,7 +766,7 @@ public sealed class PamGatewayClient : IDisposable
             {
                 // The JSON literal "null" deserializes to null for a reference type. It is turned
                 // into a JsonException so it ends up as the same protocol error as malformed JSON.
-                return JsonSerializer.Deserialize<T>(answerBytes)
+                return JsonSerializer.Deserialize<T>(answerBytes, PamJson.Options)
                     ?? throw new JsonException("No answer.");
             }
             catch (Exception e) when (e is JsonException or NotSupportedException)

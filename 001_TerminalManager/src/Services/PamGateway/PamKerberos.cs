@@ -111,7 +111,7 @@ public static class PamKerberos
         {
             using var client = new NegotiateAuthentication(new NegotiateAuthenticationClientOptions
             {
-                Package = NegotiateAuthenticationPackageNames.Kerberos,
+                Package = "Kerberos",
                 TargetName = "HTTP/" + canonical,
             });
             // GetOutgoingBlob with an EMPTY inbound blob is the first leg of

@@ -4,12 +4,12 @@ using System.Text.Json.Serialization;
 
 namespace TerminalManager.Services.PamGateway;
 
-internal sealed record PamLoginRequest(string Login, string Password)
+internal sealed record PamLoginRequest(string Login, string Password, string Language)
 {
     // The password never reaches a log, a debug view or an exception message.
     private bool PrintMembers(StringBuilder builder)
     {
-        builder.Append("Login = ").Append(Login).Append(", Password = ***");
+        builder.Append("Login = ").Append(Login).Append(", Password = ***, Language = ").Append(Language);
         return true;
     }
 }

@@ -72,6 +72,14 @@ public sealed class PamTlsObservation
 /// </summary>
 public sealed class PamCertificateException : Exception
 {
+    public PamCertificateException(string code, PamSeenCertificate? seen, string? pinned, Exception? inner = null)
+        : base(PamErrorText.For(code), inner)
+    {
+        Code = code;
+        Seen = seen;
+        Pinned = pinned;
+    }
+
     /// <summary>The error code of the refusal, so the message can say what to do about it.</summary>
     public string Code { get; }
 

@@ -6,5 +6,5 @@ using Braromex.Pam.Contracts.Web;
 namespace TerminalManager.Services.PamGateway
 {
    /// <summary>What ended a web-gateway session, and whether the gateway ended it.</summary>
-   public sealed record PamWebEnd(string Reason, string Sentence, bool ByGateway);
+   public sealed record PamWebEnd(string Reason, string Sentence, bool ByGateway = false);
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Security;
@@ -503,6 +504,7 @@ public sealed class PamWebSession : IAsyncDisposable
         var pending = new Pending(action, field,
             new TaskCompletionSource<PamWebCredentialAnswer>(
                 TaskCreationOptions.RunContinuationsAsynchronously));
+        var queued = false;
         lock (_gate)
         {
             // A request past the limit, or one after the end, is cancelled and ends the whole
@@ -516,6 +518,19 @@ public sealed class PamWebSession : IAsyncDisposable
             else
             {
                 _pending.Enqueue(pending);
+                queued = true;
+            }
+        }
+        if (queued)
+        {
+            // The request goes out after it is queued, so the secret that answers it always finds it.
+            try { await SendAsync(new CredentialFrame(action, field)).ConfigureAwait(false); }
+            catch (Exception) when (!_stop.IsCancellationRequested)
+            {
+                Finish(new PamWebEnd(EndControlLost, PamErrorText.WebSessionLost()));
+            }
+            catch (Exception)
+            {
             }
         }
 
