@@ -163,6 +163,55 @@ public partial class WebTabControl : UserControl
         UpdateLock(_initialUrl);
     }
 
+    /// <summary>
+    /// A web application reached through the access gateway: the page goes through the session's
+    /// relay, with the gateway's bar on top and the account panel on the side.
+    /// </summary>
+    public WebTabControl(PamWebSession session) : this(session.StartUrl, ignoreCertErrors: false)
+    {
+        _pam = session;
+        _pamProxy = new PamProxyAnswer(session.RelayPort);
+        _pamCredentials = new PamCredentialPanelModel(session.Username, session.AccountName,
+            session.RequestCredentialAsync, new PamClipboard(), ScheduleOnUi);
+        _pamPanel = new PamCredentialPanel(_pamCredentials);
+        _pamBar = new PamWebTopBar(session.ServerName, session.AccountName, session.Notice,
+            session.FilesHint, session.ClipboardHint, () => session.Elapsed, session.MaxLength,
+            new PamWebLimitNotices(session));
+        _pamBar.AccountToggled += () =>
+        {
+            bool open = PamPanelHost.Visibility != Visibility.Visible;
+            PamPanelHost.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+            if (!open) _pamCredentials.Hide();
+        };
+        PamBarHost.Content = _pamBar;
+        PamBarHost.Visibility = Visibility.Visible;
+        PamPanelHost.Content = _pamPanel;
+        ApplyPamTexts();
+        // The session ends on its own thread; the tab is torn down on its own.
+        session.Ended += end => Dispatcher.BeginInvoke(new Action(() => OnPamEnded(end)));
+        // A revealed password is hidden again as soon as the window loses the focus.
+        Loaded += (_, _) =>
+        {
+            if (_pamWindow is not null || Volatile.Read(ref _pamTeardown) != 0) return;
+            _pamWindow = Window.GetWindow(this);
+            if (_pamWindow is not null) _pamWindow.Deactivated += OnPamWindowDeactivated;
+        };
+    }
+
+    /// <summary>Runs <paramref name="action"/> once on this tab's thread after <paramref name="delay"/>.</summary>
+    private IDisposable ScheduleOnUi(TimeSpan delay, Action action)
+    {
+        var timer = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher) { Interval = delay };
+        timer.Tick += (_, _) => { timer.Stop(); action(); };
+        timer.Start();
+        return new ScheduledTick(timer);
+    }
+
+    private sealed class ScheduledTick(DispatcherTimer timer) : IDisposable
+    {
+        public void Dispose() => timer.Stop();
+    }
+
     private void OnPamWindowDeactivated(object? sender, EventArgs e)
         => _pamCredentials?.FocusLost();
 
@@ -320,13 +369,13 @@ public partial class WebTabControl : UserControl
         core.BasicAuthenticationRequested += OnPamAuthentication;
         core.NavigationStarting += (_, e) =>
         {
-            if (PamWebTabRules.IsAllowedNavigation(e.Uri, isFrame: false)) return;
+            if (PamWebTabRules.IsAllowedNavigation(e.Uri, frame: false)) return;
             e.Cancel = true;
             PamNavigationsRefused++;
         };
         core.FrameNavigationStarting += (_, e) =>
         {
-            if (PamWebTabRules.IsAllowedNavigation(e.Uri, isFrame: true)) return;
+            if (PamWebTabRules.IsAllowedNavigation(e.Uri, frame: true)) return;
             e.Cancel = true;
             PamNavigationsRefused++;
         };
@@ -430,7 +479,7 @@ public partial class WebTabControl : UserControl
         if (Volatile.Read(ref _pamTeardown) != 0 || _pamEnvironment is null ||
             sender is not CoreWebView2 { } ||
             (!string.IsNullOrEmpty(e.Uri) &&
-             !PamWebTabRules.IsAllowedNavigation(e.Uri, isFrame: false)) ||
+             !PamWebTabRules.IsAllowedNavigation(e.Uri, frame: false)) ||
             _popups.Count >= 5 || _allPopups >= 10) { e.Handled = true; return; }
         // The deferral is completed in finally on every path. Otherwise the engine would wait
         // forever for the new window.
@@ -1299,7 +1348,7 @@ public partial class WebTabControl : UserControl
         {
             // A field holding exactly what was shown never navigates:
             // the page is reloaded instead.
-            if (WebTabRules.EnterAction(AddressBox.Text, _shownAtFocus, _pageShown) == WebTabRules.EnterResult.Reload)
+            if (WebTabRules.EnterAction(AddressBox.Text, _shownAtFocus, _pageShown) == WebTabRules.EnterKind.Reload)
                 ReloadFromField();
             else
                 Navigate(AddressBox.Text);
@@ -1453,8 +1502,8 @@ public partial class WebTabControl : UserControl
         var focus = WebView.IsKeyboardFocusWithin || ReferenceEquals(e.OriginalSource, WebView)
             ? KeyFocus.Page
             : AddressBox.IsKeyboardFocusWithin || FindBox.IsKeyboardFocusWithin
-                ? KeyFocus.Field
-                : KeyFocus.Other;
+                ? KeyFocus.TextBox
+                : KeyFocus.Toolbar;
         // A shortcut is handled only where the rules allow it for the focus it came from. Typing
         // in the address or find field keeps its own meaning.
         if (!WebTabRules.TabHandles(action, focus)) return;
@@ -1797,7 +1846,7 @@ public partial class WebTabControl : UserControl
         try { sourceUri = e.OriginalSourceFrameInfo?.Source; } catch { }
         bool openerTrusted = sender is CoreWebView2 opener
             && IsTrustedOrigin(opener.Source) && IsTrustedOrigin(sourceUri ?? opener.Source);
-        if (WebTabRules.DecidePopup(e.Uri, features.HasSize, features.HasPosition) == NewWindowAction.NewTab)
+        if (WebTabRules.DecidePopup(e.Uri, features.HasSize, features.HasPosition) == PopupKind.Tab)
         {
             e.Handled = true;
             var uri = e.Uri;
