@@ -9,7 +9,7 @@ namespace TerminalManager.Services;
 
 /* The store a DatabaseService works on (local file, PostgreSQL with its offline mirror, the hosted
    cloud database, or the PAM gateway), its state, and the helpers every piece shares. */
-public partial class DatabaseService
+public partial class DatabaseService : IDisposable
 {
     /// <summary>Schema version written by InitializeDatabase; a lower stored version runs the full migration.</summary>
     private const long SchemaVersion = 15;
@@ -608,6 +608,21 @@ public partial class DatabaseService
         ex is BraromexCloudApiException api
             ? $"owner candidates refused: HTTP {api.StatusCode} {api.Message}"
             : "owner candidates failed: " + ex.GetType().Name + ": " + ex.Message;
+
+    /// <summary>
+    /// Closes what this instance opened for itself: the local mirror of a PostgreSQL database.
+    /// Statements open and close their own connections, so nothing else is held.
+    /// </summary>
+    public void Dispose()
+    {
+        DatabaseService? mirror;
+        lock (_pgMirrorLock)
+        {
+            mirror = _pgMirrorDb;
+            _pgMirrorDb = null;
+        }
+        mirror?.Dispose();
+    }
 
     /// <summary>Runs an async call to completion on the calling (non-UI) thread; <paramref name="what"/> names it in the log.</summary>
     private static T RunSync<T>(Func<Task<T>> call, string? what = null)
