@@ -2,9 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace TerminalManager.Services;
 
-/// <summary>
-/// One AI provider key of the hosted database; the key itself only as ciphertext.
-/// </summary>
+/// <summary>One AI provider key of the signed-in account on a cloud database; the key itself is sealed.</summary>
 public sealed record BraromexCloudAiKey(
     [property: JsonPropertyName("id")] int Id,
     [property: JsonPropertyName("uid")] string Uid,

@@ -8,8 +8,8 @@ using System.Security.Cryptography.X509Certificates;
 namespace TerminalManager.Services;
 
 /// <summary>BURSUcloud-endpoint certificate PINNING: the pinned host must present a chain without any TLS policy
-/// error in which at least one certificate's SPKI-SHA256 hash is in the published list. Other hosts are only
-/// accepted when they are loopback or localhost and the certificate has no policy error.</summary>
+/// error in which at least one certificate's SPKI-SHA256 hash is in the published list. Other hosts are
+/// accepted when the certificate has no policy error.</summary>
 internal static class CloudCertPinning
 {
     // SPKI SHA-256 hashes; any element of the presented chain may match.
@@ -46,12 +46,10 @@ internal static class CloudCertPinning
         X509Chain? chain, SslPolicyErrors errors)
     {
         var host = request.RequestUri?.Host ?? string.Empty;
-        // Any host other than the pinned one is accepted only as loopback/localhost with a clean certificate.
+        // Any host other than the pinned one (the update feed, the support desk, a local portal)
+        // is accepted on a clean certificate alone.
         if (!host.Equals(PinnedHost, StringComparison.OrdinalIgnoreCase))
-            return (IPAddress.TryParse(host, out var addr)
-                ? IPAddress.IsLoopback(addr)
-                : host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
-                  && errors == SslPolicyErrors.None;
+            return errors == SslPolicyErrors.None;
         // Every TLS policy error stays a hard failure for the pinned host.
         if (errors != SslPolicyErrors.None || chain is null) return false;
         // A pin on any element, leaf, intermediate or root, is enough; the chain has already

@@ -45,7 +45,8 @@ public partial class LoginWindow : Window
             ? Visibility.Visible
             : Visibility.Collapsed;
         if (settings.IsPamGatewayMode &&
-            PamKerberos.TryAtStart(settings.PamGatewaySignedOut) &&
+            PamKerberos.TryAtStart(settings.PamGatewaySignedOut,
+                settings.GetPamGatewayToken() != null && settings.PamGatewayTokenExpiresUtc > DateTimeOffset.UtcNow) &&
             !_pamKerberosTriedAtStart)
         {
             // To the window once it is loaded, so that an answer that takes a

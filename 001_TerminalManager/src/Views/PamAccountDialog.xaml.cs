@@ -127,7 +127,7 @@ internal static class PamCodeRefusal
             // Only Failed is raised to Blocked; WrongCode stays WrongCode even after the sign-in
             // is over.
             if (Refusal.Kind == CodeRefusalKind.Failed && signIn.IsOver)
-                Refusal.Kind = CodeRefusalKind.Blocked;
+                Refusal = Refusal with { Kind = CodeRefusalKind.Blocked };
             return Refusal;
         };
     }

@@ -427,7 +427,7 @@ namespace TerminalManager.Views
                 copy.Click += (_, _) =>
                 {
                     // Marked secret because a client command can contain the ticket.
-                    ClipboardHelper.SetText(value, secret: true);
+                    ClipboardHelper.SetSecret(value);
                     Flash(copy);
                 };
                 var page = new Grid();
@@ -550,7 +550,7 @@ namespace TerminalManager.Views
         private void Copy(WpfButton button, string text)
         {
             // Every field is copied as a secret, including ones that hold no ticket.
-            ClipboardHelper.SetText(text, secret: true);
+            ClipboardHelper.SetSecret(text);
             Flash(button);
         }
 

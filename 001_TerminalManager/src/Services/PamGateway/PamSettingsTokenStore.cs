@@ -34,7 +34,7 @@ public sealed class PamSettingsTokenStore : IPamTokenStore
             // another tab is not cleared unless that Update is itself interleaved.
             if (string.Equals(s.GetPamGatewayToken(), token, StringComparison.Ordinal))
             {
-                s.SetPamGatewayToken(null);
+                s.SetPamGatewayToken(null, null);
             }
         });
     }
@@ -61,7 +61,7 @@ public sealed class PamSettingsTokenStore : IPamTokenStore
             // ordinal.
             if (string.Equals(s.PamGatewayDeviceGateway, gateway, StringComparison.OrdinalIgnoreCase))
             {
-                s.SetPamGatewayDevice(null, null);
+                s.SetPamGatewayDevice(gateway, null, null);
             }
         });
     }

@@ -72,8 +72,9 @@ public sealed class PamTlsObservation
 /// </summary>
 public sealed class PamCertificateException : Exception
 {
+    /// <summary>The words for the operator come from <see cref="Describe"/>; the message only names the code.</summary>
     public PamCertificateException(string code, PamSeenCertificate? seen, string? pinned, Exception? inner = null)
-        : base(PamErrorText.For(code), inner)
+        : base("The gateway certificate was refused (" + code + ").", inner)
     {
         Code = code;
         Seen = seen;
