@@ -206,12 +206,12 @@ public partial class MainWindow
         {
             // Input is dropped once the tab is closed or the session is down. The send is not
             // awaited, so keystrokes are never held up.
-            if (_tabs.Contains(state) && rmSession.IsConnected) _ = rmSession.SendInputAsync(text);
+            if (_tabs.Contains(state) && rmSession.IsConnected) rmSession.SendInput(text);
         };
         state.InputHandler  = data => state.WinRmInput?.Invoke(data);
         state.ResizeHandler = (col, row) =>
         { if (_tabs.Contains(state) && rmSession.IsConnected)
-              _ = rmSession.ResizeAsync((int)col, (int)row); };
+              rmSession.Resize(col, row); };
         terminal.InputReceived  += state.InputHandler;
         terminal.ResizeReceived += state.ResizeHandler;
 
@@ -510,8 +510,8 @@ public partial class MainWindow
 
     private static bool SameOrigin(string connectionHost, string popupUrl)
     {
-        var connection = ToUri(connectionHost);
-        var popup = ToUri(popupUrl);
+        var connection = ParseWebAddress(connectionHost);
+        var popup = ParseWebAddress(popupUrl);
         // If either address cannot be parsed, the two are never treated as the same origin.
         if (connection is null || popup is null) return false;
         return string.Equals(connection.Scheme, popup.Scheme, StringComparison.OrdinalIgnoreCase)
