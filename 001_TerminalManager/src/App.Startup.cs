@@ -44,6 +44,18 @@ public partial class App
             AppLog.Configure(settings.LoggingEnabled, settings.LogDirectory);
         }
 
+        // A PAM link from the command line goes to the instance already running, if any; else
+        // this instance registers the link scheme, listens for later links and takes this one.
+        var pamLink = PamLinkArgs.Find(e.Args);
+        if (pamLink != null && PamLinkPipe.Send(pamLink))
+        {
+            Shutdown();
+            return;
+        }
+        PamLinkScheme.EnsureRegistered(Environment.ProcessPath ?? "");
+        PamLinkPipe.Listen(link => Dispatcher.InvokeAsync(() => PamLinkInbox.Post(link)));
+        if (pamLink != null) PamLinkInbox.Post(pamLink);
+
         Window first = HasSavedSignIn(settings)
             ? new MainWindow(deferredAutoLogin: true)
             : new LoginWindow();
