@@ -391,7 +391,7 @@ namespace TerminalManager.Views
             {
                 await RefreshPamOnRequestAsync(withCatalog: true);
                 var client = _vm.Clients.FirstOrDefault(k =>
-                    k.PamMark == PamMark.None && k.PamFavouriteRowId is null && k.Uid == serverId.ToString("N"));
+                    k.PamMark == PamRequestMark.None && k.PamFavouriteRowId is null && k.Uid == serverId.ToString("N"));
                 if (_windowClosed) return; // the window closed in the meantime
                 if (client is null)
                 {

@@ -63,7 +63,7 @@ namespace TerminalManager.Views
                 LocalizationService.SetSkip(wired, true);
             // The displayed host is passed through SafeForDisplay, as are the jump host and user
             // name below, before it reaches the window.
-            var host   = ConnectionRoutingPins.SafeForDisplay(BraromexLink.LinkEndpointResolver.HostOfIdentity(challenge.Host) ?? challenge.Host);
+            var host   = ConnectionRoutingPins.SafeForDisplay(Services.BraromexLink.LinkEndpointResolver.HostOfIdentity(challenge.Host) ?? challenge.Host);
             // The default port 22, or a port of zero or less, is left out, so the title reads
             // "host" rather than "host:22".
             var dest   = challenge.Port <= 0 || challenge.Port == 22 ? host : $"{host}:{challenge.Port}";

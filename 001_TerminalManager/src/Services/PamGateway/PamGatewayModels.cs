@@ -56,17 +56,6 @@ public enum PamFileAction
     MoveLocalToRemote = 11,
     /// <summary>Open a file — not an SFTP verb.</summary>
     Open = 12,
-    /// <summary>A cut-and-paste from the local side into a remote folder.</summary>
-    Move = MoveLocalToRemote,
-    /// <summary>An upload that removes the local source.</summary>
-    MoveUpload = MoveLocalToRemote,
-    /// <summary>A download that removes the remote source.</summary>
-    MoveDownload = MoveRemoteToLocal,
-    RemoteCopy = CopyOnServer,
-    ServerFileCopy = CopyOnServer,
-    /// <summary>A move between remote folders is a rename on the server.</summary>
-    RemoteMove = Rename,
-    ServerFileMove = Rename,
 }
 
 /// <summary>Verdict of the grant-time TLS probe (spec 03 §Consequences 3).</summary>
