@@ -1,0 +1,87 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using TerminalManager.Services.LocalServers;
+
+namespace TerminalManager.Tests.Sessions;
+
+public class LocalServerHostTests
+{
+    private static int FreePort(bool udp)
+    {
+        using var socket = udp ? new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
+                               : new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.LocalEndPoint!).Port;
+    }
+
+    private static (string Folder, string Outside) MakeShare()
+    {
+        var root = Directory.CreateTempSubdirectory("tm-share").FullName;
+        var folder = Path.Combine(root, "share");
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        File.WriteAllText(Path.Combine(folder, "sub", "hello.txt"), "hello over the wire");
+        var outside = Path.Combine(root, "secret.txt");
+        File.WriteAllText(outside, "not shared");
+        // A link inside the share that points out of it.
+        File.CreateSymbolicLink(Path.Combine(folder, "escape.txt"), outside);
+        return (folder, outside);
+    }
+
+    [Fact]
+    public async Task HttpServesFilesAndListingsButNothingOutsideTheFolder()
+    {
+        var (folder, _) = MakeShare();
+        var events = new ConcurrentQueue<LocalServerEvent>();
+        int port = FreePort(udp: false);
+        var options = LocalServerOptions.Default(LocalServerKind.Http) with { Folder = folder, Port = port, BindAddress = "127.0.0.1" };
+        await using var host = new HttpServerHost(options, new RootJail(folder), events.Enqueue);
+        await host.StartAsync(CancellationToken.None);
+
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        Assert.Equal("hello over the wire", await http.GetStringAsync("/sub/hello.txt"));
+        Assert.Contains("hello.txt", await http.GetStringAsync("/sub/"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/escape.txt")).StatusCode);
+        // HttpClient folds "..", so this request goes out raw.
+        using (var raw = new TcpClient("127.0.0.1", port))
+        {
+            var stream = raw.GetStream();
+            await stream.WriteAsync("GET /sub/../../secret.txt HTTP/1.1\r\nHost: x\r\n\r\n"u8.ToArray());
+            Assert.StartsWith("HTTP/1.1 403", await new StreamReader(stream).ReadLineAsync());
+        }
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/missing.txt")).StatusCode);
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.Read && e.Bytes == 19);
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.Denied);
+        await host.StopAsync();
+    }
+
+    [Fact]
+    public async Task TftpReadsAndWritesWithTheTftpClient()
+    {
+        var (folder, _) = MakeShare();
+        var events = new ConcurrentQueue<LocalServerEvent>();
+        int port = FreePort(udp: true);
+        var options = LocalServerOptions.Default(LocalServerKind.Tftp) with { Folder = folder, Port = port, BindAddress = "127.0.0.1" };
+        await using var host = new TftpServerHost(options, new RootJail(folder), events.Enqueue);
+        await host.StartAsync(CancellationToken.None);
+
+        var work = Directory.CreateTempSubdirectory("tm-tftp").FullName;
+        var got = Path.Combine(work, "got.txt");
+        TestServers.Run("tftp", "-m", "binary", "127.0.0.1", port.ToString(), "-c", "get", "sub/hello.txt", got);
+        Assert.Equal("hello over the wire", File.ReadAllText(got));
+
+        // 1300 bytes: two full blocks and a short one.
+        var upload = Path.Combine(work, "up.bin");
+        File.WriteAllBytes(upload, Enumerable.Range(0, 1300).Select(i => (byte)i).ToArray());
+        TestServers.Run("tftp", "-m", "binary", "127.0.0.1", port.ToString(), "-c", "put", upload, "sub/up.bin");
+        TestServers.WaitFor(() => File.Exists(Path.Combine(folder, "sub", "up.bin")), "the upload to land");
+        Assert.Equal(File.ReadAllBytes(upload), File.ReadAllBytes(Path.Combine(folder, "sub", "up.bin")));
+        // No upload part is left behind, and a link out of the folder is not followed.
+        Assert.DoesNotContain(Directory.GetFiles(Path.Combine(folder, "sub")), f => UploadPart.IsPart(Path.GetFileName(f)));
+        var escaped = Path.Combine(work, "escaped.txt");
+        TestServers.Run("tftp", "-m", "binary", "127.0.0.1", port.ToString(), "-c", "get", "escape.txt", escaped);
+        Assert.False(File.Exists(escaped) && File.ReadAllText(escaped) == "not shared");
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.Denied);
+        await host.StopAsync();
+    }
+}
