@@ -24,7 +24,7 @@ namespace TerminalManager.Services.Ai
     public sealed record RdpRollbackCheckpoint(
         ProposedRdpAction Action,
         string Directory,
-        IReadOnlyList<(string Path, string BackupPath)> Files,
+        IReadOnlyList<(string Path, string Snapshot)> Files,
         string? VerificationCommand);
 
     public sealed record RdpPowerShellExecution(

@@ -53,7 +53,7 @@ public sealed class RdpAiAgent : IDisposable
     public bool IsPowerShellSessionActive => _powerShellCommandPrefix is not null;
     public AgentContext Context => _context;
     public int SecretsHidden => _secretsHidden;
-    public (int Tokens, bool Compacting) ContextUsage => (EstimateContextTokens(), false);
+    public (int Tokens, bool Exact) ContextUsage => (EstimateContextTokens(), false);
 
     public RdpAiAgent(IChatClient client,
         IAiRemoteDesktopSession desktop,
@@ -658,18 +658,18 @@ public sealed class RdpAiAgent : IDisposable
         int removedAt = -1;
         for (int i = 0; i < _history.Count; i++)
         {
-            var message = _history[i];
-            for (int c = message.Contents.Count - 1; c >= 0; c--)
-                if (message.Contents[c] is DataContent d && d.Name == RdpFramebufferName)
+            var earlier = _history[i];
+            for (int c = earlier.Contents.Count - 1; c >= 0; c--)
+                if (earlier.Contents[c] is DataContent d && d.Name == RdpFramebufferName)
                 {
-                    message.Contents.RemoveAt(c);
+                    earlier.Contents.RemoveAt(c);
                     if (removedAt < 0) removedAt = i;
                 }
         }
         if (removedAt >= 0 && AiHistoryEdits.BindsReasoningToConversation(_provider))
             AiHistoryEdits.DropReasoningAfter(_history, removedAt);
         byte[] png = _desktop.CapturePng();
-        var size = _desktop.FrameSize;
+        (int Width, int Height) size = _desktop.FrameSize;
         var contents = new List<AIContent>
         {
             new TextContent($"{text}\nFramebuffer size: {size.Width}x{size.Height}.")
@@ -702,7 +702,7 @@ public sealed class RdpAiAgent : IDisposable
         switch (call.Name)
         {
             case "click":
-                var size = _desktop.FrameSize;
+                (int Width, int Height) size = _desktop.FrameSize;
                 // NumberStyles.None rejects signs, so negative values fail parsing; the upper
                 // bound is exclusive, so a 1920-wide frame accepts x from 0 to 1919.
                 if (!TryCoordinate(call, "x", size.Width, out int clickX) || !TryCoordinate(call, "y", size.Height, out int clickY))

@@ -64,6 +64,8 @@ public sealed class TerminalTap : ICommandTerminal
     private static readonly Regex ShellState = new(
         @"\u001b(?:\]133;([ABCD])[;\u0007\u001b]|\[\?(2004|1049|1047|47)([hl])|c)", RegexOptions.CultureInvariant);
 
+    private readonly List<int?> _finishedInBatch = new();
+
     public TerminalTap(Func<bool> isConnected, Action<string> sendInput, Func<DateTime>? utcNow = null)
     {
         _isConnected = isConnected;
@@ -84,7 +86,7 @@ public sealed class TerminalTap : ICommandTerminal
                 _shellAtPrompt = true;
                 _ownFinishMarkStands = true;
             }
-            CommandFinished?.Invoke(c);
+            _finishedInBatch.Add(c);
         };
     }
 
@@ -469,6 +471,10 @@ public sealed class TerminalTap : ICommandTerminal
             }
             OutputReceived?.Invoke(clean);
         }
+        // A finish is reported after the output of its batch, so a listener that ends a command on
+        // it already holds everything the command printed.
+        foreach (var code in _finishedInBatch) CommandFinished?.Invoke(code);
+        _finishedInBatch.Clear();
         return clean;
     }
 
