@@ -139,7 +139,7 @@ namespace TerminalManager.Views
             var userId = AuthService.CurrentUser?.Id ?? 0;
             try { _vm.Db.SetActiveAiKey(userId, keyId); }
             catch (Exception ex) { AppDialog.Show(ex.Message, LocalizationService.T("AI assistant"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            RebuildAiAgent(state, keepTranscript: true);
+            RebuildAiAgent(state, saveCurrent: true);
         }
 
         #endregion
