@@ -669,7 +669,7 @@ public sealed class RdpAiAgent : IDisposable
         if (removedAt >= 0 && AiHistoryEdits.BindsReasoningToConversation(_provider))
             AiHistoryEdits.DropReasoningAfter(_history, removedAt);
         byte[] png = _desktop.CapturePng();
-        (int Width, int Height) size = _desktop.FrameSize;
+        var size = _desktop.FrameSize;
         var contents = new List<AIContent>
         {
             new TextContent($"{text}\nFramebuffer size: {size.Width}x{size.Height}.")
@@ -702,7 +702,7 @@ public sealed class RdpAiAgent : IDisposable
         switch (call.Name)
         {
             case "click":
-                (int Width, int Height) size = _desktop.FrameSize;
+                var size = _desktop.FrameSize;
                 // NumberStyles.None rejects signs, so negative values fail parsing; the upper
                 // bound is exclusive, so a 1920-wide frame accepts x from 0 to 1919.
                 if (!TryCoordinate(call, "x", size.Width, out int clickX) || !TryCoordinate(call, "y", size.Height, out int clickY))
