@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using TerminalManager.Services;
+using PamGateway = TerminalManager.Services.PamGateway;
+using Loc = TerminalManager.Localization.LocalizationService;
 
 namespace TerminalManager.Controls;
 

@@ -328,8 +328,8 @@ public partial class SftpFilePanel
         listed = true;
         string trimmed = path.TrimEnd('/');
         int slash = trimmed.LastIndexOf('/');
-        // MLSD asks the entry about itself and cannot be told to ask about the link it names.
-        if (ftp.HasFeature(FtpCapability.MLSD) || slash < 0 || slash == trimmed.Length - 1)
+        // MLST asks the entry about itself and cannot be told to ask about the link it names.
+        if (ftp.HasFeature(FtpCapability.MLST) || slash < 0 || slash == trimmed.Length - 1)
             return ftp.GetObjectInfo(path, true).GetAwaiter().GetResult();
 
         string parent = slash == 0 ? "/" : trimmed[..slash], name = trimmed[(slash + 1)..];

@@ -302,7 +302,7 @@ namespace TerminalManager.Controls
 
         private async Task<bool> MoveOrCopyRemoteEntriesAsync(List<RemoteEntry> entries, string targetDirectory, bool copy)
         {
-            if (PamRefuses(copy ? Services.PamGateway.PamFileAction.ServerFileCopy : Services.PamGateway.PamFileAction.ServerFileMove))
+            if (PamRefuses(copy ? Services.PamGateway.PamFileAction.CopyOnServer : Services.PamGateway.PamFileAction.Rename))
             {
                 return false;
             }

@@ -96,7 +96,7 @@ namespace TerminalManager.Controls
                 // has already left.
                 if (_disposed || generation != Volatile.Read(ref _remoteListGeneration)) return false;
                 SetStatusError(LocalizationService.T("Error: {0}", RemoteError(ex)));
-                ShowStandaloneError("Open", path, "", ex, keepLocal: true);
+                ShowStandaloneError("Open", path, "", ex);
                 return false;
             }
         }
@@ -349,13 +349,13 @@ namespace TerminalManager.Controls
                         // ms. A missing file counts as a change. In each case nothing is written
                         // and the second result flag is set.
                         if (!info.Exists || info.Length != expectedSize || (info.LastWriteTimeUtc - expectedModifiedUtc).Duration() > TimeSpan.FromMilliseconds(10))
-                            return new SftpEditorSaveResult(false, true);
+                            return new SftpEditorSaveResult(false, true, null, null);
                     }
                     EditorLocalFile.Commit(path, bytes);
                     var updated = EditorLocalFile.Target(path);
                     // Updated carries the new timestamp and size, so the next save's check
                     // compares against this write rather than the original load.
-                    return new SftpEditorSaveResult(true, false, Updated: new SftpEditorFile(bytes, updated.LastWriteTimeUtc, updated.Length));
+                    return new SftpEditorSaveResult(true, false, null, new SftpEditorFile(bytes, updated.LastWriteTimeUtc, updated.Length));
                 });
                 if (result.Saved)
                 {
@@ -370,8 +370,8 @@ namespace TerminalManager.Controls
             }
             catch (Exception ex)
             {
-                LogFileAction("Save", "save", path, Error: ex.Message);
-                return new SftpEditorSaveResult(false, false, Message: ex.Message);
+                LogFileAction("Save", "save", path, error: ex.Message);
+                return new SftpEditorSaveResult(false, false, ex.Message, null);
             }
         }
 
@@ -380,10 +380,10 @@ namespace TerminalManager.Controls
             // The file policy is checked again at every save, not only when the editor was opened.
             // A refusal comes back as a message rather than an exception.
             if (PamRefuses(PamFileAction.Upload))
-                return new SftpEditorSaveResult(false, false, LocalizationService.T(_pam.RefusalNote(PamFileAction.Upload)));
+                return new SftpEditorSaveResult(false, false, LocalizationService.T(_pam.RefusalNote(PamFileAction.Upload)), null);
             if (!IsRemoteConnected)
                 return new SftpEditorSaveResult(false, false,
-                    LocalizationService.T("The remote session is no longer connected."));
+                    LocalizationService.T("The remote session is no longer connected."), null);
             try
             {
                 await _sftpTransferGate.WaitAsync();
@@ -398,13 +398,13 @@ namespace TerminalManager.Controls
                     {
                         var current = RemoteMetadataCore(remotePath);
                         if (current.Size != expectedSize || current.ModifiedUtc != expectedModifiedUtc)
-                            return new SftpEditorSaveResult(false, true);
+                            return new SftpEditorSaveResult(false, true, null, null);
                     }
                     RemoteUploadCore(new MemoryStream(bytes), remotePath);
                     // The metadata is read back after the upload so the next conflict check uses
                     // the server's own values.
                     var updated = RemoteMetadataCore(remotePath);
-                    return new SftpEditorSaveResult(true, false, Updated:
+                    return new SftpEditorSaveResult(true, false, null,
                         new SftpEditorFile(bytes, updated.ModifiedUtc, updated.Size));
                 });
                 }
@@ -423,8 +423,8 @@ namespace TerminalManager.Controls
             }
             catch (Exception ex)
             {
-                LogFileAction("Save", "save", remotePath, Error: RemoteError(ex));
-                return new SftpEditorSaveResult(false, false, Message: RemoteError(ex));
+                LogFileAction("Save", "save", remotePath, error: RemoteError(ex));
+                return new SftpEditorSaveResult(false, false, RemoteError(ex), null);
             }
         }
 
@@ -458,7 +458,7 @@ namespace TerminalManager.Controls
                 if (!RemoteFileGuard.TryOpenEditor(temp))
                 {
                     RemoteFileGuard.DiscardEditWatcher(watcher, _editWatchers);
-                    LogFileAction("Open", "external", entry.FullName, Error: LocalizationService.T("No associated application is available."));
+                    LogFileAction("Open", "external", entry.FullName, error: LocalizationService.T("No associated application is available."));
                     SetStatusError(LocalizationService.T("Open failed: no editor available for {0}", entry.Name));
                     return;
                 }
@@ -466,7 +466,7 @@ namespace TerminalManager.Controls
             }
             catch (Exception ex)
             {
-                LogFileAction("Open", "external", entry.FullName, Error: RemoteError(ex));
+                LogFileAction("Open", "external", entry.FullName, error: RemoteError(ex));
                 SetStatusError(LocalizationService.T("Open failed: {0}", RemoteError(ex)));
             }
         }
@@ -525,7 +525,7 @@ namespace TerminalManager.Controls
             catch (Exception ex)
             {
                 SetStatusError(LocalizationService.T("Save to server failed: {0}", RemoteError(ex)));
-                ShowStandaloneError("Save", localPath, remotePath, ex, keepLocal: true);
+                ShowStandaloneError("Save", localPath, remotePath, ex);
             }
         }
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using TerminalManager.Services;
+using PamGateway = TerminalManager.Services.PamGateway;
 using WpfPoint = System.Windows.Point;
 using WpfClipboard = System.Windows.Clipboard;
 
@@ -228,7 +229,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
     private async Task<bool> UploadEntriesAsync(List<LocalFileEntry> items, bool showOptions = true, string destinationDirectory = null,
         bool deleteSource = false)
     {
-        if (PamRefuses(deleteSource ? PamGateway.PamFileAction.MoveUpload : PamGateway.PamFileAction.Upload))
+        if (PamRefuses(deleteSource ? PamGateway.PamFileAction.MoveLocalToRemote : PamGateway.PamFileAction.Upload))
             return false;
         if (!IsRemoteConnected || string.IsNullOrEmpty(_localPath)) return false;
         if (!ConfirmDirectoryMove(deleteSource, true, items.Count, items.Any(x => x.IsDirectory)))
@@ -321,7 +322,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
             SetStatusError(Localization.LocalizationService.T("Upload failed: {0}", RemoteError(ex)));
             ShowStandaloneError(
                 "Upload", string.Join("; ", items.Select(x => x.FullName)),
-                destinationDirectory ?? _currentPath, ex, retryable: true);
+                destinationDirectory ?? _currentPath, ex);
             return dispatched;
         }
         finally
@@ -395,7 +396,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
     private async Task<bool> DownloadEntriesAsync(List<RemoteEntry> items, bool showOptions = true, string destinationDirectory = null,
         bool deleteSource = false)
     {
-        if (PamRefuses(deleteSource ? PamGateway.PamFileAction.MoveDownload : PamGateway.PamFileAction.Download))
+        if (PamRefuses(deleteSource ? PamGateway.PamFileAction.MoveRemoteToLocal : PamGateway.PamFileAction.Download))
             return false;
         if (!IsRemoteConnected || string.IsNullOrEmpty(_localPath)) return false;
         // Moving a folder off an FTP server is refused.
@@ -451,7 +452,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
                 var group = deleteSource && item.IsDirectory ? BeginMove(MoveSide.Remote, item.FullName, item.Name) : null;
                 if (group != null) opened.Add(group);
                 await ExpandRemoteToJobsAsync(
-                    item, targetDirectory, jobs, deleteSource: deleteSource, group: group,
+                    item, targetDirectory, jobs, 0, deleteSource: deleteSource, group: group,
                     directoryReplacementConsented: folderDeletionConsented);
             }
             EnsureNoLocalCollisions(jobs);
@@ -468,7 +469,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
             SetStatusError(Localization.LocalizationService.T("Download failed: {0}", RemoteError(ex)));
             ShowStandaloneError(
                 "Download", string.Join("; ", items.Select(x => x.FullName)),
-                destinationDirectory ?? _localPath, ex, retryable: true);
+                destinationDirectory ?? _localPath, ex);
             return dispatched;
         }
         finally

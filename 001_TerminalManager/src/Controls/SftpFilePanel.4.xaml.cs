@@ -19,6 +19,7 @@ using Renci.SshNet.Common;
 using TerminalManager.Localization;
 using TerminalManager.Models;
 using TerminalManager.Services;
+using PamGateway = TerminalManager.Services.PamGateway;
 using TerminalManager.Views;
 using WpfMessageBox = TerminalManager.Views.AppDialog;
 
@@ -676,7 +677,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
             // Local items pasted into the remote pane are an upload, or a move when they were cut;
             // pasting them into the local pane needs no gated action.
             return remotePane
-                ? _clipboardCut ? PamGateway.PamFileAction.Move : PamGateway.PamFileAction.Upload
+                ? _clipboardCut ? PamGateway.PamFileAction.MoveLocalToRemote : PamGateway.PamFileAction.Upload
                 : null;
         }
 
@@ -685,8 +686,8 @@ public partial class SftpFilePanel : UserControl, IDisposable
             // Remote items stay on the server when pasted into the remote pane (remote copy or
             // move) and become a download, or a move-download when cut, when pasted locally.
             return remotePane
-                ? _clipboardCut ? PamGateway.PamFileAction.RemoteMove : PamGateway.PamFileAction.RemoteCopy
-                : _clipboardCut ? PamGateway.PamFileAction.MoveDownload : PamGateway.PamFileAction.Download;
+                ? _clipboardCut ? PamGateway.PamFileAction.Rename : PamGateway.PamFileAction.CopyOnServer
+                : _clipboardCut ? PamGateway.PamFileAction.MoveRemoteToLocal : PamGateway.PamFileAction.Download;
         }
 
         // With an empty clipboard the remote pane still reports Upload, so the paste entry follows

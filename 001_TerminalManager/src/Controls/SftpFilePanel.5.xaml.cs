@@ -60,7 +60,7 @@ namespace TerminalManager.Controls
             // The parent row gets only Open and Paste, since file actions on ".." make no sense.
             if (FilesList.SelectedItem is RemoteEntry selected && selected.IsParent)
             {
-                menu.Items.Add(MI(LocalizationService.T("Open"), OpenRemote_Click, "Enter", bold: true));
+                menu.Items.Add(MI(LocalizationService.T("Open"), OpenRemote_Click, "Enter", isDefault: true));
                 menu.Items.Add(new Separator());
                 menu.Items.Add(PastePolicyGated(MI(LocalizationService.T("Paste"), PasteFiles_Click, "Ctrl+V"), true));
                 menu.Items.Add(new Separator());
@@ -70,8 +70,8 @@ namespace TerminalManager.Controls
                 // Opening a folder only navigates and is never gated; opening a file is gated as
                 // an Open action.
                 menu.Items.Add(entry.IsDirectory
-                    ? MI(LocalizationService.T("Open"), OpenRemote_Click, "Enter", bold: true)
-                    : PamGated(MI(LocalizationService.T("Open"), OpenRemote_Click, "Enter", bold: true),
+                    ? MI(LocalizationService.T("Open"), OpenRemote_Click, "Enter", isDefault: true)
+                    : PamGated(MI(LocalizationService.T("Open"), OpenRemote_Click, "Enter", isDefault: true),
                         PamFileAction.Open));
 
                 if (!entry.IsDirectory)
@@ -139,14 +139,14 @@ namespace TerminalManager.Controls
 
             if (LocalFilesList.SelectedItem is LocalFileEntry selected && selected.IsParent)
             {
-                menu.Items.Add(MI(LocalizationService.T("Open"), OpenLocal_Click, "Enter", bold: true));
+                menu.Items.Add(MI(LocalizationService.T("Open"), OpenLocal_Click, "Enter", isDefault: true));
                 menu.Items.Add(new Separator());
                 menu.Items.Add(PastePolicyGated(MI(LocalizationService.T("Paste"), PasteFiles_Click, "Ctrl+V"), false));
                 menu.Items.Add(new Separator());
             }
             else if (LocalFilesList.SelectedItem is LocalFileEntry entry)
             {
-                menu.Items.Add(MI(LocalizationService.T("Open"), OpenLocal_Click, "Enter", bold: true));
+                menu.Items.Add(MI(LocalizationService.T("Open"), OpenLocal_Click, "Enter", isDefault: true));
                 if (!entry.IsDirectory)
                 {
                     menu.Items.Add(MI(LocalizationService.T("Edit"), EditLocal_Click, "F4"));

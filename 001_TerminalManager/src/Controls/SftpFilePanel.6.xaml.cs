@@ -24,6 +24,7 @@ using Timer = System.Threading.Timer;
 using MessageBox = TerminalManager.Views.AppDialog;
 using TerminalManager.Localization;
 using TerminalManager.Services;
+using PamGateway = TerminalManager.Services.PamGateway;
 using TerminalManager.Views;
 using Version = TerminalManager.Version;
 
@@ -35,7 +36,7 @@ namespace TerminalManager.Controls
         {
             if (groupId is not { } id) return;
             if (!succeeded && _foregroundRun is { } run
-                           && run.Id == jobId && run.Settled())
+                           && run.jobId == jobId && run.cancel())
                 return;
             DirectoryMove group;
             lock (_jobsLock)

@@ -11,6 +11,7 @@ using Renci.SshNet.Sftp;
 using TerminalManager.Localization;
 using TerminalManager.Models;
 using TerminalManager.Services;
+using PamGateway = TerminalManager.Services.PamGateway;
 using TerminalManager.Views;
 
 namespace TerminalManager.Controls;
@@ -148,7 +149,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
             {
                 // Any folder in the selection sends the whole batch through UploadEntriesAsync
                 // with move semantics. The per-file questions below are not asked.
-                await UploadEntriesAsync(locals, false, remoteFolder: _currentPath, moveAfterTransfer: true);
+                await UploadEntriesAsync(locals, false, destinationDirectory: _currentPath, deleteSource: true);
                 return;
             }
             if (AppDialog.Show(
@@ -190,7 +191,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
                     folderDeletionConsented = differentKindOfFile;
                 }
                 Enqueue(new Job(true, item.FullName, remote, item.Name, item.Length,
-                                moveAfterTransfer: true) { DirectoryReplacementConsented = folderDeletionConsented });
+                                DeleteSource: true) { DirectoryReplacementConsented = folderDeletionConsented });
             }
             // Runs only when the loop finished; every skipped name is listed in one message.
             SayKeptByTheUser(kept);
@@ -204,7 +205,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
             {
                 // Any folder in the selection sends the whole batch through DownloadEntriesAsync;
                 // the per-file questions below are not asked.
-                await DownloadEntriesAsync(remotes, false, localFolder: _localPath, moveAfterTransfer: true);
+                await DownloadEntriesAsync(remotes, false, destinationDirectory: _localPath, deleteSource: true);
                 return;
             }
             if (AppDialog.Show(
@@ -239,7 +240,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
                     folderDeletionConsented = replacesDirectoryWithFile;
                 }
                 jobs.Add(new Job(false, local, item.FullName, item.Name, item.Length,
-                                 moveAfterTransfer: true) { DirectoryReplacementConsented = folderDeletionConsented });
+                                 DeleteSource: true) { DirectoryReplacementConsented = folderDeletionConsented });
             }
             // Throws an IOException before any job is enqueued if two downloads would share one
             // local path.

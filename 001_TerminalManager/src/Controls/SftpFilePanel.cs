@@ -346,7 +346,7 @@ namespace TerminalManager.Controls
                     // is never risked.
                     if (state == FtpNameState.Unknown)
                         throw new IOException(LocalizationService.T("Could not tell whether \"{0}\" is taken on this server. Nothing was changed.", leaf));
-                    _ = _ftp.Rename(source, destination).GetAwaiter().GetResult();
+                    _ftp.Rename(source, destination).GetAwaiter().GetResult();
                     return;
                 }
             }

@@ -462,15 +462,38 @@ namespace TerminalManager.Controls
                 var (jump, sftp, ssh, home) = await Task.Run(() =>
                 {
                     lifetime.ThrowIfCancellationRequested();
-                    var c = new SftpClient(SshConnectionFactory.BuildConnectionInfo(opt))
+                    // Through a jump host the clients connect to the tunnel's local end, and the
+                    // host key they read is checked against the real host.
+                    var tunnel = SshJumpTunnel.Open(opt, lifetime);
+                    var target = tunnel is null ? opt : opt with
+                    {
+                        Host = tunnel.LocalHost,
+                        Port = (int)tunnel.LocalPort,
+                        HostKeyHost = opt.Host,
+                        HostKeyPort = opt.Port,
+                        JumpHost = null,
+                    };
+                    var c = new SftpClient(SshConnectionFactory.BuildConnectionInfo(target))
                     {
                         OperationTimeout = TimeSpan.FromSeconds(30),
                         BufferSize = 262_144,
                     };
                     if (opt.KeepAliveSeconds > 0) c.KeepAliveInterval = TimeSpan.FromSeconds(opt.KeepAliveSeconds);
-                    try { SshConnectionFactory.Connect(c, opt); }
-                    catch { try { c.Dispose(); } catch { } throw; }
-                    return ((SshJumpTunnel?)null, c, (SshClient?)null, c.WorkingDirectory);
+                    // The command client beside it runs the server-side copy and delete.
+                    var command = new SshClient(SshConnectionFactory.BuildConnectionInfo(target));
+                    try
+                    {
+                        SshConnectionFactory.Connect(c, target);
+                        SshConnectionFactory.Connect(command, target);
+                    }
+                    catch
+                    {
+                        try { c.Dispose(); } catch { }
+                        try { command.Dispose(); } catch { }
+                        try { tunnel?.Dispose(); } catch { }
+                        throw;
+                    }
+                    return (tunnel, c, (SshClient?)command, c.WorkingDirectory);
                 });
                 // Same race as the gateway path: a panel disposed mid-connect must not adopt the
                 // client, so every part of the tuple is released here.
