@@ -94,8 +94,9 @@ namespace TerminalManager.Controls
                 case MoveDecision.DeleteLocal local:
                 {
                     int linked = 0;
-                    int left = await Task.Run(() => FileOperationService.DeleteDirectory(group.Path,
-                        (dir, e) => Counted(() => LocalPhysicalRemove(dir, e, local.Changed), ref linked)));
+                    int left = await Task.Run(() => RemoveMovedSource(local.Files, local.Directories,
+                        file => Counted(() => RemoveMovedLocalEntry(group.Path, file, false), ref linked),
+                        dir => Counted(() => RemoveMovedLocalEntry(group.Path, dir, true), ref linked)));
                     ReportMoveLeftovers(group, left, true, local.Changed.Count, linked);
                     break;
                 }
@@ -104,12 +105,9 @@ namespace TerminalManager.Controls
                     int changed = 0;
                     var check = new MovedSourceCheck(group.Path);
                     int linked = 0;
-                    int left = await Task.Run(() => RemoteDeleteDirectoryCore(
-                        group.Path,
-                        dirRemove: (dir, e, stat) => Counted(
-                            () => RemoteDirectoryPhysicalRemove(dir, e, stat, check, () => changed++), ref linked),
-                        fileRemove: (path, e, stat) => Counted(
-                            () => RemoteFilePhysicalRemove(path, e, stat, check), ref linked)));
+                    int left = await Task.Run(() => RemoveMovedSource(remote.Files, remote.Directories,
+                        file => Counted(() => RemoveMovedRemoteEntry(group, check, file, false, () => changed++), ref linked),
+                        dir => Counted(() => RemoveMovedRemoteEntry(group, check, dir, true, () => changed++), ref linked)));
                     ReportMoveLeftovers(group, left, _sessionId == remote.SessionId, changed, linked);
                     break;
                 }

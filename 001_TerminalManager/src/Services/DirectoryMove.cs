@@ -48,6 +48,9 @@ public sealed class DirectoryMove
         _stamps[path] = stamp;
     }
 
+    /// <summary>The size and time a file had when it was queued, when one was recorded.</summary>
+    public SourceStamp? StampOf(string path) => _stamps.GetValueOrDefault(path);
+
     /// <summary>A failed job came back into the queue under a new id.</summary>
     public void NoteRequeued(long oldId, long newId)
     {

@@ -111,4 +111,32 @@ public sealed class SftpMoveTests : IDisposable
         finally { dir.Delete(true); }
         Assert.Equal([4, 7], DirectoryMove.GroupIdsOf([4, null, 7, 4]));
     }
+    [Fact]
+    public void TransferWaitReportsProgressStopsOnCancelAndNamesALostConnection()
+    {
+        var data = new byte[300_000];
+        new Random(7).NextBytes(data);
+        _sftp.WriteAllBytes(_root + "/big.bin", data);
+
+        var seen = new List<ulong>();
+        using var target = new MemoryStream();
+        using (var counting = new TransferProgressStream(target, seen.Add, CancellationToken.None, leaveOpen: true))
+            SftpStalledTransfer.Wait(_sftp, _sftp.DownloadFileAsync(_root + "/big.bin", counting, CancellationToken.None),
+                CancellationToken.None, () => { }, ex => throw new Xunit.Sdk.XunitException("lost: " + ex.Message));
+        Assert.Equal(data, target.ToArray());
+        Assert.Equal((ulong)data.Length, seen[^1]);
+
+        using var stop = new CancellationTokenSource(200);
+        Assert.ThrowsAny<OperationCanceledException>(() =>
+            SftpStalledTransfer.Wait(_sftp, new TaskCompletionSource().Task, stop.Token, () => { }, _ => { }));
+
+        // A client whose connection goes while it is waited on ends the wait as a loss.
+        Exception? reported = null;
+        var waiting = new TaskCompletionSource().Task;
+        _ = Task.Delay(300).ContinueWith(_ => _sftp.Disconnect());
+        var thrown = Assert.ThrowsAny<Exception>(() =>
+            SftpStalledTransfer.Wait(_sftp, waiting, CancellationToken.None, () => { }, ex => reported = ex));
+        Assert.Same(thrown, reported);
+        _sftp.Connect();
+    }
 }
