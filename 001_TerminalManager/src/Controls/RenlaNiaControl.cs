@@ -1523,7 +1523,7 @@ public sealed class RenlaNiaControl : UserControl, IRemoteDisplaySession, IDispo
 
 
     /// Pixel size of the current remote frame.
-    public (int W, int H) FrameSize
+    public (int Width, int Height) FrameSize
         => (_bmp?.PixelWidth ?? 0, _bmp?.PixelHeight ?? 0);
 
     /// PNG of the current image.
