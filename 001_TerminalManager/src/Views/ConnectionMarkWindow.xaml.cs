@@ -100,7 +100,7 @@ public partial class ConnectionMarkWindow : Window
     {
         MarkMode.System => SystemRadio,
         MarkMode.Icon => IconRadio,
-        MarkMode.NoMark => NoMarkRadio,
+        MarkMode.Cleared => NoMarkRadio,
         _ => AutomaticRadio,
     };
 
@@ -115,7 +115,7 @@ public partial class ConnectionMarkWindow : Window
             AutomaticRadio.IsChecked = _state.Mode == MarkMode.Automatic;
             SystemRadio.IsChecked = _state.Mode == MarkMode.System;
             IconRadio.IsChecked = _state.Mode == MarkMode.Icon;
-            NoMarkRadio.IsChecked = _state.Mode == MarkMode.NoMark;
+            NoMarkRadio.IsChecked = _state.Mode == MarkMode.Cleared;
             // FirstOrDefault leaves the combo empty when the state names no system or names one
             // outside OsNames.
             SystemCombo.SelectedItem = SystemCombo.Items.OfType<ComboBoxItem>()
@@ -166,7 +166,7 @@ public partial class ConnectionMarkWindow : Window
         _state.SelectMode(sender == AutomaticRadio ? MarkMode.Automatic
             : sender == SystemRadio ? MarkMode.System
             : sender == IconRadio ? MarkMode.Icon
-            : MarkMode.NoMark);
+            : MarkMode.Cleared);
         Refresh();
     }
 

@@ -238,7 +238,7 @@ public partial class MainWindow
       if (text.Length == 0) return;
       // Tmux marks are only stripped when tmux was typed into this session.
       if (ssh.TmuxTyped)
-         text = tmuxMarks.Feed(text);
+         text = tmuxMarks.Filter(text);
       state.SessionLog?.Write(text);
       string shown = tap.Feed(text);
       if (shown.Length == 0) return;

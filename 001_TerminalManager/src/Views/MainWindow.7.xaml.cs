@@ -615,11 +615,11 @@ public partial class MainWindow
         Border? chip = state.PamCommandControlChip;
         if (chip == null) return;
         var indication = PamTerminalCommandControl.Indication(account);
-        chip.Visibility = indication.Visible ? Visibility.Visible : Visibility.Collapsed;
-        chip.ToolTip = indication.Visible ? indication.HelpText : null;
-        if (chip.Child is TextBlock label) label.Text = indication.Text;
-        AutomationProperties.SetName(chip, indication.Text);
-        AutomationProperties.SetHelpText(chip, indication.HelpText);
+        chip.Visibility = indication.On ? Visibility.Visible : Visibility.Collapsed;
+        chip.ToolTip = indication.On ? indication.Tooltip : null;
+        if (chip.Child is TextBlock label) label.Text = indication.Chip;
+        AutomationProperties.SetName(chip, indication.Chip);
+        AutomationProperties.SetHelpText(chip, indication.Tooltip);
     }
 
     private bool PamAccessEndedAtLoss(ConnectionTabState state)

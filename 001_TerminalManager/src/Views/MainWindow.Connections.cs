@@ -516,7 +516,7 @@ public partial class MainWindow
         AppLog.Write(rdpLog, $"engine decision: connection={c.Rdp.Engine} effective={effectiveEngine} " +
                          $"available={RenlaNiaControl.IsAvailable} dll={RenlaNiaControl.DllPathForDiagnostics} " +
                          $"-> {(useRenlaNia ? "RenlaNia" : "Microsoft ActiveX")}");
-        var rdpEffectiveUser = _vm.GetEffectiveCredentials(c).username;
+        var rdpEffectiveUser = _vm.GetEffectiveCredentials(c).Username;
         // A user name means the server is expected to ask for network level authentication.
         bool nlaExpected = !string.IsNullOrWhiteSpace(rdpEffectiveUser);
         // The gateway path is checked only with RenlaNia; with ActiveX the gateway host is left to

@@ -240,7 +240,7 @@ public partial class MainWindow
     {
         // Only the original round may offer to set a master password. Every later round reports
         // AfterSetup, so the offer is made at most once per save.
-        if (round != SaveRound.Original) {
+        if (round != SaveRound.First) {
             return SaveRound.AfterSetup;
         }
         // The offer needs a refusal to show, no master password yet, permission to set one now,

@@ -25,7 +25,7 @@ public partial class MainWindow
         // Manual startup location, so the frame set below is used as given rather than centred by
         // WPF.
         var window = new SessionWindow { WindowStartupLocation = WindowStartupLocation.Manual };
-        window.PlacementKey = SessionWindowPlacement.KeyFor(state.Client.Uid, state.Client.Id, DetachKindOf(state).content);
+        window.PlacementKey = SessionWindowPlacement.KeyFor(state.Client.Uid, state.Client.Id, DetachKindOf(state).Kind);
 
         // The placement is looked up only when the window has a key; with no key, or nothing
         // stored under it, the window opens off the main window instead.
@@ -38,7 +38,7 @@ public partial class MainWindow
         var dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
         if (remembered is { } saved)
         {
-            window.InitialPlacement = saved.frame;
+            window.InitialPlacement = saved.placement;
             window.InitialMaximized = saved.maximized;
         }
         else

@@ -23,7 +23,7 @@ public partial class SettingsWindow : Window
         // or combo box further up wins and the innermost such box is returned only when none is
         // found.
         Control? readout = null;
-        for (var node = from; node != null && !ReferenceEquals(node, SettingsTabs); node = ParentOf(node))
+        for (var node = from; node != null && !ReferenceEquals(node, SettingsTabs); node = SearchParent(node))
         {
             // A proxy is checked before the node's own type so a search hit stands for the setting
             // it points at, not the hit element itself.
@@ -236,8 +236,11 @@ public partial class SettingsWindow : Window
     {
         var entries = new List<SettingsSearchEntry>();
         foreach (var page in SettingsTabs.Items.OfType<TabItem>())
-            if (page.Visibility == Visibility.Visible)
-                AddSearchEntries(page.Content as DependencyObject, null, page.Header as string ?? "", "", entries);
+            if (page.Visibility == Visibility.Visible && page.Content is DependencyObject content)
+            {
+                var section = "";
+                IndexNode(content, null, entries, page.Header as string ?? "", ref section);
+            }
         return entries;
     }
 
@@ -297,7 +300,7 @@ public partial class SettingsWindow : Window
         var key = scheme is { Length: > 0 } && TerminalPreviewPalettes.ContainsKey(scheme) ? scheme : "classic";
         var palette = TerminalPreviewPalettes[key];
 
-        TermPreview.Background = Brush(palette.Color);
+        TermPreview.Background = BrushFromHex(palette.Color);
         // Only the light scheme gets a border, since its background would otherwise merge into a
         // light window.
         TermPreview.BorderThickness = new Thickness(key == "light" ? 1 : 0);
@@ -307,15 +310,15 @@ public partial class SettingsWindow : Window
         TermPreviewText.FontFamily = string.IsNullOrEmpty(face) || face == DefaultFontLabel ? (System.Windows.Media.FontFamily)FindResource("Font.Mono") : new System.Windows.Media.FontFamily(face);
         // A size tag that does not parse or is not positive falls back to 14.
         TermPreviewText.FontSize = int.TryParse(TagOfCombo(TermFontSizeBox), out var px) && px > 0 ? px : 14;
-        TermPreviewText.Foreground = Brush(palette.Text);
+        TermPreviewText.Foreground = BrushFromHex(palette.Text);
         List<Inline[]> lines =
         [
-            [Tint("user@server", palette.Prompt), Tint(":", null), Tint("~", palette.Directory), Tint("$ systemctl status nginx", null)],
-            [Tint("● ", palette.Prompt), Tint("nginx.service - A high performance web server", null)],
-            [Tint("     Active: ", null), Tint("active (running)", palette.Prompt), Tint(" since Mon 2026-10-19 09:12:04", null)],
-            [Tint("warning", palette.Warning), Tint(": 2 config files changed on disk", null)],
-            [Tint("error", palette.Error), Tint(": upstream timed out (110: Connection timed out)", null)],
-            [Tint("user@server", palette.Prompt), Tint(":", null), Tint("~", palette.Directory), Tint("$ █", null)],
+            [ColoredRun("user@server", palette.Prompt), ColoredRun(":", null), ColoredRun("~", palette.Directory), ColoredRun("$ systemctl status nginx", null)],
+            [ColoredRun("● ", palette.Prompt), ColoredRun("nginx.service - A high performance web server", null)],
+            [ColoredRun("     Active: ", null), ColoredRun("active (running)", palette.Prompt), ColoredRun(" since Mon 2026-10-19 09:12:04", null)],
+            [ColoredRun("warning", palette.Warning), ColoredRun(": 2 config files changed on disk", null)],
+            [ColoredRun("error", palette.Error), ColoredRun(": upstream timed out (110: Connection timed out)", null)],
+            [ColoredRun("user@server", palette.Prompt), ColoredRun(":", null), ColoredRun("~", palette.Directory), ColoredRun("$ █", null)],
         ];
         TermPreviewText.Inlines.Clear();
         for (var i = 0; i < lines.Count; i++)
@@ -335,12 +338,12 @@ public partial class SettingsWindow : Window
 
     private void RefreshTrustedCounts()
     {
-        SshTrustedCount.Text = CertLine(KnownHostsService.PinKind.Ssh);
-        RdpTrustedCount.Text = CertLine(KnownHostsService.PinKind.Rdp);
-        VncTrustedCount.Text = CertLine(KnownHostsService.PinKind.Vnc);
-        WinRmTrustedCount.Text = CertLine(KnownHostsService.PinKind.WinRm);
-        ArdTrustedCount.Text = CertLine(KnownHostsService.PinKind.Ard);
-        FtpsTrustedCount.Text = CertLine(KnownHostsService.PinKind.Ftps);
+        SshTrustedCount.Text = RememberedCountText(KnownHostsService.PinKind.Ssh);
+        RdpTrustedCount.Text = RememberedCountText(KnownHostsService.PinKind.Rdp);
+        VncTrustedCount.Text = RememberedCountText(KnownHostsService.PinKind.Vnc);
+        WinRmTrustedCount.Text = RememberedCountText(KnownHostsService.PinKind.WinRm);
+        ArdTrustedCount.Text = RememberedCountText(KnownHostsService.PinKind.Ard);
+        FtpsTrustedCount.Text = RememberedCountText(KnownHostsService.PinKind.Ftps);
     }
 
     /// <summary>The About card's version line: the running build, and when updates were last

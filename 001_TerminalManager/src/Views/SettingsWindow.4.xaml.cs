@@ -479,7 +479,7 @@ namespace TerminalManager.Views
                 // A cloud database is replaced from one of its saved
                 // versions rather than from a file.
                 if (!EnsureAdminNow()) return;
-                ImportDatabaseSnapshot();
+                ImportDatabaseSnapshot_Click(sender, e);
                 return;
             }
             // Local: adopt a database file that already exists on this computer.

@@ -17,8 +17,8 @@ namespace TerminalManager.Views;
 
 public partial class SettingsWindow
 {
-    internal static readonly IReadOnlyDictionary<string, (string, string, string, string, string, string)> TerminalPreviewPalettes =
-        new Dictionary<string, (string, string, string, string, string, string)> {
+    internal static readonly IReadOnlyDictionary<string, (string Color, string Text, string Prompt, string Directory, string Warning, string Error)> TerminalPreviewPalettes =
+        new Dictionary<string, (string Color, string Text, string Prompt, string Directory, string Warning, string Error)> {
             ["classic"] = ("#000000", "#cccccc", "#00aa00", "#0000aa", "#aa5500", "#aa0000"),
             ["solarized-dark"] = ("#002b36", "#839496", "#859900", "#268bd2", "#b58900", "#dc322f"),
             ["dracula"] = ("#282a36", "#f8f8f2", "#50fa7b", "#bd93f9", "#f1fa8c", "#ff5555"),
