@@ -166,9 +166,9 @@ namespace TerminalManager.Views
             // Database
             DatabaseModeBox = new ComboBox();
             DatabaseModeBox.SelectionChanged += DatabaseModeBox_SelectionChanged;
-            var browseButton = new Button();
+            var browseButton = new Button { Content = TerminalManager.Localization.LocalizationService.T("Browse...") };
             browseButton.Click += Browse_Click;
-            var createNewButton = new Button();
+            var createNewButton = new Button { Content = TerminalManager.Localization.LocalizationService.T("Create new...") };
             createNewButton.Click += CreateNew_Click;
             PgTestButton = new Button();
             PgTestButton.Click += TestPostgreSql_Click;
@@ -523,9 +523,9 @@ namespace TerminalManager.Views
                 AiPrivacyNote = Text());
 
             // Logs
-            var browseLogsButton = new Button();
+            var browseLogsButton = new Button { Content = TerminalManager.Localization.LocalizationService.T("Browse...") };
             browseLogsButton.Click += BrowseLogs_Click;
-            var openLogsButton = new Button();
+            var openLogsButton = new Button { Content = TerminalManager.Localization.LocalizationService.T("Open folder") };
             openLogsButton.Click += OpenLogs_Click;
             LogSessionCheck = new CheckBox();
 
@@ -571,9 +571,9 @@ namespace TerminalManager.Views
                 });
 
             // Footer: unsaved-changes marker, Cancel and Save
-            var cancelButton = new Button();
+            var cancelButton = new Button { Content = TerminalManager.Localization.LocalizationService.T("Cancel") };
             cancelButton.Click += Cancel_Click;
-            var saveButton = new Button();
+            var saveButton = new Button { Content = TerminalManager.Localization.LocalizationService.T("Save") };
             saveButton.Click += Save_Click;
             UnsavedChangesRow = Row(
                 UnsavedChangesDot = new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center },
