@@ -8,7 +8,7 @@ namespace TerminalManager.Views;
 /// </summary>
 public sealed record SftpEditorFile(byte[] Content, DateTime ModifiedUtc, long Size);
 
-public sealed record SftpEditorSaveResult(bool Saved, bool Conflict, string? Error, SftpEditorFile? Current);
+public sealed record SftpEditorSaveResult(bool Saved, bool Conflict, string? Message = null, SftpEditorFile? Updated = null);
 
 public sealed class EditorUnencodableException : Exception
 {
