@@ -37,8 +37,11 @@ internal static class KeePassImport
     /// <summary>Whether the format is encrypted and needs a password or key file.</summary>
     public static bool NeedsSecret(KeePassFormat format) => format is KeePassFormat.Kdbx or KeePassFormat.Kdb1;
 
-    /// <summary>The file as UTF-8 text (a byte-order mark is dropped); other encodings throw <paramref name="notUtf8"/>.</summary>
-    public static string ReadText(string path, Func<Exception> notUtf8)
+    /// <summary>
+    /// The file as UTF-8 text (a byte-order mark is dropped); for other encodings the exception
+    /// <paramref name="notUtf8"/> makes of the reason is thrown.
+    /// </summary>
+    public static string ReadText(string path, Func<string, Exception> notUtf8)
     {
         var bytes = ReadBytes(path);
         try
@@ -48,7 +51,7 @@ internal static class KeePassImport
         }
         catch (DecoderFallbackException)
         {
-            throw notUtf8();
+            throw notUtf8("the file is not UTF-8 text.");
         }
     }
 
@@ -214,5 +217,5 @@ internal static class KeePassImport
         return File.ReadAllBytes(path);
     }
 
-    private static Exception NotUtf8() => new KeePassFormatException("The export is not UTF-8 text.");
+    private static Exception NotUtf8(string message) => new KeePassFormatException("Not a KeePass export: " + message);
 }

@@ -153,5 +153,5 @@ internal static class BitwardenImport
     private static string Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
-    private static System.Exception NotUtf8() => new VaultFormatException("The export is not UTF-8 text.");
+    private static System.Exception NotUtf8(string message) => new VaultFormatException("Not a Bitwarden export: " + message);
 }
