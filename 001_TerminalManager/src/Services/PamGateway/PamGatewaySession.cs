@@ -148,7 +148,7 @@ public sealed partial class PamGatewaySession : IDisposable
     /// <summary>Raised once, when the gateway refuses the token.</summary>
     public event Action<PamApiException>? Ended;
 
-    /// <summary>Raised when the gateway closes the way to a server the catalogue had (a channel off).</summary>
+    /// <summary>Raised when the gateway refuses a ticket because the way to the server was closed after the catalogue was read.</summary>
     public event Action? WayClosed;
 
     public PamTree Tree { get; private set; } = PamTree.Empty;
@@ -180,7 +180,6 @@ public sealed partial class PamGatewaySession : IDisposable
         var closed = await CallAsync(t => _client.UiTreeAsync(_token, t), ct).ConfigureAwait(false);
         var favourites = await CallAsync(t => _client.UiFavoritesAsync(_token, t), ct).ConfigureAwait(false);
         var tree = PamCatalogMapper.Map(catalog);
-        var before = Tree;
         lock (_gate)
         {
             Tree = tree;
@@ -188,9 +187,6 @@ public sealed partial class PamGatewaySession : IDisposable
             Favourites = favourites ?? Favourites;
             TreeLoadedAt = _clock.GetUtcNow();
         }
-        if (before.Rows.Any(r => PamCatalogMapper.ChannelClosed(r) is false
-                && PamCatalogMapper.ChannelClosed(tree.Rows.FirstOrDefault(n => n.ServerId == r.ServerId))))
-            WayClosed?.Invoke();
     }
 
     /// <summary>Sends the folders opened and closed in the tree, and keeps them as the new state.</summary>
@@ -346,6 +342,11 @@ public sealed partial class PamGatewaySession : IDisposable
         catch (PamApiException e) when (e.EndsTheSession)
         {
             if (End()) Ended?.Invoke(e);
+            throw;
+        }
+        catch (PamApiException e) when (e.Code == PamErrorCodes.TicketChannelOff)
+        {
+            WayClosed?.Invoke();
             throw;
         }
     }
