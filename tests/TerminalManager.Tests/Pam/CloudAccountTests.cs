@@ -46,4 +46,31 @@ public class CloudAccountTests
         var revoked = await Assert.ThrowsAsync<BraromexCloudApiException>(() => new BraromexCloudAccountClient(portal.Url, token).DatabasesAsync());
         Assert.Equal(401, revoked.StatusCode);
     }
+
+    [Fact]
+    public async Task MembersAndLinkPassesGoToTheDatabaseTheyName()
+    {
+        await using var portal = new BraromexCloudStandIn();
+        portal.AddAccount("ops@example.test", "pw");
+        var agent = new string('a', 64);
+        var db = portal.AddDatabase("ops@example.test", "Operations", "ops", "admin", agent);
+        var client = new BraromexCloudAccountClient(portal.Url);
+        await client.LoginAsync("ops@example.test", "pw");
+
+        await client.UpsertMemberAsync(db, new { username = "dev@example.test", role = "member" });
+        await client.DeleteProgramUserAsync(db, "night shift");
+        await client.SetDatabaseHandleAsync(db, "ops2");
+
+        Assert.Equal([$"{db}/members/dev@example.test", $"{db}/program-users/-night shift"], portal.Writes);
+        Assert.Equal("ops2", Assert.Single(await client.DatabasesAsync()).LoginHandle);
+        var brief = await client.GetAgentsBriefAsync(db);
+        Assert.True(Assert.Single(brief.Agents).IsOnline);
+        var unregistered = await Assert.ThrowsAsync<BraromexCloudApiException>(() => client.GetLinkPassAsync(db, agent, 7, "node-1"));
+        Assert.Equal(403, unregistered.StatusCode);
+        await client.RegisterLinkNodeAsync("node-1", "laptop");
+        var pass = await client.GetLinkPassAsync(db, agent, 7, "node-1");
+        Assert.Equal(agent, pass.AgentId);
+        Assert.False(string.IsNullOrEmpty(pass.Pass));
+        Assert.DoesNotContain(pass.Pass!, pass.ToString());
+    }
 }
