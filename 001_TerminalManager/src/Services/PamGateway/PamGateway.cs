@@ -32,7 +32,7 @@ public sealed record PamBreakGlassDraft(
 }
 
 /// <summary>
-/// The wire shape of POST /api/pam/break-glass: reason, optional ticket, code,
+/// The wire shape of POST /api/v1/breakglass: reason, optional ticket, code,
 /// member-account-scoped. A missing ticket is left out of the body rather than sent as null.
 /// </summary>
 internal sealed record PamBreakGlassBody(

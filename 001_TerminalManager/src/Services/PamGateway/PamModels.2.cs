@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace TerminalManager.Services.PamGateway;
 
 /// <summary>
-/// Тело POST <c>/api/v1/pam/requests</c> — создание заявки на PAM-доступ.
+/// Тело POST <c>/api/v1/requests</c> — создание заявки на PAM-доступ.
 /// Поля зеркалят <c>PamCreateRequestBody</c> на gateway.
 /// </summary>
 internal sealed record PamCreateRequestBody(
@@ -24,7 +24,7 @@ internal sealed record PamCreateRequestBody(
 public sealed record PamGrantWindow(DateTimeOffset StartsAt, DateTimeOffset EndsAt);
 
 /// <summary>
-/// Ответ POST /api/v1/pam/requests. Используется в `pam request new` —
+/// Ответ POST /api/v1/requests. Используется в `pam request new` —
 /// печатает <c>Number</c> и <c>id</c> для последующего Review-шага (Ч33)
 /// и в JSON-режиме отдаёт всё тело. P38 Ч51: <c>Grant</c> — окно
 /// <c>[StartsAt, EndsAt]</c>, в печать пользователю (мастер Ч50 Шаг 6).

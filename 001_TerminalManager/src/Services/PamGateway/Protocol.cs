@@ -5,7 +5,7 @@ namespace TerminalManager.Services.PamGateway;
 
 /// <summary>
 /// PAM-протокол (фаза 1) + расширения фазы 8/11/12/14 (additive).
-/// Продукт отдаёт JSON (snake_case). Расширения — новые необязательные поля
+/// Продукт отдаёт JSON в формате PamJson (camelCase). Расширения — новые необязательные поля
 /// в конце списка параметров, базовые поля неизменны.
 /// </summary>
 public sealed record PamTicket(
