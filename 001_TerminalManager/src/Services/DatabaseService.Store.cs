@@ -122,6 +122,9 @@ public partial class DatabaseService : IDisposable
             InitializeDatabase();
             var primary = _pgPrimary;
             _sync.Attach(() => Task.Run(() => { primary.Scalar("SELECT 1"); }), ReplayPgOpAsync, PullPgAsync);
+            // The first flush brings the engine online and fills the mirror (PullPgAsync), so the
+            // data stays readable if the server goes away later.
+            _sync.RequestFlushSoon();
             return;
         }
         _sql = new LocalSqlExecutor(settings.DatabasePath);
