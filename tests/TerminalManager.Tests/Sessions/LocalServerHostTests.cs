@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using FluentFTP;
+using FluentFTP.Exceptions;
 using TerminalManager.Services.LocalServers;
 
 namespace TerminalManager.Tests.Sessions;
@@ -82,6 +84,68 @@ public class LocalServerHostTests
         TestServers.Run("tftp", "-m", "binary", "127.0.0.1", port.ToString(), "-c", "get", "escape.txt", escaped);
         Assert.False(File.Exists(escaped) && File.ReadAllText(escaped) == "not shared");
         Assert.Contains(events, e => e.Code == LocalServerEventCode.Denied);
+        await host.StopAsync();
+    }
+
+    [Fact]
+    public async Task FtpLogsInListsUploadsAndDownloadsWithFluentFtp()
+    {
+        var (folder, _) = MakeShare();
+        var events = new ConcurrentQueue<LocalServerEvent>();
+        int port = FreePort(udp: false);
+        var options = LocalServerOptions.Default(LocalServerKind.Ftp) with { Folder = folder, Port = port, BindAddress = "127.0.0.1", AllowWrite = true };
+        await using var host = new FtpServerHost(options, "pw-1234-abcd", new RootJail(folder), new LoginThrottle(TimeProvider.System),
+            events.Enqueue, new JailedFtpFileSystem.CutUploads());
+        await host.StartAsync(CancellationToken.None);
+
+        await using var ftp = new AsyncFtpClient("127.0.0.1", options.User, "pw-1234-abcd", port);
+        await ftp.Connect();
+        Assert.Contains(await ftp.GetListing("/"), i => i.Name == "sub" && i.Type == FtpObjectType.Directory);
+        Assert.Equal(FtpStatus.Success, await ftp.UploadBytes("uploaded"u8.ToArray(), "/sub/new.txt"));
+        Assert.Equal("uploaded", File.ReadAllText(Path.Combine(folder, "sub", "new.txt")));
+        Assert.Equal("hello over the wire", System.Text.Encoding.UTF8.GetString(await ftp.DownloadBytes("/sub/hello.txt", CancellationToken.None)));
+        await ftp.Rename("/sub/new.txt", "/sub/renamed.txt");
+        Assert.True(File.Exists(Path.Combine(folder, "sub", "renamed.txt")));
+        // The link out of the folder is refused, and ".." cannot climb above the root.
+        await Assert.ThrowsAnyAsync<FtpException>(() => ftp.DownloadBytes("/escape.txt", CancellationToken.None));
+        Assert.Equal("/", (await ftp.Execute("CWD ../..")).Success ? await ftp.GetWorkingDirectory() : "/");
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.Wrote && e.Bytes == 8);
+        await ftp.Disconnect();
+        // Stopping the server ends the sessions that are still open.
+        using var raw = new TcpClient("127.0.0.1", port);
+        var reader = new StreamReader(raw.GetStream());
+        Assert.StartsWith("220", await reader.ReadLineAsync());
+        await host.StopAsync();
+        Assert.Null(await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public async Task FtpLocksAnAddressOutAfterRepeatedWrongPasswords()
+    {
+        var (folder, _) = MakeShare();
+        var events = new ConcurrentQueue<LocalServerEvent>();
+        int port = FreePort(udp: false);
+        var options = LocalServerOptions.Default(LocalServerKind.Ftp) with { Folder = folder, Port = port, BindAddress = "127.0.0.1" };
+        await using var host = new FtpServerHost(options, "right-password", new RootJail(folder), new LoginThrottle(TimeProvider.System),
+            events.Enqueue, new JailedFtpFileSystem.CutUploads());
+        await host.StartAsync(CancellationToken.None);
+
+        for (int i = 0; i < LoginThrottle.MaxFailures; i++)
+        {
+            await using var wrong = new AsyncFtpClient("127.0.0.1", options.User, "wrong-" + i, port);
+            await Assert.ThrowsAnyAsync<FtpAuthenticationException>(() => wrong.Connect());
+        }
+        // Locked out now: even the right password is refused, and the connection closed.
+        using var raw = new TcpClient("127.0.0.1", port);
+        var stream = raw.GetStream();
+        var reader = new StreamReader(stream);
+        Assert.StartsWith("220", await reader.ReadLineAsync());
+        await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"USER {options.User}\r\nPASS right-password\r\n"));
+        Assert.StartsWith("331", await reader.ReadLineAsync());
+        Assert.StartsWith("421", await reader.ReadLineAsync());
+        Assert.Null(await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.LockedOut);
+        Assert.DoesNotContain(events, e => e.Code == LocalServerEventCode.LoginOk);
         await host.StopAsync();
     }
 }
