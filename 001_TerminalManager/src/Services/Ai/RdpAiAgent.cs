@@ -53,7 +53,7 @@ public sealed class RdpAiAgent : IDisposable
     public bool IsPowerShellSessionActive => _powerShellCommandPrefix is not null;
     public AgentContext Context => _context;
     public int SecretsHidden => _secretsHidden;
-    public (int Tokens, bool Compacting) ContextUsage => (EstimateContextTokens(), false);
+    public (int Tokens, bool Exact) ContextUsage => (EstimateContextTokens(), false);
 
     public RdpAiAgent(IChatClient client,
         IAiRemoteDesktopSession desktop,
@@ -658,11 +658,11 @@ public sealed class RdpAiAgent : IDisposable
         int removedAt = -1;
         for (int i = 0; i < _history.Count; i++)
         {
-            var message = _history[i];
-            for (int c = message.Contents.Count - 1; c >= 0; c--)
-                if (message.Contents[c] is DataContent d && d.Name == RdpFramebufferName)
+            var earlier = _history[i];
+            for (int c = earlier.Contents.Count - 1; c >= 0; c--)
+                if (earlier.Contents[c] is DataContent d && d.Name == RdpFramebufferName)
                 {
-                    message.Contents.RemoveAt(c);
+                    earlier.Contents.RemoveAt(c);
                     if (removedAt < 0) removedAt = i;
                 }
         }
