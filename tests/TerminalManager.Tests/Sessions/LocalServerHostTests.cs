@@ -148,4 +148,31 @@ public class LocalServerHostTests
         Assert.DoesNotContain(events, e => e.Code == LocalServerEventCode.LoginOk);
         await host.StopAsync();
     }
+    [Fact]
+    public async Task SftpServesTheFolderToSshNet()
+    {
+        var (folder, _) = MakeShare();
+        var events = new ConcurrentQueue<LocalServerEvent>();
+        int port = FreePort(udp: false);
+        var options = LocalServerOptions.Default(LocalServerKind.Sftp) with { Folder = folder, Port = port, BindAddress = "127.0.0.1", AllowWrite = true };
+        using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP384);
+        var pem = key.ExportECPrivateKeyPem();
+        await using var host = new SftpServerHost(options, "sftp-pw-1234", pem, new RootJail(folder),
+            new LoginThrottle(TimeProvider.System), events.Enqueue);
+        await host.StartAsync(CancellationToken.None);
+
+        using var sftp = new Renci.SshNet.SftpClient("127.0.0.1", port, options.User, "sftp-pw-1234");
+        string? keyType = null;
+        sftp.HostKeyReceived += (_, e) => { keyType = e.HostKeyName; e.CanTrust = true; };
+        sftp.Connect();
+        Assert.Equal("ecdsa-sha2-nistp384", keyType);
+        Assert.Contains(sftp.ListDirectory("/sub"), f => f.Name == "hello.txt");
+        Assert.Equal("hello over the wire", sftp.ReadAllText("/sub/hello.txt"));
+        sftp.WriteAllText("/sub/put.txt", "sent by sftp");
+        Assert.Equal("sent by sftp", File.ReadAllText(Path.Combine(folder, "sub", "put.txt")));
+        Assert.ThrowsAny<Renci.SshNet.Common.SshException>(() => sftp.ReadAllText("/escape.txt"));
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.Wrote);
+        sftp.Disconnect();
+        await host.StopAsync();
+    }
 }

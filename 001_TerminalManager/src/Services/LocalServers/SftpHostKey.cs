@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -12,18 +11,18 @@ public static class SftpHostKey
     /// <summary>Where the key is kept.</summary>
     public static string DefaultFile => Path.Combine(ProfilePaths.Root, "local-servers", "sftp-hostkey");
 
-    /// <summary>The key in <paramref name="path"/> (an RSA key, PEM); a new 3072-bit key is made and saved when there is none.</summary>
+    /// <summary>The key in <paramref name="path"/> (an ECDSA P-384 key, PEM); a new key is made and saved when there is none.</summary>
     public static string LoadOrCreatePem(string path)
         {
         if (File.Exists(path))
             {
             string existing = File.ReadAllText(path);
-            using var check = RSA.Create();
+            using var check = ECDsa.Create();
             check.ImportFromPem(existing);
             return existing;
             }
-        using var rsa = RSA.Create(3072);
-        string pem = rsa.ExportRSAPrivateKeyPem();
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP384);
+        string pem = key.ExportECPrivateKeyPem();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var tmp = path + ".tmp";
         File.WriteAllText(tmp, pem);
@@ -32,21 +31,18 @@ public static class SftpHostKey
         return pem;
         }
 
-    /// <summary>"SHA256:…" over the key's ssh-rsa public blob, as ssh shows it.</summary>
+    /// <summary>"SHA256:…" over the key's ecdsa-sha2-nistp384 public blob, as ssh shows it.</summary>
     public static string Fingerprint(string pem)
         {
-        using var rsa = RSA.Create();
-        rsa.ImportFromPem(pem);
-        var p = rsa.ExportParameters(false);
+        using var key = ECDsa.Create();
+        key.ImportFromPem(pem);
+        var q = key.ExportParameters(false).Q;
         using var blob = new MemoryStream();
-        Write(blob, Encoding.ASCII.GetBytes("ssh-rsa"));
-        Write(blob, MpInt(p.Exponent!));
-        Write(blob, MpInt(p.Modulus!));
+        Write(blob, Encoding.ASCII.GetBytes("ecdsa-sha2-nistp384"));
+        Write(blob, Encoding.ASCII.GetBytes("nistp384"));
+        Write(blob, [0x04, .. q.X!, .. q.Y!]);
         return "SHA256:" + Convert.ToBase64String(SHA256.HashData(blob.ToArray())).TrimEnd('=');
         }
-
-    private static byte[] MpInt(byte[] unsigned)
-        => new BigInteger(unsigned, isUnsigned: true, isBigEndian: true).ToByteArray(isUnsigned: false, isBigEndian: true);
 
     private static void Write(Stream s, byte[] data)
         {
