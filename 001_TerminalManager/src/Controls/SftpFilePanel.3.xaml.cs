@@ -349,13 +349,13 @@ namespace TerminalManager.Controls
                         // ms. A missing file counts as a change. In each case nothing is written
                         // and the second result flag is set.
                         if (!info.Exists || info.Length != expectedSize || (info.LastWriteTimeUtc - expectedModifiedUtc).Duration() > TimeSpan.FromMilliseconds(10))
-                            return new SftpEditorSaveResult(false, true, null, null);
+                            return new SftpEditorSaveResult(false, true);
                     }
                     EditorLocalFile.Commit(path, bytes);
                     var updated = EditorLocalFile.Target(path);
                     // Updated carries the new timestamp and size, so the next save's check
                     // compares against this write rather than the original load.
-                    return new SftpEditorSaveResult(true, false, null, new SftpEditorFile(bytes, updated.LastWriteTimeUtc, updated.Length));
+                    return new SftpEditorSaveResult(true, false, Updated: new SftpEditorFile(bytes, updated.LastWriteTimeUtc, updated.Length));
                 });
                 if (result.Saved)
                 {
@@ -371,7 +371,7 @@ namespace TerminalManager.Controls
             catch (Exception ex)
             {
                 LogFileAction("Save", "save", path, error: ex.Message);
-                return new SftpEditorSaveResult(false, false, ex.Message, null);
+                return new SftpEditorSaveResult(false, false, Message: ex.Message);
             }
         }
 
@@ -380,10 +380,10 @@ namespace TerminalManager.Controls
             // The file policy is checked again at every save, not only when the editor was opened.
             // A refusal comes back as a message rather than an exception.
             if (PamRefuses(PamFileAction.Upload))
-                return new SftpEditorSaveResult(false, false, LocalizationService.T(_pam.RefusalNote(PamFileAction.Upload)), null);
+                return new SftpEditorSaveResult(false, false, LocalizationService.T(_pam.RefusalNote(PamFileAction.Upload)));
             if (!IsRemoteConnected)
                 return new SftpEditorSaveResult(false, false,
-                    LocalizationService.T("The remote session is no longer connected."), null);
+                    LocalizationService.T("The remote session is no longer connected."));
             try
             {
                 await _sftpTransferGate.WaitAsync();
@@ -398,13 +398,13 @@ namespace TerminalManager.Controls
                     {
                         var current = RemoteMetadataCore(remotePath);
                         if (current.Size != expectedSize || current.ModifiedUtc != expectedModifiedUtc)
-                            return new SftpEditorSaveResult(false, true, null, null);
+                            return new SftpEditorSaveResult(false, true);
                     }
                     RemoteUploadCore(new MemoryStream(bytes), remotePath);
                     // The metadata is read back after the upload so the next conflict check uses
                     // the server's own values.
                     var updated = RemoteMetadataCore(remotePath);
-                    return new SftpEditorSaveResult(true, false, null,
+                    return new SftpEditorSaveResult(true, false, Updated:
                         new SftpEditorFile(bytes, updated.ModifiedUtc, updated.Size));
                 });
                 }
@@ -424,7 +424,7 @@ namespace TerminalManager.Controls
             catch (Exception ex)
             {
                 LogFileAction("Save", "save", remotePath, error: RemoteError(ex));
-                return new SftpEditorSaveResult(false, false, RemoteError(ex), null);
+                return new SftpEditorSaveResult(false, false, Message: RemoteError(ex));
             }
         }
 
