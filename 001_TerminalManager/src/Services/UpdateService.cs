@@ -12,6 +12,8 @@ using System.Threading.Tasks;
 
 namespace TerminalManager.Services;
 
+using Version = System.Version;
+
 public static class UpdateService
 {
     private const string VersionUrl = "https://fennenex.example/downloads/version.json";
