@@ -130,6 +130,17 @@ public class Client : INotifyPropertyChanged
     }
     [JsonIgnore]
     public Guid? PamRequestServerId { get; set; }
+    /// <summary>The gateway server a PAM row stands for (its uid holds the server id); null for any other row.</summary>
+    [JsonIgnore]
+    public Guid? PamServerId =>
+        this.Type != null && this.Type.StartsWith("pam-", StringComparison.Ordinal) && Guid.TryParseExact(this.Uid, "N", out var id)
+            ? id : null;
+    /// <summary>The address the connection is made to, as searched in the list.</summary>
+    [JsonIgnore]
+    public string Address => this.Host ?? "";
+    /// <summary>When the connection was last used; the Recent list sorts by it.</summary>
+    [JsonIgnore]
+    public DateTime? LastUsed => this.LastConnectedAt;
     [JsonIgnore]
     public int? PamFavouriteRowId { get; set; }
 

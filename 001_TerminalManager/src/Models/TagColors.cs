@@ -78,6 +78,13 @@ public static class TagColors
         return next;
     }
 
+    /// <summary>The brush a palette colour paints, from the theme's resources.</summary>
+    public static System.Windows.Media.Brush Brush(string color)
+        => (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(BrushKey(color));
+
+    /// <summary>The command parameter of a tag-colour menu item: the tag and the colour it gets (null clears it).</summary>
+    public static (string Tag, string? Color) Param(string tag, string? color) => (tag, color);
+
     /// <summary>The resource key of the brush a palette colour paints. Throws on a colour off
     /// the palette.</summary>
     public static string BrushKey(string? color)
