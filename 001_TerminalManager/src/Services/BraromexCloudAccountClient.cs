@@ -154,7 +154,6 @@ public sealed partial class BraromexCloudAccountClient
         if (needsToken && _token is null) throw BraromexCloudApiException.SignInRequired();
         using var request = new HttpRequestMessage(method, new Uri(_portal, path));
         if (_token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
-        if (BulkWrite) request.Headers.TryAddWithoutValidation("X-Bulk-Write", "1");
         if (body is not null)
             request.Content = new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
         using var response = await s_http.Value.SendAsync(request, ct).ConfigureAwait(false);
