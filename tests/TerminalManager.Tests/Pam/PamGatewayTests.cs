@@ -1,0 +1,163 @@
+// These tests run once the gateway client builds: it needs AppLog, ProfilePaths and CryptoService
+// (PamCertificatePins, PamKerberos), SettingsService (PamCalls), Models.Client (PamRequestTree) and
+// Ssh.cs (the SSH ticket). Remove the #if and #endif lines when those are in the build.
+#if PAM_GATEWAY_IN_BUILD
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using Stubs.PamGateway;
+using TerminalManager.Services.PamGateway;
+
+namespace TerminalManager.Tests.Pam;
+
+/// <summary>
+/// The gateway jobs against the gateway stand-in over TLS, the client pinning the stand-in's
+/// throw-away certificate.
+/// </summary>
+public sealed partial class PamGatewayTests : IAsyncLifetime
+{
+    private const string Login = "alice";
+    private const string Password = "correct horse";
+    private const string Code = "314159";
+
+    private readonly string _pinFile = Path.Combine(Path.GetTempPath(), "tm-pam-pins-" + Guid.NewGuid().ToString("N") + ".json");
+    private PamGatewayStandIn _gateway = null!;
+    private PamGatewayAddress _address = null!;
+    private PamCertificatePins _pins = null!;
+
+    public Task InitializeAsync()
+    {
+        _gateway = PamGatewayStandIn.Start();
+        _gateway.AddUser(Login, Password, Code);
+        Assert.True(PamGatewayAddress.TryParse("https://127.0.0.1:" + _gateway.Port, out var address, out _));
+        _address = address!;
+        _pins = new PamCertificatePins(_pinFile);
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (PamGatewaySession.Current is not null) PamGatewaySession.SetCurrent(null);
+        await _gateway.DisposeAsync();
+        File.Delete(_pinFile);
+    }
+
+    private void TrustGateway() => _pins.TrustForThisRun(_address.PinKey, PamTls.Sha256Hex(_gateway.Certificate));
+
+    private async Task<PamGatewaySession> SignInAsync()
+    {
+        TrustGateway();
+        var signIn = await PamGatewaySession.SignInAsync(new PamGatewayClient(_address, _pins, "en"), Login, Password);
+        return await signIn.SubmitCodeAsync(Code);
+    }
+
+    [Fact]
+    public async Task SignInTakesThePasswordThenTheSecondFactorOverThePinnedCertificate()
+    {
+        TrustGateway();
+        var client = new PamGatewayClient(_address, _pins, "en");
+
+        var signIn = await PamGatewaySession.SignInAsync(client, Login, Password);
+        Assert.True(signIn.NeedsCode);
+        Assert.Null(signIn.Session);
+        var session = await signIn.SubmitCodeAsync(" " + Code + " ");
+
+        Assert.False(signIn.NeedsCode);
+        Assert.Same(session, await signIn.SubmitCodeAsync("000000"));
+        Assert.Equal(Login, session.Login);
+        Assert.True(session.ExpiresAt > DateTimeOffset.UtcNow);
+        Assert.Equal(_gateway.Certificate.RawData, session.TrustedCertificateDer);
+        await session.RefreshCatalogAsync();
+        await session.LogoutAsync();
+        Assert.True(session.IsEnded);
+    }
+
+    [Fact]
+    public async Task AnUnknownOrChangedCertificateIsRefusedWithTheOneSeen()
+    {
+        var presented = PamTls.Sha256Hex(_gateway.Certificate);
+
+        var unknown = await Assert.ThrowsAsync<PamCertificateException>(() =>
+            PamGatewaySession.SignInAsync(new PamGatewayClient(_address, _pins, "en"), Login, Password));
+        Assert.Equal("tls.unknown", unknown.Code);
+        Assert.Equal(presented, unknown.Seen!.Sha256Hex);
+        Assert.Null(unknown.Pinned);
+
+        var other = string.Join(':', Convert.ToHexString(SHA256.HashData([1, 2, 3])).Chunk(2).Select(c => new string(c)));
+        _pins.TrustForThisRun(_address.PinKey, other);
+        var changed = await Assert.ThrowsAsync<PamCertificateException>(() =>
+            PamGatewaySession.SignInAsync(new PamGatewayClient(_address, _pins, "en"), Login, Password));
+        Assert.Equal("tls.changed", changed.Code);
+        Assert.Equal(other, changed.Pinned);
+    }
+
+    [Fact]
+    public async Task TheCatalogueBecomesATreeWithFoldsAndFavouritesKeptAtTheGateway()
+    {
+        var prod = _gateway.AddFolder("Prod");
+        var web = _gateway.AddFolder("Web", prod);
+        var (server, account) = _gateway.AddServer("web-01", web, "ssh", "deploy");
+        _gateway.AddServer("db-01", prod, "postgresql", "dba");
+        var session = await SignInAsync();
+
+        await session.RefreshCatalogAsync();
+
+        Assert.True(session.TreeLoadedAt > DateTimeOffset.UtcNow.AddMinutes(-1));
+        var row = Assert.Single(session.Tree.Rows, r => r.ServerId == server);
+        Assert.Equal("web-01", row.Name);
+        Assert.Equal("Prod\\Web", row.FolderPath);
+        Assert.Equal(account, Assert.Single(row.Accounts).Id);
+        Assert.Contains("Prod\\Web", session.Tree.FolderPaths);
+        Assert.Empty(session.ClosedFolders);
+
+        await session.SetFoldsAsync([], [web]);
+        await session.SetFavouriteAsync(row, true);
+        var again = await SignInAsync();
+        await again.RefreshCatalogAsync();
+
+        Assert.Equal([web], again.ClosedFolders);
+        Assert.Contains((server, account), again.Favourites);
+        Assert.True(PamFavourites.IsStarred(again.Tree.Rows.Single(r => r.ServerId == server), again.Favourites));
+    }
+
+    [Fact]
+    public async Task AWebTicketOpensARelaySessionThatAttachesPingsAndRevealsACredential()
+    {
+        await using var relay = new PamRelayStandIn(new Dictionary<string, string> { ["webadmin"] = "s3cret-Ä" });
+        _gateway.Relay = relay;
+        var (server, account) = _gateway.AddServer("intranet", null, "web", "webadmin");
+        var session = await SignInAsync();
+        await session.RefreshCatalogAsync();
+        var ticket = await session.OpenWebTicketAsync(session.Tree.Rows.Single(r => r.ServerId == server), account);
+        var timings = PamWebTimings.Default with { PingInterval = TimeSpan.FromMilliseconds(200) };
+
+        await using var web = await PamWebSession.OpenAsync(ticket, "1.0.0", "en", timings, CancellationToken.None);
+
+        Assert.Equal("webadmin", web.Username);
+        Assert.Equal("http://app.internal/", web.StartUrl);
+        Assert.Equal(relay.Ca.RawData, web.CaDer);
+        using (var browser = new TcpClient())
+        {
+            await browser.ConnectAsync(web.RelayEndPoint);
+            var stream = browser.GetStream();
+            var auth = Convert.ToBase64String(Encoding.UTF8.GetBytes(PamWebSession.ProxyUserName + ":" + web.ProxyPassword()));
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(
+                $"GET http://app.internal/ HTTP/1.1\r\nHost: app.internal\r\nProxy-Authorization: Basic {auth}\r\n\r\n"));
+            var page = await new StreamReader(stream).ReadToEndAsync();
+            Assert.StartsWith("HTTP/1.1 200", page);
+            Assert.EndsWith("hello from webadmin", page);
+        }
+        using var answer = await web.RequestCredentialAsync("reveal", "password", CancellationToken.None);
+        Assert.False(answer.Refused);
+        Assert.Equal("s3cret-Ä", answer.TakeText());
+        Assert.Equal(["reveal/password"], relay.CredentialRequests);
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (Volatile.Read(ref relay.Pings) == 0 && DateTime.UtcNow < deadline) await Task.Delay(50);
+        Assert.True(relay.Pings > 0);
+        Assert.False(web.HasEnded);
+
+        await web.CloseAsync();
+        Assert.Equal(PamWebSession.EndClosed, (await web.Completion).Reason);
+    }
+}
+#endif
