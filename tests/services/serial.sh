@@ -1,6 +1,7 @@
 # A serial line made of a socat pty pair. The program refuses /dev/pts/* (a terminal, not a serial
 # port), so the two ends are linked under /dev. Exports TM_TEST_SERIAL_PORT (the end the program
-# opens) and TM_TEST_SERIAL_PEER (the other end, which the test reads and writes).
+# opens) and TM_TEST_SERIAL_PEER (the other end, which the test reads and writes). A pty has no
+# modem lines: setting DTR on it fails (ENOTTY), so a test opens it with RTS/CTS flow control.
 need_packages socat
 export TM_TEST_SERIAL_PORT=/dev/ttyTM0 TM_TEST_SERIAL_PEER=/dev/ttyTM1
 socat pty,raw,echo=0,link="$TM_TEST_SERIAL_PORT" pty,raw,echo=0,link="$TM_TEST_SERIAL_PEER" 2>"$TM_TEST_RUN/serial.log" &

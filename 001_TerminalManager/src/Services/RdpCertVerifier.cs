@@ -227,7 +227,7 @@ public static class RdpCertVerifier
         {
             if (DialQuestion.NobodyToAsk(owner, dialOver)) return HostKeyDecision.Reject;
 
-            var dlg = new HostKeyPromptDialog(info, allowTrust: true, allowAccept: true) { Owner = owner };
+            var dlg = new HostKeyPromptDialog(info, tlsCertificate: true) { Owner = owner };
             dlg.ShowDialog();
             return dlg.Decision;
         });
