@@ -1,0 +1,64 @@
+using System.Text;
+using TerminalManager.Services.WinRm;
+using TerminalManager.Services.WinRm.Psrp;
+using WinRmStandIn;
+
+namespace TerminalManager.Tests.Sessions;
+
+public class WinRmSessionTests
+{
+    private static WinRmConnectOptions Options(WinRmStandInServer server, string password, string shell)
+        => new() { Host = "127.0.0.1", Port = server.Port, Username = "tmuser", Password = password, Shell = shell };
+
+    private static async Task WaitForAsync(StringBuilder output, Func<string, bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(15);
+        while (DateTime.UtcNow < until)
+        {
+            lock (output) if (done(output.ToString())) return;
+            await Task.Delay(50);
+        }
+        lock (output) throw new TimeoutException("Output so far: " + output);
+    }
+
+    [Fact]
+    public async Task CmdShellRunsALineOverSealedNtlmAndReportsItsEnd()
+    {
+        await using var server = new WinRmStandInServer("tmuser", "tm-pass-1");
+        var output = new StringBuilder();
+        var ended = new TaskCompletionSource<bool>();
+        int? exit = null;
+        using var session = new WinRmSession();
+        session.DataReceived += t => { lock (output) output.Append(t); };
+        session.CommandFinished += c => exit = c;
+        session.Disconnected += lost => ended.TrySetResult(lost);
+        await session.ConnectAsync(Options(server, "tm-pass-1", "cmd"));
+
+        session.SendInput("echo tm-$((6*7))\r");
+        await WaitForAsync(output, o => o.Contains("tm-42"));
+        session.SendInput("exit 3\r");
+        // The shell ending on its own is no lost connection.
+        Assert.False(await ended.Task.WaitAsync(TimeSpan.FromSeconds(15)));
+        Assert.Equal(3, exit);
+    }
+
+    [Fact]
+    public async Task PowerShellRemotingRunsALineBetweenPrompts()
+    {
+        await using var server = new WinRmStandInServer("tmuser", "tm-pass-1");
+        var output = new StringBuilder();
+        int? exit = null;
+        Assert.True(WinRmProtocolChoice.UsesPowerShellRemoting("powershell"));
+        using var session = new PsrpSession();
+        session.DataReceived += t => { lock (output) output.Append(t); };
+        session.CommandFinished += c => exit = c;
+        await session.ConnectAsync(Options(server, "tm-pass-1", "powershell"));
+        await WaitForAsync(output, o => o.Contains("PS /> "));
+
+        // Typed keys gather into one line, Backspace included.
+        session.SendInput("echo tm-$((6*7))x\b\r");
+        await WaitForAsync(output, o => o.Contains("tm-42") && o.Split("PS /> ").Length > 2);
+        Assert.DoesNotContain("tm-42x", output.ToString());
+        Assert.Equal(0, exit);
+    }
+}
