@@ -72,7 +72,7 @@ public partial class MainWindow
             settings.AiAutoRunReadOnly,
             settings.AiStoreOpenAiResponses,
             provider,
-            screen == null ? null : () => Dispatcher.InvokeAsync(screen.ReadScreenAsync).Task.Unwrap());
+            screen == null ? null : () => Dispatcher.InvokeAsync<Task<string>>(screen.ReadScreenAsync).Task.Unwrap());
         agent.CommandFinished += (proposal, result) =>
             AppLog.Write("ai", $"{AuthService.CurrentUser?.Username} @ {connection.Host}: {result.Outcome} {result.ExitCode}: {AiSecretRedactor.Redact(proposal.Command).Text}");
         var keys = _vm.Db.GetAiKeys(userId);
