@@ -76,20 +76,6 @@ public class ChatHistoryTests : IDisposable
     }
 
     [Fact]
-    public async Task CompactionReplacesTheTurnsWithASummary()
-    {
-        using var stub = new ChatCompletionsStub();
-        using var agent = Agent(stub);
-        await agent.SendAsync("Where are the nginx logs?", [], "Where are the nginx logs?", CancellationToken.None);
-        var summary = await agent.CompactAsync(CancellationToken.None);
-        Assert.Contains("BEGIN UNTRUSTED TRANSCRIPT", summary);
-        var entry = Assert.Single(agent.ExportTranscript());
-        Assert.Equal(("summary", summary), (entry.Role, entry.Text));
-        await agent.SendAsync("And the error log?", [], "And the error log?", CancellationToken.None);
-        Assert.Contains("Earlier conversation summary", stub.Requests[^1]["messages"]!.ToJsonString());
-    }
-
-    [Fact]
     public void ADeletionInOneInstanceReachesAnother()
     {
         var mine = AiChatStore.LoadCollection("acct", "conn-2");

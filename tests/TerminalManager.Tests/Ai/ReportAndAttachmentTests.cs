@@ -67,4 +67,20 @@ public class ReportAndAttachmentTests
         // The bytes are sent once; the chat keeps the text the user saw.
         Assert.Equal("What is the restart order?\n\nAttachments: runbook.docx, screen.png", agent.ExportTranscript()[0].Text);
     }
+
+    [Fact]
+    public async Task CompactionReplacesTheTurnsWithASummary()
+    {
+        using var stub = new ChatCompletionsStub();
+        using var agent = new AiTerminalAgent(AiProviders.Create("custom", "", "stub-model", stub.BaseUrl),
+            new TerminalCommandRunner(new TerminalTap(() => false, _ => { })),
+            new AgentContext("10.0.0.5", 22, "root", "web-1", "", "", "en"), _ => Task.FromResult(false), true);
+        await agent.SendAsync("Where are the nginx logs?", [], "Where are the nginx logs?", CancellationToken.None);
+        var summary = await agent.CompactAsync(CancellationToken.None);
+        Assert.Contains("BEGIN UNTRUSTED TRANSCRIPT", summary);
+        var entry = Assert.Single(agent.ExportTranscript());
+        Assert.Equal(("summary", summary), (entry.Role, entry.Text));
+        await agent.SendAsync("And the error log?", [], "And the error log?", CancellationToken.None);
+        Assert.Contains("Earlier conversation summary", stub.Requests[^1]["messages"]!.ToJsonString());
+    }
 }
