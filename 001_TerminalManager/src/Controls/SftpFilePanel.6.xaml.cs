@@ -26,7 +26,6 @@ using TerminalManager.Localization;
 using TerminalManager.Services;
 using PamGateway = TerminalManager.Services.PamGateway;
 using TerminalManager.Views;
-using Version = TerminalManager.Version;
 
 namespace TerminalManager.Controls
 {
@@ -454,7 +453,7 @@ namespace TerminalManager.Controls
 
             void ShowFailures()
             {
-                var dlg = new FileOperationErrorWindow(failures, Version.Current) { Owner = Window.GetWindow(this) };
+                var dlg = new FileOperationErrorWindow(failures, UpdateService.CurrentVersion()) { Owner = Window.GetWindow(this) };
                 dlg.ShowDialog();
             }
         }

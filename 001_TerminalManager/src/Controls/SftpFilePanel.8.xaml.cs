@@ -273,7 +273,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
             => value.TotalHours >= 1d ? value.ToString("h\\:mm\\:ss") : value.ToString("m\\:ss");
     }
 
-    private sealed record FileOperationFailure(string Operation, string Source, string Destination, string Error);
+    internal sealed record FileOperationFailure(string Operation, string Source, string Destination, string Error);
 
     public sealed partial class RemoteEntry : IFileListRow
     {
