@@ -91,4 +91,22 @@ public class RdpFrameRulesTests
         Assert.Equal((1280, 800), RdpScale.Logical(1920, 1200, 150));
         Assert.Equal((2880, 1620), RdpScale.Monitor(1920, 1080, 1.5, 1.5));
     }
+    [Fact]
+    public void RemotePointerBecomesACursorFileScaledWithThePicture()
+    {
+        // A 2x1 pointer (red, blue) with its hot spot on the second pixel, shown at twice the size.
+        byte[] bgra = [0, 0, 255, 255, 255, 0, 0, 255];
+        var file = RdpCursorImage.CursorFile(bgra, 2, 1, 1, 0, 2.0)!;
+        Assert.Equal(2, BitConverter.ToUInt16(file, 2));           // a cursor, not an icon
+        Assert.Equal(4, file[6]);                                   // 4 wide
+        Assert.Equal(2, file[7]);                                   // 2 high
+        Assert.Equal(2, BitConverter.ToUInt16(file, 10));          // hot spot x scaled
+        Assert.Equal(4, BitConverter.ToInt32(file, 22 + 4));       // DIB width
+        Assert.Equal(4, BitConverter.ToInt32(file, 22 + 8));       // colour and mask rows together
+        int pixels = 22 + 40;
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, file[pixels..(pixels + 4)]);              // bottom row starts red
+        Assert.Equal(new byte[] { 255, 0, 0, 255 }, file[(pixels + 12)..(pixels + 16)]);      // and ends blue
+        Assert.Equal(22 + 40 + 4 * 2 * 4 + 4 * 2, file.Length);    // a 4-byte mask row per cursor row
+        Assert.Null(RdpCursorImage.CursorFile(bgra, 3, 1, 0, 0, 1));
+    }
 }
