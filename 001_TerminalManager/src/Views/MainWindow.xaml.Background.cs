@@ -494,7 +494,7 @@ public partial class MainWindow
         }
         var (prepared, ask) = PasteSafety.PrepareSnippet(command);
         // The prepared text is what gets sent, so the user confirms exactly the text shown.
-        if (ask != PasteSafety.Ask.Nothing && !ConfirmSnippetSend(prepared, ask)) return;
+        if (ask != PasteSafety.Ask.None && !ConfirmSnippetSend(prepared, ask)) return;
         command = prepared;
         // Sending stops here if preparation left nothing to send.
         if (command.Length == 0) return;

@@ -428,7 +428,7 @@ namespace TerminalManager.Views
         private void LanguageBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsLoaded) return;
-            LocalizationService.Instance.SetLanguage(SelectedLanguage(), refreshExistingWindows: true);
+            LocalizationService.Instance.SetLanguage(SelectedLanguage(), applyOpenWindows: true);
             // "Never" and every second count is a translated label, so the
             // combo has to be rebuilt when the language changes or it keeps
             // showing the old one.
@@ -450,7 +450,7 @@ namespace TerminalManager.Views
             // The language is reset only if it actually changed, because resetting it refreshes
             // every open window.
             if (!LocalizationService.Instance.IsCurrent(_originalLanguage))
-                LocalizationService.Instance.SetLanguage(_originalLanguage, refreshExistingWindows: true);
+                LocalizationService.Instance.SetLanguage(_originalLanguage, applyOpenWindows: true);
         }
 
         /// <summary>

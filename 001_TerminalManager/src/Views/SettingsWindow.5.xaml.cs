@@ -300,7 +300,7 @@ public partial class SettingsWindow : Window
 
         ThemeManager.Apply(s.ThemeMode);
         if (!LocalizationService.Instance.IsCurrent(s.LanguageCode))
-            LocalizationService.Instance.SetLanguage(s.LanguageCode, alreadyPersisted: true);
+            LocalizationService.Instance.SetLanguage(s.LanguageCode);
         NewDatabasePath = s.GetActiveDatabaseDisplayName();
         DialogResult = true;
         Close();
