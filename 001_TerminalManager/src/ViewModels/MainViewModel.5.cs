@@ -93,6 +93,11 @@ namespace TerminalManager.ViewModels
                 .ThenBy(p => p, StringComparer.OrdinalIgnoreCase)) {
                 EmitCredentialFolder(GroupedCredentials, path, 0, tree, IsCredentialGroupExpanded);
             }
+
+            // Same rule as the connection tree: a folder toggled this session keeps what the user
+            // chose; one drawn for the first time takes the saved folded state.
+            bool IsCredentialGroupExpanded(string p) =>
+                inMemory.TryGetValue(p, out bool shown) ? shown : !_settings.CollapsedCredentialGroups.Contains(p);
         }
 
         /// Folder heading, then its child folders one level down and its own
