@@ -96,7 +96,7 @@ namespace TerminalManager.Controls
                 // has already left.
                 if (_disposed || generation != Volatile.Read(ref _remoteListGeneration)) return false;
                 SetStatusError(LocalizationService.T("Error: {0}", RemoteError(ex)));
-                ShowStandaloneError("Open", path, "", ex, keepLocal: true);
+                ShowStandaloneError("Open", path, "", ex);
                 return false;
             }
         }
@@ -370,7 +370,7 @@ namespace TerminalManager.Controls
             }
             catch (Exception ex)
             {
-                LogFileAction("Save", "save", path, Error: ex.Message);
+                LogFileAction("Save", "save", path, error: ex.Message);
                 return new SftpEditorSaveResult(false, false, Message: ex.Message);
             }
         }
@@ -423,7 +423,7 @@ namespace TerminalManager.Controls
             }
             catch (Exception ex)
             {
-                LogFileAction("Save", "save", remotePath, Error: RemoteError(ex));
+                LogFileAction("Save", "save", remotePath, error: RemoteError(ex));
                 return new SftpEditorSaveResult(false, false, Message: RemoteError(ex));
             }
         }
@@ -458,7 +458,7 @@ namespace TerminalManager.Controls
                 if (!RemoteFileGuard.TryOpenEditor(temp))
                 {
                     RemoteFileGuard.DiscardEditWatcher(watcher, _editWatchers);
-                    LogFileAction("Open", "external", entry.FullName, Error: LocalizationService.T("No associated application is available."));
+                    LogFileAction("Open", "external", entry.FullName, error: LocalizationService.T("No associated application is available."));
                     SetStatusError(LocalizationService.T("Open failed: no editor available for {0}", entry.Name));
                     return;
                 }
@@ -466,7 +466,7 @@ namespace TerminalManager.Controls
             }
             catch (Exception ex)
             {
-                LogFileAction("Open", "external", entry.FullName, Error: RemoteError(ex));
+                LogFileAction("Open", "external", entry.FullName, error: RemoteError(ex));
                 SetStatusError(LocalizationService.T("Open failed: {0}", RemoteError(ex)));
             }
         }
@@ -525,7 +525,7 @@ namespace TerminalManager.Controls
             catch (Exception ex)
             {
                 SetStatusError(LocalizationService.T("Save to server failed: {0}", RemoteError(ex)));
-                ShowStandaloneError("Save", localPath, remotePath, ex, keepLocal: true);
+                ShowStandaloneError("Save", localPath, remotePath, ex);
             }
         }
 
