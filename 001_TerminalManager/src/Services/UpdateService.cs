@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 
 namespace TerminalManager.Services;
 
-using Version = System.Version;
 
 public static class UpdateService
 {
