@@ -300,7 +300,7 @@ public partial class LocalServersWindow : Window
     private void CopyAddresses_Click(object sender, RoutedEventArgs e)
     {
         var ips = LocalAddresses.List();
-        if (ips.Count > 0 && ClipboardHelper.SetText(string.Join(" ", ips), toast: true))
+        if (ips.Count > 0 && ClipboardHelper.SetText(string.Join(" ", ips)))
             Flash((Button)sender);
     }
 
