@@ -26,6 +26,7 @@ using TerminalManager.Localization;
 using TerminalManager.Services;
 using PamGateway = TerminalManager.Services.PamGateway;
 using TerminalManager.Views;
+using Version = TerminalManager.Version;
 
 namespace TerminalManager.Controls
 {
@@ -453,7 +454,7 @@ namespace TerminalManager.Controls
 
             void ShowFailures()
             {
-                var dlg = new FileOperationErrorWindow(failures, UpdateService.CurrentVersion()) { Owner = Window.GetWindow(this) };
+                var dlg = new FileOperationErrorWindow(failures, Version.Current) { Owner = Window.GetWindow(this) };
                 dlg.ShowDialog();
             }
         }
