@@ -1,5 +1,6 @@
 namespace TerminalManager.Services;
 
+using Version = System.Version;
 
 /// <summary>Whether an update found in the background is still worth telling about.</summary>
 public static class PendingUpdateNotice

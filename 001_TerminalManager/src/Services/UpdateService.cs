@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 
 namespace TerminalManager.Services;
 
+using Version = System.Version;
 
 public static class UpdateService
 {
