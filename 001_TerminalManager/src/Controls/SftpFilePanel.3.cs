@@ -599,9 +599,9 @@ namespace TerminalManager.Controls
                             continue;
                         }
                         var candidate = arrived.Value;
-                        // Two paths name the same folder only when all three parts of their entry
-                        // identity match.
-                        if (candidate.Item1 == identity.Value.Item1 && candidate.Item2 == identity.Value.Item2 && candidate.Item3 == identity.Value.Item3)
+                        // Two paths name the same folder only when both parts of their entry
+                        // identity (device and file number) match.
+                        if (candidate == identity.Value)
                         {
                             return true;
                         }

@@ -360,7 +360,7 @@ namespace TerminalManager.Controls
                 if (result.Saved)
                 {
                     SetStatus(LocalizationService.T("Saved {0}.", Path.GetFileName(path)));
-                    LogFileAction("Save", "save", path, Size: FormatSize(bytes.Length));
+                    LogFileAction("Save", "save", path, detail: FormatSize(bytes.Length));
                     // The local list is refreshed only when the saved file sits in the folder on
                     // display, compared case-insensitively.
                     if (string.Equals(Path.GetDirectoryName(path), _localPath, StringComparison.OrdinalIgnoreCase))
@@ -412,7 +412,7 @@ namespace TerminalManager.Controls
                 if (result.Saved)
                 {
                     SetStatus(LocalizationService.T("Saved {0} to server.", Path.GetFileName(remotePath)));
-                    LogFileAction("Save", "save", remotePath, Size: FormatSize(bytes.Length));
+                    LogFileAction("Save", "save", remotePath, detail: FormatSize(bytes.Length));
                     // This finds the parent folder. "/a/b.txt" gives "/a", while "/b.txt" (slash
                     // at 0) and "b.txt" (no slash) both give "/".
                     int slash = remotePath.LastIndexOf('/');
@@ -462,7 +462,7 @@ namespace TerminalManager.Controls
                     SetStatusError(LocalizationService.T("Open failed: no editor available for {0}", entry.Name));
                     return;
                 }
-                LogFileAction("Open", "external", entry.FullName, Local: temp);
+                LogFileAction("Open", "external", entry.FullName, destination: temp);
             }
             catch (Exception ex)
             {
