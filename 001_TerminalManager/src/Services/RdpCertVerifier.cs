@@ -363,9 +363,10 @@ public static class RdpCertVerifier
         {
             if (DialQuestion.NobodyToAsk(owner, dialOver)) return HostKeyDecision.Reject;
 
-            // allowAccept is false: a gateway can only be trusted and pinned, or rejected, and
+            // The accept-once button is hidden: a gateway can only be trusted and pinned, or rejected, and
             // never accepted for a single connection.
-            HostKeyPromptDialog dlg = new(info, allowTrust: true, allowAccept: false) { Owner = owner };
+            HostKeyPromptDialog dlg = new(info, tlsCertificate: true) { Owner = owner };
+            dlg.OnceBtn.Visibility = System.Windows.Visibility.Collapsed;
             dlg.ShowDialog();
             return dlg.Decision;
         });
