@@ -1,0 +1,96 @@
+using System.Diagnostics;
+using Npgsql;
+using TerminalManager.Models;
+using TerminalManager.Services;
+
+namespace TerminalManager.Tests.Vault;
+
+[Collection(VaultCollection.Name)]
+public sealed class OfflineSyncTests
+{
+    private static string Env(string name) =>
+        Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v
+            : throw new InvalidOperationException($"{name} is not set: run the tests through tests/run.sh.");
+
+    private static void Shell(string command)
+    {
+        using var p = Process.Start(new ProcessStartInfo("bash", ["-c", command]))!;
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+    }
+
+    private static string NewDatabase()
+    {
+        var name = "vault_" + Guid.NewGuid().ToString("N")[..10];
+        // No pooling: the test restarts the server, which ends pooled connections.
+        using var admin = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(Env("TM_TEST_PG")) { Pooling = false }.ConnectionString);
+        admin.Open();
+        using (var cmd = new NpgsqlCommand($"CREATE DATABASE {name}", admin)) cmd.ExecuteNonQuery();
+        return new NpgsqlConnectionStringBuilder(Env("TM_TEST_PG")) { Database = name, Pooling = false }.ConnectionString;
+    }
+
+    [Fact]
+    public async Task EditsMadeWhileTheServerIsDownReachItOnceItIsBack()
+    {
+        TestProfile.Root();
+        var connection = NewDatabase();
+        var db = new DatabaseService(new AppSettings
+        {
+            DatabaseMode = AppSettings.PostgreSqlDatabaseMode,
+            PostgreSqlConnectionString = connection,
+        });
+        db.InsertSnippet(new Snippet { Name = "before", Command = "uptime" });
+        // Opening brings the engine online and fills the mirror the offline edits go to.
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            Thread.Sleep(200);
+            try { return db.PgMirrorSql(false)?.Query("SELECT id FROM snippets WHERE name = 'before'").Count == 1; }
+            catch { return false; }
+        }, TimeSpan.FromSeconds(30)), "the mirror was not filled from the server");
+
+        Shell(Env("TM_TEST_PG_STOP"));
+        try
+        {
+            // A snippet: the queued copy is JSON, and the display texts of connections and
+            // credentials come from LocalizationService (WPF).
+            db.InsertSnippet(new Snippet { Name = "offline", Command = "df -h" });
+            Assert.Contains(db.GetAllSnippets(), c => c.Name == "offline");
+        }
+        finally
+        {
+            Shell(Env("TM_TEST_PG_START"));
+        }
+
+        var sync = SyncEngine.For(db.OfflineIdentity!);
+        await sync.ForceProbeAsync();
+        Assert.Equal(0, sync.Status.Pending);
+        using var pg = new NpgsqlConnection(connection);
+        pg.Open();
+        using var read = new NpgsqlCommand("SELECT name FROM snippets ORDER BY name", pg);
+        var names = new List<string>();
+        using (var r = read.ExecuteReader()) while (r.Read()) names.Add(r.GetString(0));
+        // The store starts with its default snippets beside these.
+        Assert.Equal(["before", "offline"], names.Where(n => n is "before" or "offline"));
+    }
+
+    [Fact]
+    public void AConflictIsResolvedEitherWay()
+    {
+        TestProfile.Root();
+        var store = OfflineCacheStore.For("test-conflicts-" + Guid.NewGuid().ToString("N"));
+        var kept = store.Enqueue("cred.update", 7, "{\"Name\":\"mine\"}", "v1");
+        var dropped = store.Enqueue("cred.update", 8, "{\"Name\":\"mine too\"}", "v1");
+        store.MoveToConflicts(kept, deletedOnServer: false);
+        store.MoveToConflicts(dropped, deletedOnServer: true);
+        Assert.Equal((0, 2), (store.PendingCount, store.ConflictCount));
+
+        // Keeping mine queues the change again against the server's current version.
+        store.ResolveConflict(kept, keepMine: true, _ => "v2");
+        var requeued = Assert.Single(store.SnapshotOutbox());
+        Assert.Equal(("cred.update", 7, "v2"), (requeued.Kind, requeued.EntityId, requeued.BaseUpdatedAt));
+
+        // Taking the server's side drops the change.
+        store.ResolveConflict(dropped, keepMine: false);
+        Assert.Equal((1, 0), (store.PendingCount, store.ConflictCount));
+    }
+}
