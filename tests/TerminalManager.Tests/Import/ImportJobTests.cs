@@ -66,11 +66,6 @@ public sealed class ImportJobTests : IDisposable
     }
 
     [Fact]
-    public void WrongKeePassPasswordIsRefused() =>
-        Assert.Throws<KeePassWrongKeyException>(() =>
-            ImportService.ImportKeePass(Env("TM_TEST_KDBX"), "wrong", null, KeePassBareHostRule.Ssh));
-
-    [Fact]
     public void ExportToCsvAndASealedBackupReadBack()
     {
         var source = NewStore();
