@@ -1,7 +1,3 @@
-// These tests run once the gateway client builds: it needs AppLog, ProfilePaths and CryptoService
-// (PamCertificatePins, PamKerberos), SettingsService (PamCalls), Models.Client (PamRequestTree) and
-// Ssh.cs (the SSH ticket). Remove the #if and #endif lines when those are in the build.
-#if PAM_GATEWAY_IN_BUILD
 using System.Security.Cryptography;
 using Renci.SshNet;
 using Stubs.PamGateway;
@@ -44,4 +40,3 @@ public sealed partial class PamGatewayTests
         Assert.NotNull(shell.Expect("pam-42", TimeSpan.FromSeconds(10)));
     }
 }
-#endif
