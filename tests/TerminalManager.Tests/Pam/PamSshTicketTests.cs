@@ -10,8 +10,8 @@ public sealed partial class PamGatewayTests
     [Fact]
     public async Task AnSshTicketOpensATerminalOnTheGatewaysSshLeg()
     {
-        var port = int.Parse(Environment.GetEnvironmentVariable("TM_TEST_SSH_PORT")
-                             ?? throw new InvalidOperationException("TM_TEST_SSH_PORT is not set: run through tests/run.sh."));
+        var port = int.Parse(Environment.GetEnvironmentVariable("TM_TEST_PAM_SSH_PORT")
+                             ?? throw new InvalidOperationException("TM_TEST_PAM_SSH_PORT is not set: run through tests/run.sh."));
         _gateway.SshLeg = ("127.0.0.1", port, Environment.GetEnvironmentVariable("TM_TEST_PAM_TICKET")!,
             Environment.GetEnvironmentVariable("TM_TEST_PAM_SSH_HOSTKEY")!);
         var (server, account) = _gateway.AddServer("app-01", null, "ssh", "ops");
