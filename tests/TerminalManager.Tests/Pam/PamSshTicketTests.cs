@@ -1,7 +1,3 @@
-// These tests run once the gateway client builds: it needs AppLog, ProfilePaths and CryptoService
-// (PamCertificatePins, PamKerberos), SettingsService (PamCalls), Models.Client (PamRequestTree) and
-// Ssh.cs (the SSH ticket). Remove the #if and #endif lines when those are in the build.
-#if PAM_GATEWAY_IN_BUILD
 using System.Security.Cryptography;
 using Renci.SshNet;
 using Stubs.PamGateway;
@@ -14,8 +10,8 @@ public sealed partial class PamGatewayTests
     [Fact]
     public async Task AnSshTicketOpensATerminalOnTheGatewaysSshLeg()
     {
-        var port = int.Parse(Environment.GetEnvironmentVariable("TM_TEST_SSH_PORT")
-                             ?? throw new InvalidOperationException("TM_TEST_SSH_PORT is not set: run through tests/run.sh."));
+        var port = int.Parse(Environment.GetEnvironmentVariable("TM_TEST_PAM_SSH_PORT")
+                             ?? throw new InvalidOperationException("TM_TEST_PAM_SSH_PORT is not set: run through tests/run.sh."));
         _gateway.SshLeg = ("127.0.0.1", port, Environment.GetEnvironmentVariable("TM_TEST_PAM_TICKET")!,
             Environment.GetEnvironmentVariable("TM_TEST_PAM_SSH_HOSTKEY")!);
         var (server, account) = _gateway.AddServer("app-01", null, "ssh", "ops");
@@ -44,4 +40,3 @@ public sealed partial class PamGatewayTests
         Assert.NotNull(shell.Expect("pam-42", TimeSpan.FromSeconds(10)));
     }
 }
-#endif
