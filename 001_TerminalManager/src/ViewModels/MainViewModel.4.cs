@@ -64,7 +64,7 @@ public partial class MainViewModel : INotifyPropertyChanged
             // This throws inside the transaction, so one refused connection rolls back every move
             // already made in this delete.
             GuardSecretEscalationFrom(conn, oldGroup);
-            _db.Update(conn, silent: false);
+            _db.Update(conn);
         }
 
         RemapFolderSettings(existing =>
@@ -356,7 +356,7 @@ public partial class MainViewModel : INotifyPropertyChanged
                 if (byId.TryGetValue(g.Key, out var c))
                 {
                     foreach (var h in g) Put(c, h);
-                    _db.UpdateCredential(c, silent: true);
+                    _db.UpdateCredential(c);
                     // Saved counts fields, not rows. For example, a credential with a held
                     // password and a held TOTP secret adds 2.
                     saved += g.Count();
@@ -369,7 +369,7 @@ public partial class MainViewModel : INotifyPropertyChanged
                 if (byId.TryGetValue(g.Key, out var c))
                 {
                     foreach (var h in g) Put(c, h);
-                    _db.Update(c, silent: true);
+                    _db.Update(c);
                     saved += g.Count();
                 }
         }
@@ -459,7 +459,8 @@ public partial class MainViewModel : INotifyPropertyChanged
                 ReportProgress();
                 continue;
             }
-            var id = _db.InsertCredential(c);
+            _db.InsertCredential(c);
+            var id = c.Id;
             importedCredentials++;
             written.Count++;
             credentialIds[entry.Key] = id;
@@ -512,7 +513,7 @@ public partial class MainViewModel : INotifyPropertyChanged
                 && connectionIds.TryGetValue(entry.JumpHostKey, out var jumpHostId))
             {
                 entry.Client.SshJumpHostId = jumpHostId;
-                _db.Update(entry.Client, silent: false);
+                _db.Update(entry.Client);
             }
         }
 

@@ -57,7 +57,7 @@ namespace TerminalManager.ViewModels
                 AddFolderPathWithAncestors(paths, path);
             // Private folders are removed from the tree even when credentials or stored paths name
             // them.
-            paths.RemoveWhere(IsPrivateFolderPath);
+            paths.RemoveWhere(NonUserFolder);
             var bucketed = Credentials.Any(c => c.Group == null);
             var allPaths = paths.ToList();
             // The empty string stands for the Ungrouped bucket. It is added only when some visible

@@ -273,7 +273,7 @@ namespace TerminalManager.ViewModels
             {
                 var direct = CredentialById(c.CredentialId.Value);
                 if (direct != null && CanViewCredential(direct))
-                    return Withheld(direct);
+                    return IsPasswordWithheld(direct);
             }
 
             // Same chain order as GetEffectiveCredentials: direct link, then nearest visible
@@ -287,7 +287,7 @@ namespace TerminalManager.ViewModels
                     {
                         var cred = CredentialById(credId);
                         if (cred != null && CanViewCredential(cred))
-                            return Withheld(cred);
+                            return IsPasswordWithheld(cred);
                     }
                     folder = ParentFolder(folder);
                 }
