@@ -14,6 +14,9 @@ public static class AppDialog
     public static MessageBoxResult Show(string message, string caption)
         => Show(message, caption, MessageBoxButton.OK, MessageBoxImage.None);
 
+    public static MessageBoxResult Show(string message, string caption, MessageBoxImage icon)
+        => Show(message, caption, MessageBoxButton.OK, icon);
+
     public static MessageBoxResult Show(string message, string caption, MessageBoxButton buttons)
         => Show(message, caption, buttons, MessageBoxImage.None);
 

@@ -19,7 +19,7 @@ public partial class FtpSettingsDialog : Window
         Result = options.Clone();
         Localize();
         // Reflects what the session will actually attempt for this connection type.
-        SelectByTag(TlsBox, FtpOptions.EffectiveTlsMode(Result.TlsMode, defaultPort: 0, type: type));
+        SelectByTag(TlsBox, FtpOptions.EffectiveTlsMode(Result.TlsMode, port: 0, type: type));
         PassiveBox.IsChecked = Result.Passive;
         IgnoreCertBox.IsChecked = Result.IgnoreCertErrors;
         // The checkbox shows the inverse of the stored flag: checked means the plaintext warning

@@ -142,7 +142,7 @@ public partial class VncSettingsDialog : Window
         bool stored = Services.SettingsService.Load().VncPlaintextWarningSuppressed;
         if (stored != suppress &&
             !Services.SettingsWrite.TryUpdate(s => s.VncPlaintextWarningSuppressed = suppress,
-                "Settings", revert: () => WarnPlaintextBox.IsChecked = !stored))
+                "Settings", putBack: () => WarnPlaintextBox.IsChecked = !stored))
         {
             // If the global write fails, the dialog stays open, its result is not set, and the
             // revert callback puts the checkbox back to the stored state.
