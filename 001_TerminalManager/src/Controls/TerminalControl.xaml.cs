@@ -626,13 +626,23 @@ public partial class TerminalControl : UserControl, IDisposable
         }
         catch { return; }
 
+        PasteText(text);
+    }
+
+    /// <summary>
+    /// Pastes <paramref name="text"/> the way the clipboard paste does: asked about first when it
+    /// holds several lines or control characters (the question owned by <paramref name="owner"/>),
+    /// then handed to the page's paste, so it reaches the session as typed input.
+    /// </summary>
+    public void PasteText(string text, Window? owner = null)
+    {
         // Empty text is dropped before PasteSafety sees it.
         if (string.IsNullOrEmpty(text)) return;
 
         // The confirmation previews the prepared text, not the raw clipboard, so the user approves
         // exactly what is pasted.
         var (prepared, ask) = PasteSafety.Prepare(text);
-        if (ask != PasteSafety.Ask.None && !ConfirmPaste(prepared, ask)) return;
+        if (ask != PasteSafety.Ask.None && !ConfirmPaste(prepared, ask, owner)) return;
         text = prepared;
         // Preparation may leave nothing, and then nothing is sent.
         if (text.Length == 0) return;

@@ -177,28 +177,38 @@ public partial class MainWindow
                 terminal.FocusTerminal();
                 // What was typed, as it was typed: a keystroke that already arrived is not kept twice.
                 var shown = aiTerminal.ClaimEcho(line);
-                if (shown.Length > 0) terminal.WriteOutput(shown);
+                if (shown.Length > 0) _ = terminal.WriteDataAsync(shown);
             });
         state.AiTerminal = aiTerminal;
-        rmSession.DataReceived  += text => Dispatcher.InvokeAsync(() =>
-        { terminal.WriteOutput(text); terminal.FocusTerminal(); });
+        // Output passes the line editor, which takes out the server's echo of lines typed here.
+        rmSession.DataReceived  += text =>
+        { OnWinRmOutput(state, lineEditor, aiTerminal, terminal, text); Dispatcher.InvokeAsync(terminal.FocusTerminal); };
         
         // Echo-Unterdrückung ein/aus je nach Shell-Modus (PSRP-Methoden auf der konkreten Klasse).
         if (rmSession is PsrpSession psrpForEcho)
         {
-            // A secret prompt switches the terminal to passphrase mode, so typed input is not
-            // echoed; an ordinary answer prompt switches it back.
+            // A secret prompt switches the line editor to passphrase mode, so typed input is not
+            // echoed; an ordinary answer prompt switches it back. While a question waits, the
+            // answer line is edited here.
             psrpForEcho.SecretExpected += prompt =>
-                Dispatcher.InvokeAsync(() => { terminal.SetPassphraseMode(true, prompt); terminal.FocusTerminal(); });
+            {
+                ExpectWinRmSecret(lineEditor, true);
+                ExpectWinRmAnswer(lineEditor, true);
+                Dispatcher.InvokeAsync(terminal.FocusTerminal);
+            };
             psrpForEcho.AnswerExpected += prompt =>
-                Dispatcher.InvokeAsync(() => { terminal.EndPassphraseMode(); terminal.FocusTerminal(); });
+            {
+                ExpectWinRmSecret(lineEditor, false);
+                ExpectWinRmAnswer(lineEditor, psrpForEcho.AwaitingContinuation);
+                Dispatcher.InvokeAsync(terminal.FocusTerminal);
+            };
         }
 
         // Passphrase mode is always ended first, so a lost session does not leave the terminal
         // hiding input. The loss is reported as "protocol" when the disconnect was requested and
         // as "channel" otherwise.
         rmSession.Disconnected  += requested => Dispatcher.InvokeAsync(() =>
-        { terminal.EndPassphraseMode();
+        { ExpectWinRmSecret(lineEditor, false); ExpectWinRmAnswer(lineEditor, false);
           if (_tabs.Contains(state))
               SessionLost(state, ConnectionLoss.RemoteLost(), requested ? "protocol" : "channel"); });
 
@@ -208,7 +218,8 @@ public partial class MainWindow
             // awaited, so keystrokes are never held up.
             if (_tabs.Contains(state) && rmSession.IsConnected) rmSession.SendInput(text);
         };
-        state.InputHandler  = data => state.WinRmInput?.Invoke(data);
+        // Typed keys go through the line editor, which echoes and sends whole lines for the classic shell.
+        state.InputHandler  = data => SendWinRmTabInput(state, lineEditor, aiTerminal, terminal, data);
         state.ResizeHandler = (col, row) =>
         { if (_tabs.Contains(state) && rmSession.IsConnected)
               rmSession.Resize(col, row); };

@@ -538,6 +538,9 @@ public partial class MainWindow : Window
         /// PowerShell device has no <see cref="Ssh"/> behind it, so the send closure is kept here.</summary>
         public Action<string>? WinRmInput { get; set; }
 
+        /// <summary>The local line editor of the pane's WinRM shell, which typed keys pass through.</summary>
+        public WinRmLineEditor? LineEditor { get; set; }
+
         /// <summary>Whether the pane's own connection is still up.</summary>
         public bool IsConnected => Ssh?.IsConnected == true || WinRm?.IsConnected == true;
 

@@ -121,7 +121,7 @@ namespace TerminalManager.Views
                 TmuxState.Ended => "\u001b[2m" + LocalizationService.T("[Left tmux — a detached session keeps running on the server]") + "\u001b[0m\r\n",
                 _ => null,
             };
-            tmuxMarks.StateChanged += st => state.TmuxState = st;
+            tmuxMarks.StateChanged += st => OnShellTmuxStateChanged(state, st);
             state.Tap = tap;
             state.AiTerminal = tap;
 
@@ -131,10 +131,12 @@ namespace TerminalManager.Views
             {
                 state.SessionLog?.Write(data);
                 data = tmuxMarks.Filter(data);
-                data = shellIntegrationEcho.Filter(data);
+                data = shellIntegrationEcho.Feed(data);
                 cwdParser.Feed(data);
-                tap.Observe(data);
-                terminal.Write(data);
+                // The tap takes its own command marks out of what is drawn.
+                var shown = tap.Feed(data);
+                if (shown.Length > 0)
+                    Dispatcher.InvokeAsync(() => terminal.WriteDataAsync(shown));
             };
             state.InputHandler = input => ssh.SendInput(input);
             state.ResizeHandler = (columns, lines) => ssh.Resize(columns, lines);
@@ -236,7 +238,7 @@ namespace TerminalManager.Views
                         // Single-quoted for the shell, with each ' written as '\''; a'b becomes
                         // 'a'\''b'.
                         var quoted = "'" + pendingCwd.Replace("'", "'\\''") + "'";
-                        _ = Task.Run(() => dupTap.SendCommandAsync("cd " + quoted));
+                        _ = Task.Run(() => TypeDuplicateCwdAsync(dupTap, ssh, quoted));
                     }
                 }
             }

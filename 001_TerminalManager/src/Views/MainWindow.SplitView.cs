@@ -337,46 +337,35 @@ public partial class MainWindow
         var session = psrpShell ? new PsrpSession() : (IWinRmTerminalSession)new WinRmSession();
         pane.WinRm = session;
         var lineEditor = new WinRmLineEditor(shell, !psrpShell);
-        session.DataReceived += data =>
-        {
-            var text = lineEditor.Transform(data);
-            if (string.IsNullOrEmpty(text)) return;
-            // DataReceived fires off the UI thread, so terminal writes are marshalled through the
-            // Dispatcher.
-            Dispatcher.Invoke(() =>
-            {
-                pane.Terminal.WriteText(text);
-                // Read to decide when cd history can be recorded as the live directory.
-                pane.Terminal.ObserveFeed(text);
-            });
-        };
+        pane.LineEditor = lineEditor;
+        // DataReceived fires off the UI thread; the write is marshalled through the Dispatcher.
+        session.DataReceived += data => WriteWinRmPaneOutput(pane, lineEditor, data);
 
-        // Wire PSRP interaction prompts (`Read-Host`, credential dialogs).
+        // Wire PSRP interaction prompts (`Read-Host`, credential dialogs): while a question waits,
+        // the answer line is edited here, and a secret is not echoed.
         if (session is PsrpSession psrp)
         {
-            psrp.SecretExpected += secret => Dispatcher.Invoke(() =>
-                pane.Terminal.EnterAnswerMode(AnswerRecord.KindFromHint(secret, "Read-Host")));
-            psrp.AnswerExpected += secret => Dispatcher.Invoke(() =>
+            psrp.SecretExpected += secret =>
             {
-                pane.Terminal.EnterAnswerMode(AnswerRecord.KindFromHint(secret, "Read-Host"));
-                pane.Terminal.SetGhostText(TerminalControl.PSReadLine != PsReadLineState.Unknown
-                    ? LocalizationService.T("One line is the whole answer.")
-                    : LocalizationService.T("One line is the whole answer — the host has no PSReadLine, so selecting past the cursor is not allowed."));
-            });
+                ExpectWinRmSecret(lineEditor, true);
+                ExpectWinRmAnswer(lineEditor, true);
+            };
+            psrp.AnswerExpected += secret =>
+            {
+                ExpectWinRmSecret(lineEditor, false);
+                ExpectWinRmAnswer(lineEditor, psrp.AwaitingContinuation);
+            };
         }
 
-        session.Disconnected += msg => Dispatcher.Invoke(() =>
-        {
-            SetPaneStatus(pane, TabStatus.Disconnected, msg);
-            HandleSessionEnded(state, pane, msg);
-        });
+        // The session reports whether it stopped on its own (lost) rather than cleanly.
+        session.Disconnected += lost => OnWinRmPaneClosed(state, pane, session, !lost);
 
         // Interception: the panel's input/resize events route through these handlers,
         // which forward to whichever transport the pane's current session is. Retarget
         // .Session on each — never re-add — see RetargetInput.
         pane.WinRmInput = data => session.SendInput(data);
         pane.InputHandler = data => RetargetInput(pane, data);
-        pane.ResizeHandler = (cols, rows) => _ = RetargetResize(pane, cols, rows);
+        pane.ResizeHandler = (cols, rows) => RetargetResize(pane, cols, rows);
         pane.Terminal.InputReceived += pane.InputHandler;
         pane.Terminal.ResizeReceived += pane.ResizeHandler;
 
@@ -409,6 +398,20 @@ public partial class MainWindow
             CloseSecondPane(state);
         }
     }
+
+    /// <summary>
+    /// A key typed in a WinRM pane: sent to the pane's session as it is at the time of the key,
+    /// through the pane's line editor (or to every session while broadcast is on).
+    /// </summary>
+    private void RetargetInput(SecondPane pane, string data)
+    {
+        if (pane.WinRm is not { } session || pane.LineEditor is not { } lineEditor) return;
+        OnWinRmPaneInput(pane, lineEditor, session, data);
+    }
+
+    /// <summary>A WinRM pane's new size, for the pane's session as it is at the time.</summary>
+    private static void RetargetResize(SecondPane pane, uint cols, uint rows) =>
+        pane.WinRm?.Resize(cols, rows);
 
     // ── Split pane: SSH ────────────────────────────────────────────────────
 

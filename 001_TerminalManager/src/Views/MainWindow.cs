@@ -101,33 +101,25 @@ public partial class MainWindow
             if (e.Key != Key.Capital || Keyboard.Modifiers != ModifierKeys.None) return;
             var text = Clipboard.ContainsText() ? Clipboard.GetText() : null;
             if (text == null) return;
-            // Whitespace-only clipboard text is not pasted and the key is not marked handled.
-            if (string.IsNullOrWhiteSpace(text)) return;
+            // Whitespace-only clipboard text is not pasted and the key is not marked handled, nor
+            // is it in a tab without a terminal.
+            if (string.IsNullOrWhiteSpace(text) || state.Terminal is not { } terminal) return;
             // Marked handled before the question is asked, so the key never reaches the terminal,
             // even when the question is cancelled.
             e.Handled = true;
-            var owner = AppQuestionOwner();
-            var resolution = TerminalManager.Services.PasteMechanism.Asked(
-                TerminalManager.Services.ClipboardObjects.Decide(
-                    shell: state.Terminal?.PrimaryLineEditor, page: state.Page),
-                owner);
-            // A null answer means the paste question was not answered; nothing is pasted.
-            if (resolution == null)
-            {
-                TerminalManager.Services.ClipboardObjects.InterruptedDialogText(owner);
-                return;
-            }
-            PasteText(state, text, resolution.Value.mechanism, resolution.Value.dropOneLine);
+            // The terminal's own paste: asked about first when it holds several lines or control
+            // characters, then typed the way the session takes typed keys.
+            terminal.PasteText(text, AppQuestionOwner());
         };
         window.Activated += (_, _) =>
         {
-            StackSessionForCycling(window);
+            // The window now stands over the others, so which tab is on screen is worked out again.
+            UpdateViewedTab();
             window.ActivePane().RestorePendingLineEditorText();
             FocusMovedSession(StateOfWindow(window));
         };
-        // Showing or hiding a session window changes what is covered, so protection is worked out
-        // again for every window.
-        window.IsVisibleChanged += (_, _) => InvalidateAllProtection();
+        // Showing or hiding a session window changes what is on screen, the way a move does.
+        window.IsVisibleChanged += (_, _) => SessionWindowMovedOrShown(window);
         // Added last, so the cascade above, which reads this list, never counts the window being
         // opened.
         _sessionWindows.Add(window);

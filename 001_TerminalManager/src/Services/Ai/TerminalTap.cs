@@ -40,6 +40,8 @@ public sealed class TerminalTap : ICommandTerminal
     private bool? _shellAtPrompt;
     private bool _ownFinishMarkStands;
     private bool _lineEditorActive, _alternateScreenUp;
+    // The session runs under tmux, which keeps the alternate screen up with the shell inside it.
+    private bool _tmuxHoldsScreen;
     private const int ShellTailLength = 24;
 
     private readonly object _inputGate = new();
@@ -268,7 +270,7 @@ public sealed class TerminalTap : ICommandTerminal
                 {
                     bool set = m.Groups[3].Value == "h";
                     if (m.Groups[2].Value == "2004") { _lineEditorActive = set; _lineEditorEverActive |= set; }
-                    else _alternateScreenUp = set;
+                    else if (!_tmuxHoldsScreen) _alternateScreenUp = set;
                 }
                 else // ESC c — full reset, back to the primary screen, line editor out
                 {
@@ -363,6 +365,16 @@ public sealed class TerminalTap : ICommandTerminal
             _userCommandSentUtc = _utcNow();
             _inFlightUntilPrompt = true;
         }
+    }
+
+    /// <summary>
+    /// The tmux attach line has been typed. tmux keeps the alternate screen up for as long as it
+    /// runs, with the shell inside it, so from here on the alternate screen no longer means that a
+    /// full-screen program holds the terminal.
+    /// </summary>
+    public void TmuxCommandTyped()
+    {
+        lock (_inputGate) _tmuxHoldsScreen = true;
     }
 
     public void EndAutomation(bool remoteStopped = true)
@@ -492,6 +504,7 @@ public sealed class TerminalTap : ICommandTerminal
         {
             lock (_inputGate)
             {
+                if (_tmuxHoldsScreen) continue;
                 if (m.Groups[1].Value != "h") _fullScreenByCommand = false;
                 else if (_userCommandInFlight) _fullScreenByCommand = true;
             }
