@@ -121,7 +121,11 @@ namespace TerminalManager.Views
                 TmuxState.Ended => "\u001b[2m" + LocalizationService.T("[Left tmux — a detached session keeps running on the server]") + "\u001b[0m\r\n",
                 _ => null,
             };
-            tmuxMarks.StateChanged += st => OnShellTmuxStateChanged(state, st);
+            tmuxMarks.StateChanged += st =>
+            {
+                if (st is TmuxState.Ended or TmuxState.Missing) tap.TmuxLeft();
+                OnShellTmuxStateChanged(state, st);
+            };
             state.Tap = tap;
             state.AiTerminal = tap;
 

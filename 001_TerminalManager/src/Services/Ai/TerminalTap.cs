@@ -377,6 +377,15 @@ public sealed class TerminalTap : ICommandTerminal
         lock (_inputGate) _tmuxHoldsScreen = true;
     }
 
+    /// <summary>
+    /// tmux is over (it ended, or the server has none): the plain shell is back, and the alternate
+    /// screen again means a full-screen program.
+    /// </summary>
+    public void TmuxLeft()
+    {
+        lock (_inputGate) _tmuxHoldsScreen = false;
+    }
+
     public void EndAutomation(bool remoteStopped = true)
     {
         lock (_inputGate)
