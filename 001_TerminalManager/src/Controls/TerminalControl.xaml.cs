@@ -59,6 +59,9 @@ public partial class TerminalControl : UserControl, IDisposable
     /// </summary>
     private bool _ownNavigationPending;
 
+    // A hint written by SetGhostText stands after the cursor until the next key.
+    private bool _ghostShown;
+
     /// <summary>Reads the user's terminal appearance settings. Called at construction, when the
     /// page is built and whenever the appearance is refreshed.</summary>
     private static AppearanceConfig BuildAppearanceConfig()
@@ -314,6 +317,18 @@ public partial class TerminalControl : UserControl, IDisposable
     }
 
     /// <summary>
+    /// Shows <paramref name="text"/> dimmed after the cursor, which stays where it is, as a hint
+    /// for what is typed there. The next key takes it away.
+    /// </summary>
+    public void SetGhostText(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return;
+        _ghostShown = true;
+        // Save the cursor, write the hint dimmed, put the cursor back.
+        _ = WriteDataAsync("\u001b7\u001b[2m" + text + "\u001b[0m\u001b8");
+    }
+
+    /// <summary>
     /// Re-applies appearance settings (font, scrollback, colour scheme) to
     /// this already-open terminal. Called when the user presses Apply in
     /// Settings, so their terms take on the new look immediately without
@@ -534,6 +549,12 @@ public partial class TerminalControl : UserControl, IDisposable
                 case "i": // input — flagged when it is the terminal's own reply, so a mirror
                           // carrier can keep it to the session that asked
                     var reply = doc.TryGetProperty("r", out var replyProp) && replyProp.ValueKind == JsonValueKind.True;
+                    // A hint is erased before whatever the key shows is written.
+                    if (_ghostShown && !reply)
+                    {
+                        _ghostShown = false;
+                        _ = WriteDataAsync("\u001b[K");
+                    }
                     // Set only for the synchronous Invoke below, so subscribers can read
                     // DispatchingReply while it runs.
                     DispatchingReply = reply;

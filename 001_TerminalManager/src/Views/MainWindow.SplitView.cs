@@ -354,6 +354,9 @@ public partial class MainWindow
             {
                 ExpectWinRmSecret(lineEditor, false);
                 ExpectWinRmAnswer(lineEditor, psrp.AwaitingContinuation);
+                if (psrp.AwaitingContinuation)
+                    Dispatcher.InvokeAsync(() =>
+                        pane.Terminal.SetGhostText(LocalizationService.T("One line is the whole answer.")));
             };
         }
 
