@@ -520,7 +520,7 @@ namespace TerminalManager.Views
             }
             if (_homeTab != null)
                 RefreshWelcome();
-            UpdatePanels(opening: false);
+            UpdatePanels(followTreeSelection: false);
             UpdateStatusBar();
             // Start one update check per app session and an hourly check on the main window.
             CheckForUpdatesAsync(manual: false, fromTick: _updateCheckTimer != null);

@@ -86,7 +86,7 @@ public partial class MainWindow
             if (AutomaticAttemptFailed(state, ex.Message)) return;
             CloseFailedTabThenSay(state,
                 LocalizationService.T("Could not open the web page:\n{0}", ex.Message),
-                onClosed: s => CloseTab(s, askFirst: false));
+                close: s => CloseTab(s));
         }
     }
 
@@ -383,12 +383,12 @@ public partial class MainWindow
                 if (!_tabs.Contains(state)) return;
                 if (AutomaticAttemptFailed(state, ex.Message)) return;
                 CloseFailedTabThenSay(state, LocalizationService.T("Could not connect (VNC):\n{0}", ex.Message), link,
-                    onClosed: s =>
+                    close: s =>
                     {
                         // A failed dial invalidates the link, so a retry resolves it again. The
                         // tab is closed only if it is still open.
                         link.Invalidate();
-                        if (_tabs.Contains(s)) CloseTab(s, askFirst: false);
+                        if (_tabs.Contains(s)) CloseTab(s);
                     });
             }
         }
@@ -470,7 +470,7 @@ public partial class MainWindow
             var declined = false;
             // Once the user has declined a prompt, any failure that follows has already been
             // explained, except cancellation, which still passes through as is.
-            options = WithDeclineTracking(options, () => declined = true);
+            options = WatchForDecline(options, () => declined = true);
             try
             {
                 return await SshMacReader.ReadAsync(options, ct);

@@ -247,7 +247,7 @@ public partial class MainWindow : Window
 
       try
       {
-         var opt = BuildSshOptions( c, user, pass, link: link, wasCancelled: () => PaneDialOver( state, pane ), startupCommand: StartupCommandForLogin( c, startup == StartupCommandAnswer.Skip ) );
+         var opt = BuildSshOptions( c, user, pass, link: link, dialOver: () => PaneDialOver( state, pane ), startupCommand: StartupCommandForLogin( c, startup == StartupCommandAnswer.Skip ) );
 
          // Marked as dialing just before the blocking Connect, which runs on the thread pool so
          // the UI stays responsive.
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
          // When the card does not take the reconnect, the tab reconnects itself.
          if ( !ReconnectFromCard( st.AutoReconnect ) )
          {
-            ReconnectTab( st, false, buttonPressed: true );
+            ReconnectTab( st, false, confirm: true );
          }
       }
       else if ( e.Key == Key.Escape )

@@ -168,7 +168,7 @@ public partial class MainWindow : Window
                 // Emit "$PWD" as OSC 7, then erase the echoed command line.
                 state.Tap.SendInput(" printf '\\033]7;%s\\007' \"$PWD\";printf '\\033[1A\\033[2K\\r'\n");
             }
-            finally { state.Tap.EndAutomation(cleanChild: true); }
+            finally { state.Tap.EndAutomation(remoteStopped: true); }
         }
         catch { return state.LastCwd; }
 
@@ -335,9 +335,10 @@ public partial class MainWindow : Window
         Dispatcher.InvokeAsync(() => RefreshActiveSessionDisplayNow(forceEngineResize: true), DispatcherPriority.Render);
     }
 
-    private void ExitFullscreen(bool refresh = true)
+    private void ExitFullscreen(bool refresh = true, bool repositionIfMaximized = false)
     {
         _isFullscreen = false;
+        var wasMaximized = WindowState == WindowState.Maximized;
         // A zero sidebar width restored as is would hide the sidebar, so 300 is used instead.
         SidebarColumn.Width = _restoreSidebarWidth.Value > 0 ? _restoreSidebarWidth : new GridLength(300);
         MainMenu.Visibility = Visibility.Visible;
@@ -347,6 +348,12 @@ public partial class MainWindow : Window
         WindowStyle = _restoreWindowStyle;
         ResizeMode = _restoreResizeMode;
         WindowState = _restoreWindowState;
+        // A window that was Normal before Full Window goes back to the bounds saved on entry.
+        if (repositionIfMaximized && wasMaximized && _restoreWindowState == WindowState.Normal && _restoreBounds.Width > 0)
+        {
+            Left = _restoreBounds.X; Top = _restoreBounds.Y;
+            Width = _restoreBounds.Width; Height = _restoreBounds.Height;
+        }
 
         UpdateFullscreenButtons();
 

@@ -648,8 +648,7 @@ public partial class MainWindow : Window
         // A copy is iterated because CloseTab removes entries from _tabs.
         foreach (var st in _tabs.ToList())
         {
-            // force: false lets each tab run its normal closing steps.
-            CloseTab(st, force: false);
+            CloseTab(st);
         }
         _pendingTabPlacement.Clear();
         foreach (var slot in _panesAwaitingTab.Keys.ToList())

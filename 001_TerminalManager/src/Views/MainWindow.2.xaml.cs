@@ -38,7 +38,7 @@ public partial class MainWindow
             // there is no row left to land on, so close the fresh tab rather
             // than orphan it.
             fresh.AutoReplacing = false;
-            this.CloseTab(fresh, raiseLost: false);
+            this.CloseTab(fresh, replacing: false);
             return;
         }
 
@@ -61,7 +61,7 @@ public partial class MainWindow
             {
                 // The entry was already parked and its attempt finished above, so closing the
                 // fresh tab here does not end the entry.
-                this.CloseTab(fresh, raiseLost: true);
+                this.CloseTab(fresh, replacing: true);
 
                 // The saved selection is only put back if that row still exists in the strip.
                 if (entry.SelectionToRestore is { } sel && this.ConnectionTabsCtrl.Items.Contains(sel))
@@ -131,7 +131,7 @@ public partial class MainWindow
             this.HandOnHiddenWindow(dead, fresh);
             try
             {
-                this.CloseTab(dead, raiseLost: true);
+                this.CloseTab(dead, replacing: true);
             }
             finally
             {
@@ -200,7 +200,7 @@ public partial class MainWindow
         }
         entry.FocusToRestore = null;
 
-        this.UpdatePanels(allowPopup: false);
+        this.UpdatePanels(followTreeSelection: false);
         this.UpdateStatusBar();
         this.UpdateViewedTab();
         if (this._isExtraFullscreen)

@@ -456,7 +456,7 @@ public partial class MainWindow : Window
 
         /// <summary>The window whose top strip was told to show Connecting.... Null on the tab
         /// path.</summary>
-        public SessionWindow? Window { get; init; }
+        public SessionWindow? Window { get; set; }
 
         /// <summary>
         /// True once the window has been told to show Connecting..., so the same message is not

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                 (AppSettings s, bool on) => s.ArdDiagnosticsOverlay = on, "Settings");
         }
         ard.StatusChanged += status => OnArdStatus(state, status);
-        ard.Closed += reason => OnSessionClosed(state, reason);
+        ard.Closed += reason => _ = EndDisplaySessionAsync(state, reason);
         ConnectionTabsCtrl.Items.Add(state.TabItem);
         _tabs.Add(state);
         ConnectionTabsCtrl.SelectedItem = state.TabItem;

@@ -332,7 +332,7 @@ namespace TerminalManager.Views
             }
         }
 
-        private async Task<LinkEndpoint> ResolveLinkAsync(Client c, SecondPane pane, bool insideModal)
+        private async Task<LinkEndpoint> ResolveLinkAsync(Client c, SecondPane pane = null, bool insideModal = false)
         {
             // Without an agent the client connects straight to its own host and port, with no
             // tunnel.

@@ -376,7 +376,7 @@ public partial class MainWindow : Window
         // The awaits above may have let another tab for this client open in the meantime.
         if (TabOpenedMeanwhile(c, openedInPlace, t => t.Terminal != null)) return;
         var terminal = new TerminalControl();
-        var state = CreateConnectionTab(c, terminal, targetPaneCtrl: null, insertAfterSelected: false, animateIn: true, focus: true);
+        var state = CreateConnectionTab(c, terminal, pamGateway: true);
         // The account is stored on the tab so that later actions and reconnects use the same
         // gateway account.
         state.PamAccountId = account.Id;

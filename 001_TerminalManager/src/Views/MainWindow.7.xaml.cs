@@ -56,9 +56,9 @@ public partial class MainWindow
         // of the ticket held in memory.
         engine.SecretIsSingleUse = true;
 
-        // canReconnect is false because a gateway ticket cannot be redialled; a new ticket has to
-        // be asked for instead.
-        var state = CreateConnectionTab(c, engine, connectedAt: null, canReconnect: false);
+        // A gateway tab: its ticket cannot be redialled (the tab offers no Duplicate); a new ticket
+        // has to be asked for instead.
+        var state = CreateConnectionTab(c, engine, terminalTools: false, pamGateway: true);
         IRemoteDisplaySession display = engine;
         state.RdpSession = display;
 
@@ -97,7 +97,7 @@ public partial class MainWindow
             if (!_tabs.Contains(state)) return;
             // A gateway-given reason always wins over the engine's clean or unclean flag, and such
             // a loss is never offered for reconnect.
-            if (endedByGateway is not null) SessionLost(state, canReconnect: false, detail: endedByGateway);
+            if (endedByGateway is not null) SessionLost(state, lost: false, reason: endedByGateway);
             else if (display.LastDisconnectWasClean) CloseTab(state);
             else SessionLost(state, ConnectionLoss.RdpLost(display.LastDisconnectWasClean, display.LastDisconnectRetryable),
                 display.LastDisconnectReason);
@@ -140,7 +140,7 @@ public partial class MainWindow
         {
             AppLog.Write("pam", "rdp ticket: " + certificate.Code);
             FailPamTab(state, certificate.Describe(), LocalizationService.T("PAM Gateway"),
-                MessageBoxImage.Warning, appRequestable: null);
+                MessageBoxImage.Warning, requestableServer: null);
             return;
         }
 
@@ -213,7 +213,7 @@ public partial class MainWindow
     {
         // Unlike RDP, no engine availability check is made before the control is built.
         var vnc = new VncControl();
-        var state = CreateConnectionTab(c, vnc, connectedAt: null, canReconnect: false);
+        var state = CreateConnectionTab(c, vnc, terminalTools: false, pamGateway: true);
         state.VncTab = vnc;
 
         // The account line is per ticket (a token may present several), so the pane title is not final
@@ -280,7 +280,7 @@ public partial class MainWindow
         {
             AppLog.Write("pam", "vnc ticket: " + certificate.Code);
             FailPamTab(state, certificate.Describe(), LocalizationService.T("PAM Gateway"),
-                MessageBoxImage.Warning, appRequestable: null);
+                MessageBoxImage.Warning, requestableServer: null);
             return;
         }
         // A sign-out can remove the tab between the ticket's arrival and this continuation.
@@ -307,15 +307,15 @@ public partial class MainWindow
 
         try
         {
-            await vnc.ConnectAsync(ticket.Host, ticket.Port, destination: null, options,
-                targetDisplay: null, rfbSecurityType: null, credentials: PamVncRow.Credentials(ticket));
+            await vnc.ConnectAsync(ticket.Host, ticket.Port, password: null, options,
+                dialHost: null, dialPort: null, pam: PamVncRow.Credentials(ticket));
         }
         catch (PamGatewayPinRefusedException pr)
         {
             if (!_tabs.Contains(state)) return;
             AppLog.Write("pam", "vnc dial: PamGatewayPinRefusedException");
             FailPamTab(state, pr.Message, LocalizationService.T("PAM Gateway"),
-                MessageBoxImage.Warning, appRequestable: null);
+                MessageBoxImage.Warning, requestableServer: null);
             return;
         }
         catch (Exception vncError)
@@ -417,8 +417,7 @@ public partial class MainWindow
         }
 
         var control = new WebTabControl(web);
-        var state = CreateConnectionTab(c, control, connectedAt: null, canReconnect: false,
-            fileBased: true, terminalMonospace: false);
+        var state = CreateConnectionTab(c, control, terminalTools: false, pamGateway: true);
         state.WebTab = control;
 
         // The account line is per ticket, so the pane's first title names no endpoint.
@@ -554,7 +553,7 @@ public partial class MainWindow
             row, account.Id, settings.SshConnectTimeoutSeconds, settings.SshKeepAliveSeconds,
             PamCalls.Token), policy);
 
-        var state = CreateConnectionTab(c, sftp, connectedAt: null, canReconnect: false);
+        var state = CreateConnectionTab(c, sftp, terminalTools: false, pamGateway: true);
         state.SftpFileTab = sftp;
         state.PamFiles = policy;
         state.PamAccountId = account.Id;

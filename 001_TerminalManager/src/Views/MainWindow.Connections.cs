@@ -59,7 +59,7 @@ public partial class MainWindow
             sameOrigin && c.Protocol.Web.IgnoreCertErrors,
             username, password,
             popupLink);
-        var state = CreateConnectionTab(c, web, null, false, activate: true);
+        var state = CreateConnectionTab(c, web, null, false, terminalTools: true);
         state.FromPage = true;
         state.Link = popupLink;
         // Popups of this popup reuse its link through state.Link, so a chain of popups keeps
@@ -94,7 +94,7 @@ public partial class MainWindow
             }
             CloseFailedTabThenSay(state,
                 LocalizationService.T("Could not open the web page:\n{0}", ex.Message),
-                null, MessageBoxImage.Error, s => CloseTab(s, fromRemote: false));
+                null, MessageBoxImage.Error, s => CloseTab(s));
         }
     }
 
@@ -109,7 +109,7 @@ public partial class MainWindow
             }
         };
         web.FullScreenChanged += on =>
-            WebFullScreenEvent(on ? WebFsEvent.Enter : WebFsEvent.Exit, state);
+            WebFullScreenEvent(on ? WebFsEvent.Enter : WebFsEvent.Leave, state);
     }
 
     private void WebFullScreenEvent(WebFsEvent ev, ConnectionTabState state)
@@ -137,8 +137,8 @@ public partial class MainWindow
 
         var step = WebTabRules.WebFullScreenStep(
             _webFullScreenHold, ev, state,
-            isActive: ReferenceEquals(ActiveTabState, state),
-            extra: _isExtraFullscreen, whole: _isFullscreen);
+            active: ReferenceEquals(ActiveTabState, state),
+            extraFullscreen: _isExtraFullscreen, fullWindow: _isFullscreen);
         // The hold is stored before acting so a nested event raised by the steps below sees the
         // new state.
         _webFullScreenHold = step.Hold;
@@ -615,7 +615,7 @@ public partial class MainWindow
             return;
         }
 
-        var state = CreateConnectionTab(c, rdpControl, null, false, activate: true);
+        var state = CreateConnectionTab(c, rdpControl, null, false, terminalTools: true);
         var rdpSession = (IRemoteDisplaySession)rdpControl;
         state.RdpSession = rdpSession;
         if (behindGateway)
@@ -650,7 +650,7 @@ public partial class MainWindow
                 {
                     if (_tabs.Contains(state))
                     {
-                        CloseTab(state, fromRemote: false);
+                        CloseTab(state);
                     }
                 }
                 else
@@ -692,7 +692,7 @@ public partial class MainWindow
             //The user refused the certificate; a failed automatic attempt keeps its tab.
             if (_tabs.Contains(state) && AutoReconnectGate.Ambient is not { Succeeded: false })
             {
-                CloseTab(state, fromRemote: false);
+                CloseTab(state);
             }
             return;
         }
@@ -710,7 +710,7 @@ public partial class MainWindow
                 RdpFailureText.For(ex.Message,
                     certResult.UnverifiedApproved ? 0 : c.Rdp.AuthLevel,
                     behindGateway && certResult.ExpectedFingerprintHex == null), state.Link, MessageBoxImage.Error,
-                s => { s.Link?.Invalidate(); CloseTab(s, fromRemote: false); });
+                s => { s.Link?.Invalidate(); CloseTab(s); });
             return;
         }
 

@@ -29,7 +29,7 @@ public partial class MainWindow
         // Reconnect bookkeeping is dropped first, so that disposing the link below does not start
         // an automatic reconnect for a tab that is going away.
         ForgetAutoReconnect(state, replacing);
-        if (state.Second != null) CloseSecondPane(state, keepLayout: false, byRequest: true);
+        if (state.Second != null) CloseSecondPane(state);
         var ssh = state.SshSession;
         var ai = state.AiPanel;
 
@@ -105,14 +105,14 @@ public partial class MainWindow
 
         // A replaced tab skips the selection, home-tab and fullscreen handling, because the
         // reconnect places the new tab itself.
-        if (replacing) { UpdatePanels(initial: false); return; }
+        if (replacing) { UpdatePanels(followTreeSelection: false); return; }
 
         if (wasDetachedSession)
         {
             // Only a selection that points at this client is cleared, so a detached window closing
             // leaves the main window's selection alone.
             if (_vm.SelectedClient?.Id == state.Client.Id) _vm.SelectedClient = null;
-            UpdatePanels(initial: false);
+            UpdatePanels(followTreeSelection: false);
             return;
         }
 
@@ -127,7 +127,7 @@ public partial class MainWindow
         if (_isFullscreen && !anyLeft) ExitFullscreen(repositionIfMaximized: true);
         if (_isExtraFullscreen && !anyLeft) ExitExtraFullscreen();
 
-        UpdatePanels(initial: false);
+        UpdatePanels(followTreeSelection: false);
 
         // In extra fullscreen the last remaining session stays selected. Otherwise the home tab is
         // preferred, then the last item in the tab control.
@@ -312,27 +312,27 @@ public partial class MainWindow
             TabStatus.Disconnected => (LocalizationService.T("Disconnected"), "Brush.Danger"),
             _                      => (LocalizationService.T("Connecting..."), "Brush.TextMuted"),
         };
-        left.Children.Add(StatusCell(SessionStateText(session), gap: true, bullet: true, first: false,
-            colorKey: stateBrush, clock: true, setLabel: label => _statusClockLabel = label));
+        left.Children.Add(StatusCell(SessionStateText(session), mono: true, divider: true, dot: true, lead: false,
+            foregroundKey: stateBrush, capture: label => _statusClockLabel = label));
 
         // Forward and jump-host cells apply only to SSH clients. The type check ignores case.
         if (string.Equals(c.Type, "ssh", StringComparison.OrdinalIgnoreCase))
         {
             foreach (var fwd in c.Protocol.SshForwards.Where(f => f.IsComplete))
                 left.Children.Add(StatusCell(StatusBarText.Forward(fwd.Kind, fwd.ListenPort, fwd.TargetHost, fwd.TargetPort),
-                    gap: true, bullet: true, first: false, colorKey: "Brush.TextMuted", iconKey: "swap"));
+                    mono: false, divider: true, dot: true, lead: false, foregroundKey: "Brush.TextMuted", icon: "swap"));
             if (JumpHostIsRealCandidate(c) &&
                 _vm.Clients.FirstOrDefault(x => x.Id == c.SshJumpHostId) is { } jump && jump.SshIsJumpHost)
                 left.Children.Add(StatusCell(LocalizationService.T("Jump host").ToLower(culture) + ": " + jump.Name,
-                    gap: true, bullet: true, first: false, colorKey: "Brush.TextMuted"));
+                    mono: false, divider: true, dot: true, lead: false, foregroundKey: "Brush.TextMuted"));
         }
 
         if (session.VaultEnabled)
         {
             var open = VaultService.IsUnlocked;   // the at-a-glance twin of the lock control in the session toolbar
             left.Children.Add(StatusCell((open ? LocalizationService.T("Vault unlocked") : LocalizationService.T("Vault locked")).ToLower(culture),
-                gap: true, bullet: true, first: false, colorKey: open ? "Brush.Success" : "Brush.TextMuted",
-                iconKey: open ? "unlock" : "lock"));
+                mono: false, divider: true, dot: true, lead: false, foregroundKey: open ? "Brush.Success" : "Brush.TextMuted",
+                icon: open ? "unlock" : "lock"));
         }
     }
 
@@ -341,9 +341,9 @@ public partial class MainWindow
     {
         var t = VisibleSession();
         if (t == null || t.Terminal == null) return;
-        right.Children.Add(StatusCell("UTF-8", gap: true, bullet: true, first: false, colorKey: "Brush.TextMuted"));
+        right.Children.Add(StatusCell("UTF-8", mono: false, divider: true, dot: true, lead: false, foregroundKey: "Brush.TextMuted"));
         var size = StatusBarText.Size(t.Columns, t.Rows);   // empty before the first size reaches us; no guessed default
-        if (size.Length > 0) right.Children.Add(StatusCell(size, gap: true, bullet: true, first: false, colorKey: "Brush.TextMuted"));
+        if (size.Length > 0) right.Children.Add(StatusCell(size, mono: false, divider: true, dot: true, lead: false, foregroundKey: "Brush.TextMuted"));
     }
 
     /// The session tab holding the shared terminal control, or null when a no-terminal tab is focused.

@@ -240,7 +240,7 @@ namespace TerminalManager.Views
 
         private static string LabelOf(Client client) => client.NameOrHostShown;
 
-        private void SessionLost(ConnectionTabState state, bool lost, string reason)
+        private void SessionLost(ConnectionTabState state, bool lost = true, string reason = null)
         {
             state.Link?.Invalidate();
             // A lost connection keeps no ended reason; only a session that ended on its own keeps
@@ -264,12 +264,12 @@ namespace TerminalManager.Views
             // starts only if that check allows it.
             if (PamAccessEndedAtLoss(state))
             {
-                PamLostAfterAccessEndedAsync(state, reason, checkEndedLink: true);
+                PamLostAfterAccessEndedAsync(state, reason, knownEnded: true);
                 return;
             }
             if (PamCatalogCheckAtLoss(state))
             {
-                PamLostAfterAccessEndedAsync(state, reason, checkEndedLink: false);
+                PamLostAfterAccessEndedAsync(state, reason, knownEnded: false);
                 return;
             }
 
@@ -425,7 +425,7 @@ namespace TerminalManager.Views
                 {
                     // A tab opened inside this call sees the attempt through
                     // AutoReconnectGate.Ambient and is adopted by AdoptIntoAutomaticAttempt.
-                    ReconnectTab(state, closePrevious: true, activateNew: true);
+                    ReconnectTab(state, automatic: true);
                 }
             }
             catch (Exception ex)
@@ -484,7 +484,7 @@ namespace TerminalManager.Views
                         _quietTabSwap = true;
                         try
                         {
-                            CloseTab(state, closeSession: true);
+                            CloseTab(state);
                             if (keep != null && ConnectionTabsCtrl.Items.Contains(keep))
                             {
                                 ConnectionTabsCtrl.SelectedItem = keep;
