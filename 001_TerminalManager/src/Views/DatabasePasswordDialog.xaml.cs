@@ -13,6 +13,7 @@ public partial class DatabasePasswordDialog : Window
     private readonly bool _validatePolicy;
     // Set => the "Forgot password?" link is wired to that database.
     private readonly DatabaseService? _recoveryFor;
+    private readonly bool _showRecover;
 
     /// <summary>True after a successful reset: retry the database the dialog was opened for.</summary>
     public bool Recovered { get; private set; }
@@ -32,7 +33,7 @@ public partial class DatabasePasswordDialog : Window
             // Applied in the init accessor because the link and admin text already exist after
             // InitializeComponent; a null database hides both.
             MasterPasswordRecovery.Apply(ForgotLink, AskAdminText,
-                value == null
+                value == null || !_showRecover
                     ? MasterPasswordRecovery.Offer.None
                     : MasterPasswordRecovery.OfferFor(AuthService.CurrentUser, value.IsBraromexCloud));
         }
@@ -64,23 +65,35 @@ public partial class DatabasePasswordDialog : Window
 
     private readonly AppSettings _settings = SettingsService.Load();
 
+    /// <param name="requireConfirm">A new password is being chosen: it is typed twice.</param>
+    /// <param name="validatePolicy">Whether the password must meet the master-password policy; by default when a new one is chosen.</param>
+    /// <param name="focusRemember">The "Remember on this computer" box takes the first focus instead of the password box.</param>
+    /// <param name="showRemember">Whether the "Remember on this computer" box is offered.</param>
+    /// <param name="showRecover">Whether the "Forgot password?" offer may show once <see cref="RecoveryFor"/> is set.</param>
     public DatabasePasswordDialog(string title, string subtitle, string okText,
-        bool confirmPassword, bool validatePolicy, bool rememberChecked = false)
+        bool requireConfirm = false, bool? validatePolicy = null, bool rememberChecked = false,
+        bool focusRemember = false, bool showRemember = true, bool showRecover = true)
     {
         InitializeComponent();
         Icon = AppIcon.Default;
-        _confirmPassword = confirmPassword;
-        _validatePolicy = validatePolicy;
+        _confirmPassword = requireConfirm;
+        _validatePolicy = validatePolicy ?? requireConfirm;
+        _showRecover = showRecover;
         Title = LocalizationService.T(title);
         TitleText.Text = LocalizationService.T(title);
         SubText.Text = LocalizationService.T(subtitle);
         OkButton.Content = LocalizationService.T(okText);
-        ConfirmPanel.Visibility = confirmPassword ? Visibility.Visible : Visibility.Collapsed;
+        ConfirmPanel.Visibility = requireConfirm ? Visibility.Visible : Visibility.Collapsed;
         RememberCheck.IsChecked = rememberChecked;
+        OffersRemember = showRemember;
         // Window.Loaded, NOT the control's: with Show() the dialog materializes its
         // template a moment after its OWN Loaded event, so focusing from PasswordBox.Loaded
         // silently no-ops there while still stealing focus later — after the user is typing.
-        Loaded += (_, _) => PasswordBox.Focus();
+        Loaded += (_, _) =>
+        {
+            if (focusRemember && OffersRemember) RememberCheck.Focus();
+            else PasswordBox.Focus();
+        };
         // Alt+F4 / the system close while busy: keep this dialog and its work alive.
         Closing += (_, e) =>
         {

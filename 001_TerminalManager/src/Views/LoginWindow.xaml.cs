@@ -216,8 +216,8 @@ public partial class LoginWindow : Window
     bool AskToTrust(PamGatewayAddress address, PamSeenCertificate seen, PamCertificatePins pins)
     {
         var dialog = new HostKeyPromptDialog(
-            new HostKeyPromptInfo(address.Host, address.Port, seen.Sha256Hex, seen.Subject),
-            initialRemember: true, false, false, null, seen.Sha256Hex)
+            new HostKeyPromptInfo(address.Host, address.Port, seen.Sha256Hex, seen.Subject, 0, null),
+            tlsCertificate: true, false, false, null, seen.Sha256Hex)
         { Owner = this };
         dialog.ShowDialog();
 

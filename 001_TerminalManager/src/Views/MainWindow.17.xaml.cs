@@ -48,14 +48,14 @@ namespace TerminalManager.Views
             {
                 var rootMenu = new ContextMenu();
                 var add = new MenuItem { Header = LocalizationService.T("Add connection...") };
-                add.Click += (_, _) =>
+                add.Click += async (_, _) =>
                 {
                     // The group is set again inside the handler because the selection may have
                     // moved between opening the menu and clicking the entry.
-                    _vm.SetSelectedClientGroup(g);
+                    _vm.SetSelectedClientGroup(g.Name ?? "");
                     // The database is only flagged as written when a row was actually added; a
-                    // cancelled add returns null and leaves no notice.
-                    if (AddClientRow() != null) NoticeDbWritten();
+                    // cancelled add returns false and leaves no notice.
+                    if (await AddClientAsync(null)) NoticeDbWritten();
                 };
                 rootMenu.Items.Add(add);
                 var root = new MenuItem { Header = LocalizationService.T("New root folder...") };
@@ -80,13 +80,13 @@ namespace TerminalManager.Views
             }
 
             var addHere = new MenuItem { Header = LocalizationService.T("Add connection here...") };
-            addHere.Click += (_, _) =>
+            addHere.Click += async (_, _) =>
             {
                 // Clears any selected credential first so the new connection is tied to the folder
                 // rather than to a credential picked elsewhere in the tree.
                 _vm.SelectedCredential = null;
-                _vm.SetSelectedClientGroup(g);
-                if (AddClientRow() != null) NoticeDbWritten();
+                _vm.SetSelectedClientGroup(g.Name);
+                if (await AddClientAsync(path)) NoticeDbWritten();
             };
             menu.Items.Add(addHere);
 
@@ -120,8 +120,8 @@ namespace TerminalManager.Views
             // the credential whose Id matches; if the stored Id matches no listed credential,
             // nothing is checked.
             none.IsChecked = defId == null;
-            // The save is fire-and-forget; a failure there is not reported by this menu.
-            none.Click += (_, _) => { _vm.SetFolderCredential(path, null); _ = _vm.SaveDatabase(); };
+            // The default is written to the database at once; a refusal is said to the user.
+            none.Click += (_, _) => ApplyFolderCredential(path, null);
             credMenu.Items.Add(none);
             credMenu.Items.Add(new Separator());
             foreach (var c in _vm.Credentials)
@@ -134,8 +134,7 @@ namespace TerminalManager.Views
                 item.Click += (s, _) =>
                 {
                     var cid = (int)((MenuItem)s).Tag!;
-                    _vm.SetFolderCredential(path, cid);
-                    _ = _vm.SaveDatabase();
+                    ApplyFolderCredential(path, cid);
                 };
                 credMenu.Items.Add(item);
             }
@@ -492,9 +491,9 @@ namespace TerminalManager.Views
                 var src = _vm.OwnersFor(false, shown.Group, shown.Id);
                 return new ClientDialog(shown, _vm.EditableConnectionGroups, _vm.Credentials, canReveal,
                     _vm.CanRevealCredentialSecret, _vm.VisibleClients, src.Ready, src.Offline,
-                    JumpHostIsRealCandidate(shown), isNew: false, _vm.GroupedCredentials,
+                    JumpHostIsRealCandidate(shown), isNewProfile: false, _vm.GroupedCredentials,
                     _vm.ConnectionFolderPicker(), ReadMacOverSshAsync, LinkAgentSourceForEditor(),
-                    src.Load, marksEditable: MarksEditableNow(), secretPolicy: SecretPolicyNow())
+                    src.Load, marksEditable: MarksEditableNow(), secrets: SecretPolicyNow())
                     { Owner = this, FocusSlot = focusSlot };
             });
             return true;
@@ -548,9 +547,9 @@ namespace TerminalManager.Views
                 var owners = _vm.OwnersFor(false, shown.Group, shown.Id);
                 var dlg = new ClientDialog(shown, _vm.EditableConnectionGroups, _vm.Credentials, canReveal,
                     _vm.CanRevealCredentialSecret, _vm.VisibleClients, owners.Ready, owners.Offline,
-                    JumpHostIsRealCandidate(shown), isNew: false, _vm.GroupedCredentials,
+                    JumpHostIsRealCandidate(shown), isNewProfile: false, _vm.GroupedCredentials,
                     _vm.ConnectionFolderPicker(), ReadMacOverSshAsync, LinkAgentSourceForEditor(),
-                    owners.Load, marksEditable: MarksEditableNow(), secretPolicy: SecretPolicyNow()) { Owner = this };
+                    owners.Load, marksEditable: MarksEditableNow(), secrets: SecretPolicyNow()) { Owner = this };
                 if (dlg.ShowDialog() != true) return null;
                 // A true result from saving ends the editor loop; the source row's startup pin is
                 // passed so the copy can inherit it.
@@ -616,6 +615,16 @@ namespace TerminalManager.Views
                 AppDialog.Show(LocalizationService.T("Remote Desktop Connection failed to launch.\nMake sure mstsc.exe is available on this Windows system."),
                     LocalizationService.T("Remote Desktop"), MessageBoxButton.OK, MessageBoxImage.Warning);
             }
+        }
+
+        /// <summary>
+        /// A row was written from the tree: the Home page and the footer count it at once, or
+        /// Home is marked stale while another tab is shown.
+        /// </summary>
+        private void NoticeDbWritten()
+        {
+            RefreshHomeIfShown();
+            UpdateStatusBar();
         }
 
         private bool EnsureCanEditConnection(string? path)

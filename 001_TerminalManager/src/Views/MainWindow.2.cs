@@ -224,8 +224,8 @@ namespace TerminalManager.Views
                 Folders = Array.Empty<string>()
             }, _vm.CollapsedClientFolders(),
                 LocalizationService.T("Install on a server"),
-                details: SshKeyInstallWindow.Summary(line),
-                pickAction: LocalizationService.T("Install"), capacity: 200);
+                subtitle: SshKeyInstallWindow.Summary(line),
+                confirm: LocalizationService.T("Install"), maxChosen: 200);
             dlg.Owner = owner;
             // The picker's capacity and this check both cap a run at 200 connections; an empty
             // pick or a cancel installs nothing.
@@ -334,13 +334,13 @@ namespace TerminalManager.Views
             try
             {
                 await KeyInstallLink.OfferAsync(key, keyIsOn, _vm.CanEditRow, new KeyInstallLink.LinkSteps(
-                ask: question => AppDialog.Show(question, LocalizationService.T("Install on a server"),
+                Ask: question => AppDialog.Show(question, LocalizationService.T("Install on a server"),
                                                 MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes,
-                note: note => AppDialog.Show(note, LocalizationService.T("Install on a server"),
+                Tell: note => AppDialog.Show(note, LocalizationService.T("Install on a server"),
                                              MessageBoxButton.OK, MessageBoxImage.Information),
-                liveClient: id => _vm.Clients.FirstOrDefault(c => c.Id == id),
-                keyLetsIn: (client, token) => KeyLetsInAsync(client, key, token),
-                saveClient: (client, secretsEdited) => SaveClientOrShow(client, secretsEdited, false)), ct);
+                Current: id => _vm.Clients.FirstOrDefault(c => c.Id == id),
+                SignsInWithKey: (client, token) => KeyLetsInAsync(client, key, token),
+                Save: (client, secretsEdited) => SaveClientOrShow(client, secretsEdited, false)), ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
             catch (Exception ex)

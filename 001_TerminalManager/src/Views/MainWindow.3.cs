@@ -355,6 +355,12 @@ namespace TerminalManager.Views
         }
 
         /// <summary>
+        /// Whether a typed secret may be written to the database now: the same rule that
+        /// opens or closes the editors' secret fields.
+        /// </summary>
+        private bool CanSaveSecretNow() => SecretPolicyNow().Allowed;
+
+        /// <summary>
         /// Every endpoint of <paramref name="c"/>'s effective route must confirm its
         /// path before anything dials.
         /// </summary>
@@ -543,7 +549,7 @@ namespace TerminalManager.Views
                     if (_vm.Db?.IsPamGateway != true)
                     {
                         e.Handled = true;
-                        AddClient();
+                        AddClient_Click(this, e);
                     }
                     break;
                 case Key.W:

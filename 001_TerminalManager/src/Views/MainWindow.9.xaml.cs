@@ -312,6 +312,21 @@ namespace TerminalManager.Views
             return dialog.ShowDialog() == true;
         }
 
+        /// <summary>
+        /// The warning the move dialog shows when the target folder already holds another item of
+        /// the same name; null when the name is free there.
+        /// </summary>
+        string NameTakenWarning(bool credentials, SidebarRow source, string folder)
+        {
+            bool taken = credentials
+                ? _vm.Credentials.Any(c => IsNameTakenInFolder(c, source, folder))
+                : _vm.Clients.Any(c => IsNameTakenInFolder(c, source, folder));
+            if (!taken) return null;
+            return credentials
+                ? LocalizationService.T("A credential named \"{0}\" is already in this folder.", source.Label)
+                : LocalizationService.T("A connection named \"{0}\" is already in this folder.", source.Label);
+        }
+
         string TreePositionText(bool credentials, TreeDropPlan plan)
         {
             bool itemAnchor = plan.Action is TreeDropAction.ReorderItem or TreeDropAction.MoveItem;

@@ -265,6 +265,79 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Saves a connection and says a refusal to the user. A save refused over its secrets may
+    /// offer to set the master password (<paramref name="offerSetup"/>) and is tried once more
+    /// after it.
+    /// </summary>
+    /// <returns>Whether the connection was saved.</returns>
+    private Task<bool> SaveClientOrShow(Client client, bool secretsEdited, bool offerSetup = true) =>
+        SaveOrShowAsync(
+            () => _vm.SaveAsync(client, secretsEdited),
+            () => _vm.RebaseAfterChangedElsewhereAsync(client),
+            LocalizationService.T("This connection was changed by someone else since you opened it. Its current version has been loaded; save again to replace it.", []),
+            offerSetup);
+
+    /// <summary>
+    /// Saves a credential and says a refusal to the user, as <see cref="SaveClientOrShow"/> does.
+    /// </summary>
+    /// <returns>Whether the credential was saved.</returns>
+    private Task<bool> SaveCredentialOrShow(Credential credential, bool secretsEdited) =>
+        SaveOrShowAsync(
+            () => _vm.SaveCredentialAsync(credential, secretsEdited),
+            () => _vm.RebaseAfterChangedElsewhereAsync(credential),
+            LocalizationService.T("This credential was changed by someone else since you opened it. Its current version has been loaded; save again to replace it.", []),
+            offerSetup: true);
+
+    /// <summary>
+    /// The save rounds both savers share: the write runs under the credential-write hold; a row
+    /// changed elsewhere is rebased for the next save; a refusal over secrets goes through
+    /// <see cref="NextSaveRound"/>; any other failure is said as it is.
+    /// </summary>
+    private async Task<bool> SaveOrShowAsync(Func<Task> save, Func<Task> rebase, string changedElsewhere, bool offerSetup)
+    {
+        SaveRound round = SaveRound.First;
+        while (true) {
+            (string up, string shown)? refused;
+            try {
+                using (CredentialWrites.Enter()) {
+                    await save();
+                }
+                return true;
+            } catch (SyncConflictException) {
+                AppDialog.Show(changedElsewhere, LocalizationService.T("Changed elsewhere", []), MessageBoxButton.OK, MessageBoxImage.Warning);
+                _ = RebaseAfterChangedElsewhereAsync(rebase);
+                return false;
+            } catch (UnauthorizedAccessException ex) {
+                AppDialog.Show(LocalizationService.T(ex.Message, []), LocalizationService.T("Permission denied", []), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            } catch (Exception ex) when (ex is SecretNeedsMasterKeyException or VaultLockedException
+                                             or VaultKeyChangedException or SecretHeldWithoutVaultException) {
+                refused = (LocalizationService.T(ex.Message, []), LocalizationService.T("Not saved", []));
+            } catch (Exception ex) {
+                AppDialog.Show(LocalizationService.T("Could not save:\n{0}", [LocalizationService.T(ex.Message, [])]), LocalizationService.T("Not saved", []), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+
+            bool noMasterPassword;
+            try {
+                noMasterPassword = _vm.Db?.HasNoMasterPassword() == true;
+            } catch (Exception ex) {
+                AppLog.Write("vault", "whether the database has a master password could not be read: " + ex.Message);
+                noMasterPassword = false;
+            }
+            round = offerSetup ? NextSaveRound(round, refused, noMasterPassword) : SaveRound.Done;
+            if (round == SaveRound.Again) {
+                continue;
+            }
+            // Answered means the refusal was already shown with the offer to set a password.
+            if (round != SaveRound.Answered) {
+                AppDialog.Show(refused.Value.up, refused.Value.shown, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Created on first use, so every credential write shares one hold.
     /// </summary>
     private InFlightHold CredentialWrites => _credentialWrites
@@ -355,20 +428,20 @@ public partial class MainWindow
                 shown,
                 _vm.EditableConnectionGroups,
                 _vm.Credentials,
-                canRevealPasswords: true,
-                canRevealFor: _vm.CanRevealCredentialSecret,
-                connections: _vm.VisibleClients,
-                jumpHostListFilled: source.Ready,
-                jumpHostListOffline: source.Offline,
-                offerPickingReal: false,
-                firstPage: firstRound,
-                credentialFolders: _vm.GroupedCredentials,
-                folderPicker: _vm.ConnectionFolderPicker(),
+                canRevealPassword: true,
+                canRevealCredential: _vm.CanRevealCredentialSecret,
+                allConnections: _vm.VisibleClients,
+                owners: source.Ready,
+                ownersOffline: source.Offline,
+                jumpHostIsRealCandidate: false,
+                isNewProfile: firstRound,
+                credentialTree: _vm.GroupedCredentials,
+                folderTree: _vm.ConnectionFolderPicker(),
                 readMacOverSsh: ReadMacOverSshAsync,
-                linkAgentSource: LinkAgentSourceForEditor(),
-                loadServerIdentify: source.Load,
-                markEditableNow: MarksEditableNow(),
-                secretPolicy: SecretPolicyNow()) { Owner = this };
+                linkAgents: LinkAgentSourceForEditor(),
+                loadOwners: source.Load,
+                marksEditable: MarksEditableNow(),
+                secrets: SecretPolicyNow()) { Owner = this };
         });
     }
 
@@ -398,20 +471,20 @@ public partial class MainWindow
                 shown,
                 _vm.EditableConnectionGroups,
                 _vm.Credentials,
-                canRevealPasswords: canReveal,
-                canRevealFor: _vm.CanRevealCredentialSecret,
-                connections: _vm.VisibleClients,
-                jumpHostListFilled: source.Ready,
-                jumpHostListOffline: source.Offline,
-                offerPickingReal: JumpHostIsRealCandidate(shown),
-                firstPage: false,
-                credentialFolders: _vm.GroupedCredentials,
-                folderPicker: _vm.ConnectionFolderPicker(),
+                canRevealPassword: canReveal,
+                canRevealCredential: _vm.CanRevealCredentialSecret,
+                allConnections: _vm.VisibleClients,
+                owners: source.Ready,
+                ownersOffline: source.Offline,
+                jumpHostIsRealCandidate: JumpHostIsRealCandidate(shown),
+                isNewProfile: false,
+                credentialTree: _vm.GroupedCredentials,
+                folderTree: _vm.ConnectionFolderPicker(),
                 readMacOverSsh: ReadMacOverSshAsync,
-                linkAgentSource: LinkAgentSourceForEditor(),
-                loadServerIdentify: source.Load,
-                markEditableNow: MarksEditableNow(),
-                secretPolicy: SecretPolicyNow()) { Owner = this };
+                linkAgents: LinkAgentSourceForEditor(),
+                loadOwners: source.Load,
+                marksEditable: MarksEditableNow(),
+                secrets: SecretPolicyNow()) { Owner = this };
         });
     }
 

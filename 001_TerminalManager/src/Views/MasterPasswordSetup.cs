@@ -11,8 +11,8 @@ namespace TerminalManager.Views;
 public static class MasterPasswordSetup
 {
     /// <summary>Можна встановити — адмін локальної бази або власник Cloud.</summary>
-    public static bool MaySet(AppUser? user, bool isBraromexCloud) =>
-        user != null && (isBraromexCloud ? user.IsCloudOwner : user.IsAdmin);
+    public static bool MaySet(AppUser? user, bool cloud) =>
+        user != null && (cloud ? user.IsCloudOwner : user.IsAdmin);
 
     /// <summary>
     /// Чи показувати підказку звернутися до того, хто може встановити мастер-пароль —

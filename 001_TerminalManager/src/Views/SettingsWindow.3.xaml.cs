@@ -358,7 +358,7 @@ namespace TerminalManager.Views
             {
                 // remember is false: unlocking here never opts this computer in. That is done
                 // separately through the Remember button.
-                unlocked = VaultService.Unlock(_db, password, remember: false);
+                unlocked = VaultService.Unlock(_db, password, rememberOnThisComputer: false);
                 if (!unlocked)
                 {
                     // Too many wrong attempts: say how long to wait instead of "incorrect".
@@ -391,8 +391,9 @@ namespace TerminalManager.Views
                 return;
             }
 
-            // A successful typed unlock ends the lockout sequence before the state is refreshed.
-            VaultPersonLock.End();
+            // A successful typed unlock ends the lockout sequence before the state is refreshed;
+            // this unlock never remembers, so a key a person's lock left on disk is erased.
+            VaultPersonLock.End(rememberUnticked: true);
             VaultStateChanged = true;
             RefreshMasterPwdStatus();
             RefreshRememberMasterState();
@@ -642,7 +643,7 @@ namespace TerminalManager.Views
                 bool unlocked;
                 // remember is false here as well. Saving goes through RememberCurrentKey below, so
                 // a save failure is reported separately from a wrong password.
-                try { unlocked = VaultService.Unlock(_db, dlg.Password, remember: false); }
+                try { unlocked = VaultService.Unlock(_db, dlg.Password, rememberOnThisComputer: false); }
                 catch (VaultKdfUnsupportedException ex)
                 {
                     AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -656,7 +657,7 @@ namespace TerminalManager.Views
                 }
                 // A successful typed unlock ends the lockout sequence on this machine.
                 // Then remember.
-                VaultPersonLock.End();
+                VaultPersonLock.End(rememberUnticked: false);
                 // The vault is now unlocked even if the save below fails, so the state is flagged
                 // as changed before the save is tried.
                 VaultStateChanged = true;
