@@ -59,7 +59,7 @@ public static class CommandPalette
 
     /// <summary>-1 means a token matched nothing: AND semantics, so a palette you typed three
     /// words into shows few rows instead of everything that mentioned any one of them.</summary>
-    public static int Score(string query, string name, string host, string folder, string tags)
+    public static int Score(string query, string name, string host = "", string folder = "", string tags = "")
     {
         var tokens = (query ?? "").ToLowerInvariant().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         if (tokens.Length == 0) return 0;

@@ -105,6 +105,9 @@ namespace TerminalManager.Views
                 });
         }
 
+        /// <summary>True when the signed-in account owns the hosted database open right now.</summary>
+        private bool IsCloudOwnerNow => _vm.Db?.IsBraromexCloudOwner == true;
+
         /// <summary>The editor's prompt made a password: record it — the editor holds its own database.</summary>
         private void FlushMasterPasswordCreatedInEditor()
         { if (_masterPasswordCreatedInEditor) AfterMasterPasswordCreated(); }

@@ -441,7 +441,7 @@ namespace TerminalManager.Views
             // same instant.
             var now = DateTime.UtcNow;
             for (int i = 0; i < recent.Count; i++)
-                RecentPanel.Children.Add(BuildRecentRow(recent[i], showSeparator: i > 0, now: now));
+                RecentPanel.Children.Add(BuildRecentRow(recent[i], divider: i > 0, nowUtc: now));
             // Shows "shown / total" only when fewer rows are listed than exist, for example "5 /
             // 12"; a full list shows just the count, an empty one nothing.
             RecentCountText.Text = recent.Count == 0 ? "" : recent.Count < _vm.RecentClientCount

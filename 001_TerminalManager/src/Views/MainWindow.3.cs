@@ -306,7 +306,7 @@ namespace TerminalManager.Views
                         else
                             pending = ConnectSshAsync(
                                 c, username, password,
-                                skipSavedStartupCommand: skipChoice == StartupCommandAnswer.Skip);
+                                skipStartupCommand: skipChoice == StartupCommandAnswer.Skip);
                         break;
                     case "sftp":   pending = ConnectSftpAsync(c, username, password); break;
                     case "telnet": pending = ConnectTelnetAsync(c, username, password); break;
@@ -584,6 +584,45 @@ namespace TerminalManager.Views
         }
 
         /// <summary>
+        /// Whether a key press re-reads the connection catalogue: a plain F5, not held down, typed
+        /// outside an open session (there the key belongs to the remote side), while the database
+        /// has a catalogue to read again — the PAM gateway's or the hosted database's.
+        /// </summary>
+        private bool RefreshesCatalog(Key key, ModifierKeys modifiers, bool isRepeat, bool inSession) =>
+            key == Key.F5 && modifiers == ModifierKeys.None && !isRepeat && !inSession
+            && _vm.Db is { } db && (db.PamSession is { IsEnded: false } || db.IsBraromexCloud);
+
+        /// <summary>
+        /// Whether a key comes from inside an open session: the tabs area holds the keyboard focus
+        /// or the key's source lies beneath it.
+        /// </summary>
+        private bool KeyIsInSession(DependencyObject source) =>
+            ActiveTabState != null
+            && (ConnectionTabsCtrl.IsKeyboardFocusWithin || IsInside(source, ConnectionTabsCtrl));
+
+        /// <summary>
+        /// Reads the connection catalogue again and rebuilds the list from it. The PAM gateway's
+        /// is read through <see cref="ReadPamCatalogNowAsync"/>; the hosted database's cached copy
+        /// is dropped and fetched again on a worker thread, then the layout and rows are reloaded.
+        /// </summary>
+        private async Task RefreshCatalogAsync()
+        {
+            if (_vm.Db is not { } db) return;
+            if (db.PamSession is { IsEnded: false })
+            {
+                await ReadPamCatalogNowAsync();
+                return;
+            }
+            if (!db.IsBraromexCloud) return;
+            db.InvalidateCloudCatalog();
+            await db.PrewarmCatalogAsync();
+            // The window may have closed, or another database opened, during the fetch.
+            if (_windowClosed || !ReferenceEquals(_vm.Db, db)) return;
+            _vm.ReloadSharedLayout();
+            _vm.LoadClients();
+        }
+
+        /// <summary>
         /// Cycles the selected tab pane by <paramref name="direction"/> (+1 forward, -1
         /// backward) with wraparound.
         /// </summary>
@@ -662,6 +701,89 @@ namespace TerminalManager.Views
         // ---- Quick Connect ----
 
         private void QuickConnect_Click(object sender, RoutedEventArgs e) => QuickConnectFromSidebar();
+
+        /// <summary>
+        /// Dials what the sidebar's Quick Connect box holds with the protocol picked beside it.
+        /// An empty box only takes the focus.
+        /// </summary>
+        private void QuickConnectFromSidebar()
+        {
+            string text = (QuickConnectHost.Text ?? "").Trim();
+            if (text.Length == 0)
+            {
+                QuickConnectHost.Focus();
+                return;
+            }
+            QuickConnect(text, QuickConnectProtocol());
+        }
+
+        /// <summary>
+        /// Dials a typed address (<c>user@host:port</c>, or a web address) as a session-only
+        /// connection: it gets an ephemeral negative id, is never saved, and is listed among the
+        /// quick-connect ids so its tab offers "Save as connection". A scheme typed in the address
+        /// picks the protocol; otherwise <paramref name="proto"/> does.
+        /// </summary>
+        private void QuickConnect(string query, string proto)
+        {
+            string text = (query ?? "").Trim();
+            Client c;
+            if (string.Equals(proto, "web", StringComparison.OrdinalIgnoreCase))
+            {
+                // A web address keeps its path, which the host parser refuses; the web tab reads
+                // the whole address from Host.
+                if (text.Length == 0) return;
+                c = new Client { Id = --_ephemeralId, Uid = "", Name = text, Type = "web", Host = text,
+                                 Port = Client.DefaultPort("web") };
+            }
+            else
+            {
+                var target = CommandPalette.ParseTarget(text);
+                if (target == null)
+                {
+                    AppDialog.Show(LocalizationService.T("\"{0}\" is not a host address. Type it as user@host:port.", text),
+                        LocalizationService.T("Quick Connect"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                string type = target.Scheme ?? proto;
+                c = new Client { Id = --_ephemeralId, Uid = "", Name = target.Host, Type = type, Host = target.Host,
+                                 Port = target.PortFor(type), Username = target.User };
+            }
+            _quickConnectIds.Add(c.Id);
+            HandleConnect(c);
+        }
+
+        /// <summary>Drops the login typed for quick-connect row <paramref name="clientId"/>.</summary>
+        private void ForgetQuickConnectLogin(int clientId) => _quickConnectLogins.Remove(clientId);
+
+        /// <summary>
+        /// A reconnect closes the old tab, and the close forgets the login typed for a
+        /// quick-connect row. A login still remembered for the tab's row is put on the row the
+        /// reconnect dials, so the new dial uses it without asking again (an automatic reconnect
+        /// may not ask at all). The row is session-only, so nothing is saved.
+        /// </summary>
+        private void PreserveAutoReconnectLogin(Client c, ConnectionTabState state)
+        {
+            if (!_quickConnectIds.Contains(state.Client.Id)
+                || !_quickConnectLogins.TryGetValue(state.Client.Id, out var login))
+                return;
+            c.Username = login.Item1;
+            c.Password = login.Item2;
+        }
+
+        /// <summary>
+        /// Quick connect's "Save as connection": opens the new-connection editor on a draft of the
+        /// tab's session-only row, with the login typed for it. Once saved, the tab no longer
+        /// offers it.
+        /// </summary>
+        private async Task SaveQuickConnectAsConnection(ConnectionTabState state)
+        {
+            var session = state.Client;
+            if (!QuickConnectSaveAs.Offers(session.Id, _quickConnectIds)) return;
+            _quickConnectLogins.TryGetValue(session.Id, out var typed);
+            var draft = QuickConnectSaveAs.Draft(session, typed.Item1, typed.Item2);
+            if (await AddClientAsync(null, draft))
+                _quickConnectIds.Remove(session.Id);
+        }
 
         /// <summary>
         /// Wires the Quick Connect host textbox to connect on Enter, matching the

@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         panel.MoreButton.ToolTip = LocalizationService.T("More options");
         AutomationProperties.SetName(panel.MoreButton, LocalizationService.T("More options"));
 
-        void Add(FrameworkElement item, int priority, string? icon) => panel.AddItem(item, priority, icon);
+        void Add(FrameworkElement item, int priority, string? icon) => AddToolbarButton(panel, item, priority, icon);
 
         // The reconnect button is inert here: it cannot be clicked or focused. It only keeps the
         // toolbar looking like the session toolbar that replaces it.

@@ -661,13 +661,13 @@ public partial class MainWindow : Window
 
         MenuItem ColorItem(string? colour, string name)
         {
-            return new MenuItem { Header = LocalizationService.T(name),
+            var item = new MenuItem { Header = LocalizationService.T(name),
                 Icon = new Icon { Data = PaletteResource<Geometry>(colour is null ? "Icon.x" : "Icon.square"),
                     Size = 13, Foreground = colour is null ? Brushes.Transparent : TagColors.Brush(colour) },
                 IsChecked = colour is not null && TagColors.Key(current) == TagColors.Key(colour),
-                StaysOpenOnClick = true,
-                Command   = _vm.SetTagColorCommand,
-                CommandParameter = TagColors.Param(tag, colour) };
+                StaysOpenOnClick = true };
+            item.Click += (_, _) => SetTagColor(tag, colour);
+            return item;
         }
     }
 }

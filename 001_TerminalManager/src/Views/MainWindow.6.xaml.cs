@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                 {
                     Group = g, Title = LocalizationService.T("New folder"),
                     Glyph = IconGeometry("folder-plus"), GlyphBrush = glyphBrush,
-                    Run = () => { if (EnsureCanEditConnection()) CreateFolder(null); }
+                    Run = () => { if (EnsureCanEditConnection(null)) CreateFolder(null); }
                 };
             }
         }
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
         // once and then evaluates the rule again against the fresh row.
         if (rule.Outcome == PamConnectOutcome.ShowSentence && AutoReconnectGate.Ambient == null)
         {
-            await RefreshPamCatalogAsync(interactive: true);
+            await ReadPamCatalogNowAsync();
             if (_windowClosed) return;
             // If the refresh leaves no live gateway session, for example after a sign-out, the
             // attempt ends without a message.

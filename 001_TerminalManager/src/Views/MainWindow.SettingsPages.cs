@@ -248,7 +248,7 @@ namespace TerminalManager.Views
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 // The window may have sub-windows open (a password prompt
                 // mid-connect): leaving waits until they are closed.
-                LeaveWhenNoModalWindow(() => SignOutToLogin(restartApp: false));
+                LeaveWhenNoModalWindow(() => SignOutToLogin());
             });
             session.Ended += _pamEndedHandler;
         }

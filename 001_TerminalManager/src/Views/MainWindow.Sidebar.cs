@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using TerminalManager.Services;
 
 namespace TerminalManager.Views;
 
@@ -59,4 +60,12 @@ public partial class MainWindow
             ApplyFilterButtonVisuals();
         }
     }
+
+    /// <summary>Opens every credential folder (the credentials row's Expand button).</summary>
+    private void ExpandAllCredentials_Click(object sender, RoutedEventArgs e) =>
+        _vm.ExpandAllCredentialGroups();
+
+    /// <summary>Closes every credential folder (the credentials row's Collapse button).</summary>
+    private void CollapseAllCredentials_Click(object sender, RoutedEventArgs e) =>
+        _vm.CollapseAllCredentialGroups();
 }

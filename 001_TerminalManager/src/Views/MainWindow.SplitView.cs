@@ -422,7 +422,7 @@ public partial class MainWindow
     /// Returns null when no question is needed. Otherwise it returns Skip, Cancel or the dialog's
     /// answer. dialOver lets the unattended check see whether the dial has already ended.
     /// </summary>
-    private StartupCommandAnswer? AskStartupCommand(Client c, Func<bool> dialOver)
+    private StartupCommandAnswer? AskStartupCommand(Client c, Func<bool>? dialOver = null)
     {
         var startup = c.Protocol?.SshStartupCommand;
         var pinKey = ConnectionRoutingPins.PinKey(c);

@@ -213,7 +213,7 @@ public partial class MainWindow
         if (state.PamAccountId is { } accountId) _pamAccountForReconnect[c.Id] = accountId;
         var wasSftpFile = state.SftpFileTab != null;
         var pamFilesRow = state.PamFiles != null ? _vm.Db.PamRowFor(c) : null;
-        var pamFilesAccount = pamFilesRow?.Accounts.FirstOrDefault(a => a.AccountId == state.PamAccountId.ToString());
+        var pamFilesAccount = pamFilesRow?.Accounts.FirstOrDefault(a => a.Id == state.PamAccountId);
         if (automatic) PreserveAutoReconnectLogin(c, state);
         if (automatic && state.PamFiles != null) { ReopenPamFilesTab(state.Client, pamFilesRow, pamFilesAccount); return; }
         // Automatic reconnects skip confirmation and the in-place placement below. They only open
