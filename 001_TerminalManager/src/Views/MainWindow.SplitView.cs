@@ -420,7 +420,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Returns null when no question is needed. Otherwise it returns Skip, Cancel or the dialog's
-    /// answer. dialOver lets the unattended check see whether the dial has already ended.
+    /// answer. dialOver lets the unattended check see whether the dial has already ended; a dial
+    /// that has no tab yet (the main connect) passes none.
     /// </summary>
     private StartupCommandAnswer? AskStartupCommand(Client c, Func<bool>? dialOver = null)
     {
