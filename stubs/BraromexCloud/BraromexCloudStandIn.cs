@@ -1,4 +1,4 @@
-// Stands in for the BURSUcloud portal's account API (/api/...) on 127.0.0.1: sign-in with a second factor, databases, members, link agents and passes.
+// Stands in for the BURSUcloud portal's account API (/api/...) on 127.0.0.1: sign-in with a second factor, databases, members, link agents and passes; and its download feed (/downloads/version.json).
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -21,6 +21,7 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
     private readonly Dictionary<string, Account> _tokens = new();
     private readonly List<Database> _databases = new();
     private readonly Dictionary<string, string?> _providerPolls = new();
+    private readonly List<(string Version, string[] Changes)> _releases = new();
     private long _ids;
 
     public BraromexCloudStandIn()
@@ -58,6 +59,12 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
         lock (_gate) _providerPolls[poll] = email;
     }
 
+    /// <summary>Publishes a release on the download feed; the latest one is what version.json names.</summary>
+    public void PublishRelease(string version, params string[] changes)
+    {
+        lock (_gate) _releases.Add((version, changes));
+    }
+
     /// <summary>Whether a token is still a live session.</summary>
     public bool IsLive(string token)
     {
@@ -74,6 +81,13 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
     {
         switch (request.Method, request.Path)
         {
+            case ("GET", "/downloads/version.json"):
+                if (_releases.Count == 0) return Error(404, "not_found", "Nothing is published.");
+                return Ok(new
+                {
+                    version = _releases[^1].Version,
+                    changelog = _releases.Select(r => new { version = r.Version, changes = r.Changes }).Reverse().ToArray(),
+                });
             case ("POST", "/api/auth/login"):
             {
                 var email = (string?)body?["email"] ?? "";
