@@ -36,6 +36,22 @@ public class SshStartupAndProbeTests
     }
 
     [Fact]
+    public void NeverTypesMoreThanOneLineNorIntoAPinnedOrAttachedSession()
+    {
+        var opt = Server() with { StartupCommand = "uptime" };
+        Assert.Equal("uptime\r", SshStartupCommand.LineToType(opt));
+        // A second line, or a mark that turns the text around as drawn, is refused and said so.
+        Assert.Null(SshStartupCommand.LineToType(opt with { StartupCommand = "uptime\nreboot" }));
+        Assert.True(SshStartupCommand.IsRefusedFor(opt with { StartupCommand = "uptime\u202Ereboot" }));
+        // A blank command is no command, not a refused one.
+        Assert.False(SshStartupCommand.IsRefusedFor(opt with { StartupCommand = "   " }));
+        // Sessions pinned to a host key, or attached to tmux or a command channel, type nothing.
+        Assert.Null(SshStartupCommand.LineToType(opt with { PinnedHostKeySha256 = "SHA256:x" }));
+        Assert.Null(SshStartupCommand.LineToType(opt with { Tmux = true }));
+        Assert.Null(SshStartupCommand.LineToType(opt with { CommandControl = true }));
+    }
+
+    [Fact]
     public async Task NamesTheServersSystemFromItsReleaseFile()
     {
         using var ssh = new SshTerminalService();
