@@ -613,19 +613,28 @@ namespace TerminalManager.Views
         /// </summary>
         private async Task RefreshCatalogAsync()
         {
-            if (_vm.Db is not { } db) return;
-            if (db.PamSession is { IsEnded: false })
+            // One refresh at a time: F5 pressed again while one runs does nothing.
+            if (_vm.Db is not { } db || _catalogRefreshing) return;
+            _catalogRefreshing = true;
+            try
             {
-                await ReadPamCatalogNowAsync();
-                return;
+                if (db.PamSession is { IsEnded: false })
+                {
+                    await ReadPamCatalogNowAsync();
+                    return;
+                }
+                if (!db.IsBraromexCloud) return;
+                db.InvalidateCloudCatalog();
+                await db.PrewarmCatalogAsync();
+                // The window may have closed, or another database opened, during the fetch.
+                if (_windowClosed || !ReferenceEquals(_vm.Db, db)) return;
+                _vm.ReloadSharedLayout();
+                _vm.LoadClients();
             }
-            if (!db.IsBraromexCloud) return;
-            db.InvalidateCloudCatalog();
-            await db.PrewarmCatalogAsync();
-            // The window may have closed, or another database opened, during the fetch.
-            if (_windowClosed || !ReferenceEquals(_vm.Db, db)) return;
-            _vm.ReloadSharedLayout();
-            _vm.LoadClients();
+            finally
+            {
+                _catalogRefreshing = false;
+            }
         }
 
         /// <summary>
