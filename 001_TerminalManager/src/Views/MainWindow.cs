@@ -85,6 +85,7 @@ public partial class MainWindow
         };
         // Parks the half-typed line when the window loses activation; Activated restores it below.
         window.Deactivated += (_, _) => window.ParkPendingLine();
+        window.Deactivated += SessionWindowReleaseInput;
         window.SizeChanged += SessionWindowPageResized;
         // Maximizing, restoring and full screen change the frame without a move, so they are
         // treated as a move.
