@@ -356,7 +356,7 @@ public partial class DatabaseService
             var r = RunSync(() => _cloud.UpdateCredentialAsync(_cloudDbId, c.Id, WithBase(cloudPayload, CredBase(c))), "CloudUpdateCredential");
             c.RowVersion = r.UpdatedAt ?? c.RowVersion;
             AddOwnerChange(cloudPayload, c.Id, true, c.CreatedBy, c.CreatedByName);
-            ApplyOnlineWrite(r.UpdatedAt, cat => cat with { Credentials = ReplaceRow(cat.Credentials, CredentialToDto(c, r.UpdatedAt)) });
+            ApplyOnlineWrite(r.UpdatedAt, cat => cat with { Credentials = ReplaceRow(cat.Credentials, CredentialToDto(c, r.UpdatedAt) with { CanEdit = CarriedCredentialRight(cat, c.Id) }) });
         })) return;
         RefuseWriteWithoutEditRight();
         MergeStickyOutboxFlags(c);
@@ -372,7 +372,7 @@ public partial class DatabaseService
             if (prior != CredStamp(c.Id) || !_store.TryReplacePayload("cred.update", c.Id, payload))
                 _store.Enqueue("cred.update", c.Id, payload, prior); }
         OwnObject("cred", c.Id, c);
-        MutateCachedCatalog(cat => cat with { Credentials = ReplaceRow(cat.Credentials, CredentialToDto(c)) });
+        MutateCachedCatalog(cat => cat with { Credentials = ReplaceRow(cat.Credentials, CredentialToDto(c) with { CanEdit = CarriedCredentialRight(cat, c.Id) }) });
         _sync.NotifyChanged();
     }
 

@@ -52,10 +52,11 @@ public partial class DatabaseService
         Interlocked.Increment(ref _cloudInvalidations);
     }
 
-    /// <summary>Drops the cached catalog of a cloud database (after a change made elsewhere, e.g. the vault).</summary>
+    /// <summary>Drops the cached catalog of a cloud database (after a change made elsewhere, e.g. the vault); on the PAM gateway reads the catalogue again.</summary>
     public void InvalidateCloudCatalog()
     {
         if (_cloud != null) InvalidateCloud();
+        else if (_pam != null) PamRefreshCatalog();
     }
 
     /// <summary>Fetches the catalog in the background right after sign-in, so the first window opens from memory.</summary>
