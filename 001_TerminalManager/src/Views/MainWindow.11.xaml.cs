@@ -341,10 +341,10 @@ namespace TerminalManager.Views
 
             pinBtn.Click += (_, _) =>
             {
-                _homePinned = !_homePinned;
+                ToggleHomePinned(pinBtn, closeBtn);
                 RefreshPin();
             };
-            closeBtn.Click += (_, _) => CloseHomeTab();
+            closeBtn.Click += (_, _) => CloseHomeTabForSession();
             title.TextTrimming = TextTrimming.CharacterEllipsis;
 
             // Right-docked elements fold in from the edge, so the order here is
@@ -368,7 +368,7 @@ namespace TerminalManager.Views
             // Sprint 129: name the Home tab by its header so FlaUI/UIA consumers can
             // address it without coordinate clicks.
             TabAutomationName.FollowTitle(tab, title);
-            OnMiddleClick(tab, () => CloseHomeTab());
+            OnMiddleClick(tab, () => CloseHomeTabForSession());
             return tab;
         }
 

@@ -112,6 +112,7 @@ namespace TerminalManager.Views
             var shellIntegrationEcho = new ShellIntegrationEchoFilter();
             state.EchoFilter = shellIntegrationEcho;
             ssh.TmuxLineTyped += () => tap.TmuxCommandTyped();
+            ssh.TmuxLineTyped += () => ExpectTmuxMarkEcho(shellIntegrationEcho);
             ssh.StartupLineTyped += tap.StartupCommandTyped;
 
             var tmuxMarks = new TmuxMarkDetector { Nonce = ssh.TmuxNonce };
@@ -129,21 +130,10 @@ namespace TerminalManager.Views
             state.Tap = tap;
             state.AiTerminal = tap;
 
-            // Order matters: the log gets the raw bytes, tmux markers come out before the echo
-            // filter, and the cwd parser, tap and terminal see only the filtered stream.
             ssh.DataReceived += data =>
-            {
-                state.SessionLog?.Write(data);
-                data = tmuxMarks.Filter(data);
-                data = shellIntegrationEcho.Feed(data);
-                cwdParser.Feed(data);
-                // The tap takes its own command marks out of what is drawn.
-                var shown = tap.Feed(data);
-                if (shown.Length > 0)
-                    Dispatcher.InvokeAsync(() => terminal.WriteDataAsync(shown));
-            };
-            state.InputHandler = input => ssh.SendInput(input);
-            state.ResizeHandler = (columns, lines) => ssh.Resize(columns, lines);
+                OnShellDataReceived(state, ssh, shellIntegrationEcho, tmuxMarks, tap, terminal, cwdParser, sftp, data);
+            state.InputHandler = input => SendShellTabInput(state, input);
+            state.ResizeHandler = (columns, lines) => ResizeShellTab(state, columns, lines);
             terminal.InputReceived += state.InputHandler;
             terminal.ResizeReceived += state.ResizeHandler;
 

@@ -65,7 +65,7 @@ public partial class MainWindow
 
         window.BindTo(state.TitleText, state.StatusDot, state.ToolbarTitle);
         window.ReturnRequested += () => ReturnWindowTab(window);
-        window.CloseRequested += () => CloseTabAsked(state);
+        window.CloseRequested += () => CloseSessionWindow(window);
         window.StopBroadcastRequested += () =>
             ToggleBroadcast(false);
         window.CaptionDragMoved += cursor => SessionWindowDragged(window, cursor);
@@ -91,6 +91,7 @@ public partial class MainWindow
         // treated as a move.
         window.StateChanged += (_, _) => SessionWindowMovedOrShown(window);
         window.FullScreenChanged += () => SessionWindowMovedOrShown(window);
+        window.FullScreenChanged += () => SessionWindowFullScreenChanged(window);
         window.PreviewKeyDown += (_, e) =>
         {
             DetachedOverlayKey(window, e);
