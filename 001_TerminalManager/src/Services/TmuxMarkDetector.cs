@@ -3,7 +3,7 @@ using System.Text;
 namespace TerminalManager.Services;
 
 /// <summary>
-/// Takes the tmux marks (OSC 777;tmux;&lt;state&gt;;&lt;nonce&gt; BEL, printed by the line of
+/// Takes the tmux marks (OSC 7770;tmux=&lt;state&gt;;&lt;nonce&gt; BEL, printed by the line of
 /// <see cref="TmuxSession.InjectionLine"/>) out of the shell output, reports each as a
 /// <see cref="TmuxState"/>, and puts <see cref="Replacement"/>'s text in its place. Only marks
 /// carrying this session's <see cref="Nonce"/> count, so a remote program cannot fake one. A
@@ -11,7 +11,7 @@ namespace TerminalManager.Services;
 /// </summary>
 public sealed class TmuxMarkDetector
 {
-    private const string Prefix = "\u001b]777;tmux;";
+    private const string Prefix = "\u001b]7770;tmux=";
     private const char Bell = '\u0007';
     /// <summary>Longest mark worth waiting for; a longer unfinished one is let through as text.</summary>
     private const int MaxMark = 96;

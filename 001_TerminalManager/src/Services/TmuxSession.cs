@@ -9,7 +9,8 @@ public static class TmuxSession
     /// The shell line typed after login (ends with "\r"). It attaches to the named session or
     /// creates it; with no name, it attaches to the last session or starts one. Around tmux it
     /// prints marks tagged with <paramref name="nonce"/>, written as printf escapes so the
-    /// shell's echo of the line never carries a mark itself.
+    /// shell's echo of the line never carries a mark itself. The line starts with the no-op
+    /// "true __FENNENEX_TMUX__;", by which ShellIntegrationEchoFilter knows its echo.
     /// </summary>
     public static string InjectionLine(string? session, string nonce)
     {
@@ -17,7 +18,7 @@ public static class TmuxSession
         string tmux = name is null
             ? "{ tmux attach 2>/dev/null || tmux new-session; }"
             : $"tmux new-session -A -s '{name}'";
-        return "if command -v tmux >/dev/null 2>&1; then "
+        return "true __FENNENEX_TMUX__; if command -v tmux >/dev/null 2>&1; then "
             + Mark("start", nonce) + "; " + tmux + "; " + Mark("end", nonce)
             + "; else " + Mark("missing", nonce) + "; fi\r";
     }
@@ -40,7 +41,7 @@ public static class TmuxSession
         return result.Length == 0 ? null : result;
     }
 
-    // OSC 777;tmux;<state>;<nonce> BEL.
+    // OSC 7770;tmux=<state>;<nonce> BEL.
     private static string Mark(string state, string nonce)
-        => $"printf '\\033]777;tmux;{state};{nonce}\\007'";
+        => $"printf '\\033]7770;tmux={state};{nonce}\\007'";
 }

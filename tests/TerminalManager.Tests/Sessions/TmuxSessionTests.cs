@@ -1,4 +1,5 @@
 using TerminalManager.Services;
+using TerminalManager.Services.Ai;
 
 namespace TerminalManager.Tests.Sessions;
 
@@ -14,6 +15,10 @@ public class TmuxSessionTests
         Assert.EndsWith("\r", line);
         // Run by a shell with no tmux on its path, the line prints the "missing" mark with the nonce.
         var output = TestServers.Run("/bin/sh", "-c", "PATH=/nonexistent; " + line.TrimEnd('\r'));
-        Assert.Equal("\u001b]777;tmux;missing;ab12\u0007", output);
+        Assert.Equal("\u001b]7770;tmux=missing;ab12\u0007", output);
+        // The tab's echo filter knows the line by its start and takes the shell's echo of it away.
+        var echo = new ShellIntegrationEchoFilter();
+        echo.Expect("true __FENNENEX_TMUX__;");
+        Assert.Equal("\r\n$ ", echo.Feed(line.TrimEnd('\r') + "\r\n$ "));
     }
 }

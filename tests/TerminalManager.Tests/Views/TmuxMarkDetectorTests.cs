@@ -7,7 +7,7 @@ public class TmuxMarkDetectorTests
 {
     private const string Nonce = "A1B2C3D4E5F60718";
 
-    private static string Mark(string state, string nonce = Nonce) => $"\u001b]777;tmux;{state};{nonce}\u0007";
+    private static string Mark(string state, string nonce = Nonce) => $"\u001b]7770;tmux={state};{nonce}\u0007";
 
     [Fact]
     public void Marks_of_the_session_are_replaced_and_reported_in_order()
