@@ -93,4 +93,16 @@ public sealed class OfflineSyncTests
         store.ResolveConflict(dropped, keepMine: false);
         Assert.Equal((1, 0), (store.PendingCount, store.ConflictCount));
     }
+
+    [Fact]
+    public void LayoutWritesTheProgramQueuesAreNotCountedAsAPersonsChanges()
+    {
+        TestProfile.Root();
+        var store = OfflineCacheStore.For("test-layout-" + Guid.NewGuid().ToString("N"));
+        // The kinds DatabaseService queues for the folder layout blobs.
+        store.Enqueue("folderstate.set", 0, "{}");
+        store.Enqueue("itemorder.set", 0, "{}");
+        store.Enqueue("snippet.update", 3, "{\"Name\":\"mine\"}", "v1");
+        Assert.Equal((3, 1), (store.PendingCount, store.PendingUserOpCount));
+    }
 }
