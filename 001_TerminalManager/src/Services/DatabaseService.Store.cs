@@ -358,6 +358,7 @@ public partial class DatabaseService : IDisposable
             IsFavorite = !r.IsNull("is_favorite") && r.GetInt32("is_favorite") != 0,
             Tags = StringOrNull(r, "tags"),
             LastConnectedAt = ParseStamp(StringOrNull(r, "last_connected_at")),
+            LastConnectedBy = StringOrNull(r, "last_connected_by"),
             SshAuthMethod = StringOrNull(r, "ssh_auth_method"),
             SshPrivateKeyPath = StringOrNull(r, "ssh_private_key_path"),
             SshKeepAliveSeconds = IntOrNull(r, "ssh_keepalive_seconds"),

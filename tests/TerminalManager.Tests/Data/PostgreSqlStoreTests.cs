@@ -188,4 +188,28 @@ public class PostgreSqlStoreTests
             RunServerCommand("TM_TEST_PG_START");
         }
     }
+
+    [Fact]
+    public async Task AnotherComputerSeesWhoOpenedAConnectionLast()
+    {
+        var connection = NewDatabase();
+        var db = new DatabaseService(PostgreSqlSettings(connection));
+        var client = new Client { Name = "db1", Host = "192.0.2.20", Port = 22, Username = "ops" };
+        db.Insert(client);
+        AuthService.Login(new AppUser { Username = "grace" });
+        try
+        {
+            var use = await db.MarkConnectedAsync(client.Id);
+            Assert.Equal("grace", use?.By);
+        }
+        finally
+        {
+            AuthService.Logout();
+        }
+
+        // The shared server's row names the account; a second client reads it back with the time.
+        var row = new DatabaseService(PostgreSqlSettings(connection)).GetAll().Single(c => c.Id == client.Id);
+        Assert.NotNull(row.LastConnectedAt);
+        Assert.Equal("grace", row.LastConnectedBy);
+    }
 }
