@@ -270,7 +270,7 @@ public partial class SettingsWindow
                         // loop can go round again.
                         vaultMissing = refusal == FirstRunPostgreSqlSetup.VaultMissingMarker;
                     }
-                    return refusal;
+                    return vaultMissing ? null : refusal;
                 }
             };
             if (dialog.ShowDialog() != true)
