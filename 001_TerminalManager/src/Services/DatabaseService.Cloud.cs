@@ -458,11 +458,13 @@ public partial class DatabaseService
     }
 
     /// <summary>
-    /// A replay seals with the key loaded now; it runs only when that key belongs to this database
-    /// (or no key is loaded), so a key opened for another database never seals into this one.
+    /// A replay seals with the key loaded when it starts: the key binding of this flow stops it
+    /// when the key is replaced meanwhile (the change stays queued), and on a database without a
+    /// master password a key opened for another database never seals into this one.
     /// </summary>
     private void BindReplayToThisDatabase()
     {
+        CryptoService.BeginOpKeyBinding();
         CryptoService.AssertOpKeyFor(!HasNoMasterPassword());
     }
 

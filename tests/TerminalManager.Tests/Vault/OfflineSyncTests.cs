@@ -61,8 +61,18 @@ public sealed class OfflineSyncTests
             Shell(Env("TM_TEST_PG_START"));
         }
 
+        // A master key opened for another database holds back only what would be sealed with it:
+        // the snippet carries no secret and goes out.
+        var epoch = CryptoService.InstallMasterKey(new byte[32]);
         var sync = SyncEngine.For(db.OfflineIdentity!);
-        await sync.ForceProbeAsync();
+        try
+        {
+            await sync.ForceProbeAsync();
+        }
+        finally
+        {
+            CryptoService.ClearMasterKeyIfEpoch(epoch);
+        }
         Assert.Equal(0, sync.Status.Pending);
         using var pg = new NpgsqlConnection(connection);
         pg.Open();
