@@ -385,11 +385,13 @@ public partial class DatabaseService
     };
 
     /// <summary>
-    /// Opens the sealed secrets of a queued model before it is replayed. A secret that cannot be
-    /// opened here (vault locked, or sealed on another computer) is left out: the replay keeps
-    /// the stored secret of the row instead of writing over it.
+    /// Opens the sealed secrets of a queued model before it is replayed. On a database with a
+    /// master password, a master-password secret that cannot be opened holds the change until
+    /// the vault is unlocked (or parks it when this vault's key does not open it). Any other
+    /// secret that cannot be opened here (no master password any more, or sealed on another
+    /// computer) is left out: the replay keeps the stored secret of the row instead of writing over it.
     /// </summary>
-    private static (T Model, VaultLessReplay? LeftOut) PrepareVaultLessReplay<T>(T? model, bool? isCreate = null, int? rowId = null)
+    private (T Model, VaultLessReplay? LeftOut) PrepareVaultLessReplay<T>(T? model, bool? isCreate = null, int? rowId = null)
         where T : class
     {
         if (model == null) throw new InvalidOperationException("The queued change holds no data.");
@@ -405,6 +407,10 @@ public partial class DatabaseService
                 s.Set(plain, null, false);
                 continue;
             }
+            if (CryptoService.IsMasterKeyProtected(s.Protected) && !HasNoMasterPassword())
+                throw CryptoService.MasterKeyLoaded && (VaultService.KeyOwnerDb is not { } owner || owner == DatabasePath)
+                    ? new VaultSecretUnreadableException()
+                    : new VaultLockedException();
             s.Set(null, s.Protected, true);
             leftOut ??= new VaultLessReplay { RowId = rowId, IsCreate = isCreate ?? rowId == null };
             leftOut.Columns.Add(s.Column);

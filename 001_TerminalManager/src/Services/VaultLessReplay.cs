@@ -1,9 +1,9 @@
 namespace TerminalManager.Services;
 
 /// <summary>
-/// The secrets a queued change could not open on this computer when it was replayed (vault
-/// locked, or sealed for another Windows user): the replay leaves them out and the row keeps
-/// what it stores.
+/// The secrets a queued change could not open on this computer when it was replayed (the
+/// database has no master password any more, or sealed for another Windows user): the replay
+/// leaves them out and the row keeps what it stores.
 /// </summary>
 internal sealed class VaultLessReplay
 {

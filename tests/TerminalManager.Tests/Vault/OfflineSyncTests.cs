@@ -115,4 +115,54 @@ public sealed class OfflineSyncTests
         store.Enqueue("snippet.update", 3, "{\"Name\":\"mine\"}", "v1");
         Assert.Equal((3, 1), (store.PendingCount, store.PendingUserOpCount));
     }
+
+    [Fact]
+    public async Task AQueuedPasswordWaitsForTheVaultAndGoesOutOnceItIsUnlocked()
+    {
+        TestProfile.Root();
+        const string master = "offline master pw 1";
+        var db = new DatabaseService(new AppSettings
+        {
+            DatabaseMode = AppSettings.PostgreSqlDatabaseMode,
+            PostgreSqlConnectionString = NewDatabase(),
+        });
+        try
+        {
+            VaultService.Enable(master, db);
+            var cred = new Credential { Name = "db admin", Username = "postgres", Password = "before" };
+            db.InsertCredential(cred);
+            // An edit made offline is queued with its password sealed under the master key (the
+            // model's own JSON reads its owner text through LocalizationService, WPF).
+            var edit = new System.Text.Json.Nodes.JsonObject
+            {
+                ["Id"] = cred.Id, ["Name"] = cred.Name, ["Username"] = cred.Username, ["Uid"] = cred.Uid,
+                ["ProtectedPassword"] = CryptoService.Protect("after", new SecretRef("credentials", cred.Uid)),
+            };
+            VaultService.Lock();
+            OfflineCacheStore.For(db.OfflineIdentity!).Enqueue("cred.update", cred.Id, edit.ToJsonString(), cred.RowVersion);
+
+            var sync = SyncEngine.For(db.OfflineIdentity!);
+            Assert.True(await Settles(sync, s => s.WaitingForVault), "the change was not held for the vault");
+            Assert.Equal(1, sync.Status.Pending);
+
+            Assert.True(VaultService.Unlock(db, master));
+            Assert.True(await Settles(sync, s => s.Pending == 0), "the change did not go out after the unlock");
+            Assert.Equal("after", db.GetAllCredentials().Single(c => c.Id == cred.Id).Password);
+        }
+        finally
+        {
+            VaultService.Lock();
+        }
+    }
+
+    /// <summary>Probes until the status reads as asked (a flush may already be running), for up to 20 seconds.</summary>
+    private static async Task<bool> Settles(SyncEngine sync, Func<SyncStatus, bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(200))
+        {
+            await sync.ForceProbeAsync();
+            if (done(sync.Status)) return true;
+        }
+        return false;
+    }
 }
