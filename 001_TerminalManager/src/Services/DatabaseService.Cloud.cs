@@ -631,7 +631,9 @@ public partial class DatabaseService
             case "folder.setcolor":
             {
                 var p = JsonSerializer.Deserialize<FolderOpPayload>(op.PayloadJson)!;
-                RunSync(() => _cloud!.SetFolderColorAsync(_cloudDbId, p.Kind, PortalFolderPath(p.Path), p.Color), op.Kind);
+                // The payload keeps the store's tree name ("conn"/"cred"); the server takes the wire name, as SetFolderColor sends it online.
+                var tree = p.Kind == "cred" ? FolderTreeKind.Credentials : FolderTreeKind.Connections;
+                RunSync(() => _cloud!.SetFolderColorAsync(_cloudDbId, ConnectionMarks.WireName(tree), PortalFolderPath(p.Path), p.Color), op.Kind);
                 break;
             }
             case "folderstate.set":
