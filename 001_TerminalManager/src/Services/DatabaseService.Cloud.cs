@@ -552,6 +552,8 @@ public partial class DatabaseService
             {
                 var (c, b) = PrepareVaultLessReplay(JsonSerializer.Deserialize<Client>(op.PayloadJson));
                 vaultLess = b;
+                // A link to a row created offline goes out under the id its create was given, as online.
+                c.CredentialId = RealIdOf("cred", c.CredentialId); c.SshJumpHostId = RealIdOf("conn", c.SshJumpHostId);
                 if (!_store!.MarkAttempted(op.Seq, op.PayloadJson)) return;
                 var r = RunSync(() => _cloud!.CreateConnectionAsync(_cloudDbId, CloudClientPayload(c, isCreate: true)), op.Kind);
                 if (op.EntityId < 0) MapTempId("conn", op.EntityId, r.Id, r.UpdatedAt);
@@ -562,6 +564,7 @@ public partial class DatabaseService
                 var (c, b) = PrepareVaultLessReplay(JsonSerializer.Deserialize<Client>(op.PayloadJson), false, op.EntityId);
                 vaultLess = b;
                 c.Id = op.EntityId;
+                c.CredentialId = RealIdOf("cred", c.CredentialId); c.SshJumpHostId = RealIdOf("conn", c.SshJumpHostId);
                 var payload = CloudClientPayload(c);
                 KeepAgentUnlessQueued(payload, op.PayloadJson);
                 var r = RunSync(() => _cloud!.UpdateConnectionAsync(_cloudDbId, c.Id, WithBase(payload, op.BaseUpdatedAt)), op.Kind);
