@@ -566,6 +566,8 @@ public partial class DatabaseService
                 c.Id = op.EntityId;
                 c.CredentialId = RealIdOf("cred", c.CredentialId); c.SshJumpHostId = RealIdOf("conn", c.SshJumpHostId);
                 var payload = CloudClientPayload(c);
+                // An owner picked offline goes out as SendCloudClientUpdate sends it online.
+                AddOwnerChange(payload, c.Id, false, c.CreatedBy, c.CreatedByName);
                 KeepAgentUnlessQueued(payload, op.PayloadJson);
                 var r = RunSync(() => _cloud!.UpdateConnectionAsync(_cloudDbId, c.Id, WithBase(payload, op.BaseUpdatedAt)), op.Kind);
                 OwnWriteLanded("conn", c.Id, op.BaseUpdatedAt, r.UpdatedAt);
