@@ -105,6 +105,19 @@ public sealed class OfflineSyncTests
     }
 
     [Fact]
+    public void ASignOutLeavesNoEngineHoldingThePreviousPersonsOutbox()
+    {
+        TestProfile.Root();
+        var identity = "test-signout-" + Guid.NewGuid().ToString("N");
+        var before = SyncEngine.For(identity);
+        OfflineCacheStore.For(identity).Enqueue("snippet.update", 4, "{}", "v1");
+
+        OfflineCacheStore.ResetForProfileSwitch();
+        Assert.Null(SyncEngine.TryGet(identity));
+        Assert.NotSame(before, SyncEngine.For(identity));
+    }
+
+    [Fact]
     public void LayoutWritesTheProgramQueuesAreNotCountedAsAPersonsChanges()
     {
         TestProfile.Root();
