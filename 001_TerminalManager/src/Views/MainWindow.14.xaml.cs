@@ -242,6 +242,8 @@ public partial class MainWindow
         // marked connected.
         if (!_tabs.Contains(state)) return;
         SetTabStatus(state, TabStatus.Connected);
+        // A panel opened before the session existed (pinned open) gets its assistant now.
+        if (state.AiButton?.IsChecked == true) EnsureAiAgent(state);
         await terminal.FitAsync();
         _vm.MarkConnected(c);
         AutomaticAttemptSucceeded(state);

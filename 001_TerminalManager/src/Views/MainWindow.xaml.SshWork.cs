@@ -49,8 +49,8 @@ namespace TerminalManager.Views
             AiChatStore.SaveCollection(
                 state.AiChatAccountKey, state.AiChatConnectionUid, state.AiChats);
             // The agent is rebuilt last, after the collection is saved, so it starts on the chat
-            // that is now active.
-            RebuildAiAgent(state);
+            // that is now active; the old agent's transcript is not saved into that chat.
+            RebuildAiAgent(state, saveCurrent: false);
         }
 
         /// <summary>Turns provider-hosted conversation storage on or off.
