@@ -15,7 +15,7 @@ public interface IAiRemoteDesktopSession
     /// <summary>A PNG of the current frame, or null when there is none yet.</summary>
     byte[]? CapturePng();
 
-    /// <summary>Clicks <paramref name="button"/> ("left", "right", "middle", "double") at a frame pixel.</summary>
+    /// <summary>Clicks <paramref name="button"/> ("left", "right" or "middle") at a frame pixel.</summary>
     bool AiClick(int x, int y, string button);
 
     /// <summary>Types text as key strokes.</summary>
