@@ -66,7 +66,8 @@ public partial class MainWindow
             connection.Notes, connection.Tags, settings.LanguageCode, powerShell);
         var panel = state.AiPanel;
         var runner = new TerminalCommandRunner(terminal);
-        var screen = state.Terminal;
+        // With the assistant's shell integration off it never reads the terminal's buffer.
+        var screen = settings.AiShellIntegrationEnabled ? state.Terminal : null;
         var agent = new AiTerminalAgent(client, runner, context,
             proposal => panel.AskApprovalAsync(proposal),
             settings.AiAutoRunReadOnly,
