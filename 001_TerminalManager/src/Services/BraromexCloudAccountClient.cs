@@ -117,9 +117,9 @@ public sealed partial class BraromexCloudAccountClient
     public static bool IsRateLimited(Exception ex) =>
         ex is BraromexCloudApiException { StatusCode: 429 };
 
-    /// <summary>Throttled, and the portal said how long to wait.</summary>
+    /// <summary>Throttled, and the portal's own answer said how long to wait.</summary>
     public static bool IsRateLimitedWithRetryAfter(Exception ex) =>
-        ex is BraromexCloudApiException { StatusCode: 429, RetryAfterSeconds: not null };
+        ex is BraromexCloudApiException { StatusCode: 429, HasRetryAfter: true };
 
     /// <summary>Revokes a session token at the portal; a failure only means it lapses on its own.</summary>
     public static async Task TryRevokeTokenAsync(string portalUrl, string? token)

@@ -31,6 +31,18 @@ public class CloudAccountTests
     }
 
     [Fact]
+    public void OnlyAThrottleWhoseBodyNamesTheWaitCountsAsSayingIt()
+    {
+        var headerOnly = BraromexCloudApiException.From("", System.Net.HttpStatusCode.TooManyRequests, retryAfterHeader: 30);
+        var told = BraromexCloudApiException.From("""{"message":"Wait 30 seconds.","retry_after":30}""",
+            System.Net.HttpStatusCode.TooManyRequests);
+
+        Assert.True(BraromexCloudAccountClient.IsRateLimited(headerOnly));
+        Assert.False(BraromexCloudAccountClient.IsRateLimitedWithRetryAfter(headerOnly));
+        Assert.True(BraromexCloudAccountClient.IsRateLimitedWithRetryAfter(told));
+    }
+
+    [Fact]
     public async Task CallsWithoutASessionAndRevokedTokensAreRefused()
     {
         await using var portal = new BraromexCloudStandIn();

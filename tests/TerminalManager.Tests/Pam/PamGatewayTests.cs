@@ -106,7 +106,10 @@ public sealed partial class PamGatewayTests : IAsyncLifetime
         Assert.Contains("Prod\\Web", session.Tree.FolderPaths);
         Assert.Empty(session.ClosedFolders);
 
-        await session.SetFoldsAsync([], [web]);
+        // The folds go as DatabaseService hands on a layout blob: in the order Changes gives them.
+        var (folds, unfolds) = PamTreeState.Changes("""{"ConnCollapsed":["Prod\\Web"]}""", session.Tree, session.ClosedFolders);
+        await session.SetFoldsAsync(folds, unfolds);
+        Assert.Equal([web], session.ClosedFolders);
         await session.SetFavouriteAsync(row, true);
         var again = await SignInAsync();
         await again.RefreshCatalogAsync();

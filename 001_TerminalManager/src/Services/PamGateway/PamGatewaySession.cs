@@ -189,15 +189,18 @@ public sealed partial class PamGatewaySession : IDisposable
         }
     }
 
-    /// <summary>Sends the folders opened and closed in the tree, and keeps them as the new state.</summary>
-    public async Task SetFoldsAsync(IReadOnlyCollection<Guid> opened, IReadOnlyCollection<Guid> closed,
+    /// <summary>
+    /// Sends the folders folded (closed) and unfolded (opened) in the tree, in the order
+    /// <see cref="PamTreeState.Changes"/> gives them, and keeps them as the new state.
+    /// </summary>
+    public async Task SetFoldsAsync(IReadOnlyCollection<Guid> folded, IReadOnlyCollection<Guid> unfolded,
         CancellationToken ct = default)
     {
-        if (opened.Count > 0)
-            await CallAsync(t => Done(_client.SetUiTreeAsync(_token, opened, true, t)), ct).ConfigureAwait(false);
-        if (closed.Count > 0)
-            await CallAsync(t => Done(_client.SetUiTreeAsync(_token, closed, false, t)), ct).ConfigureAwait(false);
-        lock (_gate) ClosedFolders = PamTreeState.Apply(ClosedFolders, closed, opened);
+        if (unfolded.Count > 0)
+            await CallAsync(t => Done(_client.SetUiTreeAsync(_token, unfolded, true, t)), ct).ConfigureAwait(false);
+        if (folded.Count > 0)
+            await CallAsync(t => Done(_client.SetUiTreeAsync(_token, folded, false, t)), ct).ConfigureAwait(false);
+        lock (_gate) ClosedFolders = PamTreeState.Apply(ClosedFolders, folded, unfolded);
     }
 
     /// <summary>Stars or unstars every account of the row, sending only the pairs that change.</summary>
