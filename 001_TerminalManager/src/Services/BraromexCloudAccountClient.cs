@@ -45,7 +45,7 @@ public sealed partial class BraromexCloudAccountClient
     }
 
     /// <summary>
-    /// Whether the portal answered a call with a redirect; redirects are not followed, so this is
+    /// Whether the portal's last answer was a redirect; redirects are not followed, so this is
     /// what tells a captive network or a moved portal from an outage.
     /// </summary>
     public static bool RedirectSeen => s_redirectSeen;
@@ -158,7 +158,7 @@ public sealed partial class BraromexCloudAccountClient
             request.Content = new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
         using var response = await s_http.Value.SendAsync(request, ct).ConfigureAwait(false);
         var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        if ((int)response.StatusCode is >= 300 and < 400) s_redirectSeen = true;
+        s_redirectSeen = (int)response.StatusCode is >= 300 and < 400;
         if (!response.IsSuccessStatusCode)
         {
             int? retryAfter = response.Headers.RetryAfter?.Delta is { } delta ? (int)Math.Ceiling(delta.TotalSeconds) : null;

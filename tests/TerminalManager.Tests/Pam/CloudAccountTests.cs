@@ -43,6 +43,24 @@ public class CloudAccountTests
     }
 
     [Fact]
+    public async Task ARedirectIsForgottenOnceThePortalAnswersAgain()
+    {
+        var captive = true;
+        await using var portal = new Stubs.PamGateway.LoopbackHttp(null, (_, _) => Task.FromResult(captive
+            ? new Stubs.PamGateway.LoopbackResponse(302, null, new Dictionary<string, string> { ["Location"] = "http://127.0.0.1:1/login" })
+            : new Stubs.PamGateway.LoopbackResponse(200, """{"databases":[]}""")));
+        var client = new BraromexCloudAccountClient("http://127.0.0.1:" + portal.Port, "token");
+
+        var redirected = await Assert.ThrowsAsync<BraromexCloudApiException>(() => client.DatabasesAsync());
+        Assert.Equal(302, redirected.StatusCode);
+        captive = false;
+        Assert.Empty(await client.DatabasesAsync());
+
+        // Offline later for another reason, the sync status must not blame a redirect.
+        Assert.False(BraromexCloudAccountClient.RedirectSeen);
+    }
+
+    [Fact]
     public async Task CallsWithoutASessionAndRevokedTokensAreRefused()
     {
         await using var portal = new BraromexCloudStandIn();
