@@ -279,7 +279,7 @@ public partial class PamRequestAccessWindow
         StatusAnswers.Text = AnswersLines(info);
 
         CancelRequestButton.Visibility = view.CanCancel(now) ? Visibility.Visible : Visibility.Collapsed;
-        var startsLater = phase is PamRequestPhase.Scheduled;
+        var startsLater = phase is PamRequestPhase.Active or PamRequestPhase.Scheduled;
         ConnectNowButton.Visibility = startsLater ? Visibility.Visible : Visibility.Collapsed;
         ConnectNowButton.IsEnabled = view.CanConnectNow(now);
         // Extensions never offer another account; a watched request uses the server passed in, and
