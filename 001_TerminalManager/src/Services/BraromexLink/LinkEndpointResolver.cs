@@ -12,7 +12,11 @@ namespace TerminalManager.Services.BraromexLink;
 public sealed class LinkEndpointResolver
 {
     private const string IdentityMark = "%link-";
-    private static readonly string[] LinkTypes = ["ssh", "sftp", "ftp", "telnet", "rdp", "vnc", "ard", "winrm", "web"];
+    private static readonly string[] LinkTypes = ["ssh", "sftp", "ftp", "ftps", "telnet", "rdp", "vnc", "ard", "winrm", "web", "http", "https"];
+
+    // The kinds whose client speaks SOCKS5 to the tunnel: the web tab's proxy, and the FTP
+    // client, whose data connections go to ports the control connection names.
+    private static readonly string[] SocksTypes = ["web", "http", "https", "ftp", "ftps"];
 
     private readonly IBraromexLinkTunnelSource _source;
     private readonly Func<Client, int> _catalogId;
@@ -118,13 +122,13 @@ public sealed class LinkEndpointResolver
 
     /// <summary>
     /// The endpoint to dial for the connection: its own host without an agent, else a held
-    /// tunnel (SOCKS for web pages). Every endpoint returned is disposed by its holder.
+    /// tunnel (SOCKS for web pages and FTP). Every endpoint returned is disposed by its holder.
     /// </summary>
     public Task<LinkEndpoint> ResolveAsync(Client c, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(c);
         if (AgentOf(c) is null) return Task.FromResult(new LinkEndpoint(c.Host, c.Port, null));
-        var socks = string.Equals(c.Type, "web", StringComparison.OrdinalIgnoreCase);
+        var socks = SocksTypes.Contains((c.Type ?? "").Trim().ToLowerInvariant());
         return HoldAsync(c, socks ? "socks" : "tcp", ct);
     }
 
