@@ -1,4 +1,5 @@
 using TerminalManager.Models;
+using TerminalManager.Services;
 using TerminalManager.Services.BraromexLink;
 
 namespace TerminalManager.Tests.Pam;
@@ -38,5 +39,21 @@ public class LinkTunnelTests
 
         // The FTP panel and the web tab hand the port on as a SOCKS5 proxy; a terminal dials it.
         Assert.Equal(["tcp", "socks", "socks", "socks"], source.Asked);
+    }
+
+    [Fact]
+    public void AnSshDialThroughALinkJudgesTheHostKeyUnderTheIdentityHost()
+    {
+        var agent = new string('b', 64);
+        var tunnel = new BraromexLinkTunnel(null!, agent, _ => { });
+        var options = new SshConnectOptions { Host = "db.internal", Port = 22, Username = "ops" };
+
+        var routed = LinkEndpointResolver.Route(options, new LinkEndpoint("127.0.0.1", 40022, tunnel));
+
+        Assert.Equal(("127.0.0.1", 40022), (routed.Host, routed.Port));
+        // Known hosts and the prompts read the identity host, and show its plain host.
+        Assert.Equal(LinkEndpointResolver.IdentityHost("db.internal", agent), routed.HostKeyHost);
+        Assert.Equal("db.internal", LinkEndpointResolver.HostOfIdentity(routed.HostKeyHost));
+        Assert.Equal(22, routed.HostKeyPort);
     }
 }

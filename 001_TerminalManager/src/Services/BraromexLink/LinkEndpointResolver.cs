@@ -83,7 +83,10 @@ public sealed class LinkEndpointResolver
     public static string? RdpEngineFor(bool relayed, string engine, bool renlaniaAvailable) =>
         !relayed ? engine : renlaniaAvailable ? "renlania" : null;
 
-    /// <summary>SSH options dialling the tunnel while the host key is still judged for the real host.</summary>
+    /// <summary>
+    /// SSH options dialling the tunnel while the host key is still judged for the real host, under
+    /// its identity host through the tunnel's agent.
+    /// </summary>
     public static SshConnectOptions Route(SshConnectOptions options, LinkEndpoint endpoint)
     {
         ArgumentNullException.ThrowIfNull(options);
@@ -93,7 +96,7 @@ public sealed class LinkEndpointResolver
         {
             Host = endpoint.Host,
             Port = endpoint.Port,
-            HostKeyHost = options.HostKeyHost ?? options.Host,
+            HostKeyHost = IdentityHost(options.HostKeyHost ?? options.Host, endpoint.Tunnel.AgentId),
             HostKeyPort = options.HostKeyPort ?? options.Port,
         };
     }
