@@ -45,7 +45,7 @@ public sealed partial class BraromexCloudAccountClient
     }
 
     /// <summary>
-    /// Whether the portal answered a call with a redirect; redirects are not followed, so this is
+    /// Whether the portal's last answer was a redirect; redirects are not followed, so this is
     /// what tells a captive network or a moved portal from an outage.
     /// </summary>
     public static bool RedirectSeen => s_redirectSeen;
@@ -117,9 +117,9 @@ public sealed partial class BraromexCloudAccountClient
     public static bool IsRateLimited(Exception ex) =>
         ex is BraromexCloudApiException { StatusCode: 429 };
 
-    /// <summary>Throttled, and the portal said how long to wait.</summary>
+    /// <summary>Throttled, and the portal's own answer said how long to wait.</summary>
     public static bool IsRateLimitedWithRetryAfter(Exception ex) =>
-        ex is BraromexCloudApiException { StatusCode: 429, RetryAfterSeconds: not null };
+        ex is BraromexCloudApiException { StatusCode: 429, HasRetryAfter: true };
 
     /// <summary>Revokes a session token at the portal; a failure only means it lapses on its own.</summary>
     public static async Task TryRevokeTokenAsync(string portalUrl, string? token)
@@ -158,7 +158,7 @@ public sealed partial class BraromexCloudAccountClient
             request.Content = new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
         using var response = await s_http.Value.SendAsync(request, ct).ConfigureAwait(false);
         var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        if ((int)response.StatusCode is >= 300 and < 400) s_redirectSeen = true;
+        s_redirectSeen = (int)response.StatusCode is >= 300 and < 400;
         if (!response.IsSuccessStatusCode)
         {
             int? retryAfter = response.Headers.RetryAfter?.Delta is { } delta ? (int)Math.Ceiling(delta.TotalSeconds) : null;
