@@ -55,6 +55,9 @@ public class LocalServerHostTests
         Assert.Contains(events, e => e.Code == LocalServerEventCode.Read && e.Bytes == 19);
         Assert.Contains(events, e => e.Code == LocalServerEventCode.Denied);
         await host.StopAsync();
+        // The log's "started on {3}" and bare "stopped" lines come from the host's own events.
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.Started && e.Detail == $"127.0.0.1:{port}");
+        Assert.Contains(events, e => e.Code == LocalServerEventCode.Stopped);
     }
 
     [Fact]

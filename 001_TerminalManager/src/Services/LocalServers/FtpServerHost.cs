@@ -36,7 +36,7 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
         _listener = new TcpListener(address, options.Port);
         _listener.Start();
         _accepting = Task.Run(AcceptLoopAsync);
-        Raise(LocalServerEventCode.Started);
+        Raise(LocalServerEventCode.Started, detail: _listener.LocalEndpoint.ToString());
         return Task.CompletedTask;
         }
 
@@ -426,7 +426,11 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
         _listener?.Stop();
         // The sessions end with the server.
         foreach (var client in _open.Keys) try { client.Client.Shutdown(SocketShutdown.Both); client.Dispose(); } catch (Exception) { }
-        if (_accepting != null) await _accepting.ConfigureAwait(false);
+        if (_accepting != null)
+            {
+            await _accepting.ConfigureAwait(false);
+            Raise(LocalServerEventCode.Stopped);
+            }
         }
 
     public async ValueTask DisposeAsync()

@@ -27,7 +27,7 @@ public sealed class HttpServerHost(LocalServerOptions options, RootJail jail, Ac
         _listener = new TcpListener(address, options.Port);
         _listener.Start();
         _accepting = Task.Run(AcceptLoopAsync);
-        Raise(LocalServerEventCode.Started);
+        Raise(LocalServerEventCode.Started, detail: _listener.LocalEndpoint.ToString());
         return Task.CompletedTask;
         }
 
@@ -145,9 +145,9 @@ public sealed class HttpServerHost(LocalServerOptions options, RootJail jail, Ac
 
     private static string Peer(TcpClient client) => (client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "";
 
-    private void Raise(LocalServerEventCode code, string? client = null, string? file = null, long bytes = 0)
+    private void Raise(LocalServerEventCode code, string? client = null, string? file = null, long bytes = 0, string? detail = null)
         {
-        try { onEvent(new LocalServerEvent(DateTimeOffset.UtcNow, LocalServerKind.Http, code, client, file, bytes)); }
+        try { onEvent(new LocalServerEvent(DateTimeOffset.UtcNow, LocalServerKind.Http, code, client, file, bytes, detail)); }
         catch (Exception) { }
         }
 
@@ -155,7 +155,11 @@ public sealed class HttpServerHost(LocalServerOptions options, RootJail jail, Ac
         {
         _stop.Cancel();
         _listener?.Stop();
-        if (_accepting != null) await _accepting.ConfigureAwait(false);
+        if (_accepting != null)
+            {
+            await _accepting.ConfigureAwait(false);
+            Raise(LocalServerEventCode.Stopped);
+            }
         }
 
     public async ValueTask DisposeAsync()

@@ -31,7 +31,7 @@ public sealed class TftpServerHost(LocalServerOptions options, RootJail jail, Ac
         var address = IPAddress.TryParse(options.BindAddress, out var a) ? a : IPAddress.Any;
         _socket = new UdpClient(new IPEndPoint(address, options.Port));
         _receiving = Task.Run(ReceiveLoopAsync);
-        Raise(LocalServerEventCode.Started);
+        Raise(LocalServerEventCode.Started, detail: _socket.Client.LocalEndPoint.ToString());
         return Task.CompletedTask;
         }
 
@@ -229,7 +229,11 @@ public sealed class TftpServerHost(LocalServerOptions options, RootJail jail, Ac
         {
         _stop.Cancel();
         _socket?.Close();
-        if (_receiving != null) await _receiving.ConfigureAwait(false);
+        if (_receiving != null)
+            {
+            await _receiving.ConfigureAwait(false);
+            Raise(LocalServerEventCode.Stopped);
+            }
         }
 
     public async ValueTask DisposeAsync()
