@@ -59,6 +59,17 @@ public class WinRmSessionTests
         session.SendInput("echo tm-$((6*7))x\b\r");
         await WaitForAsync(output, o => o.Contains("tm-42") && o.Split("PS /> ").Length > 2);
         Assert.DoesNotContain("tm-42x", output.ToString());
+        // The server echoes nothing, so the session shows the typed line itself, Backspace included.
+        Assert.Contains("PS /> echo tm-$((6*7))x\b \b\r\n", output.ToString());
+
+        // A line the assistant types is shown by the tab once: the session's echo of it is expected.
+        var editor = new WinRmLineEditor("powershell", localEditing: false);
+        var assistant = new WinRmCommandTerminal(session, "powershell") { Editor = editor };
+        var shown = new StringBuilder();
+        session.DataReceived += t => { lock (shown) shown.Append(editor.FilterEcho(t)); };
+        assistant.SendInput("echo tm-ai\r");
+        await WaitForAsync(shown, o => o.Contains("tm-ai\r\nPS /> "));
+        Assert.DoesNotContain("echo tm-ai", shown.ToString());
         Assert.Equal(0, exit);
     }
 }

@@ -47,6 +47,8 @@ public sealed class WinRmCommandTerminal : ICommandTerminal
   public void SendInput(string text)
   {
     if (string.IsNullOrEmpty(text) || !_session.IsConnected) return;
+    // Noted before it is sent, so an echo of it that comes back at once is already expected.
+    Editor?.NoteSent(text.TrimEnd('\r', '\n'));
     EchoRequested?.Invoke(text);
     _session.SendInput(text);
   }
@@ -56,12 +58,10 @@ public sealed class WinRmCommandTerminal : ICommandTerminal
 
   /// <summary>
   /// What the terminal shows for a line typed from here: the line with each Enter as a line
-  /// break. The server's own echo of it, if any, is then taken out of the output by the editor.
+  /// break. The session's own echo of it, if any, is taken out of the output by the editor.
   /// </summary>
   public string ClaimEcho(string line)
   {
-    string text = line.TrimEnd('\r', '\n');
-    Editor?.NoteSent(text);
     return line.Replace("\r\n", "\n", StringComparison.Ordinal).Replace("\r", "\n", StringComparison.Ordinal)
       .Replace("\n", "\r\n", StringComparison.Ordinal);
   }

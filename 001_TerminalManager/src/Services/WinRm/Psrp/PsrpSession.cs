@@ -74,13 +74,18 @@ public sealed class PsrpSession : IWinRmTerminalSession
         await ShowPromptAsync().ConfigureAwait(false);
     }
 
-    /// <summary>Typed text: collected up to Enter, then run or given as the waiting answer.</summary>
+    /// <summary>
+    /// Typed text: collected up to Enter, then run or given as the waiting answer. At the prompt
+    /// the line is echoed here, since the server echoes nothing; a waiting question's answer is
+    /// edited and shown by the tab's line editor.
+    /// </summary>
     public void SendInput(string text)
     {
         if (!_connected || string.IsNullOrEmpty(text)) return;
+        var echo = new StringBuilder();
         foreach (char ch in text)
         {
-            if (ch == '\u0003') { SendCtrlC(); continue; }
+            if (ch == '\u0003') { Echo(echo); SendCtrlC(); continue; }
             if (ch is '\r' or '\n')
             {
                 string line;
@@ -90,15 +95,26 @@ public sealed class PsrpSession : IWinRmTerminalSession
                     _line.Clear();
                 }
                 if (ch == '\n' && line.Length == 0) continue;
+                echo.Append("\r\n");
+                Echo(echo);
                 Submit(line);
                 continue;
             }
             lock (_gate)
             {
-                if (ch is '\b' or '\u007f') { if (_line.Length > 0) _line.Length--; }
-                else if (!char.IsControl(ch)) _line.Append(ch);
+                if (ch is '\b' or '\u007f') { if (_line.Length > 0) { _line.Length--; echo.Append("\b \b"); } }
+                else if (!char.IsControl(ch)) { _line.Append(ch); echo.Append(ch); }
             }
         }
+        Echo(echo);
+    }
+
+    private void Echo(StringBuilder echo)
+    {
+        bool asked;
+        lock (_gate) asked = _question != null;
+        if (echo.Length > 0 && !asked) DataReceived?.Invoke(echo.ToString());
+        echo.Clear();
     }
 
     private void Submit(string line)
