@@ -14,7 +14,7 @@ public static partial class ConnectionRoutingPins
     private static Store? _cache;
     private static string? _cachePath;
 
-    private static string StorePath => RealProfileGuard.Check(ProfilePaths.In("routing_pins.json"));
+    private static string StorePath => RealProfileGuard.Check(ProfilePaths.In("connection_routing_pins.json"));
 
     private sealed class Store
     {

@@ -14,6 +14,9 @@ public class RoutePinTests
         string key = ConnectionRoutingPins.PinKey(c);
         Assert.Null(ConnectionRoutingPins.Get(key));
         ConnectionRoutingPins.Pin(key, ConnectionRoutingPins.Of(c));
+        // The store is the file a profile switch carries along with the host keys.
+        Assert.Contains("connection_routing_pins.json", ProfileFiles.LegacyEntries);
+        Assert.True(File.Exists(ProfilePaths.In("connection_routing_pins.json")));
 
         c.Host = " srv.example ";
         Assert.Equal(RoutingChangeKind.None, ConnectionRoutingPins.Compare(ConnectionRoutingPins.Get(key)!, ConnectionRoutingPins.Of(c)));
