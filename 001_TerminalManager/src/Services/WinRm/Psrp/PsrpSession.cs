@@ -398,7 +398,11 @@ public sealed class PsrpSession : IWinRmTerminalSession
                 catch (Exception) { }
             });
         else
+        {
+            // At the prompt the typed line is dropped and a fresh prompt follows, as in a console.
             DataReceived?.Invoke("^C\r\n");
+            _ = Task.Run(ShowPromptAsync);
+        }
     }
 
     /// <summary>The remote host's window size is not followed; the call is dropped.</summary>
