@@ -182,8 +182,10 @@ public sealed class VncClient : IDisposable
     private void VncAuthenticate(VncClientConnectOptions options)
     {
         var challenge = ReadExact(16);
-        var password = options.Password ?? options.PasswordRequiredCallback?.Invoke(this)
-            ?? throw new VncException("This VNC server requires a password, and this connection has none.",
+        // An empty answer is how the caller says it has no password.
+        var password = options.Password ?? options.PasswordRequiredCallback?.Invoke(this);
+        if (password is null || password.Length == 0)
+            throw new VncException("This VNC server requires a password, and this connection has none.",
                 VncFailureReason.AuthenticationFailed, null);
         // The key is the first 8 bytes of the password, each byte's bits reversed (RFB 7.2.2).
         var key = new byte[8];
