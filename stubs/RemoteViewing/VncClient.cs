@@ -165,6 +165,9 @@ public sealed class VncClient : IDisposable
             $"This connection cannot use any security type the VNC server offers: {string.Join(", ", offered)}.",
             VncFailureReason.NoUsableAuthenticationMethod, null);
         error.Data["OfferedSecurityTypes"] = string.Join(", ", offered.Select(SecurityTypeName));
+        // Apple's own sign-in needs a macOS user name, which a plain VNC connection does not carry.
+        if (offered.Any(t => t is 30 or 35 or 36) && options.Username is not { Length: > 0 })
+            error.Data["AppleSignInNeedsUserName"] = true;
         throw error;
     }
 
