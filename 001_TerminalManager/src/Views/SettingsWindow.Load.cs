@@ -281,12 +281,30 @@ public partial class SettingsWindow
             // Hidden pages (a gateway database hides several) hide their entry too.
             entry.SetBinding(VisibilityProperty, new Binding(nameof(Visibility)) { Source = tab });
             SettingsNavList.Children.Add(entry);
+            if (tab.Content is ScrollViewer { Content: StackPanel page })
+                MarkSettingRows(page);
         }
         SettingsTabs.SelectedIndex = 0;
         SettingsRail.Width = 210;
         SettingsRail.Padding = new Thickness(0, 8, 0, 8);
         SettingsRail.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "Brush.SecondaryBg");
         SettingsSearchBox.Margin = new Thickness(8, 0, 8, 8);
+    }
+
+    /// <summary>
+    /// Gives every element stacked on a page (inside its vertical sections) the SetField style,
+    /// which is what the settings search (SettingsWindow.8) takes for a setting row.
+    /// </summary>
+    private void MarkSettingRows(Panel stack)
+    {
+        var field = (Style)FindResource("SetField");
+        foreach (var child in stack.Children.OfType<FrameworkElement>())
+        {
+            if (child is StackPanel { Orientation: Orientation.Vertical } section)
+                MarkSettingRows(section);
+            else
+                child.Style ??= field;
+        }
     }
 
     private static void Options(ComboBox box, params (string Tag, string Text)[] items)
