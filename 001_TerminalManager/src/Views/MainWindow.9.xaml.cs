@@ -88,6 +88,8 @@ namespace TerminalManager.Views
 
             PreviewKeyDown += (_, e) => CredentialWrites.AbsorbKey(e);
             InitSyncBanner();
+            LayoutSaveNotice.Shown += OnLayoutSaveRefused;
+            Closed += (_, _) => LayoutSaveNotice.Shown -= OnLayoutSaveRefused;
 
             // Left-button only: a click that no one has captured ends any native input capture.
             PreviewMouseDown += (_, e) =>
