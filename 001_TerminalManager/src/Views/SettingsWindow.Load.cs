@@ -236,7 +236,7 @@ public partial class SettingsWindow
         Choice(ArdCodecHevc, "hevc", "HEVC");
         Choice(ArdRefresh60, "60", "60 Hz");
         Choice(ArdRefresh30, "30", "30 Hz");
-        Options(AiDeepSeekThinkingBox, ("high", "Think thoroughly"), ("medium", "Think briefly"), ("low", "Answer quickly"));
+        Options(AiDeepSeekThinkingBox, ("high", "Think thoroughly"), ("max", "Think as long as it takes"), ("off", "Answer without thinking"));
         TerminalTypeBox.IsEditable = true;
         foreach (var type in new[] { "xterm-256color", "xterm", "vt100", "linux" })
             TerminalTypeBox.Items.Add(type);
