@@ -165,6 +165,9 @@ public sealed class VncClient : IDisposable
             $"This connection cannot use any security type the VNC server offers: {string.Join(", ", offered)}.",
             VncFailureReason.NoUsableAuthenticationMethod, null);
         error.Data["OfferedSecurityTypes"] = string.Join(", ", offered.Select(SecurityTypeName));
+        // Apple's own sign-in needs a macOS user name, which a plain VNC connection does not carry.
+        if (offered.Any(t => t is 30 or 35 or 36) && options.Username is not { Length: > 0 })
+            error.Data["AppleSignInNeedsUserName"] = true;
         throw error;
     }
 
@@ -182,8 +185,10 @@ public sealed class VncClient : IDisposable
     private void VncAuthenticate(VncClientConnectOptions options)
     {
         var challenge = ReadExact(16);
-        var password = options.Password ?? options.PasswordRequiredCallback?.Invoke(this)
-            ?? throw new VncException("This VNC server requires a password, and this connection has none.",
+        // An empty answer is how the caller says it has no password.
+        var password = options.Password ?? options.PasswordRequiredCallback?.Invoke(this);
+        if (password is null || password.Length == 0)
+            throw new VncException("This VNC server requires a password, and this connection has none.",
                 VncFailureReason.AuthenticationFailed, null);
         // The key is the first 8 bytes of the password, each byte's bits reversed (RFB 7.2.2).
         var key = new byte[8];

@@ -12,7 +12,11 @@ namespace TerminalManager.Services.BraromexLink;
 public sealed class LinkEndpointResolver
 {
     private const string IdentityMark = "%link-";
-    private static readonly string[] LinkTypes = ["ssh", "sftp", "ftp", "telnet", "rdp", "vnc", "ard", "winrm", "web"];
+    private static readonly string[] LinkTypes = ["ssh", "sftp", "ftp", "ftps", "telnet", "rdp", "vnc", "ard", "winrm", "web", "http", "https"];
+
+    // The kinds whose client speaks SOCKS5 to the tunnel: the web tab's proxy, and the FTP
+    // client, whose data connections go to ports the control connection names.
+    private static readonly string[] SocksTypes = ["web", "http", "https", "ftp", "ftps"];
 
     private readonly IBraromexLinkTunnelSource _source;
     private readonly Func<Client, int> _catalogId;
@@ -79,7 +83,10 @@ public sealed class LinkEndpointResolver
     public static string? RdpEngineFor(bool relayed, string engine, bool renlaniaAvailable) =>
         !relayed ? engine : renlaniaAvailable ? "renlania" : null;
 
-    /// <summary>SSH options dialling the tunnel while the host key is still judged for the real host.</summary>
+    /// <summary>
+    /// SSH options dialling the tunnel while the host key is still judged for the real host, under
+    /// its identity host through the tunnel's agent.
+    /// </summary>
     public static SshConnectOptions Route(SshConnectOptions options, LinkEndpoint endpoint)
     {
         ArgumentNullException.ThrowIfNull(options);
@@ -89,7 +96,7 @@ public sealed class LinkEndpointResolver
         {
             Host = endpoint.Host,
             Port = endpoint.Port,
-            HostKeyHost = options.HostKeyHost ?? options.Host,
+            HostKeyHost = IdentityHost(options.HostKeyHost ?? options.Host, endpoint.Tunnel.AgentId),
             HostKeyPort = options.HostKeyPort ?? options.Port,
         };
     }
@@ -118,13 +125,13 @@ public sealed class LinkEndpointResolver
 
     /// <summary>
     /// The endpoint to dial for the connection: its own host without an agent, else a held
-    /// tunnel (SOCKS for web pages). Every endpoint returned is disposed by its holder.
+    /// tunnel (SOCKS for web pages and FTP). Every endpoint returned is disposed by its holder.
     /// </summary>
     public Task<LinkEndpoint> ResolveAsync(Client c, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(c);
         if (AgentOf(c) is null) return Task.FromResult(new LinkEndpoint(c.Host, c.Port, null));
-        var socks = string.Equals(c.Type, "web", StringComparison.OrdinalIgnoreCase);
+        var socks = SocksTypes.Contains((c.Type ?? "").Trim().ToLowerInvariant());
         return HoldAsync(c, socks ? "socks" : "tcp", ct);
     }
 
