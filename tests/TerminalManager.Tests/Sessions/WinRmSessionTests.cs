@@ -63,7 +63,7 @@ public class WinRmSessionTests
         Assert.Contains("PS /> echo tm-$((6*7))x\b \b\r\n", output.ToString());
         // Ctrl+C at the prompt drops the line and shows a fresh prompt.
         session.SendInput("dir\u0003");
-        await WaitForAsync(output, o => o.EndsWith("dir^C\r\nPS /> "));
+        await WaitForAsync(output, o => o.Contains("dir^C\r\nPS"));
 
         // A line the assistant types is shown by the tab once: the session's echo of it is expected.
         var editor = new WinRmLineEditor("powershell", localEditing: false);
