@@ -17,7 +17,7 @@ namespace TerminalManager.Services.LocalServers;
 /// </summary>
 public sealed class FtpServerHost(LocalServerOptions options, string? password, RootJail jail, LoginThrottle throttle,
     Action<LocalServerEvent> onEvent, JailedFtpFileSystem.CutUploads cuts) : ILocalServerHost
-    {
+{
     private readonly CancellationTokenSource _stop = new();
     private TcpListener? _listener;
     private Task? _accepting;
@@ -31,52 +31,52 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
     private JailedFtpFileSystem.CutUploads Cuts => cuts;
 
     public Task StartAsync(CancellationToken ct)
-        {
+    {
         var address = IPAddress.TryParse(options.BindAddress, out var a) ? a : IPAddress.Any;
         _listener = new TcpListener(address, options.Port);
         _listener.Start();
         _accepting = Task.Run(AcceptLoopAsync);
         Raise(LocalServerEventCode.Started, detail: _listener.LocalEndpoint.ToString());
         return Task.CompletedTask;
-        }
+    }
 
     private async Task AcceptLoopAsync()
-        {
+    {
         while (!_stop.IsCancellationRequested)
-            {
+        {
             TcpClient client;
             try { client = await _listener!.AcceptTcpClientAsync(_stop.Token).ConfigureAwait(false); }
             catch (Exception) { return; }
             _ = Task.Run(async () =>
                 {
-                bool counted = Interlocked.Increment(ref _clients) <= LocalServerDefaults.MaxClients;
-                _open[client] = 0;
-                try
+                    bool counted = Interlocked.Increment(ref _clients) <= LocalServerDefaults.MaxClients;
+                    _open[client] = 0;
+                    try
                     {
-                    if (counted) await new Session(this, client).RunAsync().ConfigureAwait(false);
-                    else
+                        if (counted) await new Session(this, client).RunAsync().ConfigureAwait(false);
+                        else
                         {
-                        Raise(LocalServerEventCode.TooManyClients, Peer(client));
-                        await client.GetStream().WriteAsync("421 Too many users, try again later.\r\n"u8.ToArray(), _stop.Token).ConfigureAwait(false);
+                            Raise(LocalServerEventCode.TooManyClients, Peer(client));
+                            await client.GetStream().WriteAsync("421 Too many users, try again later.\r\n"u8.ToArray(), _stop.Token).ConfigureAwait(false);
                         }
                     }
-                catch (Exception) { }
-                finally { Interlocked.Decrement(ref _clients); _open.TryRemove(client, out _); client.Dispose(); }
+                    catch (Exception) { }
+                    finally { Interlocked.Decrement(ref _clients); _open.TryRemove(client, out _); client.Dispose(); }
                 });
-            }
         }
+    }
 
     private static string Peer(TcpClient client) => (client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "";
 
     private void Raise(LocalServerEventCode code, string? client = null, string? file = null, long bytes = 0, string? detail = null)
-        {
+    {
         try { onEvent(new LocalServerEvent(DateTimeOffset.UtcNow, LocalServerKind.Ftp, code, client, file, bytes, detail)); }
         catch (Exception) { }
-        }
+    }
 
     /// <summary>One control connection.</summary>
     private sealed class Session(FtpServerHost host, TcpClient control)
-        {
+    {
         private readonly string _peer = Peer(control);
         private readonly NetworkStream _stream = control.GetStream();
         private string? _user;
@@ -90,40 +90,40 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
         private CancellationToken Stop => host._stop.Token;
 
         public async Task RunAsync()
-            {
+        {
             using var reader = new StreamReader(_stream, new UTF8Encoding(false), false, 1024, leaveOpen: true);
             await ReplyAsync("220 Ready.").ConfigureAwait(false);
             try
-                {
+            {
                 while (!Stop.IsCancellationRequested)
-                    {
+                {
                     using var idle = CancellationTokenSource.CreateLinkedTokenSource(Stop);
                     idle.CancelAfter(LocalServerDefaults.IdleTimeout);
                     string? line;
                     try { line = await reader.ReadLineAsync(idle.Token).ConfigureAwait(false); }
                     catch (OperationCanceledException) when (!Stop.IsCancellationRequested)
-                        {
+                    {
                         await ReplyAsync("421 Idle too long, closing.").ConfigureAwait(false);
                         return;
-                        }
+                    }
                     if (line is null) return;
                     int space = line.IndexOf(' ');
                     string verb = (space < 0 ? line : line[..space]).ToUpperInvariant();
                     string argument = space < 0 ? "" : line[(space + 1)..];
                     if (!await HandleAsync(verb, argument).ConfigureAwait(false)) return;
-                    }
-                }
-            finally
-                {
-                _passive?.Stop();
                 }
             }
+            finally
+            {
+                _passive?.Stop();
+            }
+        }
 
         /// <summary>Answers one command; false ends the session.</summary>
         private async Task<bool> HandleAsync(string verb, string argument)
-            {
+        {
             switch (verb)
-                {
+            {
                 case "QUIT": await ReplyAsync("221 Bye.").ConfigureAwait(false); return false;
                 case "NOOP": await ReplyAsync("200 OK.").ConfigureAwait(false); return true;
                 case "SYST": await ReplyAsync("215 UNIX Type: L8").ConfigureAwait(false); return true;
@@ -137,58 +137,58 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
                     return true;
                 case "PASS":
                     return await LoginAsync(argument).ConfigureAwait(false);
-                }
+            }
             if (!_loggedIn)
-                {
+            {
                 await ReplyAsync("530 Log in first.").ConfigureAwait(false);
                 return true;
-                }
+            }
             try
-                {
+            {
                 await CommandAsync(verb, argument).ConfigureAwait(false);
-                }
+            }
             catch (UnauthorizedAccessException)
-                {
+            {
                 host.Raise(LocalServerEventCode.Denied, _peer, argument);
                 await ReplyAsync("550 Permission denied.").ConfigureAwait(false);
-                }
+            }
             catch (FileNotFoundException)
-                {
+            {
                 host.Raise(LocalServerEventCode.NotFound, _peer, argument);
                 await ReplyAsync("550 No such file or folder.").ConfigureAwait(false);
-                }
+            }
             catch (DirectoryNotFoundException)
-                {
+            {
                 host.Raise(LocalServerEventCode.NotFound, _peer, argument);
                 await ReplyAsync("550 No such file or folder.").ConfigureAwait(false);
-                }
+            }
             catch (IOException ex)
-                {
+            {
                 host.Raise(LocalServerEventCode.Error, _peer, argument, detail: ex.GetType().Name);
                 await ReplyAsync("550 " + ex.Message.Replace("\r", " ").Replace("\n", " ")).ConfigureAwait(false);
-                }
-            return true;
             }
+            return true;
+        }
 
         /// <summary>Checks the login; false when the address is locked out and the connection closes.</summary>
         private async Task<bool> LoginAsync(string given)
-            {
+        {
             if (host.Throttle.IsLockedOut(_peer))
-                {
+            {
                 host.Raise(LocalServerEventCode.LockedOut, _peer);
                 await ReplyAsync("421 Too many failed logins; try again later.").ConfigureAwait(false);
                 return false;
-                }
+            }
             bool anonymous = host.Options.AllowAnonymous && _user is "anonymous" or "ftp";
             bool known = _user == host.Options.User && host.Password != null
                 && CryptographicEquals(given, host.Password);
             if (!anonymous && !known)
-                {
+            {
                 bool locked = host.Throttle.Failed(_peer);
                 host.Raise(locked ? LocalServerEventCode.LockedOut : LocalServerEventCode.LoginFailed, _peer);
                 await ReplyAsync("530 Login incorrect.").ConfigureAwait(false);
                 return true;
-                }
+            }
             host.Throttle.Succeeded(_peer);
             _loggedIn = true;
             _anonymous = anonymous && !known;
@@ -197,15 +197,15 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
             host.Raise(LocalServerEventCode.LoginOk, _peer, detail: _anonymous ? "anonymous" : null);
             await ReplyAsync("230 Logged in.").ConfigureAwait(false);
             return true;
-            }
+        }
 
         private static bool CryptographicEquals(string a, string b)
             => System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(a), Encoding.UTF8.GetBytes(b));
 
         private async Task CommandAsync(string verb, string argument)
-            {
+        {
             switch (verb)
-                {
+            {
                 case "PWD":
                 case "XPWD":
                     await ReplyAsync($"257 \"{_cwd.Replace("\"", "\"\"")}\" is the current folder.").ConfigureAwait(false);
@@ -213,11 +213,11 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
                 case "CWD":
                 case "XCWD":
                     {
-                    var local = _files.Local(argument, _cwd);
-                    if (!_files.IsFolder(local)) throw new DirectoryNotFoundException();
-                    _cwd = _files.Client(local);
-                    await ReplyAsync("250 OK.").ConfigureAwait(false);
-                    break;
+                        var local = _files.Local(argument, _cwd);
+                        if (!_files.IsFolder(local)) throw new DirectoryNotFoundException();
+                        _cwd = _files.Client(local);
+                        await ReplyAsync("250 OK.").ConfigureAwait(false);
+                        break;
                     }
                 case "CDUP":
                 case "XCUP":
@@ -243,17 +243,17 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
                     break;
                 case "SIZE":
                     {
-                    var local = _files.Local(argument, _cwd);
-                    if (!_files.IsFile(local)) throw new FileNotFoundException();
-                    await ReplyAsync("213 " + new FileInfo(local).Length.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
-                    break;
+                        var local = _files.Local(argument, _cwd);
+                        if (!_files.IsFile(local)) throw new FileNotFoundException();
+                        await ReplyAsync("213 " + new FileInfo(local).Length.ToString(CultureInfo.InvariantCulture)).ConfigureAwait(false);
+                        break;
                     }
                 case "MDTM":
                     {
-                    var local = _files.Local(argument, _cwd);
-                    if (!_files.IsFile(local)) throw new FileNotFoundException();
-                    await ReplyAsync("213 " + File.GetLastWriteTimeUtc(local).ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)).ConfigureAwait(false);
-                    break;
+                        var local = _files.Local(argument, _cwd);
+                        if (!_files.IsFile(local)) throw new FileNotFoundException();
+                        await ReplyAsync("213 " + File.GetLastWriteTimeUtc(local).ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)).ConfigureAwait(false);
+                        break;
                     }
                 case "RETR":
                     await RetrieveAsync(argument).ConfigureAwait(false);
@@ -268,10 +268,10 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
                 case "MKD":
                 case "XMKD":
                     {
-                    var local = _files.Local(argument, _cwd);
-                    _files.MakeFolder(local);
-                    await ReplyAsync($"257 \"{_files.Client(local).Replace("\"", "\"\"")}\" created.").ConfigureAwait(false);
-                    break;
+                        var local = _files.Local(argument, _cwd);
+                        _files.MakeFolder(local);
+                        await ReplyAsync($"257 \"{_files.Client(local).Replace("\"", "\"\"")}\" created.").ConfigureAwait(false);
+                        break;
                     }
                 case "RMD":
                 case "XRMD":
@@ -280,11 +280,11 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
                     break;
                 case "RNFR":
                     {
-                    var local = _files.Local(argument, _cwd);
-                    if (!_files.IsFile(local) && !_files.IsFolder(local)) throw new FileNotFoundException();
-                    _renameFrom = local;
-                    await ReplyAsync("350 Ready for the new name.").ConfigureAwait(false);
-                    break;
+                        var local = _files.Local(argument, _cwd);
+                        if (!_files.IsFile(local) && !_files.IsFolder(local)) throw new FileNotFoundException();
+                        _renameFrom = local;
+                        await ReplyAsync("350 Ready for the new name.").ConfigureAwait(false);
+                        break;
                     }
                 case "RNTO":
                     if (_renameFrom is null) { await ReplyAsync("503 RNFR first.").ConfigureAwait(false); break; }
@@ -295,61 +295,61 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
                 default:
                     await ReplyAsync("502 Not implemented.").ConfigureAwait(false);
                     break;
-                }
             }
+        }
 
         private async Task OpenPassiveAsync(bool extended)
-            {
+        {
             _passive?.Stop();
             var local = ((IPEndPoint)control.Client.LocalEndPoint!).Address;
             _passive = new TcpListener(local, 0);
             _passive.Start(1);
             int port = ((IPEndPoint)_passive.LocalEndpoint).Port;
             if (extended)
-                {
+            {
                 await ReplyAsync($"229 Entering Extended Passive Mode (|||{port}|)").ConfigureAwait(false);
                 return;
-                }
+            }
             var v4 = local.IsIPv4MappedToIPv6 ? local.MapToIPv4() : local;
             string address = v4.AddressFamily == AddressFamily.InterNetwork ? v4.ToString().Replace('.', ',') : "127,0,0,1";
             await ReplyAsync($"227 Entering Passive Mode ({address},{port >> 8},{port & 255})").ConfigureAwait(false);
-            }
+        }
 
         /// <summary>The data connection of the last PASV/EPSV; only the control connection's own peer may take it.</summary>
         private async Task<TcpClient?> AcceptDataAsync()
-            {
+        {
             var passive = _passive;
             _passive = null;
             if (passive is null)
-                {
+            {
                 await ReplyAsync("425 Use PASV or EPSV first.").ConfigureAwait(false);
                 return null;
-                }
+            }
             try
-                {
+            {
                 using var wait = CancellationTokenSource.CreateLinkedTokenSource(Stop);
                 wait.CancelAfter(TimeSpan.FromSeconds(30));
                 while (true)
-                    {
+                {
                     var data = await passive.AcceptTcpClientAsync(wait.Token).ConfigureAwait(false);
                     if (Peer(data) == _peer) return data;
                     host.Raise(LocalServerEventCode.Denied, Peer(data), detail: "data connection from another address");
                     data.Dispose();
-                    }
-                }
-            catch (OperationCanceledException)
-                {
-                await ReplyAsync("425 No data connection.").ConfigureAwait(false);
-                return null;
-                }
-            finally
-                {
-                passive.Stop();
                 }
             }
+            catch (OperationCanceledException)
+            {
+                await ReplyAsync("425 No data connection.").ConfigureAwait(false);
+                return null;
+            }
+            finally
+            {
+                passive.Stop();
+            }
+        }
 
         private async Task ListAsync(bool namesOnly, string argument)
-            {
+        {
             // Options such as "-a" or "-l" are not paths.
             string path = argument.StartsWith('-') ? "" : argument;
             var local = _files.Local(path.Length == 0 ? "." : path, _cwd);
@@ -361,7 +361,7 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
             if (data is null) return;
             var text = new StringBuilder();
             foreach (var entry in entries)
-                {
+            {
                 if (namesOnly) { text.Append(entry.Name).Append("\r\n"); continue; }
                 bool folder = entry is DirectoryInfo;
                 long size = entry is FileInfo f ? f.Length : 0;
@@ -371,15 +371,15 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
                     : when.ToString("MMM dd  yyyy", CultureInfo.InvariantCulture);
                 text.Append(folder ? "drwxr-xr-x" : "-rw-r--r--").Append(" 1 owner group ")
                     .Append(size.ToString(CultureInfo.InvariantCulture).PadLeft(12)).Append(' ').Append(date).Append(' ').Append(entry.Name).Append("\r\n");
-                }
+            }
             await data.GetStream().WriteAsync(Encoding.UTF8.GetBytes(text.ToString()), Stop).ConfigureAwait(false);
             data.Close();
             host.Raise(LocalServerEventCode.Listed, _peer, _files.Client(local));
             await ReplyAsync("226 Listing sent.").ConfigureAwait(false);
-            }
+        }
 
         private async Task RetrieveAsync(string argument)
-            {
+        {
             var local = _files.Local(argument, _cwd);
             if (!_files.IsFile(local)) throw new FileNotFoundException();
             await using var file = _files.OpenRead(local);
@@ -390,53 +390,53 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
             data.Close();
             host.Raise(LocalServerEventCode.Read, _peer, _files.Client(local), file.Length);
             await ReplyAsync("226 Sent.").ConfigureAwait(false);
-            }
+        }
 
         private async Task StoreAsync(string argument)
-            {
+        {
             var local = _files.Local(argument, _cwd);
             var (stream, finish) = _files.BeginUpload(local);
             bool ok = false;
             long bytes = 0;
             try
-                {
+            {
                 await ReplyAsync("150 Receiving.").ConfigureAwait(false);
                 using var data = await AcceptDataAsync().ConfigureAwait(false);
                 if (data is null) return;
                 await data.GetStream().CopyToAsync(stream, Stop).ConfigureAwait(false);
                 bytes = stream.Length;
                 ok = true;
-                }
+            }
             finally
-                {
+            {
                 await stream.DisposeAsync().ConfigureAwait(false);
                 finish(ok);
-                }
+            }
             host.Raise(LocalServerEventCode.Wrote, _peer, _files.Client(local), bytes);
             await ReplyAsync("226 Stored.").ConfigureAwait(false);
-            }
+        }
 
         private async Task ReplyAsync(string text)
             => await _stream.WriteAsync(Encoding.UTF8.GetBytes(text + "\r\n"), Stop).ConfigureAwait(false);
-        }
+    }
 
     public async Task StopAsync()
-        {
+    {
         _stop.Cancel();
         _listener?.Stop();
         // The sessions end with the server.
         foreach (var client in _open.Keys) try { client.Client.Shutdown(SocketShutdown.Both); client.Dispose(); } catch (Exception) { }
         if (_accepting != null)
-            {
+        {
             await _accepting.ConfigureAwait(false);
             Raise(LocalServerEventCode.Stopped);
-            }
         }
+    }
 
     public async ValueTask DisposeAsync()
-        {
+    {
         if (!_stop.IsCancellationRequested) await StopAsync().ConfigureAwait(false);
         _listener?.Dispose();
         _stop.Dispose();
-        }
     }
+}

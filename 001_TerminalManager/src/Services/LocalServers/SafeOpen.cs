@@ -7,14 +7,14 @@ namespace TerminalManager.Services.LocalServers;
 
 /// <summary>What identifies a file whatever its name: so a path that was swapped for another file can be told apart.</summary>
 public static class SafeOpen
-    {
+{
     [StructLayout(LayoutKind.Sequential)]
     private struct ByHandleFileInformation
-        {
+    {
         public uint FileAttributes;
         public long CreationTime, LastAccessTime, LastWriteTime;
         public uint VolumeSerialNumber, FileSizeHigh, FileSizeLow, NumberOfLinks, FileIndexHigh, FileIndexLow;
-        }
+    }
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetFileInformationByHandle(SafeFileHandle file, out ByHandleFileInformation information);
@@ -31,10 +31,10 @@ public static class SafeOpen
     /// followed), or null when nothing is there.
     /// </summary>
     public static (long Device, long Inode)? EntryId(string path)
-        {
+    {
         if (!OperatingSystem.IsWindows()) return LocalFile.IdentityOf(path, follow: false);
         using var handle = CreateFileW(path, 0, FileShareAll, IntPtr.Zero, OpenExisting, BackupSemantics | OpenReparsePoint, IntPtr.Zero);
         if (handle.IsInvalid || !GetFileInformationByHandle(handle, out var info)) return null;
         return (info.VolumeSerialNumber, ((long)info.FileIndexHigh << 32) | info.FileIndexLow);
-        }
     }
+}
