@@ -24,51 +24,11 @@ public partial class MainWindow : Window
         if (state.RdpAiAgent != null || state.AiPanel == null || state.RdpSession is not IAiRemoteDesktopSession session)
             return;
         int userId = AuthService.CurrentUser?.Id ?? 0;
-        var selected = _vm.Db.GetActiveAiKey(userId);
-        if (selected == null)
-            return;
-        if (selected.KeyUnavailable)
-        {
-            // A locked vault may hide the key; after an unlock prompt the active key is read
-            // again, and the method gives up if it is still missing.
-            EnsureVaultUnlockedInteractive(state);
-            selected = _vm.Db.GetActiveAiKey(userId);
-            if (selected == null || selected.KeyUnavailable) return;
-        }
-        // The user may pick another key here or cancel, and cancelling leaves the tab without an
-        // agent.
-        selected = ConfirmAiKeyDestination(userId, selected);
-        if (selected == null) return;
-        var provider = AiProviders.Normalize(selected.Provider);
-        var model = string.IsNullOrWhiteSpace(selected.Model) ? AiProviders.DefaultModel(provider) : selected.Model;
-        IChatClient client;
-        try
-        {
-            client = AiProviders.Create(provider, selected.Key ?? "", model, selected.BaseUrl, SettingsService.Load().AiDeepSeekReasoningEffort, $"user-{userId}");
-        }
-        catch (Exception ex)
-        {
-            AppDialog.Show(LocalizationService.T("The AI assistant could not start:\n{0}", ex.Message),
-                LocalizationService.T("AI assistant"), MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (StartAiClient(state, userId) is not { } started) return;
+        var (selected, client, provider) = started;
         var connection = state.Client;
         var settings = SettingsService.Load();
-        state.AiChatAccountKey = AiChatAccountKey(settings);
-        state.AiChatConnectionUid = connection.Uid ?? "";
-        // Chats are loaded once per tab and then reused across rebuilds, so switching keys keeps
-        // the in-memory list.
-        state.AiChats ??= LoadAiChatsWithLegacyMigration(settings, state.AiChatAccountKey, state.AiChatConnectionUid);
-        if (state.AiChats.Chats.Count == 0)
-        {
-            var created = AiChatStore.NewChat();
-            state.AiChats.Chats.Add(created);
-            state.AiChats.ActiveChatId = created.Id;
-        }
-        // A stale chat id falls back to the first chat, and both ids are then made to agree.
-        state.AiChatId ??= state.AiChats.ActiveChatId ?? state.AiChats.Chats[0].Id;
-        var aiChat = state.AiChats.Chats.FirstOrDefault(c => c.Id == state.AiChatId) ?? state.AiChats.Chats[0];
-        state.AiChatId = state.AiChats.ActiveChatId = aiChat.Id;
+        var aiChat = ActiveAiChat(state, settings);
         var context = new AgentContext(connection.Host, connection.Port, connection.Username, connection.Name,
             connection.Notes, connection.Tags, settings.LanguageCode, false);
         var panel = state.AiPanel;

@@ -22,45 +22,11 @@ public partial class MainWindow
         if (state.AiAgent != null || state.AiPanel == null || state.AiTerminal is not { } terminal)
             return;
         int userId = AuthService.CurrentUser?.Id ?? 0;
-        var selected = _vm.Db.GetActiveAiKey(userId);
-        if (selected == null)
-            return;
-        if (selected.KeyUnavailable)
-        {
-            // A locked vault may hide the key; it is read again after the unlock prompt.
-            EnsureVaultUnlockedInteractive(state);
-            selected = _vm.Db.GetActiveAiKey(userId);
-            if (selected == null || selected.KeyUnavailable) return;
-        }
-        selected = ConfirmAiKeyDestination(userId, selected);
-        if (selected == null) return;
+        if (StartAiClient(state, userId) is not { } started) return;
+        var (selected, client, provider) = started;
         var settings = SettingsService.Load();
-        var provider = AiProviders.Normalize(selected.Provider);
-        var model = string.IsNullOrWhiteSpace(selected.Model) ? AiProviders.DefaultModel(provider) : selected.Model;
-        IChatClient client;
-        try
-        {
-            client = AiProviders.Create(provider, selected.Key ?? "", model, selected.BaseUrl, settings.AiDeepSeekReasoningEffort, $"user-{userId}");
-        }
-        catch (Exception ex)
-        {
-            AppDialog.Show(LocalizationService.T("The AI assistant could not start:\n{0}", ex.Message),
-                LocalizationService.T("AI assistant"), MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
         var connection = state.Client;
-        state.AiChatAccountKey = AiChatAccountKey(settings);
-        state.AiChatConnectionUid = connection.Uid ?? "";
-        state.AiChats ??= LoadAiChatsWithLegacyMigration(settings, state.AiChatAccountKey, state.AiChatConnectionUid);
-        if (state.AiChats.Chats.Count == 0)
-        {
-            var created = AiChatStore.NewChat();
-            state.AiChats.Chats.Add(created);
-            state.AiChats.ActiveChatId = created.Id;
-        }
-        state.AiChatId ??= state.AiChats.ActiveChatId ?? state.AiChats.Chats[0].Id;
-        var aiChat = state.AiChats.Chats.FirstOrDefault(c => c.Id == state.AiChatId) ?? state.AiChats.Chats[0];
-        state.AiChatId = state.AiChats.ActiveChatId = aiChat.Id;
+        var aiChat = ActiveAiChat(state, settings);
         bool powerShell = string.Equals(connection.Type, "winrm", StringComparison.OrdinalIgnoreCase);
         var context = new AgentContext(connection.Host, connection.Port, connection.Username, connection.Name,
             connection.Notes, connection.Tags, settings.LanguageCode, powerShell);
@@ -92,6 +58,63 @@ public partial class MainWindow
         // Saving is hooked only after seeding, so restoring history does not write the chat back.
         agent.TurnFinished += () => Dispatcher.InvokeAsync(() => SaveCurrentAiChat(state));
         state.AiAgent = agent;
+    }
+
+    /// <summary>
+    /// The chat client on the active AI key, for the terminal and the RDP assistant alike. Null
+    /// when there is no key, its secret stays locked, the user declines its destination, or the
+    /// provider can't be set up (said to the user).
+    /// </summary>
+    private (AiKey Key, IChatClient Client, string Provider)? StartAiClient(ConnectionTabState state, int userId)
+    {
+        var selected = _vm.Db.GetActiveAiKey(userId);
+        if (selected == null)
+            return null;
+        if (selected.KeyUnavailable)
+        {
+            // A locked vault may hide the key; after an unlock prompt the active key is read
+            // again, and the method gives up if it is still missing.
+            EnsureVaultUnlockedInteractive(state);
+            selected = _vm.Db.GetActiveAiKey(userId);
+            if (selected == null || selected.KeyUnavailable) return null;
+        }
+        // The user may pick another key here or cancel, and cancelling leaves the tab without an
+        // agent.
+        selected = ConfirmAiKeyDestination(userId, selected);
+        if (selected == null) return null;
+        var provider = AiProviders.Normalize(selected.Provider);
+        var model = string.IsNullOrWhiteSpace(selected.Model) ? AiProviders.DefaultModel(provider) : selected.Model;
+        try
+        {
+            return (selected, AiProviders.Create(provider, selected.Key ?? "", model, selected.BaseUrl, SettingsService.Load().AiDeepSeekReasoningEffort, $"user-{userId}"), provider);
+        }
+        catch (Exception ex)
+        {
+            AppDialog.Show(LocalizationService.T("The AI assistant could not start:\n{0}", ex.Message),
+                LocalizationService.T("AI assistant"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return null;
+        }
+    }
+
+    /// <summary>The tab's active chat; the tab's chats are loaded at its first agent, and one is made when there is none.</summary>
+    private static AiSavedChat ActiveAiChat(ConnectionTabState state, AppSettings settings)
+    {
+        state.AiChatAccountKey = AiChatAccountKey(settings);
+        state.AiChatConnectionUid = state.Client.Uid ?? "";
+        // Chats are loaded once per tab and then reused across rebuilds, so switching keys keeps
+        // the in-memory list.
+        state.AiChats ??= LoadAiChatsWithLegacyMigration(settings, state.AiChatAccountKey, state.AiChatConnectionUid);
+        if (state.AiChats.Chats.Count == 0)
+        {
+            var created = AiChatStore.NewChat();
+            state.AiChats.Chats.Add(created);
+            state.AiChats.ActiveChatId = created.Id;
+        }
+        // A stale chat id falls back to the first chat, and both ids are then made to agree.
+        state.AiChatId ??= state.AiChats.ActiveChatId ?? state.AiChats.Chats[0].Id;
+        var aiChat = state.AiChats.Chats.FirstOrDefault(c => c.Id == state.AiChatId) ?? state.AiChats.Chats[0];
+        state.AiChatId = state.AiChats.ActiveChatId = aiChat.Id;
+        return aiChat;
     }
 
     /// <summary>
