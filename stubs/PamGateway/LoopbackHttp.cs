@@ -16,8 +16,12 @@ public sealed record LoopbackRequest(string Method, string Path, IReadOnlyDictio
     public string? Header(string name) => Headers.TryGetValue(name.ToLowerInvariant(), out var v) ? v : null;
 }
 
-/// <summary>One answer: status, JSON (or empty) body and extra headers.</summary>
-public sealed record LoopbackResponse(int Status, string? Json = null, IReadOnlyDictionary<string, string>? Headers = null);
+/// <summary>
+/// One answer: status, JSON (or empty) body and extra headers; with <paramref name="Then"/>, the
+/// connection is handed to it after the answer (an upgrade) and no further request is read from it.
+/// </summary>
+public sealed record LoopbackResponse(int Status, string? Json = null, IReadOnlyDictionary<string, string>? Headers = null,
+    Func<Stream, Task>? Then = null);
 
 /// <summary>
 /// Accepts connections on 127.0.0.1, reads one request at a time per connection (keep-alive) and
@@ -72,6 +76,11 @@ public sealed class LoopbackHttp : IAsyncDisposable
                     {
                         var response = await _handler(request, _stop.Token);
                         await WriteAsync(stream, response);
+                        if (response.Then is { } then)
+                        {
+                            await then(stream);
+                            break;
+                        }
                     }
                 }
             }
