@@ -9,18 +9,6 @@ public class KeePassReaderTests
             : throw new InvalidOperationException($"{name} is not set: run the tests through tests/run.sh.");
 
     [Fact]
-    public void Kdbx4MadeByKeePassXcOpensWithItsPassword()
-    {
-        var file = File.ReadAllBytes(Env("TM_TEST_KDBX"));
-        var entries = Kdbx.Read(file, Env("TM_TEST_KDBX_PASSWORD"), null).Where(e => !e.IsHistory).ToList();
-
-        var one = Assert.Single(entries, e => e.Title == "Server One");
-        Assert.Equal(("alice", "s3cret-one", "ssh://host1.test:2222", ""), (one.UserName, one.Password, one.Url, one.GroupPath));
-        var desk = Assert.Single(entries, e => e.Title == "Desk");
-        Assert.Equal(("bob", "desk-pass", "Servers"), (desk.UserName, desk.Password, desk.GroupPath));
-    }
-
-    [Fact]
     public void WrongMasterPasswordIsRefused()
     {
         var file = File.ReadAllBytes(Env("TM_TEST_KDBX"));

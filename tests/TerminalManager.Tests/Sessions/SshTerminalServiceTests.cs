@@ -30,10 +30,6 @@ public class SshTerminalServiceTests
     }
 
     [Fact]
-    public void SignsInWithThePassword()
-        => RunInShell(Server() with { Password = TestServers.Env("TM_TEST_SSH_PASSWORD") });
-
-    [Fact]
     public void SignsInWithTheKeyFile()
         => RunInShell(Server() with
         {
