@@ -23,16 +23,25 @@ public sealed class ChromeTabPanel : Panel
 
     public static double GetStripRoom(UIElement element) => (double)element.GetValue(StripRoomProperty);
 
-    private double Room(Size available)
+    /// <summary>
+    /// The width of each tab: the room shared out in whole pixels, kept between
+    /// <see cref="MinTabWidth"/> and <see cref="MaxTabWidth"/>. Unbounded room gives every tab the
+    /// maximum.
+    /// </summary>
+    private double TabWidth(Size available)
     {
+        int count = InternalChildren.Count;
+        if (count == 0) return 0;
         double room = GetStripRoom(this);
-        return double.IsInfinity(room) || double.IsNaN(room) ? available.Width : room;
+        if (double.IsInfinity(room) || double.IsNaN(room)) room = available.Width;
+        if (double.IsInfinity(room) || double.IsNaN(room)) return MaxTabWidth;
+        return Math.Clamp(Math.Floor(Math.Max(0, room) / count), MinTabWidth, MaxTabWidth);
     }
 
     protected override Size MeasureOverride(Size availableSize)
     {
         int count = InternalChildren.Count;
-        double width = ChromeTabWidths.Each(Room(availableSize), count, MinTabWidth, MaxTabWidth);
+        double width = TabWidth(availableSize);
         double height = 0;
         foreach (UIElement child in InternalChildren)
         {
@@ -44,7 +53,7 @@ public sealed class ChromeTabPanel : Panel
 
     protected override Size ArrangeOverride(Size finalSize)
     {
-        double width = ChromeTabWidths.Each(Room(finalSize), InternalChildren.Count, MinTabWidth, MaxTabWidth);
+        double width = TabWidth(finalSize);
         double x = 0;
         foreach (UIElement child in InternalChildren)
         {
