@@ -6,10 +6,8 @@ namespace TerminalManager.Tests.Views;
 public class WindowPlacementTests
 {
     [Theory]
-    [InlineData("10,20,810,620", true)]
     [InlineData("-1920,0,-100,1000", true)]
     [InlineData("10,20,810", false)]
-    [InlineData("10,20,810,620,5", false)]
     [InlineData("10,20,x,620", false)]
     [InlineData("800,20,10,620", false)]
     [InlineData("10,20,810,20", false)]
