@@ -6,7 +6,7 @@ namespace TerminalManager.Tests.Settings;
 public class SettingsSearchTests
 {
     [Fact]
-    public void Every_term_must_match_and_own_label_matches_rank_first()
+    public void EveryTermMustMatchAndOwnLabelMatchesRankFirst()
     {
         object proxyField = new(), consoleCheck = new(), consoleNote = new();
         var entries = new[]

@@ -9,7 +9,7 @@ public class EditorHandOverTests
     private static readonly SftpEditorFile File = new([1, 2, 3], new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc), 3);
 
     [Fact]
-    public async Task A_parked_remote_editor_goes_to_the_next_panel_of_its_session_only()
+    public async Task AParkedRemoteEditorGoesToTheNextPanelOfItsSessionOnly()
     {
         var registry = new EditorHandOver();
         object oldPanel = new(), newPanel = new(), otherSession = new();

@@ -6,7 +6,7 @@ namespace TerminalManager.Tests.Views;
 public class FolderOpenAllTests
 {
     [Fact]
-    public void The_first_reason_wins_and_only_a_large_batch_is_confirmed()
+    public void TheFirstReasonWinsAndOnlyALargeBatchIsConfirmed()
     {
         Assert.Equal(OpenAllRefusal.NoAccess, FolderOpenAll.Classify(true, true, true));
         Assert.Equal(OpenAllRefusal.PasswordUnavailable, FolderOpenAll.Classify(false, true, true));

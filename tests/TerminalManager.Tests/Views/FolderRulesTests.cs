@@ -6,7 +6,7 @@ namespace TerminalManager.Tests.Views;
 public class FolderRulesTests
 {
     [Fact]
-    public void A_typed_level_is_trimmed_and_refused_when_empty_nested_or_a_wildcard()
+    public void ATypedLevelIsTrimmedAndRefusedWhenEmptyNestedOrAWildcard()
     {
         Assert.Equal(("Ops", ""), FolderNameRules.TypedLevel("  Ops "));
         Assert.Null(FolderNameRules.TypedLevel("   ").Name);
@@ -17,7 +17,7 @@ public class FolderRulesTests
     }
 
     [Fact]
-    public void A_folder_is_view_only_only_when_everything_below_it_is_refused()
+    public void AFolderIsViewOnlyOnlyWhenEverythingBelowItIsRefused()
     {
         var rights = FolderViewOnly.RightsOf(new (int, string?, bool?)[]
         {

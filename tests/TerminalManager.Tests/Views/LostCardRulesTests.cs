@@ -7,7 +7,7 @@ namespace TerminalManager.Tests.Views;
 public class LostCardRulesTests
 {
     [Fact]
-    public void Each_phase_shows_its_card_and_keys()
+    public void EachPhaseShowsItsCardAndKeys()
     {
         var table = new (AutoReconnectPhase? Phase, LostCardState State, LostCardAction Enter, LostCardAction Escape)[]
         {

@@ -8,7 +8,7 @@ public class PlaceholderHoldsTests
     private sealed class Placeholder;
 
     [Fact]
-    public void Nested_questions_take_it_off_once_and_bring_it_back_after_the_last()
+    public void NestedQuestionsTakeItOffOnceAndBringItBackAfterTheLast()
     {
         var holds = new PlaceholderHolds<Placeholder>();
         var p = new Placeholder();
@@ -21,7 +21,7 @@ public class PlaceholderHoldsTests
     }
 
     [Fact]
-    public void A_modal_dialog_keeps_a_released_placeholder_off_until_it_closes()
+    public void AModalDialogKeepsAReleasedPlaceholderOffUntilItCloses()
     {
         var holds = new PlaceholderHolds<Placeholder>();
         var asked = new Placeholder();
@@ -40,7 +40,7 @@ public class PlaceholderHoldsTests
     }
 
     [Fact]
-    public void A_question_still_open_when_the_modal_closes_keeps_holding()
+    public void AQuestionStillOpenWhenTheModalClosesKeepsHolding()
     {
         var holds = new PlaceholderHolds<Placeholder>();
         var p = new Placeholder();

@@ -8,7 +8,7 @@ namespace TerminalManager.Tests.Views;
 public class QuickConnectTests
 {
     [Fact]
-    public void A_typed_address_gives_user_host_and_port_or_nothing()
+    public void ATypedAddressGivesUserHostAndPortOrNothing()
     {
         var t = CommandPalette.ParseTarget("root@10.0.0.5:2222")!;
         Assert.Equal(("root", "10.0.0.5", 2222), (t.User, t.Host, t.PortFor("ssh")));
@@ -23,7 +23,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void Save_as_is_offered_for_session_only_rows_and_drafts_the_typed_login()
+    public void SaveAsIsOfferedForSessionOnlyRowsAndDraftsTheTypedLogin()
     {
         var ids = new HashSet<int> { -3, 5 };
         Assert.True(QuickConnectSaveAs.Offers(-3, ids));
@@ -40,7 +40,7 @@ public class QuickConnectTests
     }
 
     [Fact]
-    public void A_title_alone_is_scored_with_every_token_required()
+    public void ATitleAloneIsScoredWithEveryTokenRequired()
     {
         Assert.True(CommandPalette.Score("web", "web-01") > CommandPalette.Score("01", "web-01"));
         Assert.Equal(0, CommandPalette.Score("  ", "anything"));

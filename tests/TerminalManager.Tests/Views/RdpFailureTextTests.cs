@@ -6,7 +6,7 @@ namespace TerminalManager.Tests.Views;
 public class RdpFailureTextTests
 {
     [Fact]
-    public void Only_the_tls_failure_code_at_the_end_counts_as_an_identity_failure()
+    public void OnlyTheTlsFailureCodeAtTheEndCountsAsAnIdentityFailure()
     {
         Assert.True(RdpFailureText.IsIdentityFailure("TLS connect failed [0x00020008]"));
         Assert.True(RdpFailureText.IsIdentityFailure("Échec de la connexion TLS [0x00020008]  "));

@@ -11,7 +11,7 @@ public class SecretEditingTests
     private const string Sha256Key = "GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQGEZA";
 
     [Fact]
-    public void Totp_codes_match_the_rfc_vectors_from_a_plain_secret_or_an_otpauth_address()
+    public void TotpCodesMatchTheRfcVectorsFromAPlainSecretOrAnOtpauthAddress()
     {
         Assert.Equal("287082", TotpService.Compute(Sha1Key, DateTimeOffset.FromUnixTimeSeconds(59)));
         Assert.Equal("081804", TotpService.Compute(Sha1Key.ToLowerInvariant().Insert(4, " "), DateTimeOffset.FromUnixTimeSeconds(1111111109)));
@@ -20,7 +20,7 @@ public class SecretEditingTests
     }
 
     [Fact]
-    public void Totp_gives_no_code_for_a_missing_or_unusable_secret()
+    public void TotpGivesNoCodeForAMissingOrUnusableSecret()
     {
         var at = DateTimeOffset.FromUnixTimeSeconds(59);
         Assert.Null(TotpService.Compute(null, at));
@@ -31,7 +31,7 @@ public class SecretEditingTests
     }
 
     [Fact]
-    public void A_copy_drops_only_the_secrets_that_could_not_be_read()
+    public void ACopyDropsOnlyTheSecretsThatCouldNotBeRead()
     {
         var copy = new Credential
         {

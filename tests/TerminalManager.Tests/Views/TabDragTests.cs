@@ -7,7 +7,7 @@ namespace TerminalManager.Tests.Views;
 public class TabDragTests
 {
     [Fact]
-    public void A_strip_tab_tears_off_once_then_snaps_back_and_attaches_on_release()
+    public void AStripTabTearsOffOnceThenSnapsBackAndAttachesOnRelease()
     {
         var gesture = new TabDragGesture(left: false, grabbedIndex: 2, grabInto: 30);
 
@@ -23,7 +23,7 @@ public class TabDragTests
     }
 
     [Fact]
-    public void A_cancel_undoes_towards_where_the_gesture_began()
+    public void ACancelUndoesTowardsWhereTheGestureBegan()
     {
         var fromStrip = new TabDragGesture(left: false, grabbedIndex: 3, grabInto: 12);
         fromStrip.InStrip(500, false, true);
@@ -38,7 +38,7 @@ public class TabDragTests
     }
 
     [Fact]
-    public void Pinned_and_unpinned_tabs_keep_to_their_own_runs()
+    public void PinnedAndUnpinnedTabsKeepToTheirOwnRuns()
     {
         // home, two pinned, three unpinned
         var groups = new bool?[] { null, true, true, false, false, false };
@@ -54,7 +54,7 @@ public class TabDragTests
     }
 
     [Fact]
-    public void A_window_snaps_in_only_over_the_strip_within_its_slack()
+    public void AWindowSnapsInOnlyOverTheStripWithinItsSlack()
     {
         var spans = new[] { (0.0, 100.0), (100.0, 200.0) };
         Assert.Equal(1, TabDragDrop.AttachIndex(true, 600, 32, 120, 40, true, spans, 0, 2));
@@ -65,7 +65,7 @@ public class TabDragTests
     }
 
     [Fact]
-    public void Torn_off_windows_open_under_the_cursor_and_go_back_where_they_were()
+    public void TornOffWindowsOpenUnderTheCursorAndGoBackWhereTheyWere()
     {
         Assert.Equal(new ScreenPoint(1000 - 63, 500 - 24), TabDragDrop.TearOffTopLeft(new ScreenPoint(1000, 500), 30, 1.5));
         Assert.Equal(("10,10,810,610", true), TabDragDrop.PutBack(new ScreenRect(0, 0, 1920, 1040), ("10,10,810,610", true)));

@@ -10,7 +10,7 @@ public class TmuxMarkDetectorTests
     private static string Mark(string state, string nonce = Nonce) => $"\u001b]7770;tmux={state};{nonce}\u0007";
 
     [Fact]
-    public void Marks_of_the_session_are_replaced_and_reported_in_order()
+    public void MarksOfTheSessionAreReplacedAndReportedInOrder()
     {
         var seen = new List<TmuxState>();
         var detector = new TmuxMarkDetector
@@ -27,7 +27,7 @@ public class TmuxMarkDetectorTests
     }
 
     [Fact]
-    public void A_mark_split_across_reads_is_held_until_it_is_whole()
+    public void AMarkSplitAcrossReadsIsHeldUntilItIsWhole()
     {
         var seen = new List<TmuxState>();
         var detector = new TmuxMarkDetector { Nonce = Nonce };
@@ -45,7 +45,7 @@ public class TmuxMarkDetectorTests
     }
 
     [Fact]
-    public void A_mark_with_another_nonce_passes_through_as_output()
+    public void AMarkWithAnotherNoncePassesThroughAsOutput()
     {
         var seen = new List<TmuxState>();
         var detector = new TmuxMarkDetector { Nonce = Nonce };

@@ -12,13 +12,13 @@ public class WindowPlacementTests
     [InlineData("800,20,10,620", false)]
     [InlineData("10,20,810,20", false)]
     [InlineData("", false)]
-    public void Parse_takes_only_four_integers_with_a_positive_size(string text, bool parses)
+    public void ParseTakesOnlyFourIntegersWithAPositiveSize(string text, bool parses)
     {
         Assert.Equal(parses, WindowPlacementStore.Parse(text).HasValue);
     }
 
     [Fact]
-    public void Decode_reads_the_maximized_suffix_and_refuses_a_broken_frame()
+    public void DecodeReadsTheMaximizedSuffixAndRefusesABrokenFrame()
     {
         Assert.Equal(("0,0,800,600", true), SessionWindowPlacement.Decode("0,0,800,600,max"));
         Assert.Equal(("0,0,800,600", false), SessionWindowPlacement.Decode("0,0,800,600"));
@@ -26,7 +26,7 @@ public class WindowPlacementTests
     }
 
     [Fact]
-    public void A_frame_off_every_monitor_is_moved_into_the_nearest_work_area()
+    public void AFrameOffEveryMonitorIsMovedIntoTheNearestWorkArea()
     {
         var areas = new[] { (0, 0, 1920, 1040), (1920, 0, 3840, 1040) };
         // Mostly on the second monitor, hanging off its right edge.
