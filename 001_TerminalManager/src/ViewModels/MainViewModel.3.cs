@@ -52,11 +52,7 @@ public partial class MainViewModel : INotifyPropertyChanged
         IEnumerable<Client> filtered = VisibleClients;
 
         if (!string.IsNullOrEmpty(q))
-            filtered = filtered.Where(c =>
-                c.Name.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                c.Address.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                c.Group.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                c.Tags.Contains(q, StringComparison.OrdinalIgnoreCase));
+            filtered = filtered.Where(c => MatchesSearch(c, q));
 
         filtered = ClientFilter switch
         {
