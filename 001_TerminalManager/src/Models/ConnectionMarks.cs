@@ -30,7 +30,7 @@ public static class ConnectionMarks
         => value != null && OsNames.Contains(value, StringComparer.Ordinal) ? value : null;
 
     public static string NormalizeIcon(string value)
-        => value != null && IconNames.Contains(value, StringComparer.Ordinal) ? value : null;
+        => IsIcon(value) ? value : null;
 
     public static string NormalizeColor(string value)
         => value != null && ColorNames.Contains(value, StringComparer.Ordinal) ? value : null;

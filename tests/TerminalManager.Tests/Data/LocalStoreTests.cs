@@ -108,6 +108,18 @@ public class LocalStoreTests
     }
 
     [Fact]
+    public void NoMarkChosenForAConnectionIsKeptBySavingIt()
+    {
+        var db = new DatabaseService(DataRoot.LocalStore());
+        var client = new Client { Name = "web1", Host = "127.0.0.1" };
+        db.Insert(client);
+
+        // The mark window's cleared choice: no icon instead of the automatic one.
+        Assert.True(db.SetConnectionMarks(client, new ConnectionMarkValues(null, false, ConnectionMarks.IconNone, null)));
+        Assert.Equal(ConnectionMarks.IconNone, db.GetAll().Single(c => c.Id == client.Id).Icon);
+    }
+
+    [Fact]
     public void AStorePathInsideTheRealProfileIsRefusedDuringATestRun()
     {
         var real = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenneNex", "data.db");
