@@ -48,7 +48,7 @@ namespace TerminalManager.ViewModels
             // values.
             var inMemory = _drawSavedCredentialExpansion
                 ? new Dictionary<string, bool>()
-                : GroupedCredentials.Where(g => g.Name != null).ToDictionary(g => g.Name, g => g.IsExpanded);
+                : GroupedCredentials.Where(g => g.ShowHeader && g.Name != null).ToDictionary(g => g.Name, g => g.IsExpanded);
             _drawSavedCredentialExpansion = false;
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var stored in GetKnownCredentialGroupPaths())
@@ -87,7 +87,7 @@ namespace TerminalManager.ViewModels
             GroupedCredentials.Clear();
             // Emit every top-level folder; each heading nests its own subfolders.
             // Empty leaf folders still get headers.
-            var visiblePaths = paths.Where(p => p.IndexOf('/') < 0).ToList();
+            var visiblePaths = paths.Where(p => p.IndexOf('\\') < 0).ToList();
             if (bucketed) visiblePaths.Add("");
             foreach (var path in visiblePaths.OrderBy(tree.OrderIndex)
                 .ThenBy(p => p, StringComparer.OrdinalIgnoreCase)) {
