@@ -1003,7 +1003,7 @@ public sealed partial class SyncEngine
                 catch (SyncConflictException conflict)
                 {
                     AppLog.Write("sync", $"CONFLICT {op.Kind} #{op.EntityId} (server {conflict.ServerUpdatedAt})");
-                    _store.MoveToConflicts(op.Seq, conflict.DeletedOnServer);
+                    _store.MoveToConflicts(op.Seq, conflict.DeletedOnServer, serverUpdatedAt: conflict.ServerUpdatedAt);
                 }
                 catch (VaultSecretUnreadableException unreadable)
                 {

@@ -105,6 +105,34 @@ public sealed class OfflineSyncTests
     }
 
     [Fact]
+    public async Task KeepingMineAfterAConflictPutsMyVersionOnTheServer()
+    {
+        TestProfile.Root();
+        var db = new DatabaseService(new AppSettings
+        {
+            DatabaseMode = AppSettings.PostgreSqlDatabaseMode,
+            PostgreSqlConnectionString = NewDatabase(),
+        });
+        var snippet = new Snippet { Name = "disk", Command = "df -h" };
+        db.InsertSnippet(snippet);
+        var seen = snippet.RowVersion;
+        // Another computer edits the snippet, then my offline edit of the version I saw goes out.
+        var theirs = db.GetAllSnippets().Single(s => s.Id == snippet.Id);
+        theirs.Command = "df -i";
+        db.UpdateSnippet(theirs);
+        var mine = System.Text.Json.JsonSerializer.Serialize(new Snippet { Id = snippet.Id, Name = "disk", Command = "df -hT" });
+        var store = OfflineCacheStore.For(db.OfflineIdentity!);
+        store.Enqueue("snippet.update", snippet.Id, mine, seen);
+        var sync = SyncEngine.For(db.OfflineIdentity!);
+        Assert.True(await Settles(sync, s => s.Conflicts == 1), "the edit did not conflict");
+
+        // Keep mine, as the conflicts window resolves it.
+        sync.ResolveConflict(store.SnapshotConflicts().Single().Seq, keepMine: true, op => db.CurrentStampForOp(op));
+        Assert.True(await Settles(sync, s => s is { Pending: 0, Conflicts: 0 }), "the kept edit conflicted again");
+        Assert.Equal("df -hT", db.GetAllSnippets().Single(s => s.Id == snippet.Id).Command);
+    }
+
+    [Fact]
     public void ASignOutLeavesNoEngineHoldingThePreviousPersonsOutbox()
     {
         TestProfile.Root();
