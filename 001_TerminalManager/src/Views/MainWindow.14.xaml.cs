@@ -205,12 +205,12 @@ public partial class MainWindow
         }
 
         // Passphrase mode is always ended first, so a lost session does not leave the terminal
-        // hiding input. The loss is reported as "protocol" when the disconnect was requested and
-        // as "channel" otherwise.
-        rmSession.Disconnected  += requested => Dispatcher.InvokeAsync(() =>
+        // hiding input. The flag is true when the remote side went away (IWinRmTerminalSession);
+        // a shell ended by `exit` is clean and starts no countdown, as in the split pane.
+        rmSession.Disconnected  += lost => Dispatcher.InvokeAsync(() =>
         { ExpectWinRmSecret(lineEditor, false); ExpectWinRmAnswer(lineEditor, false);
           if (_tabs.Contains(state))
-              SessionLost(state, ConnectionLoss.RemoteLost(), requested ? "protocol" : "channel"); });
+              SessionLost(state, ConnectionLoss.WinRmLost(!lost), null); });
 
         state.WinRmInput = text =>
         {
