@@ -180,7 +180,7 @@ public sealed class ArdControl : WpfControl, IDisposable
         }
         else if (session.FramebufferStart is { } start)
         {
-            _surface = new FramebufferSurface(control.Info.Width, control.Info.Height, start.InitialPixels);
+            _surface = new FramebufferSurface(start.FirstRectangleWidth, start.FirstRectangleHeight, start.InitialPixels);
             _video.PresentFramebuffer(_surface.Pixels, _surface.Width, _surface.Height, 0, 0, _surface.Width, _surface.Height);
             PictureShown();
         }
