@@ -1,5 +1,4 @@
 // Stands in for the PAM access gateway's HTTPS JSON API (/api/v1/...) on 127.0.0.1, with a throw-away certificate.
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -10,12 +9,12 @@ namespace Stubs.PamGateway;
 
 /// <summary>
 /// A small gateway: users with a password and an optional second factor, a catalogue of folders,
-/// servers and accounts, tickets to the legs it is told about, requests that an approver decides,
-/// and break glass. Bodies are camelCase JSON; the token travels in the X-PAM-Token header.
+/// servers and accounts, tickets to the legs it is told about (each tracked until it ends),
+/// requests that approvers decide under each account's rules, and break glass. Bodies are
+/// camelCase JSON; the token travels in the X-PAM-Token header.
 /// </summary>
 public sealed class PamGatewayStandIn : IAsyncDisposable
 {
-    public const string TokenHeader = "X-PAM-Token";
     public const string TicketUser = "braromex-ticket";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -30,7 +29,7 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
     private readonly Dictionary<string, HashSet<Guid>> _closed = new();
     private readonly Dictionary<string, HashSet<(Guid, Guid)>> _favourites = new();
     private readonly Dictionary<Guid, Request> _requests = new();
-    private readonly ConcurrentDictionary<string, Guid> _issued = new();
+    private readonly Dictionary<Guid, IssuedTicket> _tickets = new();
     private long _numbers;
 
     private PamGatewayStandIn()
@@ -45,14 +44,26 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
 
     public int Port => _http.Port;
 
-    /// <summary>Where SSH tickets lead: host, port, the password the leg takes as the ticket, and its host key (SHA256:...).</summary>
-    public (string Host, int Port, string Ticket, string HostKey)? SshLeg { get; set; }
+    /// <summary>Where SSH tickets lead; Presents is the leg's host key (SHA256:...).</summary>
+    public Leg? SshLeg { get; set; }
+
+    /// <summary>Where RDP tickets lead; Presents is the fingerprint of the leg's certificate.</summary>
+    public Leg? RdpLeg { get; set; }
+
+    /// <summary>Where VNC tickets lead; Presents is the SHA-256 of the leg's TLS key, lower-case hex.</summary>
+    public Leg? VncLeg { get; set; }
+
+    /// <summary>Where database passes lead; Presents is the SHA-256 of the leg's TLS key, hex.</summary>
+    public Leg? DbLeg { get; set; }
+
+    /// <summary>
+    /// The folder the legs take the tickets they accept from: each running ticket is a file there,
+    /// named by the lower-case hex SHA-256 of its text, removed when the ticket ends.
+    /// </summary>
+    public string? TicketFolder { get; set; }
 
     /// <summary>Where web tickets lead: the relay.</summary>
     public PamRelayStandIn? Relay { get; set; }
-
-    /// <summary>The tickets handed out, by ticket text, with the account each was for.</summary>
-    public IReadOnlyDictionary<string, Guid> Issued => _issued;
 
     public void AddUser(string login, string password, string? mfaCode = null)
     {
@@ -66,28 +77,46 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
         return folder.Id;
     }
 
-    /// <summary>A server with one account; the account may be reached only through a request when it is requestable and not granted.</summary>
+    /// <summary>
+    /// A server with one account; the account may be reached only through a request when it is
+    /// requestable and not granted, under its rules (the defaults when none are given). A web
+    /// server's start URL is where its relay session begins.
+    /// </summary>
     public (Guid Server, Guid Account) AddServer(string name, Guid? folder, string protocol, string account,
-        string files = "both", bool requestable = false, bool granted = true, bool breakGlass = false)
+        string files = "both", bool requestable = false, bool granted = true, bool breakGlass = false,
+        RequestRules? rules = null, string? startUrl = null)
     {
         var server = new Server(Guid.NewGuid(), name, folder, protocol,
-            new Account(Guid.NewGuid(), account, files, requestable, granted, breakGlass, null));
+            new Account(Guid.NewGuid(), account, files, requestable, granted, breakGlass, null, rules ?? new RequestRules()), startUrl);
         lock (_gate) _servers.Add(server);
         return (server.Id, server.Account.Id);
     }
 
-    /// <summary>An approver's decision on a pending request: it is granted from now for its minutes.</summary>
+    /// <summary>
+    /// One approver's yes to a pending request: once its account's quorum is reached it is granted
+    /// from now for its minutes, and the account is open until the grant ends.
+    /// </summary>
     public void Approve(Guid request)
     {
         lock (_gate)
         {
             var r = _requests[request];
-            var now = DateTimeOffset.UtcNow;
-            r.State = "granted";
             r.Approvals++;
-            r.Grant = (now, now.AddMinutes(r.Minutes));
+            if (r.Approvals >= r.Server.Account.Rules.Quorum)
+            {
+                var now = DateTimeOffset.UtcNow;
+                r.State = "granted";
+                r.Grant = (now, now.AddMinutes(r.Minutes));
+                Open(r.Server.Account, "request", r.Grant.Value.Ends);
+            }
             r.Etag = Guid.NewGuid().ToString("N")[..12];
         }
+    }
+
+    /// <summary>The leg reports a ticket's session over, for a reason ("closed" or the application's end reason).</summary>
+    public void End(Guid ticket, string reason)
+    {
+        lock (_gate) EndTicket(_tickets[ticket], reason);
     }
 
     private async Task<LoopbackResponse> HandleAsync(LoopbackRequest request, CancellationToken ct)
@@ -100,7 +129,7 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
             case ("POST", "auth/login"): return Login(body);
             case ("POST", "auth/mfa"): return Mfa(body);
         }
-        var token = request.Header(TokenHeader);
+        var token = request.Header("X-PAM-Token");
         string? login;
         lock (_gate) login = token is not null && _tokens.TryGetValue(token, out var who) ? who : null;
         if (login is null) return Error(401, "token.invalid", "Sign in again.");
@@ -129,9 +158,21 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
                     if ((bool)body["on"]!) Favourites(login).Add(pair); else Favourites(login).Remove(pair);
                 }
                 return new LoopbackResponse(204);
-            case ("POST", "tickets") when parts.Length == 1: return Ticket(body!);
-            case ("GET", "tickets") when parts.Length == 3 && parts[2] == "end": return Ok(new { state = "running", reason = (string?)null });
-            case ("POST", "tickets") when parts.Length == 3 && parts[2] == "revoke": return new LoopbackResponse(204);
+            case ("POST", "tickets") when parts.Length == 1: return Ticket(login, body!);
+            case ("GET", "tickets") when parts.Length == 3 && parts[2] == "end":
+                lock (_gate)
+                {
+                    return Find(login, parts[1]) is { } t
+                        ? Ok(new { state = t.Reason is null ? "running" : "ended", reason = t.Reason })
+                        : Error(404, "request.invalid", "No such ticket.");
+                }
+            case ("POST", "tickets") when parts.Length == 3 && parts[2] == "revoke":
+                lock (_gate)
+                {
+                    if (Find(login, parts[1]) is not { } t) return Error(404, "request.invalid", "No such ticket.");
+                    EndTicket(t, "closed");
+                }
+                return new LoopbackResponse(204);
             case ("GET", "requestable"): return Ok(Requestable());
             case ("POST", "requests") when parts.Length == 1: return Create(login, body!);
             case ("GET", "requests") when parts.Length == 1: lock (_gate) return Ok(new { requests = _requests.Values.Where(r => r.Login == login).Select(Info).ToArray() });
@@ -190,7 +231,7 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
                         new
                         {
                             id = s.Account.Id, name = s.Account.Name, files = s.Account.Files, terminal = true,
-                            source = s.Account.Requestable ? "request" : null, until = s.Account.Until,
+                            source = s.Account.Source, until = s.Account.Until,
                         },
                     },
                 }).ToArray(),
@@ -198,35 +239,78 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
         }
     }
 
-    private LoopbackResponse Ticket(JsonNode body)
+    private LoopbackResponse Ticket(string login, JsonNode body)
     {
         Server? server;
         var account = Guid.Parse((string)body["account"]!);
         lock (_gate) server = _servers.FirstOrDefault(s => s.Id == Guid.Parse((string)body["server"]!) && s.Account.Id == account && s.Account.Granted);
         if (server is null) return Error(403, "ticket.denied", "No access to this account.");
-        var kind = body["accept"]?.AsArray().Select(a => (string?)a).FirstOrDefault();
+        // No kind asked for is a ticket for the server's own protocol: RDP, or else SSH.
+        var kind = body["accept"]?.AsArray().Select(a => (string?)a).FirstOrDefault() ?? (server.Protocol == "rdp" ? "rdp" : "ssh");
         var expires = DateTimeOffset.UtcNow.AddMinutes(1);
         if (kind == "web")
         {
-            if (Relay is null) return Error(503, "web.unavailable", "No relay.");
-            var ticket = Relay.Issue(server.Account.Name);
-            _issued[ticket] = account;
+            if (Relay is null || server.StartUrl is null) return Error(503, "web.unavailable", "No relay.");
             return Ok(new
             {
-                ticket, expiresAt = expires, kind = "web", webHost = "127.0.0.1", webPort = Relay.Port,
+                ticket = Relay.Issue(server.Account.Name, server.StartUrl), expiresAt = expires, kind = "web", webHost = "127.0.0.1", webPort = Relay.Port,
                 gatewayCertSpkiSha256 = SelfSignedCertificate.SpkiSha256(Relay.Certificate),
-                startUrl = "http://app.internal/", serverName = server.Name, accountName = server.Account.Name, notice = (string?)null,
+                startUrl = server.StartUrl, serverName = server.Name, accountName = server.Account.Name, notice = (string?)null,
             });
         }
-        if (kind is not null) return Error(400, "request.invalid", "This stand-in hands out SSH and web tickets.");
-        if (SshLeg is not { } leg) return Error(503, "server.error", "No SSH leg.");
-        _issued[leg.Ticket] = account;
-        return Ok(new
+        var leg = kind switch { "ssh" => SshLeg, "rdp" => RdpLeg, "vnc" => VncLeg, "db_pass" => DbLeg, _ => null };
+        if (leg is null) return Error(503, "server.error", "No leg for " + kind + " tickets.");
+        var ticket = Issue(login, kind == "rdp");
+        return kind switch
         {
-            ticket = leg.Ticket, expiresAt = expires, sshHost = leg.Host, sshPort = leg.Port, sshUser = TicketUser,
-            hostKeyFingerprint = leg.HostKey, files = server.Account.Files, terminal = true,
-        });
+            "ssh" => Ok(new
+            {
+                ticket = ticket.Text, expiresAt = expires, sshHost = leg.Host, sshPort = leg.Port, sshUser = TicketUser,
+                hostKeyFingerprint = leg.Presents, files = server.Account.Files, terminal = true,
+            }),
+            "rdp" => Ok(new
+            {
+                ticket = ticket.Text, expiresAt = expires, sshHost = leg.Host, sshPort = leg.Port, sshUser = TicketUser,
+                hostKeyFingerprint = leg.Presents, files = server.Account.Files, rdpHost = leg.Host, rdpPort = leg.Port,
+                gatewayRdpCertFingerprint = leg.Presents,
+            }),
+            "vnc" => Ok(new
+            {
+                ticket = ticket.Text, expiresAt = expires, kind, vncHost = leg.Host, vncPort = leg.Port, vncUser = TicketUser,
+                gatewayCertSpkiSha256 = leg.Presents,
+            }),
+            // A pass lasts as long as the account's grant, or an hour past its first-use deadline on a standing account.
+            _ => Ok(new
+            {
+                id = ticket.Id, ticket = ticket.Text, expiresAt = expires, validUntil = server.Account.Until ?? expires.AddHours(1), kind,
+                dbHost = leg.Host, dbPort = leg.Port, dbUser = server.Account.Name + ":" + server.Name + ":" + ticket.Id.ToString("N"),
+                gatewayCertSpkiSha256 = leg.Presents,
+            }),
+        };
     }
+
+    /// <summary>A fresh running ticket (its text is its id where the program reads the id from it), written where the legs look.</summary>
+    private IssuedTicket Issue(string login, bool textIsId)
+    {
+        var id = Guid.NewGuid();
+        var text = textIsId ? id.ToString("D") : Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).Replace('+', '-').Replace('/', '_');
+        var ticket = new IssuedTicket(id, text, login);
+        lock (_gate) _tickets[id] = ticket;
+        if (TicketFolder is not null) File.WriteAllText(TicketFile(ticket), "");
+        return ticket;
+    }
+
+    private IssuedTicket? Find(string login, string id) =>
+        Guid.TryParse(id, out var g) && _tickets.TryGetValue(g, out var t) && t.Login == login ? t : null;
+
+    private void EndTicket(IssuedTicket ticket, string reason)
+    {
+        ticket.Reason ??= reason;
+        if (TicketFolder is not null) File.Delete(TicketFile(ticket));
+    }
+
+    private string TicketFile(IssuedTicket ticket) =>
+        Path.Combine(TicketFolder!, Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(ticket.Text))));
 
     private object Requestable()
     {
@@ -241,9 +325,10 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
                     {
                         new
                         {
-                            id = s.Account.Id, name = s.Account.Name, template = "standard", maxMinutes = 240, defaultMinutes = 60,
-                            ticket = "optional", approval = "manual", quorum = 1, eligibleApprovers = 1, breakGlass = s.Account.BreakGlass,
-                            breakGlassMinutes = s.Account.BreakGlass ? 60 : (int?)null,
+                            id = s.Account.Id, name = s.Account.Name, template = "standard", maxMinutes = s.Account.Rules.MaxMinutes,
+                            defaultMinutes = s.Account.Rules.DefaultMinutes, ticket = "optional", approval = "manual",
+                            quorum = s.Account.Rules.Quorum, eligibleApprovers = s.Account.Rules.Quorum, breakGlass = s.Account.BreakGlass,
+                            breakGlassMinutes = s.Account.BreakGlass ? s.Account.Rules.BreakGlassMinutes : (int?)null,
                         },
                     },
                 }).ToArray(),
@@ -260,10 +345,11 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
                 return Error(403, "request.not_offered", "This account cannot be requested.");
             var reason = (string?)body["reason"] ?? "";
             if (reason.Trim().Length == 0) return Error(400, "request.reason_required", "A reason is required.");
-            var request = new Request(Guid.NewGuid(), ++_numbers, login, server, reason, (int?)body["durationMinutes"] ?? 60,
-                (string?)body["ticket"], DateTimeOffset.UtcNow);
+            var minutes = (int?)body["durationMinutes"] ?? server.Account.Rules.DefaultMinutes;
+            if (minutes > server.Account.Rules.MaxMinutes) return Error(400, "request.too_long", "The request is longer than this account allows.");
+            var request = new Request(Guid.NewGuid(), ++_numbers, login, server, reason, minutes, (string?)body["ticket"], DateTimeOffset.UtcNow);
             _requests[request.Id] = request;
-            return Ok(new { id = request.Id, number = request.Number, state = request.State, expiresAt = request.ExpiresAt, quorum = 1, grant = (object?)null });
+            return Ok(new { id = request.Id, number = request.Number, state = request.State, expiresAt = request.ExpiresAt, quorum = server.Account.Rules.Quorum, grant = (object?)null });
         }
     }
 
@@ -295,6 +381,9 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
                     break;
                 case "release" when r.State == "granted":
                     r.State = "released";
+                    r.Server.Account.Granted = false;
+                    r.Server.Account.Until = null;
+                    r.Server.Account.Source = null;
                     break;
                 default:
                     return Error(409, "request.not_pending", "The request is not in a state for this.");
@@ -314,13 +403,13 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
             if (!_users.TryGetValue(login, out var user) || user.Code != (string?)body["code"])
                 return Error(401, "auth.code", "The code is not correct.");
             var now = DateTimeOffset.UtcNow;
-            var request = new Request(Guid.NewGuid(), ++_numbers, login, server, (string?)body["reason"] ?? "", 60, (string?)body["ticket"], now)
+            var minutes = server.Account.Rules.BreakGlassMinutes;
+            var request = new Request(Guid.NewGuid(), ++_numbers, login, server, (string?)body["reason"] ?? "", minutes, (string?)body["ticket"], now)
             {
-                State = "granted", Kind = "breakglass", Grant = (now, now.AddMinutes(60)),
+                State = "granted", Kind = "breakglass", Grant = (now, now.AddMinutes(minutes)),
             };
             _requests[request.Id] = request;
-            server.Account.Granted = true;
-            server.Account.Until = now.AddMinutes(60);
+            Open(server.Account, "breakglass", request.Grant.Value.Ends);
             return Ok(new { id = request.Id, number = request.Number, state = "approved", endsAt = request.Grant.Value.Ends, grant = new { startsAt = now, endsAt = request.Grant.Value.Ends } });
         }
     }
@@ -330,9 +419,16 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
         id = r.Id, number = r.Number, kind = r.Kind, state = r.State, serverId = r.Server.Id, serverName = r.Server.Name,
         accountId = r.Server.Account.Id, accountName = r.Server.Account.Name, template = "standard", minutes = r.Minutes,
         reason = r.Reason, createdAt = r.CreatedAt, expiresAt = r.ExpiresAt, approvals = r.Approvals, etag = r.Etag,
-        ticket = r.Ticket, quorum = 1,
+        ticket = r.Ticket, quorum = r.Server.Account.Rules.Quorum,
         grant = r.Grant is { } g ? new { startsAt = g.Starts, endsAt = g.Ends } : null,
     };
+
+    private static void Open(Account account, string source, DateTimeOffset until)
+    {
+        account.Granted = true;
+        account.Source = source;
+        account.Until = until;
+    }
 
     private HashSet<Guid> Closed(string login) => _closed.TryGetValue(login, out var s) ? s : _closed[login] = new();
 
@@ -346,14 +442,27 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await _http.DisposeAsync();
+        lock (_gate) foreach (var ticket in _tickets.Values) EndTicket(ticket, "closed");
         Certificate.Dispose();
     }
 
+    /// <summary>One of the gateway's legs: where it listens and what it presents to the client.</summary>
+    public sealed record Leg(string Host, int Port, string Presents);
+
+    /// <summary>How an account may be requested: the longest and the offered minutes, the approvals that grant it, and how long break glass lasts.</summary>
+    public sealed record RequestRules(int MaxMinutes = 240, int DefaultMinutes = 60, int Quorum = 1, int BreakGlassMinutes = 60);
+
     private sealed record Folder(Guid Id, Guid? Parent, string Name);
 
-    private sealed record Server(Guid Id, string Name, Guid? Folder, string Protocol, Account Account);
+    private sealed record Server(Guid Id, string Name, Guid? Folder, string Protocol, Account Account, string? StartUrl);
 
-    private sealed class Account(Guid id, string name, string files, bool requestable, bool granted, bool breakGlass, DateTimeOffset? until)
+    /// <summary>A ticket handed out: running until its reason for ending is set.</summary>
+    private sealed record IssuedTicket(Guid Id, string Text, string Login)
+    {
+        public string? Reason { get; set; }
+    }
+
+    private sealed class Account(Guid id, string name, string files, bool requestable, bool granted, bool breakGlass, DateTimeOffset? until, RequestRules rules)
     {
         public Guid Id { get; } = id;
         public string Name { get; } = name;
@@ -362,6 +471,10 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
         public bool Granted { get; set; } = granted;
         public bool BreakGlass { get; } = breakGlass;
         public DateTimeOffset? Until { get; set; } = until;
+        public RequestRules Rules { get; } = rules;
+
+        /// <summary>How the account is open: "standing", or the grant that opened it.</summary>
+        public string? Source { get; set; } = granted ? "standing" : null;
     }
 
     private sealed class Request(Guid id, long number, string login, Server server, string reason, int minutes, string? ticket, DateTimeOffset createdAt)

@@ -14,14 +14,15 @@ namespace Stubs.PamGateway;
 /// <summary>
 /// The relay end of a web session. A control connection opens with a ticket the gateway issued and
 /// is answered with the session's keys; later connections attach with the session key and then
-/// carry raw proxy bytes, which this stand-in answers as a tiny HTTP proxy that checks the proxy
-/// password. Pings are answered, and a credential request is answered with the account's secret.
+/// carry raw proxy bytes: with the proxy password, a request for the session's target goes on to
+/// the target's web server and its answer comes back. Pings are answered, and a credential
+/// request is answered with the account's secret.
 /// </summary>
 public sealed class PamRelayStandIn : IAsyncDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly CancellationTokenSource _stop = new();
-    private readonly Dictionary<string, string> _tickets = new();
+    private readonly Dictionary<string, (string Account, string StartUrl)> _tickets = new();
     private readonly Dictionary<Guid, Session> _sessions = new();
     private readonly object _gate = new();
 
@@ -51,14 +52,11 @@ public sealed class PamRelayStandIn : IAsyncDisposable
     /// <summary>The credential requests seen, as "action/field".</summary>
     public List<string> CredentialRequests { get; } = new();
 
-    /// <summary>The proxy requests seen through attached connections, as their request lines.</summary>
-    public List<string> ProxiedRequests { get; } = new();
-
-    /// <summary>A fresh ticket for the account; it opens one session.</summary>
-    public string Issue(string account)
+    /// <summary>A fresh ticket for the account on the web server at the start URL; it opens one session.</summary>
+    public string Issue(string account, string startUrl)
     {
         var ticket = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
-        lock (_gate) _tickets[ticket] = account;
+        lock (_gate) _tickets[ticket] = (account, startUrl);
         return ticket;
     }
 
@@ -97,18 +95,16 @@ public sealed class PamRelayStandIn : IAsyncDisposable
 
     private async Task ControlAsync(SslStream ssl, JsonNode open)
     {
-        string? account;
-        lock (_gate)
-        {
-            var ticket = (string?)open["ticket"] ?? "";
-            account = _tickets.Remove(ticket, out var a) ? a : null;
-        }
-        if (account is null)
+        bool known;
+        (string Account, string StartUrl) issued;
+        lock (_gate) known = _tickets.Remove((string?)open["ticket"] ?? "", out issued);
+        if (!known)
         {
             await WriteAsync(ssl, new JsonObject { ["t"] = "refused", ["code"] = "web.ticket", ["sentence"] = "The ticket is not valid." });
             return;
         }
-        var session = new Session(Guid.NewGuid(), RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(32), account);
+        var account = issued.Account;
+        var session = new Session(Guid.NewGuid(), RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(32), new Uri(issued.StartUrl));
         lock (_gate) _sessions[session.Id] = session;
         var now = DateTimeOffset.UtcNow;
         await WriteAsync(ssl, new JsonObject
@@ -116,7 +112,7 @@ public sealed class PamRelayStandIn : IAsyncDisposable
             ["t"] = "opened", ["sessionId"] = session.Id.ToString("D"),
             ["sessionKey"] = Convert.ToBase64String(session.Key), ["proxySecret"] = Convert.ToBase64String(session.ProxySecret),
             ["caDer"] = Convert.ToBase64String(Ca.RawData), ["caSpkiSha256"] = SelfSignedCertificate.SpkiSha256(Ca),
-            ["username"] = account, ["startUrl"] = "http://app.internal/", ["notice"] = null,
+            ["username"] = account, ["startUrl"] = issued.StartUrl, ["notice"] = null,
             ["hints"] = new JsonObject { ["files"] = "none", ["clipboard"] = "out" },
             ["idleS"] = 900, ["maxEnd"] = now.AddHours(1).ToUnixTimeMilliseconds(), ["serverTime"] = now.ToUnixTimeMilliseconds(),
         });
@@ -159,15 +155,30 @@ public sealed class PamRelayStandIn : IAsyncDisposable
         while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal) && await ssl.ReadAsync(one) == 1)
             head.Append((char)one[0]);
         var lines = head.ToString().Split("\r\n");
-        lock (ProxiedRequests) ProxiedRequests.Add(lines[0]);
         var expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("braromex:" + Convert.ToBase64String(session.ProxySecret)));
         var authorised = lines.Any(l => l.StartsWith("Proxy-Authorization:", StringComparison.OrdinalIgnoreCase)
                                         && l["Proxy-Authorization:".Length..].Trim() == expected);
-        var page = authorised ? "hello from " + session.Account : "";
-        var answer = authorised
-            ? $"HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: {page.Length}\r\nConnection: close\r\n\r\n{page}"
-            : "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"relay\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
-        await ssl.WriteAsync(Encoding.ASCII.GetBytes(answer));
+        var start = lines[0].Split(' ');
+        var target = start.Length == 3 && Uri.TryCreate(start[1], UriKind.Absolute, out var u) ? u : null;
+        var refusal = !authorised
+            ? "407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"relay\""
+            : target is null || target.Authority != session.Target.Authority ? "403 Forbidden" : null;
+        if (refusal is not null)
+        {
+            await ssl.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {refusal}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            await ssl.FlushAsync();
+            return;
+        }
+        // The request goes on in origin form without the proxy's own header; the answer comes back as it is.
+        using var server = new TcpClient();
+        await server.ConnectAsync(target!.Host, target.Port);
+        var upstream = server.GetStream();
+        var forwarded = new StringBuilder($"{start[0]} {target.PathAndQuery} {start[2]}\r\n");
+        foreach (var line in lines.Skip(1).Where(l => l.Length > 0 && !l.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase)))
+            forwarded.Append(line).Append("\r\n");
+        await upstream.WriteAsync(Encoding.ASCII.GetBytes(forwarded.Append("\r\n").ToString()));
+        _ = ssl.CopyToAsync(upstream);
+        await upstream.CopyToAsync(ssl);
         await ssl.FlushAsync();
     }
 
@@ -200,5 +211,5 @@ public sealed class PamRelayStandIn : IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 
-    private sealed record Session(Guid Id, byte[] Key, byte[] ProxySecret, string Account);
+    private sealed record Session(Guid Id, byte[] Key, byte[] ProxySecret, Uri Target);
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -122,9 +123,26 @@ public sealed partial class PamGatewayTests : IAsyncLifetime
     [Fact]
     public async Task AWebTicketOpensARelaySessionThatAttachesPingsAndRevealsACredential()
     {
+        // The target's own web server answers with what it was asked.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var sitePort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var site = new HttpListener();
+        site.Prefixes.Add($"http://127.0.0.1:{sitePort}/");
+        site.Start();
+        _ = Task.Run(async () =>
+        {
+            var call = await site.GetContextAsync();
+            var text = Encoding.UTF8.GetBytes("site saw " + call.Request.HttpMethod + " " + call.Request.Url!.PathAndQuery);
+            call.Response.ContentLength64 = text.Length;
+            call.Response.OutputStream.Write(text);
+            call.Response.Close();
+        });
         await using var relay = new PamRelayStandIn(new Dictionary<string, string> { ["webadmin"] = "s3cret-Ä" });
         _gateway.Relay = relay;
-        var (server, account) = _gateway.AddServer("intranet", null, "web", "webadmin");
+        var startUrl = $"http://127.0.0.1:{sitePort}/portal/";
+        var (server, account) = _gateway.AddServer("intranet", null, "web", "webadmin", startUrl: startUrl);
         var session = await SignInAsync();
         await session.RefreshCatalogAsync();
         var ticket = await session.OpenWebTicketAsync(session.Tree.Rows.Single(r => r.ServerId == server), account);
@@ -133,7 +151,7 @@ public sealed partial class PamGatewayTests : IAsyncLifetime
         await using var web = await PamWebSession.OpenAsync(ticket, "1.0.0", "en", timings, CancellationToken.None);
 
         Assert.Equal("webadmin", web.Username);
-        Assert.Equal("http://app.internal/", web.StartUrl);
+        Assert.Equal(startUrl, web.StartUrl);
         Assert.Equal(relay.Ca.RawData, web.CaDer);
         using (var browser = new TcpClient())
         {
@@ -141,10 +159,10 @@ public sealed partial class PamGatewayTests : IAsyncLifetime
             var stream = browser.GetStream();
             var auth = Convert.ToBase64String(Encoding.UTF8.GetBytes(PamWebSession.ProxyUserName + ":" + web.ProxyPassword()));
             await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                $"GET http://app.internal/ HTTP/1.1\r\nHost: app.internal\r\nProxy-Authorization: Basic {auth}\r\n\r\n"));
+                $"GET {startUrl}?q=1 HTTP/1.1\r\nHost: 127.0.0.1:{sitePort}\r\nProxy-Authorization: Basic {auth}\r\nConnection: close\r\n\r\n"));
             var page = await new StreamReader(stream).ReadToEndAsync();
             Assert.StartsWith("HTTP/1.1 200", page);
-            Assert.EndsWith("hello from webadmin", page);
+            Assert.EndsWith("site saw GET /portal/?q=1", page);
         }
         using var answer = await web.RequestCredentialAsync("reveal", "password", CancellationToken.None);
         Assert.False(answer.Refused);
@@ -157,5 +175,25 @@ public sealed partial class PamGatewayTests : IAsyncLifetime
 
         await web.CloseAsync();
         Assert.Equal(PamWebSession.EndClosed, (await web.Completion).Reason);
+    }
+
+    [Fact]
+    public async Task AnRdpTicketLeadsToTheRdpLegAndTellsWhyTheGatewayEndedIt()
+    {
+        var fingerprint = PamTls.Sha256Hex(_gateway.Certificate);
+        _gateway.RdpLeg = new PamGatewayStandIn.Leg("127.0.0.1", 3390, fingerprint);
+        var (server, account) = _gateway.AddServer("desk-01", null, "rdp", "operator");
+        var session = await SignInAsync();
+        await session.RefreshCatalogAsync();
+
+        var target = await session.OpenRdpTicketAsync(session.Tree.Rows.Single(r => r.ServerId == server), account);
+
+        Assert.Equal(("127.0.0.1", 3390, PamGatewayStandIn.TicketUser), (target.Host, target.Port, target.Username));
+        Assert.Equal(fingerprint, target.ExpectedFingerprint);
+        var ticket = target.TicketId!.Value;
+        Assert.Equal(ticket.ToString("D"), target.Password);
+        Assert.Null(await session.WaitAppEndReasonAsync(ticket, TimeSpan.Zero));
+        _gateway.End(ticket, "app_launch_failed");
+        Assert.Equal("app_launch_failed", await session.WaitAppEndReasonAsync(ticket, TimeSpan.FromSeconds(5)));
     }
 }

@@ -1,3 +1,4 @@
+using Stubs.PamGateway;
 using TerminalManager.Services;
 using TerminalManager.Services.PamGateway;
 
@@ -35,6 +36,31 @@ public sealed partial class PamGatewayTests
         var mine = Assert.Single(await api.ListAsync(CancellationToken.None));
         Assert.Equal(PamRequestPhase.Active, PamRequests.PhaseOf(mine, DateTimeOffset.UtcNow));
         Assert.Equal("released", (await api.ReleaseAsync(id, CancellationToken.None)).State);
+    }
+
+    [Fact]
+    public async Task AGrantedRequestPutsItsAccountInTheCatalogueUntilItIsReleased()
+    {
+        var (server, account) = _gateway.AddServer("ledger-01", null, "ssh", "auditor", requestable: true, granted: false,
+            rules: new PamGatewayStandIn.RequestRules(MaxMinutes: 90, Quorum: 2));
+        var session = await SignInAsync();
+        var offered = Assert.Single(Assert.Single((await session.RequestableAsync()).Servers).Accounts);
+        Assert.Equal((90, 2), (offered.MaxMinutes, offered.Quorum));
+        var created = await session.CreateRequestAsync(new PamRequestDraft(server, account, "Quarterly audit", 45, null, null, null));
+
+        _gateway.Approve(created.Id);
+        await session.RefreshCatalogAsync();
+        Assert.DoesNotContain(session.Tree.Rows, r => r.ServerId == server);
+        _gateway.Approve(created.Id);
+        await session.RefreshCatalogAsync();
+
+        var row = Assert.Single(session.Tree.Rows, r => r.ServerId == server);
+        var grant = (await session.GetRequestAsync(created.Id)).Grant!;
+        Assert.Equal(TimeSpan.FromMinutes(45), grant.EndsAt - grant.StartsAt);
+        Assert.Equal(grant.EndsAt, Assert.Single(row.Accounts).Until);
+        await session.ReleaseRequestAsync(created.Id);
+        await session.RefreshCatalogAsync();
+        Assert.DoesNotContain(session.Tree.Rows, r => r.ServerId == server);
     }
 
     [Fact]

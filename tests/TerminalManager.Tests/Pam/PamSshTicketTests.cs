@@ -12,8 +12,8 @@ public sealed partial class PamGatewayTests
     {
         var port = int.Parse(Environment.GetEnvironmentVariable("TM_TEST_PAM_SSH_PORT")
                              ?? throw new InvalidOperationException("TM_TEST_PAM_SSH_PORT is not set: run through tests/run.sh."));
-        _gateway.SshLeg = ("127.0.0.1", port, Environment.GetEnvironmentVariable("TM_TEST_PAM_TICKET")!,
-            Environment.GetEnvironmentVariable("TM_TEST_PAM_SSH_HOSTKEY")!);
+        _gateway.SshLeg = new PamGatewayStandIn.Leg("127.0.0.1", port, Environment.GetEnvironmentVariable("TM_TEST_PAM_SSH_HOSTKEY")!);
+        _gateway.TicketFolder = Environment.GetEnvironmentVariable("TM_TEST_PAM_TICKETS");
         var (server, account) = _gateway.AddServer("app-01", null, "ssh", "ops");
         var session = await SignInAsync();
         await session.RefreshCatalogAsync();
@@ -23,7 +23,6 @@ public sealed partial class PamGatewayTests
 
         Assert.Equal(PamGatewayStandIn.TicketUser, options.Username);
         Assert.Equal("strict", options.HostKeyPolicy);
-        Assert.Contains(options.Password!, _gateway.Issued.Keys);
         string? seen = null;
         var connection = new ConnectionInfo(options.Host, options.Port, options.Username,
             new PasswordAuthenticationMethod(options.Username, options.Password));
