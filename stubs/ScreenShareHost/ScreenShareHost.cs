@@ -64,7 +64,7 @@ public sealed class ScreenShareHost : IAsyncDisposable
     /// <summary>The model identifier the host names in its 1110 record (High Performance only).</summary>
     public string MacModel { get; set; } = "Mac14,3";
 
-    /// <summary>The display the host reports in its layout.</summary>
+    /// <summary>The display the host reports in its first message and its layout.</summary>
     public (ushort Width, ushort Height) Display { get; set; } = (1280, 800);
 
     /// <summary>Answers one decrypted record body with another (null: no answer).</summary>
@@ -182,8 +182,8 @@ public sealed class ScreenShareHost : IAsyncDisposable
         name[6] = 0xFF;
         "Stand-in"u8.CopyTo(name.AsSpan(22));
         var init = new byte[24 + name.Length];
-        BinaryPrimitives.WriteUInt16BigEndian(init, 1280);
-        BinaryPrimitives.WriteUInt16BigEndian(init.AsSpan(2), 800);
+        BinaryPrimitives.WriteUInt16BigEndian(init, Display.Width);
+        BinaryPrimitives.WriteUInt16BigEndian(init.AsSpan(2), Display.Height);
         init[4] = 32; init[5] = 24; init[7] = 1;
         BinaryPrimitives.WriteUInt32BigEndian(init.AsSpan(20), (uint)name.Length);
         name.CopyTo(init, 24);

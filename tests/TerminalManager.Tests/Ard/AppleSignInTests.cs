@@ -12,7 +12,7 @@ public class AppleSignInTests
     [Fact]
     public async Task SignInStartsEncryptedRecords()
     {
-        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw");
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw") { Display = (1512, 982) };
         var client = new AppleScreenShareClient();
         var discovery = await client.DiscoverRsaKeyAsync(Options(host));
         Assert.Equal(Convert.ToHexString(SHA256.HashData(host.PublicKey)),
@@ -21,7 +21,7 @@ public class AppleSignInTests
         var options = Options(host) with { ExpectedServerFingerprint = discovery.ServerKey.Sha256Fingerprint };
         await using var session = await client.ConnectAsync(options);
         Assert.Equal("Stand-in", session.Info.DesktopName);
-        Assert.Equal((ushort)1280, session.Info.Width);
+        Assert.Equal((1512, 982), ((int)session.Info.Width, (int)session.Info.Height));
         Assert.True(session.Info.Capabilities!.ControlPrivilege);
 
         await session.StartSecureTransportAsync(false);
@@ -105,15 +105,18 @@ public class AppleSignInTests
     [Fact]
     public async Task HighPerformanceNegotiatesItsCanvasAndSendsAnIntelMacsSeparateSessionToTheStandardRoute()
     {
-        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw") { HighPerformance = true };
+        await using var host = new ScreenShareHost.ScreenShareHost("alice", "right-pw")
+        {
+            HighPerformance = true, Display = (1470, 956), MacModel = "Mac15,6",
+        };
         var options = Options(host) with { AdvertiseWidth = 1280, AdvertiseHeight = 800 };
         var client = new AppleScreenShareClient();
         await using (var connection = await client.ConnectAdaptiveAsync(options, 1, null, null))
         {
             // The answer names no canvas, so the layout the Mac reported gives it.
-            Assert.Equal(new AdaptiveCanvasInfo(1280, 800, 4), connection.Negotiation.Canvas);
+            Assert.Equal(new AdaptiveCanvasInfo(1470, 956, 4), connection.Negotiation.Canvas);
             Assert.True(connection.Control.VirtualDisplay);
-            Assert.Equal("Mac14,3", connection.Media.MacModel);
+            Assert.Equal("Mac15,6", connection.Media.MacModel);
             lock (host.Records) Assert.Contains(host.Records, body => body[0] == 28);
         }
 
