@@ -1,9 +1,11 @@
 // Stands in for the PowerShell plugin of a Windows WinRM service: the runspace pool opens at
-// once, and each pipeline's first command runs through /bin/sh ("prompt" answers "PS /> ").
+// once, and each pipeline's first command runs through /bin/sh in the shell's current folder
+// ("prompt" answers "PS <folder>> ", and Set-Location or cd moves the folder).
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace WinRmStandIn;
@@ -21,6 +23,12 @@ internal sealed class PsrpShell
     private readonly ConcurrentDictionary<string, bool> _done = new(StringComparer.OrdinalIgnoreCase);
     public readonly SemaphoreSlim Changed = new(0);
     public Process? Running;
+
+    /// <summary>Set-Location (or cd) with one path, bare or in single quotes.</summary>
+    private static readonly Regex Move = new(@"^\s*(?:Set-Location|cd)(?:\s+-(?:Literal)?Path)?\s+(?:'((?:[^']|'')*)'|(\S+))\s*$", RegexOptions.IgnoreCase);
+
+    /// <summary>The shell's current folder: where commands run and what the prompt shows.</summary>
+    private string _folder = Directory.GetCurrentDirectory();
 
     /// <summary>Opens the pool the creation fragments describe: its capability and the Opened state are queued.</summary>
     public PsrpShell(byte[] creation)
@@ -40,11 +48,17 @@ internal sealed class PsrpShell
         var pipeline = Guid.Parse(pipelineId);
         _ = Task.Run(async () =>
         {
-            string output;
-            if (script == "prompt") output = "PS /> ";
+            string output = "";
+            if (script == "prompt") output = "PS " + _folder + "> ";
+            else if (Move.Match(script) is { Success: true } move)
+            {
+                var place = Path.GetFullPath(move.Groups[1].Success ? move.Groups[1].Value.Replace("''", "'") : move.Groups[2].Value, _folder);
+                if (Directory.Exists(place)) _folder = place;
+                else output = $"Cannot find path '{place}' because it does not exist.\n";
+            }
             else
             {
-                var info = new ProcessStartInfo("/bin/sh") { RedirectStandardOutput = true, RedirectStandardError = true };
+                var info = new ProcessStartInfo("/bin/sh") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _folder };
                 info.ArgumentList.Add("-c");
                 info.ArgumentList.Add(script);
                 using var process = Process.Start(info)!;

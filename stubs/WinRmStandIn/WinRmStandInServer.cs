@@ -37,9 +37,6 @@ public sealed class WinRmStandInServer : IAsyncDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-    /// <summary>The shells the service has open.</summary>
-    public int OpenShells => _shells.Count;
-
     private sealed class Shell
     {
         public readonly StringBuilder Output = new();

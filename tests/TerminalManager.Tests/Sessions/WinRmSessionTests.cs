@@ -7,8 +7,8 @@ namespace TerminalManager.Tests.Sessions;
 
 public class WinRmSessionTests
 {
-    private static WinRmConnectOptions Options(WinRmStandInServer server, string password, string shell)
-        => new() { Host = "127.0.0.1", Port = server.Port, Username = "tmuser", Password = password, Shell = shell };
+    private static WinRmConnectOptions Options(WinRmStandInServer server, string password, string shell, string? folder = null)
+        => new() { Host = "127.0.0.1", Port = server.Port, Username = "tmuser", Password = password, Shell = shell, WorkingDirectory = folder };
 
     private static async Task WaitForAsync(StringBuilder output, Func<string, bool> done)
     {
@@ -46,21 +46,24 @@ public class WinRmSessionTests
     public async Task PowerShellRemotingRunsALineBetweenPrompts()
     {
         await using var server = new WinRmStandInServer("tmuser", "tm-pass-1");
+        var folder = Directory.CreateTempSubdirectory("tm-winrm-").FullName;
+        var prompt = "PS " + folder + "> ";
         var output = new StringBuilder();
         int? exit = null;
         Assert.True(WinRmProtocolChoice.UsesPowerShellRemoting("powershell"));
         using var session = new PsrpSession();
         session.DataReceived += t => { lock (output) output.Append(t); };
         session.CommandFinished += c => exit = c;
-        await session.ConnectAsync(Options(server, "tm-pass-1", "powershell"));
-        await WaitForAsync(output, o => o.Contains("PS /> "));
+        // The session starts in the folder asked for, and the prompt names it.
+        await session.ConnectAsync(Options(server, "tm-pass-1", "powershell", folder));
+        await WaitForAsync(output, o => o.Contains(prompt));
 
         // Typed keys gather into one line, Backspace included.
         session.SendInput("echo tm-$((6*7))x\b\r");
-        await WaitForAsync(output, o => o.Contains("tm-42") && o.Split("PS /> ").Length > 2);
+        await WaitForAsync(output, o => o.Contains("tm-42") && o.Split(prompt).Length > 2);
         Assert.DoesNotContain("tm-42x", output.ToString());
         // The server echoes nothing, so the session shows the typed line itself, Backspace included.
-        Assert.Contains("PS /> echo tm-$((6*7))x\b \b\r\n", output.ToString());
+        Assert.Contains(prompt + "echo tm-$((6*7))x\b \b\r\n", output.ToString());
         // Ctrl+C at the prompt drops the line and shows a fresh prompt.
         session.SendInput("dir\u0003");
         await WaitForAsync(output, o => o.Contains("dir^C\r\nPS"));
@@ -71,8 +74,9 @@ public class WinRmSessionTests
         var shown = new StringBuilder();
         session.DataReceived += t => { lock (shown) shown.Append(editor.FilterEcho(t)); };
         assistant.SendInput("echo tm-ai\r");
-        await WaitForAsync(shown, o => o.Contains("tm-ai\r\nPS /> "));
+        await WaitForAsync(shown, o => o.Contains("tm-ai\r\n" + prompt));
         Assert.DoesNotContain("echo tm-ai", shown.ToString());
         Assert.Equal(0, exit);
+        Directory.Delete(folder);
     }
 }
