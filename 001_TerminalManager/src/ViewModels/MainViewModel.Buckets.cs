@@ -2,6 +2,7 @@ namespace TerminalManager.ViewModels;
 
 public partial class MainViewModel
 {
-    /// <summary>Every folder path but "", the bucket of connections in no folder (added on its own).</summary>
-    private static bool NotUngroupedBucket(string path) => path.Length > 0;
+    /// <summary>The top-level folder paths: not "", the bucket of connections in no folder (added on its own),
+    /// and no subfolder, which its parent emits.</summary>
+    private static bool NotUngroupedBucket(string path) => path.Length > 0 && path.IndexOf('\\') < 0;
 }
