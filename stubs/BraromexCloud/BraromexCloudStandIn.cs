@@ -1,4 +1,4 @@
-// Stands in for the BURSUcloud portal's account API (/api/...) on 127.0.0.1: sign-in with a second factor, databases, members, link agents and passes; and its download feed (/downloads/version.json).
+// Stands in for the BURSUcloud portal's account API (/api/...) on 127.0.0.1: sign-in with a second factor, databases, link agents and passes; and its download feed (/downloads/version.json).
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -11,18 +11,20 @@ namespace Stubs.BraromexCloud;
 /// databases each reaches, their members and program users, and link agents with passes. Bodies
 /// are snake_case JSON; the session is a bearer token.
 /// </summary>
-public sealed class BraromexCloudStandIn : IAsyncDisposable
+public sealed partial class BraromexCloudStandIn : IAsyncDisposable
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly LoopbackHttp _http;
     private readonly object _gate = new();
     private readonly Dictionary<string, Account> _accounts = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, Account> _tokens = new();
+    private readonly Dictionary<string, (Account Account, string Provider)> _tokens = new();
     private readonly List<Database> _databases = new();
-    private readonly Dictionary<string, string?> _providerPolls = new();
+    private readonly Dictionary<string, (string Provider, string? Email)> _providerPolls = new();
     private readonly List<(string Version, string[] Changes)> _releases = new();
-    private long _ids;
+    // Ids run across every portal of the run, as one portal's would: the program keys a
+    // database's offline copy by its id.
+    private static long s_ids;
 
     public BraromexCloudStandIn()
     {
@@ -31,15 +33,12 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
 
     public string Url => "http://127.0.0.1:" + _http.Port;
 
-    /// <summary>What members and program users were written, as "database/kind/name".</summary>
-    public List<string> Writes { get; } = new();
-
     /// <summary>The link nodes registered, by node id.</summary>
     public Dictionary<string, string> Nodes { get; } = new();
 
     public void AddAccount(string email, string password, string? twoFactorCode = null)
     {
-        lock (_gate) _accounts[email] = new Account(++_ids, email, password, twoFactorCode);
+        lock (_gate) _accounts[email] = new Account(Interlocked.Increment(ref s_ids), email, password, twoFactorCode);
     }
 
     /// <summary>A database the account reaches with the given role; its link agents are listed with it.</summary>
@@ -47,7 +46,7 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
     {
         lock (_gate)
         {
-            var db = new Database(++_ids, label, handle, _accounts[email], role, agents);
+            var db = new Database(Interlocked.Increment(ref s_ids), label, handle, _accounts[email], role, agents);
             _databases.Add(db);
             return db.Id;
         }
@@ -56,7 +55,7 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
     /// <summary>The browser side of a provider sign-in finishing as the account.</summary>
     public void FinishProviderSignIn(string poll, string email)
     {
-        lock (_gate) _providerPolls[poll] = email;
+        lock (_gate) _providerPolls[poll] = (_providerPolls[poll].Provider, email);
     }
 
     /// <summary>Publishes a release on the download feed; the latest one is what version.json names.</summary>
@@ -99,26 +98,27 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
                     if (code is null) return Error(401, "two_factor_required", "Enter the code from your authenticator.");
                     if (code != account.Code) return Error(401, "invalid_two_factor_code", "The code is not correct.");
                 }
-                return Ok(Session(account));
+                return Ok(Session(account, "password"));
             }
             case ("POST", "/api/auth/provider/start"):
             {
                 var poll = Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
-                _providerPolls[poll] = null;
+                _providerPolls[poll] = ((string?)body?["provider"] ?? "", null);
                 return Ok(new { url = Url + "/auth/provider?poll=" + poll, poll });
             }
             case ("POST", "/api/auth/provider/poll"):
             {
                 var poll = (string?)body?["poll"] ?? "";
-                if (!_providerPolls.TryGetValue(poll, out var email)) return Error(404, "not_found", "No such sign-in.");
-                if (email is null) return Ok(new { login = (object?)null });
+                if (!_providerPolls.TryGetValue(poll, out var started)) return Error(404, "not_found", "No such sign-in.");
+                if (started.Email is null) return Ok(new { login = (object?)null });
                 _providerPolls.Remove(poll);
-                return Ok(new { login = Session(_accounts[email]) });
+                return Ok(new { login = Session(_accounts[started.Email], started.Provider) });
             }
         }
         var auth = request.Header("Authorization");
-        if (auth is null || !auth.StartsWith("Bearer ", StringComparison.Ordinal) || !_tokens.TryGetValue(auth[7..], out var me))
+        if (auth is null || !auth.StartsWith("Bearer ", StringComparison.Ordinal) || !_tokens.TryGetValue(auth[7..], out var session))
             return Error(401, "sign_in_required", "Sign in to BURSUcloud first.");
+        var me = session.Account;
         var parts = request.Path.Trim('/').Split('/');
         switch (request.Method, request.Path)
         {
@@ -126,34 +126,30 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
                 _tokens.Remove(auth[7..]);
                 return Ok(new { ok = true });
             case ("GET", "/api/me"):
-                return Ok(new { user = new { id = me.Id, email = me.Email, auth_provider = "password", session_auth_provider = "password" } });
+                return Ok(new { user = new { id = me.Id, email = me.Email, auth_provider = "password", session_auth_provider = session.Provider } });
             case ("GET", "/api/databases"):
                 return Ok(new
                 {
                     databases = _databases.Where(d => d.Owner == me).Select(d => new
                     {
                         id = d.Id, label = d.Label, db_name = "db" + d.Id, handle = d.Handle, status = "active",
-                        created_at = "2026-01-01T00:00:00Z", role = d.Role, can_edit = d.Role != "viewer", can_reveal_passwords = d.Role == "admin",
+                        created_at = d.CreatedAt, role = d.Role, can_edit = d.Role != "viewer", can_reveal_passwords = d.IsAdmin,
                     }).ToArray(),
                     two_factor = me.Code is not null,
                 });
+            case ("POST", "/api/support/report"):
+                return SupportReport(body, me);
             case ("POST", "/api/link/nodes"):
                 Nodes[(string?)body?["node_id"] ?? ""] = (string?)body?["label"] ?? "";
                 return Ok(new { ok = true });
         }
-        if (parts.Length >= 4 && parts[1] == "databases" && long.TryParse(parts[2], out var id)
+        if (parts.Length >= 3 && parts[1] == "databases" && long.TryParse(parts[2], out var id)
             && _databases.FirstOrDefault(d => d.Id == id && d.Owner == me) is { } db)
         {
-            switch (request.Method, parts[3])
+            switch (request.Method, parts.Length > 3 ? parts[3] : "")
             {
                 case ("PUT", "handle"):
                     db.Handle = (string?)body?["handle"] ?? db.Handle;
-                    return Ok(new { ok = true });
-                case ("POST", "members" or "program-users"):
-                    Writes.Add($"{db.Id}/{parts[3]}/{(string?)body?["username"]}");
-                    return Ok(new { ok = true });
-                case ("DELETE", "members" or "program-users") when parts.Length == 5:
-                    Writes.Add($"{db.Id}/{parts[3]}/-{Uri.UnescapeDataString(parts[4])}");
                     return Ok(new { ok = true });
                 case ("GET", "link") when parts.Length == 5 && parts[4] == "agents":
                     return Ok(new
@@ -167,14 +163,15 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
                     if (!Nodes.ContainsKey((string?)body?["node_id"] ?? "")) return Error(403, "node_unknown", "Register this node first.");
                     return Ok(new { pass = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)), expires_at = DateTimeOffset.UtcNow.AddMinutes(1).ToString("O"), agent_id = agent, relay_urls = new[] { Url + "/relay" } });
             }
+            return HandleData(request, body as JsonObject ?? new JsonObject(), me, db, parts[3..]);
         }
         return Error(404, "not_found", "No such route.");
     }
 
-    private object Session(Account account)
+    private object Session(Account account, string provider)
     {
         var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
-        _tokens[token] = account;
+        _tokens[token] = (account, provider);
         return new { user = new { id = account.Id, email = account.Email }, session = new { access_token = token, token_type = "bearer", expires_in_days = 30 } };
     }
 
@@ -195,5 +192,8 @@ public sealed class BraromexCloudStandIn : IAsyncDisposable
         public Account Owner { get; } = owner;
         public string Role { get; } = role;
         public string[] Agents { get; } = agents;
+        public string CreatedAt { get; } = DateTime.UtcNow.ToString("O");
+        public bool IsAdmin => Role is "admin" or "owner";
+        public DataRows Data { get; } = new();
     }
 }

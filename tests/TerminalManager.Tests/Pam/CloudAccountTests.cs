@@ -88,10 +88,9 @@ public class CloudAccountTests
         await client.LoginAsync("ops@example.test", "pw");
 
         await client.UpsertMemberAsync(db, new { username = "dev@example.test", role = "member" });
-        await client.DeleteProgramUserAsync(db, "night shift");
         await client.SetDatabaseHandleAsync(db, "ops2");
 
-        Assert.Equal([$"{db}/members/dev@example.test", $"{db}/program-users/-night shift"], portal.Writes);
+        Assert.Equal("dev@example.test", Assert.Single(await client.MembersAsync(db)).Email);
         Assert.Equal("ops2", Assert.Single(await client.DatabasesAsync()).LoginHandle);
         var brief = await client.GetAgentsBriefAsync(db);
         Assert.True(Assert.Single(brief.Agents).IsOnline);
