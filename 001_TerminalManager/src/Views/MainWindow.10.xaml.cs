@@ -148,10 +148,9 @@ namespace TerminalManager.Views
         }
 
         /// <summary>
-        /// Completes a remembered silent sign-in the way the sign-in screen does it
-        /// (LoginWindow.Login_Click): checks the saved user against its stored hash, switches
-        /// to its profile, opens the data, and asks for the master password if the key is
-        /// still locked. Returns false when nothing works: the caller then falls back to the
+        /// Completes a remembered silent sign-in: checks the saved user, opens the
+        /// data, and asks for the master password if the key is still locked.
+        /// Returns false when nothing works: the caller then falls back to the
         /// sign-in screen.
         /// </summary>
         private async Task<bool> TryDeferredAutoLoginAsync()
@@ -164,83 +163,70 @@ namespace TerminalManager.Views
             if (settings.IsBraromexCloudMode && !string.IsNullOrWhiteSpace(settings.GetBraromexCloudApiToken()))
                 return await TryDeferredCloudAutoLoginAsync(settings);
 
-            var username = settings.SavedUsername;
-            var password = CryptoService.UnprotectLocal(settings.SavedPassword);
-            if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
-            {
-                StoredSignInFailed(settings, null);
-                return false;
-            }
-
+            // The same order the sign-in screen works in — see
+            // LoginWindow.OpenWorkingDatabaseAsync, which holds the reasons.
+            ProfileFiles.SwitchTo(settings, settings.SavedUsername);
+            // Settings are read again because switching the profile can change which settings file
+            // is in use.
+            settings = SettingsService.Load();
             Exception? failure = null;
-            var (user, db) = await Task.Run<(AppUser?, DatabaseService?)>(() =>
+            var (user, needsMasterPassword, warm) = await Task.Run<(AppUser?, bool, DatabaseService?)>(() =>
             {
-                try
+                string? u = settings.SavedUsername;
+                // The saved user and password are checked against the database, which is opened
+                // for it, and the remembered vault key is tried (SignInWithSavedLogin).
+                var login = SignInWithSavedLogin(settings, out var ex);
+                if (ex != null)
                 {
-                    var service = new DatabaseService(settings);
-                    var found = service.GetUserByUsername(username);
-                    // A wrong or changed password, a gone user, or one that must choose a new
-                    // password first is a refusal: the remembered sign-in is switched off.
-                    if (found == null || found.MustChangePassword || !AuthService.ValidatePassword(found, password))
-                        return (null, service);
-                    if (AuthService.NeedsRehash(found))
+                    // A refusal (wrong password, disabled, gone) is not a server
+                    // problem: the remembered sign-in is switched off instead.
+                    if (SavedSignInRefusal.IsRefusal(ex))
                     {
-                        found.Salt = AuthService.GenerateSalt();
-                        found.PasswordHash = AuthService.HashPassword(found.Salt, password);
-                        try { service.UpdateUser(found); } catch { /* keep verified; retry next sign-in */ }
+                        AppLog.Write("auth", "deferred sign-in did not restore the previous login: " + u + " — " + ex.Message);
+                        return (null, false, null);
                     }
-                    return (found, service);
-                }
-                catch (Exception ex)
-                {
-                    // Not a refusal but a database that could not be reached or read: the saved
-                    // sign-in is kept and the failure is shown.
+                    // Any other error is kept as the failure, so StoredSignInFailed keeps the
+                    // saved sign-in and shows what went wrong.
                     AppLog.CaptureCrash("stored sign-in could not be checked", ex);
                     failure = ex;
-                    return (null, null);
+                    return (null, false, null);
                 }
+
+                // An unknown user, no saved password or a wrong one returns no user and leaves
+                // failure null, so the saved sign-in is forgotten.
+                if (login.User == null) return (null, false, null);
+
+                // The remembered key was tried without a window; true means the master password
+                // must still be asked on the UI thread.
+                bool master = login.VaultLocked;
+                // The database opened for the check is the warm one the window starts on.
+                return (login.User, master, login.Db);
             });
+            // Stored even when null, so a warm database from an earlier try is never reused.
+            _warmDb = warm;
+
             if (user == null)
             {
                 StoredSignInFailed(settings, failure);
                 return false;
             }
 
+            // Login and profile switch run back on the UI thread, after the background work, so
+            // nothing on screen sees a half-signed-in user.
             AuthService.Login(user);
-            ProfileFiles.SwitchTo(SettingsService.Load(), user.Username);
-            // Settings are read again because switching the profile can change which settings file
-            // is in use, and the data is opened from them.
-            settings = SettingsService.Load();
-            try
+            ProfileFiles.SwitchTo(settings, user.Username);
+            if (needsMasterPassword)
             {
-                db = await Task.Run(() => new DatabaseService(settings));
-            }
-            catch (Exception ex)
-            {
-                // The user is signed in; without a warm database the window opens its data later.
-                AppLog.CaptureCrash("stored sign-in could not open the database", ex);
-                db = null;
-            }
-            // Stored even when null, so a warm database from an earlier try is never reused.
-            _warmDb = db;
-
-            if (db != null)
-            {
-                VaultService.HonourSetupRememberIntent(db, user.Username);
-                if (VaultService.IsEnabledFor(db) && !VaultService.IsUnlocked &&
-                    !VaultPersonLock.TryUnlockWithRememberedKey())
-                {
-                    var mp = new MasterPasswordPromptDialog(db) { Owner = AppQuestionOwner() };
-                    mp.ShowDialog();
-                    // Cancelling is allowed: sign-in still goes on, with saved secrets locked until
-                    // the password is given in Settings.
-                    if (mp.DialogResult != true)
-                        AppDialog.Show(LocalizationService.T(
-                            "Master password not entered.\n\n" +
-                            "Encrypted saved passwords will remain locked. You can connect to any server and enter the password manually when prompted. " +
-                            "To unlock saved secrets, go to Settings -> Security and enter the master password."),
-                            LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
-                }
+                var mp = new MasterPasswordPromptDialog { Owner = AppQuestionOwner() };
+                mp.ShowDialog();
+                // Cancelling is allowed: sign-in still goes on, with saved secrets locked until
+                // the password is given in Settings.
+                if (mp.DialogResult != true)
+                    AppDialog.Show(LocalizationService.T(
+                        "Master password not entered.\n\n" +
+                        "Encrypted saved passwords will remain locked. You can connect to any server and enter the password manually when prompted. " +
+                        "To unlock saved secrets, go to Settings -> Security and enter the master password."),
+                        LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             _vm.SetCurrentUser(user);
             ApplyUserChrome(user);
@@ -248,59 +234,117 @@ namespace TerminalManager.Views
         }
 
         /// <summary>
-        /// The deferred sign-in of a hosted cloud database, the way the sign-in screen completes
-        /// one (LoginWindow.CompleteCloudDatabaseLoginCore): the saved API token opens the saved
-        /// database and its catalog gives the account's rights. A token the server refuses
-        /// forgets the saved sign-in; any other problem keeps it and says what happened.
+        /// The deferred login's BURSUcrm arm — the same engine sign-in: the saved
+        /// CRM session is checked, the catalog opens the bank this profile was
+        /// saved for, and its password comes from security-key unlock if no
+        /// session is left. A network or catalog problem is kept apart from
+        /// "nobody is signed in": the saved sign-in stays where it is.
         /// </summary>
         private async Task<bool> TryDeferredCloudAutoLoginAsync(AppSettings settings)
         {
-            var email = settings.BraromexCloudAccountEmail?.Trim() ?? "";
-            if (email.Length == 0 || settings.BraromexCloudDatabaseId <= 0)
+            // The hosted account is known before the catalog is asked, so the
+            // profile can be switched to it first.
+            if (!string.IsNullOrWhiteSpace(settings.BraromexCloudAccountEmail) && settings.BraromexCloudDatabaseId > 0)
             {
-                StoredSignInFailed(settings, null);
-                return false;
+                // Only when both the account email and a positive database id are saved; otherwise
+                // the profile is chosen later from the catalog.
+                ProfileFiles.SwitchTo(settings, settings.BraromexCloudAccountEmail!);
+                settings = SettingsService.Load();
             }
-            ProfileFiles.SwitchTo(settings, email);
-            settings = SettingsService.Load();
 
             Exception? failure = null;
-            var (user, db) = await Task.Run<(AppUser?, DatabaseService?)>(() =>
+            var (user, needsMasterPassword, warmSettings, warm) = await Task.Run<(AppUser?, bool, AppSettings, DatabaseService?)>(async () =>
             {
+                string? u = null;
                 try
                 {
-                    var service = new DatabaseService(settings);
-                    return (CloudSignInUser.Ensure(service, email, null), service);
+                    // The account the saved portal session belongs to.
+                    u = settings.BraromexCloudAccountEmail;
+                    if (string.IsNullOrWhiteSpace(u) || string.IsNullOrWhiteSpace(settings.GetBraromexCloudApiToken())) return (null, false, settings, null);
+                    // The saved session is put to the portal first: a refused one and a portal
+                    // that cannot be reached both throw here, and are told apart below.
+                    await new BraromexCloudAccountClient(settings.BraromexCloudPortalUrl, settings.GetBraromexCloudApiToken()).DatabasesAsync();
+                    // The saved database is opened and the account's rights in it given to the
+                    // user; a failure there is kept and shown.
+                    var login = await SignInWithSavedCloudLoginAsync(settings, e => failure = e);
+                    if (login.User == null) return (null, false, settings, null);
+
+                    var s = SettingsService.Load();
+                    // The remembered key was tried without a window; a key still locked is
+                    // reported back and asked for on the UI thread.
+                    bool master = login.VaultLocked;
+                    return (login.User, master, s, login.Db);
                 }
                 catch (Exception ex)
                 {
+                    // Any half-started hosted engine is shut down before a fallback opens a
+                    // database of its own.
                     CloudSignInUser.LeaveNoEngineBehind();
-                    // A refused token is a refusal: nobody is signed in any more.
-                    if (!DatabaseService.IsSignInRequired(ex))
+                    // The bank this profile was saved for, with its access from the
+                    // time it was opened, lets a dead connection be answered from
+                    // this machine and its copy. A refusal means nobody is signed in.
+                    try
                     {
-                        AppLog.CaptureCrash("stored cloud sign-in could not be checked", ex);
-                        failure = ex;
+                        var cached = SettingsService.Load();
+                        // The offline copy is used only for a known user, an error that is not a
+                        // refusal, a saved bank id above zero and access found in the cached
+                        // catalog.
+                        if (u != null && !SavedSignInRefusal.IsRefusal(ex) &&
+                            cached.BraromexCloudDatabaseId > 0 && CloudOfflineCopies.For(cached) is { } db &&
+                            OfflineCloudDbInfo(cached, db) is { } info)
+                        {
+                            AppLog.Write("auth", "deferred sign-in kept: BURSUcrm-a isn't reachable, login stays: " + ex.Message);
+                            // The user is rebuilt from the cached role and rights; no master
+                            // password is asked offline.
+                            return (CloudSignInUser.Ensure(db, u, info), false, cached, db);
+                        }
+                        // With no saved bank handle, a live catalog holding at least one database
+                        // still counts as signed in.
+                        if (u != null && !SavedSignInRefusal.IsRefusal(ex) &&
+                            cached.BraromexCloudDatabaseHandle == null)
+                        {
+                            // Two seconds bound this second try, so a dead network does not hold
+                            // up start-up much longer.
+                            using var engaged = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(2));
+                            var (catalog, _) = await BraromexCloudApi.TryRestoreSessionAsync(cached, engaged.Token);
+                            if (catalog?.Databases.Count > 0)
+                            {
+                                AppLog.Write("auth", "deferred sign-in kept: signed in as " + u + ", without touching one of the banks: " + ex.Message);
+                                // This user is given the Admin role and no database; the user
+                                // picks a bank later.
+                                return (new AppUser { Username = u, IsAdmin = true }, false, cached, null);
+                            }
+                        }
                     }
-                    return (null, null);
+                    catch (Exception fallback)
+                    {
+                        AppLog.CaptureCrash("BURSUcrm fallback failed", fallback);
+                    }
+                    // Reached when no fallback applied; the error is kept so StoredSignInFailed
+                    // can tell a refusal from an outage.
+                    AppLog.CaptureCrash("stored BURSUcrm sign-in could not be checked", ex);
+                    failure = ex;
+                    return (null, false, settings, null);
                 }
             });
-            _warmDb = db;
+            _warmDb = warm;
 
-            if (user == null || db == null)
+            if (user == null)
             {
                 // Called again on the UI thread, so a failed sign-in leaves no hosted engine
                 // running behind the sign-in screen.
                 CloudSignInUser.LeaveNoEngineBehind();
-                StoredSignInFailed(settings, failure);
+                StoredSignInFailed(warmSettings, failure);
                 return false;
             }
 
             AuthService.Login(user);
-            VaultService.HonourSetupRememberIntent(null, email);
-            SyncEngine.TryGet(db.OfflineIdentity)?.NoteReauthenticated();
-            if (VaultService.IsEnabledFor(db) && !VaultService.IsUnlocked && (user.IsAdmin || user.EffectiveCanReveal))
+            // warmSettings is used because the worker may have reloaded the settings after the
+            // profile switch.
+            ProfileFiles.SwitchTo(warmSettings, user.Username);
+            if (needsMasterPassword)
             {
-                var mp = new MasterPasswordPromptDialog(db) { Owner = AppQuestionOwner() };
+                var mp = new MasterPasswordPromptDialog { Owner = AppQuestionOwner() };
                 mp.ShowDialog();
                 if (mp.DialogResult != true)
                     AppDialog.Show(LocalizationService.T(
@@ -346,15 +390,15 @@ namespace TerminalManager.Views
         /// </summary>
         private void StoredSignInFailed(AppSettings settings, Exception? failure)
         {
-            // A null failure means a refusal (wrong password, gone user, refused token): it clears
-            // the remembered sign-in. A failure is a store that could not be reached or read.
-            if (failure != null)
+            // A null failure means a plain no-user result; like a refusal, it clears the
+            // remembered sign-in.
+            if (failure != null && !SavedSignInRefusal.IsRefusal(failure))
             {
                 AppLog.Write("auth", "stored sign-in kept: the start failed with " + failure.GetType().Name);
                 AppDialog.Show(LocalizationService.T(
                     "Your remembered sign-in could not be used just now. It has not been erased.\n\n" +
                     "{0}\n\nCheck the connection and start the program again, or sign in with your password.",
-                    LocalizationService.T(failure.Message)),
+                    SavedSignInRefusal.Describe(failure)),
                     LocalizationService.T("Sign In"), MessageBoxButton.OK, MessageBoxImage.Information);
                 FallBackToLogin(settings, clearSaved: false);
                 return;
