@@ -18,14 +18,14 @@ public sealed partial class BraromexCloudStandIn
     private DateTime _lastStamp;
 
     /// <summary>
-    /// The connection row with this id, whichever database holds it (ids are unique across
-    /// databases), as the catalog lists it: host, port, link_agent_id, ...; null when none does.
+    /// The connection row with this id in the database, as the catalog lists it: host, port,
+    /// link_agent_id, ...; null when it has none.
     /// </summary>
-    internal JsonObject? FindConnection(int connectionId)
+    internal JsonObject? FindConnection(long databaseId, int connectionId)
     {
         lock (_gate)
-            return _databases.Select(d => d.Data.Connections.GetValueOrDefault(connectionId))
-                .FirstOrDefault(row => row is not null)?.DeepClone().AsObject();
+            return _databases.FirstOrDefault(d => d.Id == databaseId)?.Data.Connections.GetValueOrDefault(connectionId)
+                ?.DeepClone().AsObject();
     }
 
     private LoopbackResponse HandleData(LoopbackRequest request, JsonObject body, Account me, Database db, string[] route)

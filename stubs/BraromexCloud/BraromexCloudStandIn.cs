@@ -16,6 +16,7 @@ public sealed partial class BraromexCloudStandIn : IAsyncDisposable
     private static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly LoopbackHttp _http;
+    private readonly LinkRelayStandIn _relay;
     private readonly object _gate = new();
     private readonly Dictionary<string, Account> _accounts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, (Account Account, string Provider)> _tokens = new();
@@ -29,6 +30,9 @@ public sealed partial class BraromexCloudStandIn : IAsyncDisposable
     public BraromexCloudStandIn()
     {
         _http = new LoopbackHttp(null, HandleAsync);
+        _relay = new LinkRelayStandIn((database, connection) => FindConnection(database, connection) is { } row
+            ? ((string?)row["host"] ?? "", (int?)row["port"] ?? 0)
+            : null);
     }
 
     public string Url => "http://127.0.0.1:" + _http.Port;
@@ -72,6 +76,7 @@ public sealed partial class BraromexCloudStandIn : IAsyncDisposable
 
     private Task<LoopbackResponse> HandleAsync(LoopbackRequest request, CancellationToken ct)
     {
+        if (request.Path == "/relay") return _relay.HandleAsync(request, ct);
         var body = request.Body.Length > 0 ? JsonNode.Parse(request.Body) : null;
         lock (_gate) return Task.FromResult(Handle(request, body));
     }
@@ -161,7 +166,8 @@ public sealed partial class BraromexCloudStandIn : IAsyncDisposable
                     var agent = (string?)body?["agent_id"] ?? "";
                     if (!db.Agents.Contains(agent)) return Error(404, "agent_unknown", "No such agent.");
                     if (!Nodes.ContainsKey((string?)body?["node_id"] ?? "")) return Error(403, "node_unknown", "Register this node first.");
-                    return Ok(new { pass = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)), expires_at = DateTimeOffset.UtcNow.AddMinutes(1).ToString("O"), agent_id = agent, relay_urls = new[] { Url + "/relay" } });
+                    var (pass, expires) = _relay.Issue(db.Id, agent, (int?)body?["connection_id"] ?? 0);
+                    return Ok(new { pass, expires_at = expires.ToString("O"), agent_id = agent, relay_urls = new[] { Url + "/relay" } });
             }
             return HandleData(request, body as JsonObject ?? new JsonObject(), me, db, parts[3..]);
         }
