@@ -45,8 +45,11 @@ public sealed partial class BraromexCloudStandIn : IAsyncDisposable
         lock (_gate) _accounts[email] = new Account(Interlocked.Increment(ref s_ids), email, password, twoFactorCode);
     }
 
+    /// <summary>A link agent as it was registered: its id, name, mode and status.</summary>
+    public sealed record LinkAgent(string Id, string Name, string Mode, string Status);
+
     /// <summary>A database the account reaches with the given role; its link agents are listed with it.</summary>
-    public long AddDatabase(string email, string label, string handle, string role, params string[] agents)
+    public long AddDatabase(string email, string label, string handle, string role, params LinkAgent[] agents)
     {
         lock (_gate)
         {
@@ -159,12 +162,12 @@ public sealed partial class BraromexCloudStandIn : IAsyncDisposable
                 case ("GET", "link") when parts.Length == 5 && parts[4] == "agents":
                     return Ok(new
                     {
-                        agents = db.Agents.Select(a => new { id = a, name = "agent " + a[..4], mode = "tcp", status = "online", home_relay = Url + "/relay" }).ToArray(),
+                        agents = db.Agents.Select(a => new { id = a.Id, name = a.Name, mode = a.Mode, status = a.Status, home_relay = Url + "/relay" }).ToArray(),
                         relay_urls = new[] { Url + "/relay" },
                     });
                 case ("POST", "link") when parts.Length == 5 && parts[4] == "pass":
                     var agent = (string?)body?["agent_id"] ?? "";
-                    if (!db.Agents.Contains(agent)) return Error(404, "agent_unknown", "No such agent.");
+                    if (!db.Agents.Any(a => a.Id == agent)) return Error(404, "agent_unknown", "No such agent.");
                     if (!Nodes.ContainsKey((string?)body?["node_id"] ?? "")) return Error(403, "node_unknown", "Register this node first.");
                     var (pass, expires) = _relay.Issue(db.Id, agent, (int?)body?["connection_id"] ?? 0);
                     return Ok(new { pass, expires_at = expires.ToString("O"), agent_id = agent, relay_urls = new[] { Url + "/relay" } });
@@ -190,14 +193,14 @@ public sealed partial class BraromexCloudStandIn : IAsyncDisposable
 
     private sealed record Account(long Id, string Email, string Password, string? Code);
 
-    private sealed class Database(long id, string label, string handle, Account owner, string role, string[] agents)
+    private sealed class Database(long id, string label, string handle, Account owner, string role, LinkAgent[] agents)
     {
         public long Id { get; } = id;
         public string Label { get; } = label;
         public string Handle { get; set; } = handle;
         public Account Owner { get; } = owner;
         public string Role { get; } = role;
-        public string[] Agents { get; } = agents;
+        public LinkAgent[] Agents { get; } = agents;
         public string CreatedAt { get; } = DateTime.UtcNow.ToString("O");
         public bool IsAdmin => Role is "admin" or "owner";
         public DataRows Data { get; } = new();

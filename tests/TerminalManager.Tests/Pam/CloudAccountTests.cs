@@ -83,7 +83,7 @@ public class CloudAccountTests
         await using var portal = new BraromexCloudStandIn();
         portal.AddAccount("ops@example.test", "pw");
         var agent = new string('a', 64);
-        var db = portal.AddDatabase("ops@example.test", "Operations", "ops", "admin", agent);
+        var db = portal.AddDatabase("ops@example.test", "Operations", "ops", "admin", new BraromexCloudStandIn.LinkAgent(agent, "rack", "tcp", "online"));
         var client = new BraromexCloudAccountClient(portal.Url);
         await client.LoginAsync("ops@example.test", "pw");
 

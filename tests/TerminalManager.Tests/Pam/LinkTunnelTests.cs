@@ -86,7 +86,7 @@ public class LinkTunnelTests
         await using var portal = new BraromexCloudStandIn();
         portal.AddAccount("ops@example.test", "pw");
         var agent = new string('c', 64);
-        var db = portal.AddDatabase("ops@example.test", "Operations", "ops", "owner", agent);
+        var db = portal.AddDatabase("ops@example.test", "Operations", "ops", "owner", new BraromexCloudStandIn.LinkAgent(agent, "rack", "tcp", "online"));
         var api = new BraromexCloudAccountClient(portal.Url);
         var login = await api.LoginAsync("ops@example.test", "pw");
         var settings = new AppSettings
