@@ -1,4 +1,7 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using TerminalManager.Localization;
+using TerminalManager.Services;
 
 namespace TerminalManager.Tests.Controls;
 
@@ -28,5 +31,44 @@ public class LocalizationRulesTests
         Assert.Equal("en", UiLanguages.Normalize("fr"));
         Assert.Equal("pt-br", UiLanguages.FromCulture(new System.Globalization.CultureInfo("pt-BR")));
         Assert.Equal("uk", UiLanguages.FromCulture(new System.Globalization.CultureInfo("uk-UA")));
+    }
+
+    [Fact]
+    public void EveryOfferedLanguageHasItsTranslationsWithTheKeysPlaceholdersAndPluralForms()
+    {
+        var placeholder = new Regex(@"\{\d+(,-?\d+)?(:[^{}]*)?\}");
+        HashSet<string>? firstKeys = null;
+        foreach (var language in UiLanguages.All.Where(l => l.Code != "en"))
+        {
+            // Read and parsed as LocalizationService.SetLanguage loads it.
+            string? json = EmbeddedAssets.ReadText($"Localization/{language.Code}.json");
+            Assert.True(json is not null, $"Localization/{language.Code}.json is not embedded");
+            var map = JsonSerializer.Deserialize<Dictionary<string, string>>(json,
+                new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true })!;
+            Assert.NotEmpty(map);
+            // Every language translates the same keys.
+            firstKeys ??= map.Keys.ToHashSet();
+            Assert.True(firstKeys.SetEquals(map.Keys), $"{language.Code}: its keys differ from the other languages'");
+            // A two-form English key is a plural; Russian and Ukrainian need PluralForms' three forms.
+            int pluralForms = language.Code is "ru" or "uk" ? 3 : 2;
+            foreach (var (key, value) in map)
+            {
+                Assert.False(string.IsNullOrWhiteSpace(value), $"{language.Code}: empty translation of \"{key}\"");
+                int keyForms = key.Split('|').Length;
+                string[] forms = value.Split('|');
+                Assert.True(forms.Length == (keyForms == 2 ? pluralForms : keyForms),
+                    $"{language.Code}: \"{value}\" has {forms.Length} forms for \"{key}\"");
+                // Each plural form keeps the placeholders its English forms share.
+                bool plural = keyForms == 2;
+                var wanted = placeholder.Matches(plural ? key.Split('|')[0] : key).Select(m => m.Value).ToHashSet();
+                foreach (string part in plural ? forms : [value])
+                    Assert.True(wanted.SetEquals(placeholder.Matches(part).Select(m => m.Value)),
+                        $"{language.Code}: \"{value}\" does not keep the placeholders of \"{key}\"");
+                // The form PluralForms picks for each count is filled.
+                foreach (long n in new long[] { 0, 1, 2, 5, 21 })
+                    Assert.False(string.IsNullOrWhiteSpace(PluralForms.PickIn(language.Code, value, n)),
+                        $"{language.Code}: empty form for {n} in \"{value}\"");
+            }
+        }
     }
 }
