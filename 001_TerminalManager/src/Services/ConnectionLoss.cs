@@ -25,10 +25,6 @@ public static class ConnectionLoss
     /// <summary>A WinRM session is lost only when it did not end cleanly.</summary>
     public static bool WinRmLost(bool clean) => !clean;
 
-    /// <summary>A remote shell (WinRM or PowerShell remoting) that stopped on its own always
-    /// counts as lost: it reports nothing when the user closes it.</summary>
-    public static bool RemoteLost() => true;
-
     /// <summary>
     /// An FTP NOOP reply code means the session is alive unless it is
     /// missing, 421 (the server timed it out or is shutting down) or 530
