@@ -16,63 +16,18 @@ namespace TerminalManager.Services.LocalServers;
 /// <see cref="JailedFtpFileSystem"/>.
 /// </summary>
 public sealed class FtpServerHost(LocalServerOptions options, string? password, RootJail jail, LoginThrottle throttle,
-    Action<LocalServerEvent> onEvent, JailedFtpFileSystem.CutUploads cuts) : ILocalServerHost
+    Action<LocalServerEvent> onEvent, JailedFtpFileSystem.CutUploads cuts) : TcpServerHost(options, LocalServerKind.Ftp, onEvent)
 {
-    private readonly CancellationTokenSource _stop = new();
-    private TcpListener? _listener;
-    private Task? _accepting;
-    private int _clients;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<TcpClient, byte> _open = new();
-
     private LocalServerOptions Options => options;
     private string? Password => password;
     private RootJail Jail => jail;
     private LoginThrottle Throttle => throttle;
     private JailedFtpFileSystem.CutUploads Cuts => cuts;
 
-    public Task StartAsync(CancellationToken ct)
-    {
-        var address = IPAddress.TryParse(options.BindAddress, out var a) ? a : IPAddress.Any;
-        _listener = new TcpListener(address, options.Port);
-        _listener.Start();
-        _accepting = Task.Run(AcceptLoopAsync);
-        Raise(LocalServerEventCode.Started, detail: _listener.LocalEndpoint.ToString());
-        return Task.CompletedTask;
-    }
+    protected override Task ServeAsync(TcpClient client) => new Session(this, client).RunAsync();
 
-    private async Task AcceptLoopAsync()
-    {
-        while (!_stop.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await _listener!.AcceptTcpClientAsync(_stop.Token).ConfigureAwait(false); }
-            catch (Exception) { return; }
-            _ = Task.Run(async () =>
-                {
-                    bool counted = Interlocked.Increment(ref _clients) <= LocalServerDefaults.MaxClients;
-                    _open[client] = 0;
-                    try
-                    {
-                        if (counted) await new Session(this, client).RunAsync().ConfigureAwait(false);
-                        else
-                        {
-                            Raise(LocalServerEventCode.TooManyClients, Peer(client));
-                            await client.GetStream().WriteAsync("421 Too many users, try again later.\r\n"u8.ToArray(), _stop.Token).ConfigureAwait(false);
-                        }
-                    }
-                    catch (Exception) { }
-                    finally { Interlocked.Decrement(ref _clients); _open.TryRemove(client, out _); client.Dispose(); }
-                });
-        }
-    }
-
-    private static string Peer(TcpClient client) => (client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "";
-
-    private void Raise(LocalServerEventCode code, string? client = null, string? file = null, long bytes = 0, string? detail = null)
-    {
-        try { onEvent(new LocalServerEvent(DateTimeOffset.UtcNow, LocalServerKind.Ftp, code, client, file, bytes, detail)); }
-        catch (Exception) { }
-    }
+    protected override Task RefuseAsync(TcpClient client) =>
+        client.GetStream().WriteAsync("421 Too many users, try again later.\r\n"u8.ToArray(), Stopping).AsTask();
 
     /// <summary>One control connection.</summary>
     private sealed class Session(FtpServerHost host, TcpClient control)
@@ -87,7 +42,7 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
         private TcpListener? _passive;
         private JailedFtpFileSystem _files = null!;
 
-        private CancellationToken Stop => host._stop.Token;
+        private CancellationToken Stop => host.Stopping;
 
         public async Task RunAsync()
         {
@@ -418,25 +373,5 @@ public sealed class FtpServerHost(LocalServerOptions options, string? password, 
 
         private async Task ReplyAsync(string text)
             => await _stream.WriteAsync(Encoding.UTF8.GetBytes(text + "\r\n"), Stop).ConfigureAwait(false);
-    }
-
-    public async Task StopAsync()
-    {
-        _stop.Cancel();
-        _listener?.Stop();
-        // The sessions end with the server.
-        foreach (var client in _open.Keys) try { client.Client.Shutdown(SocketShutdown.Both); client.Dispose(); } catch (Exception) { }
-        if (_accepting != null)
-        {
-            await _accepting.ConfigureAwait(false);
-            Raise(LocalServerEventCode.Stopped);
-        }
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        if (!_stop.IsCancellationRequested) await StopAsync().ConfigureAwait(false);
-        _listener?.Dispose();
-        _stop.Dispose();
     }
 }

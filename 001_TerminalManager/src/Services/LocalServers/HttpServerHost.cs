@@ -14,50 +14,13 @@ namespace TerminalManager.Services.LocalServers;
 /// Shares the folder read-only over HTTP/1.1: GET and HEAD of files, and an HTML listing of
 /// folders. One connection answers one request.
 /// </summary>
-public sealed class HttpServerHost(LocalServerOptions options, RootJail jail, Action<LocalServerEvent> onEvent) : ILocalServerHost
+public sealed class HttpServerHost(LocalServerOptions options, RootJail jail, Action<LocalServerEvent> onEvent)
+    : TcpServerHost(options, LocalServerKind.Http, onEvent)
 {
-    private readonly CancellationTokenSource _stop = new();
-    private TcpListener? _listener;
-    private Task? _accepting;
-    private int _clients;
-
-    public Task StartAsync(CancellationToken ct)
-    {
-        var address = IPAddress.TryParse(options.BindAddress, out var a) ? a : IPAddress.Any;
-        _listener = new TcpListener(address, options.Port);
-        _listener.Start();
-        _accepting = Task.Run(AcceptLoopAsync);
-        Raise(LocalServerEventCode.Started, detail: _listener.LocalEndpoint.ToString());
-        return Task.CompletedTask;
-    }
-
-    private async Task AcceptLoopAsync()
-    {
-        while (!_stop.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await _listener!.AcceptTcpClientAsync(_stop.Token).ConfigureAwait(false); }
-            catch (Exception) { return; }
-            if (Interlocked.Increment(ref _clients) > LocalServerDefaults.MaxClients)
-            {
-                Interlocked.Decrement(ref _clients);
-                Raise(LocalServerEventCode.TooManyClients, Peer(client));
-                client.Dispose();
-                continue;
-            }
-            _ = Task.Run(async () =>
-                {
-                    try { await ServeAsync(client).ConfigureAwait(false); }
-                    catch (Exception) { }
-                    finally { Interlocked.Decrement(ref _clients); client.Dispose(); }
-                });
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
+    protected override async Task ServeAsync(TcpClient client)
     {
         string peer = Peer(client);
-        using var idle = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+        using var idle = CancellationTokenSource.CreateLinkedTokenSource(Stopping);
         idle.CancelAfter(LocalServerDefaults.IdleTimeout);
         var stream = client.GetStream();
         var head = new StringBuilder();
@@ -141,31 +104,5 @@ public sealed class HttpServerHost(LocalServerOptions options, RootJail jail, Ac
         var header = $"HTTP/1.1 {code} {reason}\r\nContent-Type: {type}\r\nContent-Length: {body.Length}\r\n{extraHeaders}Connection: close\r\n\r\n";
         await stream.WriteAsync(Encoding.ASCII.GetBytes(header), ct).ConfigureAwait(false);
         if (!headOnly) await stream.WriteAsync(body, ct).ConfigureAwait(false);
-    }
-
-    private static string Peer(TcpClient client) => (client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "";
-
-    private void Raise(LocalServerEventCode code, string? client = null, string? file = null, long bytes = 0, string? detail = null)
-    {
-        try { onEvent(new LocalServerEvent(DateTimeOffset.UtcNow, LocalServerKind.Http, code, client, file, bytes, detail)); }
-        catch (Exception) { }
-    }
-
-    public async Task StopAsync()
-    {
-        _stop.Cancel();
-        _listener?.Stop();
-        if (_accepting != null)
-        {
-            await _accepting.ConfigureAwait(false);
-            Raise(LocalServerEventCode.Stopped);
-        }
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        if (!_stop.IsCancellationRequested) await StopAsync().ConfigureAwait(false);
-        _listener?.Dispose();
-        _stop.Dispose();
     }
 }

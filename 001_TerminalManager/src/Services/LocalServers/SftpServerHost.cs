@@ -1,10 +1,8 @@
 using System;
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Security.Claims;
 using System.Security.Cryptography;
@@ -25,15 +23,11 @@ namespace TerminalManager.Services.LocalServers;
 /// when its handle is closed.
 /// </summary>
 public sealed class SftpServerHost(LocalServerOptions options, string? password, string pem, RootJail jail, LoginThrottle throttle,
-    Action<LocalServerEvent> onEvent) : ILocalServerHost
+    Action<LocalServerEvent> onEvent) : TcpServerHost(options, LocalServerKind.Sftp, onEvent)
 {
-    private readonly CancellationTokenSource _stop = new();
-    private readonly ConcurrentDictionary<TcpClient, byte> _open = new();
-    private TcpListener? _listener;
-    private Task? _accepting;
     private SshEcdsa.KeyPair? _hostKey;
 
-    public Task StartAsync(CancellationToken ct)
+    public override Task StartAsync(CancellationToken ct)
     {
         using (var key = System.Security.Cryptography.ECDsa.Create())
         {
@@ -41,38 +35,10 @@ public sealed class SftpServerHost(LocalServerOptions options, string? password,
             _hostKey = new SshEcdsa.KeyPair(SshEcdsa.ECDsaSha2Nistp384);
             _hostKey.ImportParameters(key.ExportParameters(true));
         }
-        var address = IPAddress.TryParse(options.BindAddress, out var a) ? a : IPAddress.Any;
-        _listener = new TcpListener(address, options.Port);
-        _listener.Start();
-        _accepting = Task.Run(AcceptLoopAsync);
-        Raise(LocalServerEventCode.Started, detail: _listener.LocalEndpoint.ToString());
-        return Task.CompletedTask;
+        return base.StartAsync(ct);
     }
 
-    private async Task AcceptLoopAsync()
-    {
-        while (!_stop.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await _listener!.AcceptTcpClientAsync(_stop.Token).ConfigureAwait(false); }
-            catch (Exception) { return; }
-            if (_open.Count >= LocalServerDefaults.MaxClients)
-            {
-                Raise(LocalServerEventCode.TooManyClients, Peer(client));
-                client.Dispose();
-                continue;
-            }
-            _open[client] = 0;
-            _ = Task.Run(async () =>
-                {
-                    try { await ServeAsync(client).ConfigureAwait(false); }
-                    catch (Exception) { }
-                    finally { _open.TryRemove(client, out _); client.Dispose(); }
-                });
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
+    protected override async Task ServeAsync(TcpClient client)
     {
         string peer = Peer(client);
         var ended = new TaskCompletionSource();
@@ -119,16 +85,8 @@ public sealed class SftpServerHost(LocalServerOptions options, string? password,
                     };
             };
         session.Closed += (_, _) => ended.TrySetResult();
-        await session.ConnectAsync(client.GetStream(), _stop.Token).ConfigureAwait(false);
-        await ended.Task.WaitAsync(_stop.Token).ConfigureAwait(false);
-    }
-
-    private static string Peer(TcpClient client) => (client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "";
-
-    private void Raise(LocalServerEventCode code, string? client = null, string? file = null, long bytes = 0, string? detail = null)
-    {
-        try { onEvent(new LocalServerEvent(DateTimeOffset.UtcNow, LocalServerKind.Sftp, code, client, file, bytes, detail)); }
-        catch (Exception) { }
+        await session.ConnectAsync(client.GetStream(), Stopping).ConfigureAwait(false);
+        await ended.Task.WaitAsync(Stopping).ConfigureAwait(false);
     }
 
     /// <summary>One SFTP v3 subsystem conversation.</summary>
@@ -393,23 +351,9 @@ public sealed class SftpServerHost(LocalServerOptions options, string? password,
     private LocalServerOptions Options => options;
     private RootJail Jail => jail;
 
-    public async Task StopAsync()
+    public override async ValueTask DisposeAsync()
     {
-        _stop.Cancel();
-        _listener?.Stop();
-        foreach (var client in _open.Keys) try { client.Client.Shutdown(SocketShutdown.Both); client.Dispose(); } catch (Exception) { }
-        if (_accepting != null)
-        {
-            await _accepting.ConfigureAwait(false);
-            Raise(LocalServerEventCode.Stopped);
-        }
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        if (!_stop.IsCancellationRequested) await StopAsync().ConfigureAwait(false);
-        _listener?.Dispose();
+        await base.DisposeAsync().ConfigureAwait(false);
         _hostKey?.Dispose();
-        _stop.Dispose();
     }
 }
