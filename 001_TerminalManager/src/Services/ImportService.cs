@@ -499,7 +499,7 @@ public sealed class ImportService
                 var kind = S("Type", "ObjectType").ToLowerInvariant();
                 var type = kind switch
                 {
-                    var k when k.Contains("remotedesktop") || k.Contains("rdp") => "rdp",
+                    var k when k.Contains("remotedesktop") || k.Contains("rdp") || k.Contains("rds") => "rdp",
                     var k when k.Contains("vnc") => "vnc",
                     var k when k.Contains("web") => "web",
                     var k when k.Contains("ftp") || k.Contains("filetransfer") => "ftp",

@@ -66,6 +66,22 @@ public sealed class ImportJobTests : IDisposable
     }
 
     [Fact]
+    public void RoyalTsRemoteDesktopConnectionsImportAsRdp()
+    {
+        var json = Path.Combine(_dir, "royal.json");
+        File.WriteAllText(json, """
+            {"Objects":[
+             {"ObjectType":"RoyalFolder","Name":"Office"},
+             {"ObjectType":"RoyalRDSConnection","Name":"desk","URI":"desk.test","Port":3390,"CredentialUsername":"ann","Path":"Office/Desks"},
+             {"ObjectType":"RoyalSSHConnection","Name":"box","URI":"box.test","Path":"Office"}]}
+            """);
+        var royal = ImportService.ImportFile(json);
+        Assert.Equal((2, 0), (royal.ClientCount, royal.SkippedRows));
+        var desk = Assert.Single(royal.Clients, c => c.Client.Name == "desk").Client;
+        Assert.Equal(("rdp", "desk.test", 3390, "ann", @"Office\Desks"), (desk.Type, desk.Host, desk.Port, desk.Username, desk.Group));
+    }
+
+    [Fact]
     public void ExportToCsvAndASealedBackupReadBack()
     {
         var source = NewStore();
