@@ -85,9 +85,12 @@ namespace TerminalManager.Controls
                 _rowHeights[i / _columns] = Math.Max(_rowHeights[i / _columns], cards[i].DesiredSize.Height);
                 defaultCardWidth = Math.Max(defaultCardWidth, cards[i].DesiredSize.Width);
             }
-            // With no width limit the panel asks for the widest card times the column count, so
-            // every column can be as wide as the widest card.
-            double desiredWidth = double.IsInfinity(available.Width) ? defaultCardWidth * _columns : available.Width;
+            // With no width limit the panel asks for the widest card (at least MinColumnWidth) times
+            // the column count, so every column can be as wide as the widest card and arrange keeps
+            // this column count.
+            double desiredWidth = double.IsInfinity(available.Width) ? Math.Max(defaultCardWidth, MinColumnWidth) * _columns : available.Width;
+            // Divider positions depend on this pass's columns and row heights, so repaint them.
+            InvalidateVisual();
             return new System.Windows.Size(desiredWidth, _rowHeights.Sum());
         }
 
