@@ -89,7 +89,7 @@ namespace TerminalManager.Controls
 
         private void PasteCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = _input.IsEnabled && _canUse();
+            e.CanExecute = _input.IsEnabled;
             // Marked handled so the TextBox's own paste state is never consulted.
             e.Handled = true;
         }
