@@ -667,7 +667,7 @@ public sealed partial class AiChatPanel : UserControl, IDisposable
             {
                 // The transcript is rebuilt from the compacted history. clearReport:false keeps
                 // the commands already run, so a later report still lists them.
-                ResetForNewAgent(clearReport: false);
+                ClearTranscript(clearReport: false);
                 RenderTranscript(_rdpAgent?.ExportTranscript() ?? _agent!.ExportTranscript());
                 AddNote(LocalizationService.T("Conversation compacted. Older turns were replaced with a summary."), false);
                 // Warns when the provider reported a length cut-off, because the summary may then
@@ -677,6 +677,7 @@ public sealed partial class AiChatPanel : UserControl, IDisposable
             }
         }
         catch (OperationCanceledException) { /* stopped */ }
+        // The agent has already raised Error (redacted) and TurnFinished for a failed compaction.
         catch (Exception) { }
     }
 
@@ -921,8 +922,13 @@ public sealed partial class AiChatPanel : UserControl, IDisposable
         if (!_rdpCards.TryGetValue(checkpoint.Action, out var card)) return;
         card.ShowRollback(async () =>
         {
-            // A rollback is not started while a turn is running.
-            if (_rdpAgent == null || _rdpAgent.IsBusy) return;
+            // A rollback is not started while a turn is running; the button stays usable for later.
+            if (_rdpAgent == null || _rdpAgent.IsBusy)
+            {
+                AddNote(LocalizationService.T("Wait for the current AI response before rolling back."), false);
+                card.EnableRollback();
+                return;
+            }
             card.SetStatus(LocalizationService.T("Restoring the original state…"));
             var ok = await _rdpAgent.RollbackAsync(checkpoint, CancellationToken.None);
             if (_rdpActions.TryGetValue(checkpoint.Action, out var entry)) entry.RollbackStatus = ok ? "completed and verified" : "failed or unverified";
@@ -1247,6 +1253,11 @@ public sealed partial class AiChatPanel : UserControl, IDisposable
         // transcript.
         _stream.Take();
         DetachAgent();
+        ClearTranscript(clearReport);
+    }
+
+    private void ClearTranscript(bool clearReport)
+    {
         Messages.Children.Clear();
         _cards.Clear();
         _rdpCards.Clear(); _rdpActions.Clear();
@@ -1523,6 +1534,8 @@ public sealed partial class AiChatPanel : UserControl, IDisposable
                 : LocalizationService.T("Action failed");
 
         public void SetStatus(string value) => _status.Text = value;
+
+        public void EnableRollback() => _rollback.IsEnabled = true;
 
         public void ShowPowerShellResult(RdpPowerShellExecution result)
         {
