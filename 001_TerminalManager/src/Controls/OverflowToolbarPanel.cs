@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -186,7 +187,9 @@ public sealed class OverflowToolbarPanel : Panel
 
             var item = new MenuItem
             {
-                Header = button.Content is string s ? s : button.Content?.ToString(),
+                Header = button.Content is string s ? s
+                    : !string.IsNullOrEmpty(AutomationProperties.GetName(button)) ? AutomationProperties.GetName(button)
+                    : button.ToolTip as string ?? button.Content?.ToString(),
                 IsEnabled = button.IsEnabled,
                 ToolTip = button.ToolTip,
             };
