@@ -410,8 +410,8 @@ namespace TerminalManager.Controls
             {
                 return false;
             }
-            // Trailing separators are trimmed so the paths below compare as written.
-            string targetRoot = Path.GetFullPath(DriveAnchored(targetDirectory)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Trailing separators are trimmed, except a drive root's own, so the paths below compare as written.
+            string targetRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(DriveAnchored(targetDirectory)));
             int changed = 0;
             bool replaceAll = false;
             foreach (var entry in entries)
@@ -821,12 +821,14 @@ namespace TerminalManager.Controls
             if (File.Exists(source))
             {
                 var info = new FileInfo(source);
+                long length = info.Length;
+                DateTime writtenUtc = info.LastWriteTimeUtc;
                 // The copy never overwrites: the temporary folder is new, so an existing file
                 // there could only mean something else wrote into it.
                 File.Copy(source, target, false);
                 // The length and time are read before the copy, so a write during the copy makes
                 // the later comparison fail and the source file is kept.
-                files.Add((source, info.Length, info.LastWriteTimeUtc));
+                files.Add((source, length, writtenUtc));
                 LocalFileCopiedForTest?.Invoke(source);
                 return;
             }
