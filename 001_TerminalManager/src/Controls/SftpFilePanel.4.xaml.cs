@@ -314,13 +314,14 @@ public partial class SftpFilePanel : UserControl, IDisposable
     private void InvertSelection_Click(object sender, RoutedEventArgs e)
     {
         var list = ActiveList();
-        // Only rows that have a generated container are flipped; with virtualisation rows scrolled
-        // out of view keep their selection unchanged.
+        // Selection is flipped on the items themselves, so rows scrolled out of view are included.
+        var selected = new HashSet<object>(((System.Windows.Controls.ListBox)list).SelectedItems.Cast<object>(), ReferenceEqualityComparer.Instance);
+        list.UnselectAll();
         for (int i = 0; i < list.Items.Count; i++)
         {
-            if (list.ItemContainerGenerator.ContainerFromIndex(i) is ListViewItem item)
+            if (!selected.Contains(list.Items[i]))
             {
-                item.IsSelected = !item.IsSelected;
+                ((System.Windows.Controls.ListBox)list).SelectedItems.Add(list.Items[i]);
             }
         }
     }
