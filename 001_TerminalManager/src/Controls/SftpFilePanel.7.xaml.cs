@@ -137,7 +137,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
     private async Task QueueMoveTransferAsync()
     {
         if (PamRefuses(_activePane == ActivePane.Remote
-            ? PamGateway.PamFileAction.Upload : PamGateway.PamFileAction.Download)) return;
+            ? PamGateway.PamFileAction.MoveRemoteToLocal : PamGateway.PamFileAction.MoveLocalToRemote)) return;
         if (!IsRemoteConnected || string.IsNullOrEmpty(_localPath)) return;
         if (_activePane == ActivePane.Local)
         {
