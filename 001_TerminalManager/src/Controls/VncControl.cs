@@ -203,11 +203,12 @@ public sealed class VncControl : WpfControl, IDisposable
         Dispatcher.InvokeAsync(() =>
         {
             _fw = w; _fh = h;
-            // The pixel format is Bgr32 at 96 DPI, so one framebuffer pixel maps to one DIP, and
-            // FbPoint can use image coordinates as they are.
+            // The pixel format is Bgr32 at 96 DPI, so one framebuffer pixel maps to one unit of the
+            // image's own space, and FbPoint can use image coordinates as they are.
             _bmp = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgr32, null);
             _image.Source = _bmp;
             _image.Width = w; _image.Height = h;
+            ScaleToDevicePixels(VisualTreeHelper.GetDpi(this));
             _dirty = true;
             _forceFullBlit = true;   // new buffer; the first blit must copy the whole frame
             // A new server size starts the resize timer again, so the local size is offered once
@@ -221,7 +222,15 @@ public sealed class VncControl : WpfControl, IDisposable
     protected override void OnDpiChanged(System.Windows.DpiScale oldDpi, System.Windows.DpiScale newDpi)
     {
         base.OnDpiChanged(oldDpi, newDpi);
+        ScaleToDevicePixels(newDpi);
         if (_resizeDebounce != null) { _resizeDebounce.Stop(); _resizeDebounce.Start(); }   // DPI change → new pixel size
+    }
+
+    /// <summary>With remote resize the server is asked for device pixels, so the image is scaled back
+    /// by the DPI and one framebuffer pixel lands on one device pixel.</summary>
+    private void ScaleToDevicePixels(DpiScale dpi)
+    {
+        if (_remoteResize) _image.LayoutTransform = new ScaleTransform(1 / dpi.DpiScaleX, 1 / dpi.DpiScaleY);
     }
 
     /// <summary>Ask the server to resize to our current pixel size (DesktopSize).</summary>
@@ -295,12 +304,14 @@ public sealed class VncControl : WpfControl, IDisposable
         // a modifier still held back must reach the remote before the click does
         SendKeys(_keyboard.Flush(true));
         _buttons |= ToButton(e.ChangedButton);
+        _image.CaptureMouse();
         SendPointer(e);
     }
     private void OnMouseUp(object sender, MouseButtonEventArgs e)
     {
         _buttons &= ~ToButton(e.ChangedButton);
         SendPointer(e);
+        if (_buttons == 0) _image.ReleaseMouseCapture();
     }
 
     private void OnMouseWheel(object sender, MouseWheelEventArgs e)
