@@ -877,7 +877,7 @@ public class ClientGroup : INotifyPropertyChanged
         {
             if (!string.Equals(path, "\x01On request", StringComparison.Ordinal))
             {
-                if (!string.Equals(path, "\x01Favourites", StringComparison.Ordinal))
+                if (!string.Equals(path, "\u0001Favourites", StringComparison.Ordinal))
                 {
                     return new string(path.SkipWhile(char.IsControl).ToArray());
                 }
