@@ -18,9 +18,10 @@ public static class SessionDots
 
     /// <summary>
     /// This relies on declaration order, where a lower value ranks higher: Connected beats
-    /// Disconnected. Reordering the enum changes this result.
+    /// Disconnected. None (no session) loses to any state. Reordering the enum changes this result.
     /// </summary>
-    public static SessionDot Best(SessionDot a, SessionDot b) => (int)a >= (int)b ? a : b;
+    public static SessionDot Best(SessionDot a, SessionDot b)
+        => a != SessionDot.None && (b == SessionDot.None || (int)a <= (int)b) ? a : b;
 
     /// The WPF resource key of the state's brush; null for an unknown state.
     public static string? BrushKey(SessionDot dot) => dot switch

@@ -1,3 +1,4 @@
+using TerminalManager.Models;
 using TerminalManager.Services;
 
 namespace TerminalManager.Tests.Views;
@@ -28,5 +29,14 @@ public class FolderRulesTests
         Assert.True(rights.ViewOnly("C"));
         Assert.False(rights.ViewOnly("D"));
         Assert.False(rights.ViewOnly("Empty"));
+    }
+
+    [Fact]
+    public void AFolderShowsTheBestDotOfTheSessionsBelowIt()
+    {
+        // Folded from None, as a folder heading folds the dots of its open tabs.
+        Assert.Equal(SessionDot.Connected,
+            new[] { SessionDot.Disconnected, SessionDot.Connected }.Aggregate(SessionDot.None, SessionDots.Best));
+        Assert.Equal(SessionDot.Disconnected, SessionDots.Best(SessionDot.None, SessionDot.Disconnected));
     }
 }
