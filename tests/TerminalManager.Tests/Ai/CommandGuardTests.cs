@@ -20,6 +20,14 @@ public class CommandGuardTests
         Assert.Equal(autoRun, p.AutoRun);
     }
 
+    [Fact]
+    public void AShellWithAShortOptionNeedsApprovalButItsVersionDoesNot()
+    {
+        Assert.Equal(CommandVerdict.NeedsApproval, AiCommandGuard.Classify("bash -v"));
+        Assert.Equal(CommandVerdict.NeedsApproval, AiCommandGuard.Classify("python3 -h"));
+        Assert.Equal(CommandVerdict.ReadOnly, AiCommandGuard.Classify("bash --version"));
+    }
+
     [Theory]
     [InlineData("Get-Process | Sort-Object CPU -Descending | Select-Object -First 5", null)]
     [InlineData("Remove-Item C:\\inetpub\\wwwroot\\web.config", "secret")]

@@ -450,8 +450,11 @@ public static class AiCommandGuard
 
     private static bool IsInspectionOnlyInvocation(string name, IReadOnlyList<string> tokens)
     {
-        // A single help or version option on its own never does anything else.
-        if (tokens.Count == 2 && InspectionOnlyOptions.Contains(tokens[1])) return true;
+        // A single help or version option on its own never does anything else. A shell, editor or
+        // interpreter reads a short option such as -h or -v as a mode and still starts, so for those
+        // only --help and --version count.
+        if (tokens.Count == 2 && InspectionOnlyOptions.Contains(tokens[1])
+            && (tokens[1].StartsWith("--", StringComparison.Ordinal) || !InherentlyUnsafeCommand.IsMatch(name))) return true;
         if (!name.Equals("command", StringComparison.OrdinalIgnoreCase) || tokens.Count < 3) return false;
         // "command -v/-V NAME" only reports where a name resolves. Every name must be a plain
         // word, not an option.
@@ -828,8 +831,8 @@ public static class AiCommandGuard
                 }
             }
 
-            // A lone --help, --version, -h or -V, and "command -v NAME", skip all later argument
-            // rules.
+            // A lone --help, --version, -h or -V (only the long two for a shell, editor or
+            // interpreter), and "command -v NAME", skip all later argument rules.
             if (IsInspectionOnlyInvocation(name, words)) continue;
 
             if (name.Equals("git", StringComparison.OrdinalIgnoreCase)
