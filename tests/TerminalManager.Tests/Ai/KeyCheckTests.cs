@@ -58,5 +58,9 @@ public class KeyCheckTests
         var unreachable = AiConnectionTestResult.Failed("Custom", "stub-model", await Failure("", "stub-model", closed));
         Assert.Null(unreachable.HttpStatus);
         Assert.Equal("The provider could not be reached. Check the network and the Base URL.", unreachable.Summary);
+        // Without a Base URL, loading models sends the key nowhere rather than to a default service.
+        var noBase = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => AiProviders.ListModelsAsync("custom", Key, CancellationToken.None));
+        Assert.Contains("Base URL", noBase.Message);
     }
 }

@@ -343,6 +343,8 @@ namespace TerminalManager.Services.Ai
                     break;
                 default:
                     string? endpoint = EffectiveBaseUrl(provider, baseUrl);
+                    if (endpoint == null && info.BaseUrlEditable)
+                        throw new InvalidOperationException("This provider needs a Base URL.");
                     var oa = new OpenAIClient(
                         new System.ClientModel.ApiKeyCredential(string.IsNullOrWhiteSpace(apiKey) ? "not-needed" : apiKey),
                         OpenAiOptions(endpoint == null ? null : new Uri(endpoint)));
