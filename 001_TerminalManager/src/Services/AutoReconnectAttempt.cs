@@ -13,6 +13,7 @@ public sealed class AutoReconnectAttempt
     private int _needsUserRaised;
     private volatile bool _finished;
     private volatile bool _succeeded;
+    private readonly object _settleLock = new();
 
     public AutoReconnectAttempt(Action needsUser)
     {
@@ -47,31 +48,40 @@ public sealed class AutoReconnectAttempt
     /// already asked. Returns true when THIS call settled the attempt.</summary>
     public bool TakeFailure()
     {
-        // Once the user has been asked, a later failure must not also count as a retry.
-        if (Finished || NeedsUserRaised)
-            return false;
-        Finish();
-        return true;
+        lock (_settleLock)
+        {
+            // Once the user has been asked, a later failure must not also count as a retry.
+            if (Finished || NeedsUserRaised)
+                return false;
+            Finish();
+            return true;
+        }
     }
 
     /// <summary>Settles the attempt as needing the user, unless it was already settled.
     /// Returns true when THIS call settled the attempt.</summary>
     public bool TakeNeedsUser()
     {
-        if (Finished)
-            return false;
-        Finish();
-        return true;
+        lock (_settleLock)
+        {
+            if (Finished)
+                return false;
+            Finish();
+            return true;
+        }
     }
 
     /// <summary>Settles the attempt as stopped (the tab was closed), unless it was already
     /// settled. Returns true when THIS call settled the attempt.</summary>
     public bool TakeStop()
     {
-        if (Finished)
-            return false;
-        Finish();
-        return true;
+        lock (_settleLock)
+        {
+            if (Finished)
+                return false;
+            Finish();
+            return true;
+        }
     }
 
     /// <summary>The attempt restored the connection. Backed by a volatile field, as it is
