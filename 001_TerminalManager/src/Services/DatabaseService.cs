@@ -378,6 +378,7 @@ public partial class DatabaseService
         // Each key is bound as its own parameter, e.g. three keys give "$k0,$k1,$k2".
         var placeholders = string.Join(",", keys.Select((_, i) => $"$k{i}"));
         var args = keys.Select((k, i) => new SqlArg($"$k{i}", k)).ToArray();
+        foreach (var k in keys) result[k] = null;
         foreach (var row in _sql.Query("SELECT meta_key, value FROM app_meta WHERE meta_key IN (" + placeholders + ")", args))
             result[row.GetString("meta_key")] = row.IsNull("value") ? null : row.GetString("value");
         return result;
