@@ -73,23 +73,24 @@ public static class KnownHostsService
                 Thread.Sleep(100);
             }
         }
-        // The path is recorded even when the content turns out to be empty or unreadable, so the
+        // The path is recorded even when the content turns out to be empty, so the
         // empty store below is cached for this path.
         _cachePath = path;
         try
         {
-            // Content without the "dpapi:" prefix, or content that will not unprotect, is ignored
-            // and counts as an empty store.
+            // An existing file without the "dpapi:" prefix, or content that will not unprotect,
+            // makes the store unusable.
             if (protectedJson?.StartsWith("dpapi:", StringComparison.Ordinal) == true
                 && CryptoService.TryUnprotectLocal(protectedJson, out var json) && !string.IsNullOrEmpty(json))
             {
                 _cache = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json);
             }
+            else if (protectedJson is not null) return null;
         }
         catch
         {
-            // An unreadable store is treated as empty: the next connect re-pins on first contact (TOFU anew) rather
-            // than failing the connection outright - a lost cache must not brick access to the hosts.
+            // Content that will not deserialize makes the store unusable - never fall back to empty.
+            return null;
         }
 
         // A JSON literal "null" also ends here as an empty store. A new store compares keys

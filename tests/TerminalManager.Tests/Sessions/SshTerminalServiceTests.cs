@@ -68,3 +68,28 @@ public class SshTerminalServiceTests
         RunInShell(opt with { PinnedHostKeySha256 = known });
     }
 }
+
+/// <summary>The known-hosts store of a profile whose file does not open here. It switches the
+/// profile root, so it runs in the collection that runs alone.</summary>
+[Collection("PostgreSQL server")]
+public class KnownHostsStoreTests
+{
+    [Fact]
+    public void AStoreThatDoesNotOpenIsReportedAndKeptAsItIs()
+    {
+        var root = ProfilePaths.Root;
+        ProfilePaths.Configure(Directory.CreateTempSubdirectory("tm-hosts-").FullName);
+        try
+        {
+            var path = ProfilePaths.In("known_hosts.json");
+            File.WriteAllText(path, "dpapi:AAAA");
+            Assert.False(KnownHostsService.StoreReadable());
+            KnownHostsService.Trust("srv.example", 22, "SHA256:new");
+            Assert.Equal("dpapi:AAAA", File.ReadAllText(path));
+        }
+        finally
+        {
+            ProfilePaths.Configure(root);
+        }
+    }
+}
