@@ -410,7 +410,7 @@ public sealed class PamGatewayStandIn : IAsyncDisposable
             };
             _requests[request.Id] = request;
             Open(server.Account, "breakglass", request.Grant.Value.Ends);
-            return Ok(new { id = request.Id, number = request.Number, state = "approved", endsAt = request.Grant.Value.Ends, grant = new { startsAt = now, endsAt = request.Grant.Value.Ends } });
+            return Ok(new { id = request.Id, number = request.Number, state = request.State, endsAt = request.Grant.Value.Ends, grant = new { startsAt = now, endsAt = request.Grant.Value.Ends } });
         }
     }
 

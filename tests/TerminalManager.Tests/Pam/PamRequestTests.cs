@@ -78,7 +78,7 @@ public sealed partial class PamGatewayTests
         var result = await PamEmergencyFlow.UseAsync(api, form);
 
         Assert.True(result.Granted);
-        Assert.Equal("approved", result.Grant!.State);
+        Assert.Equal("granted", result.Grant!.State);
         Assert.True(result.Grant.EndsAt > DateTimeOffset.UtcNow.AddMinutes(50));
         Assert.Equal("", form.Code);
         await session.RefreshCatalogAsync();

@@ -171,7 +171,7 @@ public static class PamBreakGlass
     /// </summary>
     internal static bool Valid(PamBreakGlassResult result) =>
         result is not null && result.Id != Guid.Empty
-                           && string.Equals(result.State, "approved", StringComparison.Ordinal)
+                           && string.Equals(result.State, "granted", StringComparison.Ordinal)
                            && result.EndsAt != default
                            && result.Grant is { } g && g.EndsAt > g.StartsAt;
 }
