@@ -64,7 +64,14 @@ public sealed class PamSessionRequestApi : IPamRequestApi, IPamBreakGlassApi
         using var link = Link(ct);
         // This call does not go through Call, so it is awaited here to keep the linked source
         // alive until the call completes.
-        return await session.BreakGlassAsync(draft, link.Token);
+        try
+        {
+            return await session.BreakGlassAsync(draft, link.Token);
+        }
+        catch (PamCertificateException e)
+        {
+            throw new PamApiException(e.Code, 0, null, null, e);
+        }
     }
 }
 
