@@ -649,7 +649,9 @@ public static class ProfilePaths
 			var folder = FolderFor(IdentityFor(settings, owner), owner);
 			if (!Directory.Exists(folder))
 			{
-				var free = FoldersFor(owner).Where(Free).ToList();
+				var free = FoldersFor(owner)
+					.Where(d => Path.GetFileName(d).Length == FolderNameFor("", owner).Length)
+					.Where(Free).ToList();
 				// Without an exact folder, only a single free folder for this owner qualifies;
 				// zero or several leave the data in place.
 				if (free.Count != 1)

@@ -38,6 +38,29 @@ public class SavedSignInTests
     }
 
     [Fact]
+    public void ASavedSignInIsNotSplitIntoTheFolderOfALongerName()
+    {
+        var root = ProfilePaths.Root;
+        var temp = Directory.CreateTempSubdirectory("tm-split-").FullName;
+        ProfilePaths.Configure(temp);
+        try
+        {
+            File.WriteAllText(Path.Combine(temp, "settings.json"),
+                """{"DatabaseMode":"Local","SavedUsername":"ada","SavedPassword":"pw-ada"}""");
+            // "ada" has no folder here; the only free one is that of the account "ada-smith".
+            var other = Directory.CreateDirectory(Path.Combine(temp, "Users", "ada-smith-0123abcd")).FullName;
+
+            ProfilePaths.SettleWholeRoot();
+
+            Assert.False(File.Exists(Path.Combine(other, "settings.json")));
+        }
+        finally
+        {
+            ProfilePaths.Configure(root);
+        }
+    }
+
+    [Fact]
     public void AnUnreachablePortalOpensTheCopyThisProfileKeptWithItsCachedRights()
     {
         TestProfile.Root();
