@@ -33,7 +33,7 @@ public static class QuickConnectSaveAs
 			Host = host, Port = session.Port,
 			Username = string.IsNullOrWhiteSpace(typedUsername)
 				? session.Username ?? "" : typedUsername.Trim(),
-			Password = string.IsNullOrEmpty(typedPassword) ? null : typedPassword,
+			Password = string.IsNullOrEmpty(typedPassword) ? session.Password : typedPassword,
 			Group = null,
 		};
 	}

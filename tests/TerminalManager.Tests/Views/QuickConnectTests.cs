@@ -40,6 +40,13 @@ public class QuickConnectTests
     }
 
     [Fact]
+    public void SaveAsWithNothingTypedKeepsTheSessionsPassword()
+    {
+        var session = new Client { Id = -3, Type = "ssh", Host = "box", Username = "old", Password = "session-pw" };
+        Assert.Equal("session-pw", QuickConnectSaveAs.Draft(session, "", "").Password);
+    }
+
+    [Fact]
     public void ATitleAloneIsScoredWithEveryTokenRequired()
     {
         Assert.True(CommandPalette.Score("web", "web-01") > CommandPalette.Score("01", "web-01"));
