@@ -140,7 +140,7 @@ public sealed class SecretMoveView
             default:
                 // An unnamed outcome, "" included, is shown only when it has something to say; a
                 // cloud report with ChangedAfterSeal 2 and nothing else still shows a Result.
-                if (v.Migrated <= 0 && v.Unreadable.Count <= 0 && v.NotCovered.Count <= 0 && v.ChangedAfterSeal <= 0)
+                if (v.Migrated <= 0 && v.PutBack <= 0 && v.Unreadable.Count <= 0 && v.NotCovered.Count <= 0 && v.ChangedAfterSeal <= 0)
                 {
                     return SecretMoveShow.Nothing;
                 }
