@@ -267,6 +267,8 @@ public static class SecretMoveText
         // two kinds" wording.
         var moved = (survey.Plain > 0 ? 1 : 0) + (survey.Own > 0 ? 1 : 0);
         var others = survey.Others > 0;
+        if (moved == 0 && others)
+            return T(SurveyCannotMove);
         // With no others everything present is moved, so the "All" wording fits whether one kind
         // or both are present.
         var line = !others
