@@ -57,9 +57,9 @@ public class SerialTerminalService : IDisposable
     public void Connect(string portName, int baud, SerialOptions opt)
     {
         var hs = ParseHandshake(opt.FlowControl);
-        // Under hardware flow control the handshake owns the control lines, so DTR and RTS are not
-        // forced on.
-        var hwFlow = opt.FlowControl is "rtscts" or "dtrdsr";
+        // Under RTS/CTS flow control the handshake owns the control lines, so DTR and RTS are not
+        // forced on. DTR/DSR has no handshake in the library, so DTR is held on for it.
+        var hwFlow = opt.FlowControl is "rtscts";
         _port = new SerialPort(
             ValidateDevice(portName),
             baud,
