@@ -27,7 +27,12 @@ public sealed class SessionLogService : IDisposable
         // "session", so the path is always valid.
         var base_ = new string((string.IsNullOrWhiteSpace(connectionName) ? "session" : connectionName)
             .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
-        _basePath = Path.Combine(dir, $"{base_}-{DateTime.Now:yyyyMMdd-HHmmss}");
+        var stamped = Path.Combine(dir, $"{base_}-{DateTime.Now:yyyyMMdd-HHmmss}");
+        _basePath = stamped;
+        for (var n = 1; File.Exists(_basePath + ".log"); n++)
+        {
+            _basePath = $"{stamped}-{n}";
+        }
         Open();
     }
 
