@@ -106,9 +106,10 @@ namespace TerminalManager.Services
         static readonly Regex SchemeLike = new(@"^[a-z][a-z0-9+.\-]*:", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         /// <summary>
         /// A colon followed by up to five digits and then the end or a path, query or fragment is
-        /// read as a host and port, as in "localhost:8080/x", not as a scheme.
+        /// read as a host and port, as in "localhost:8080/x", not as a scheme. A colon followed by
+        /// "//", as in "https://", is a scheme.
         /// </summary>
-        static readonly Regex PortAfterColon = new(@"^[^:]*:\d{0,5}([/?#]|$)", RegexOptions.CultureInvariant);
+        static readonly Regex PortAfterColon = new(@"^[^:]*:(?!//)\d{0,5}([/?#]|$)", RegexOptions.CultureInvariant);
         /// <summary>
         /// Text like "user:pass@host" is a login before a host, not a scheme.
         /// </summary>

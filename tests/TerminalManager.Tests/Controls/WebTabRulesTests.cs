@@ -34,6 +34,14 @@ public class WebTabRulesTests
     }
 
     [Fact]
+    public void AFullAddressStartsWithASchemeAndAPortMarksAHost()
+    {
+        Assert.True(IsSchemeNotHost("https://example.test/"));
+        Assert.True(IsSchemeNotHost("ftp://files.example.test/"));
+        Assert.False(IsSchemeNotHost("localhost:8080/x"));
+    }
+
+    [Fact]
     public void ShortcutsAreLeftToTheFieldTheyAreTypedIn()
     {
         Assert.False(TabHandles(KeyAction.Back, KeyFocus.Page));
