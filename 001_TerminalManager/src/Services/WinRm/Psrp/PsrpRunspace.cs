@@ -95,7 +95,17 @@ public sealed class PsrpRunspace : IDisposable
         while (!stop.IsCancellationRequested
             && System.Diagnostics.Stopwatch.GetElapsedTime(started) < RunDeadline)
         {
-            var round = await ReceiveAsync(pipeline, token).ConfigureAwait(false);
+            Round round;
+            try
+            {
+                round = await ReceiveAsync(pipeline, token).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A cancelled or failed Receive leaves the pipeline running, so it is abandoned.
+                _ = AbandonAsync(pipeline);
+                throw;
+            }
             // A timeout ends the run with the text gathered so far and state Running, not with an
             // error.
             if (round.TimedOut)
