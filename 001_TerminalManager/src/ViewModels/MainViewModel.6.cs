@@ -192,11 +192,11 @@ namespace TerminalManager.ViewModels
                     if (_folderCredentials.TryGetValue(folder, out var credId))
                     {
                         var cred = CredentialById(credId);
-                        // Only a visible credential marked unavailable ends the walk. A visible
-                        // credential that is available lets the walk go on to further ancestors
+                        // The nearest visible credential ends the walk and answers. A hidden or
+                        // dangling assignment lets the walk go on to further ancestors
                         // and then to the row's own flag.
-                        if (cred != null && CanViewCredential(cred) && cred.PasswordUnavailable)
-                            return true;
+                        if (cred != null && CanViewCredential(cred))
+                            return cred.PasswordUnavailable;
                     }
                     folder = ParentFolder(folder);
                 }
