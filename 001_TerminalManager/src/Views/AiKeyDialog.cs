@@ -309,6 +309,8 @@ public partial class AiKeyDialog : Window
 
     private void ShowConnectionResult(AiConnectionTestResult result)
     {
+        // The dialog may have been closed while the check was still running.
+        if (PresentationSource.FromVisual(this) == null) return;
         var dialog = new AiConnectionResultDialog(result) { Owner = this };
         dialog.ShowDialog();
     }
