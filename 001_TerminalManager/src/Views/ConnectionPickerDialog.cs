@@ -407,6 +407,8 @@ public partial class ConnectionPickerDialog : Window
 
     private void Choose(Client client)
     {
+        if (PamClosedWay.IsClosed(client))
+            return;
         Chosen = client;
         DialogResult = true;
     }
