@@ -24,6 +24,7 @@ public partial class LoginWindow : Window
     string? _pendingCloudPassword;
     bool _cloudAccountTwoFactor;
     bool _cloudLoginInFlight;
+    bool _localLoginInFlight;
 
     void ShowPamPanel()
     {
@@ -529,6 +530,21 @@ public partial class LoginWindow : Window
     }
 
     async void Login_Click(object sender, RoutedEventArgs e)
+    {
+        // A second click or Enter while the first sign-in still waits is ignored.
+        if (_localLoginInFlight) return;
+        _localLoginInFlight = true;
+        try
+        {
+            await LoginCore();
+        }
+        finally
+        {
+            _localLoginInFlight = false;
+        }
+    }
+
+    async Task LoginCore()
     {
         ErrorBox.Visibility = Visibility.Collapsed;
         string username = UsernameBox.Text.Trim();
