@@ -223,7 +223,7 @@ public partial class MainWindow : Window
             UpdateStatusBar();
             // Each pane, including a split's second terminal, re-reads the appearance settings;
             // awaited one after another.
-            foreach (var state in _tabs)
+            foreach (var state in _tabs.ToList())
             {
                 if (state.Terminal != null)
                 {
