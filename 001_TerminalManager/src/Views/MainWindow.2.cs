@@ -236,7 +236,7 @@ namespace TerminalManager.Views
             // placeholder lets the lambda refer to the variable that is assigned on the next line.
             SshKeyInstallWindow window = null!;
             window = new SshKeyInstallWindow(recordName, line, dlg.ChosenMany,
-                (c, ct) => InstallKeyOnAsync(c, publicKeyLine, window, ct), afterRun)
+                (c, ct) => InstallKeyOnAsync(c, line, window, ct), afterRun)
             { Owner = owner };
             window.ShowDialog();
             return Task.CompletedTask;
