@@ -33,7 +33,8 @@ public partial class MainWindow : Window
         SetTabStatus(state, TabStatus.Disconnected);
         // The short settle comes before the loss is reported, after the disconnected state is set.
         await Task.Delay(400);
-        SessionLost(state, ConnectionLoss.DisplayLost(), reason);
+        if (_tabs.Contains(state))
+            SessionLost(state, ConnectionLoss.DisplayLost(), reason);
     }
 
     private Client? VisibleClientById(int id) =>
