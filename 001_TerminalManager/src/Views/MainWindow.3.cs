@@ -245,9 +245,9 @@ namespace TerminalManager.Views
                     bool result = false;
                     bool saveCreds = false;
                     cancelBtn.Click += (_, _) => prompt.Close();
-                    // This reads passBox.Password even if the reveal toggle is on, so text typed
-                    // in the plain box only counts after it has been toggled back.
-                    okBtn.Click += (_, _) => { manualUsername = userBox.Text; manualPassword = passBox.Password; saveCreds = saveCheck?.IsChecked == true; result = true; prompt.Close(); };
+                    // This reads whichever password view is showing, so text typed in the plain
+                    // box counts even while the reveal toggle is on.
+                    okBtn.Click += (_, _) => { manualUsername = userBox.Text; manualPassword = showPassBtn.IsChecked == true ? passPlain.Text : passBox.Password; saveCreds = saveCheck?.IsChecked == true; result = true; prompt.Close(); };
                     // Enter in the username box submits through the same Click handler, so the
                     // values are captured the same way as with the OK button.
                     userBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) okBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); };
