@@ -457,11 +457,13 @@ public partial class MainWindow : Window
         bool stacked = HomeListsStacked(e.NewSize.Width - WelcomeContent.Padding.Left
             - WelcomeContent.Padding.Right - SystemParameters.VerticalScrollBarWidth);
         // In the stacked layout the side list moves to row 1 of column 0. The gap and side column
-        // collapse to zero width, and a top margin of 16 replaces the column gap.
+        // collapse to zero width, and a top margin of 16 replaces the column gap. Side by side, the
+        // side column keeps at least 240, so 320 + 16 + 240 still fits the narrowest two-column page
+        // once the page's 24 px margins come off.
         HomeListsMain.MinWidth = stacked ? 0 : 320;
         HomeListsGap.Width = new GridLength(stacked ? 0 : 16);
         HomeListsSide.Width = stacked ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
-        HomeListsSide.MinWidth = stacked ? 0 : FsBarDwellMs;
+        HomeListsSide.MinWidth = stacked ? 0 : 240;
         Grid.SetColumn(HomeSideColumn, stacked ? 0 : 2);
         Grid.SetRow(HomeSideColumn, stacked ? 1 : 0);
         HomeSideColumn.Margin = new Thickness(0, stacked ? 16 : 0, 0, 0);
