@@ -344,13 +344,13 @@ public partial class MainWindow
         OnMiddleClick(tab, () => CloseTabAsked(st, RebuildFsBar));
         var miDup = new MenuItem { Header = T("Duplicate") };
         miDup.Click += async (_, _) => { await DuplicateTab(st, false); RebuildFsBar(); };
-        var miDupPath = new MenuItem { Header = T("Duplicate with cwd"), Visibility = string.Equals(st.Client.Type, "ssh", StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed };
+        var miDupPath = new MenuItem { Header = T("Duplicate with cwd"), Visibility = string.Equals(c?.Type, "ssh", StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed };
         miDupPath.Click += async (_, _) => { await DuplicateTab(st, true); RebuildFsBar(); };
         // Duplicate entries are hidden for tabs that have a PAM account ID.
         if (st.PamAccountId.HasValue) { miDup.Visibility = Visibility.Collapsed; miDupPath.Visibility = Visibility.Collapsed; }
         var miSave = new MenuItem { Header = T("Save as connection") };
         miSave.Click += async (_, _) => { await SaveQuickConnectAsConnection(st); RebuildFsBar(); };
-        miSave.Visibility = QuickConnectSaveAs.Offers(st.Client.Id, _quickConnectIds)
+        miSave.Visibility = c != null && QuickConnectSaveAs.Offers(c.Id, _quickConnectIds)
             ? Visibility.Visible : Visibility.Collapsed;
         var miReset = new MenuItem { Header = T("Reset"), ToolTip = T("Reconnect this session") };
         miReset.Click += (_, _) => { ReconnectTab(st, false, true); RebuildFsBar(); };
