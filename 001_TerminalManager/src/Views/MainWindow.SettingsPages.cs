@@ -196,6 +196,7 @@ namespace TerminalManager.Views
             catch (Exception ex)
             {
                 AppLog.Write("pam", $"catalogue refresh: {ex.GetType().Name}");
+                ArmPamGrantWarning();
             }
             finally
             {
@@ -210,7 +211,7 @@ namespace TerminalManager.Views
         {
             // A read already in flight may have started before the caller asked. Waiting for it
             // and then reading again means the answer reflects the state at the time of the call.
-            if (_pamRefreshing && _pamRefreshDone is { } prior)
+            while (_pamRefreshing && _pamRefreshDone is { } prior)
                 await prior.Task;
             await RefreshPamCatalogAsync(onlyIfStale: false);
         }
