@@ -606,7 +606,7 @@ namespace TerminalManager.Views
             {
                 AppDialog.Show(ex.Message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 AppDialog.Show(LocalizationService.T("Could not save the certificate:\n{0}", ex.Message),
                     title, MessageBoxButton.OK, MessageBoxImage.Warning);
