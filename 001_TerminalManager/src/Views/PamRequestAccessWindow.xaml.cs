@@ -235,19 +235,29 @@ public partial class PamRequestAccessWindow
             }
             });
         }
-        finally { _sending = false; }
+        finally
+        {
+            _sending = false;
+            if (!Filed) SendButton.IsEnabled = true;
+        }
     }
 
     async Task WatchAsync(Func<Task> run)
     {
         // Cancellation from the window closing is expected and ignored; other failures are logged
-        // by type name only and shown on the status note if the window is still loaded.
+        // by type name only and shown on the form or the status note, whichever shows, if the
+        // window is still loaded.
         try { await run(); }
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
             AppLog.Write("pam", "request window: " + ex.GetType().Name);
-            if (IsLoaded) StatusNote.Text = Loc.T("Something went wrong. Open My access requests to see the request.");
+            if (IsLoaded)
+            {
+                var text = Loc.T("Something went wrong. Open My access requests to see the request.");
+                if (FormPanel.Visibility == Visibility.Visible) ProblemText.Text = text;
+                else StatusNote.Text = text;
+            }
         }
     }
 
