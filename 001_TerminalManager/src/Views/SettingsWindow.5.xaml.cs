@@ -139,7 +139,18 @@ public partial class SettingsWindow : Window
                 // This runs before the master fields are cleared in s. It reads settings.json as
                 // it still stands, so the old salt and verifier are still present to move into the
                 // old database.
-                if (DatabaseChanged) TryPreserveLegacyVaultMetadata();
+                if (DatabaseChanged)
+                {
+                    try { TryPreserveLegacyVaultMetadata(); }
+                    catch (Exception ex)
+                    {
+                        rollback.Restore();
+                        DatabaseChanged = false;
+                        AppDialog.Show(LocalizationService.T("Could not save: {0}", ex.Message),
+                            LocalizationService.T("Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
+                }
                 if (!keepVaultForSignIn) VaultService.Lock();
                 // The master-password fields belong to the database being left. They are blanked
                 // so the target never inherits them.
@@ -380,8 +391,8 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// Moves master-password metadata from settings.json into the current database. Cloud mode, or
-    /// a missing salt or verifier, means there is nothing to move. Any error is ignored so that the
-    /// switch can proceed.
+    /// a missing salt or verifier, means there is nothing to move. Any error is logged and passed
+    /// on so that the switch stops.
     /// </summary>
     private static void TryPreserveLegacyVaultMetadata()
     {
@@ -394,6 +405,8 @@ public partial class SettingsWindow : Window
         }
         catch
         {
+            AppLog.Write("settings", "moving the master-password metadata into the current database did not complete");
+            throw;
         }
     }
 
