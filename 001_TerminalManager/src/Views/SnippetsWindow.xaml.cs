@@ -173,10 +173,15 @@ namespace TerminalManager.Views
                 // A refused save keeps the typed content for a retry or a copy.
                 AppDialog.Show(ex.Message, LocalizationService.T("Error"),
                                MessageBoxButton.OK, MessageBoxImage.Error);
-                // After a failed update the list is reloaded from the store, but a failed insert
-                // has no Id yet, so the typed content stays in the boxes as is.
+                // After a failed update the list is reloaded from the store and the typed content
+                // is put back in the boxes; a failed insert has no Id yet, so the typed content
+                // stays in the boxes as is.
                 if (snip.Id != 0)
+                {
+                    var typed = (NameBox.Text, GroupBox.Text, CommandBox.Text, DescriptionBox.Text);
                     Reload(snip.Id);
+                    (NameBox.Text, GroupBox.Text, CommandBox.Text, DescriptionBox.Text) = typed;
+                }
                 return;
             }
             _isNew = false;
