@@ -1035,7 +1035,7 @@ public partial class UserDialog : Window
     {
         username = username.Trim();
         // A name that already holds '@' is used as written, with no handle added.
-        if (string.IsNullOrWhiteSpace(_userHandle) || username.Contains('@'))
+        if (string.IsNullOrWhiteSpace(_userHandle) || username.Length == 0 || username.Contains('@'))
         {
             return username;
         }
