@@ -162,8 +162,8 @@ public sealed class AppleAvcDepayloader
         byte[] payload)
     {
         var units = new List<AvcNalUnit>();
-        // Offset 3 skips the one-byte STAP-A header and the first two bytes after it.
-        var offset = 3;
+        // Offset 1 skips the one-byte STAP-A header.
+        var offset = 1;
         while (offset + 2 <= payload.Length)
         {
             var size = BinaryPrimitives.ReadUInt16BigEndian(payload.AsSpan(offset, 2));

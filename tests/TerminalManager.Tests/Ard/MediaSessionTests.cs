@@ -42,6 +42,16 @@ public class MediaSessionTests
     }
 
     [Fact]
+    public void AnAggregationPacketYieldsEachOfItsNalUnits()
+    {
+        // STAP-A (RFC 6184): the one-byte header, then each NAL unit after its 16-bit size.
+        byte[] sps = [0x67, 0x42, 0xC0, 0x1F], pps = [0x68, 0xCE, 0x3C, 0x80];
+        byte[] payload = [0x78, 0, 4, .. sps, 0, 4, .. pps];
+        var units = new AppleAvcDepayloader().Push(new DecryptedRtpPacket(100, false, 1, 100, 0x1000, 1, payload));
+        Assert.Equal([sps, pps], units.Select(unit => unit.Data));
+    }
+
+    [Fact]
     public async Task FourTileStreamsDecodeIntoOnePicture()
     {
         var clip = VideoDecoderTests.Clip("TM_TEST_HEVC_CLIP");
