@@ -254,9 +254,10 @@ public static class AppleClipboardCodec
         using var output = new MemoryStream();
         using var zlib = new ZLibStream(output, CompressionLevel.Optimal, leaveOpen: true);
         zlib.Write(inner, 0, inner.Length);
-        // The bytes are read from output while zlib is still open; leaveOpen keeps output usable
-        // once zlib is disposed.
+        // zlib is disposed before the bytes are read from output, which writes the final block and
+        // checksum; leaveOpen keeps output usable once zlib is disposed.
         zlib.Flush();
+        zlib.Dispose();
         return output.ToArray();
     }
 

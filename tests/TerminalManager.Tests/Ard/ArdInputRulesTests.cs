@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using TerminalManager.Controls;
 using TerminalManager.Services;
 using WelbeNo.Core;
@@ -49,5 +50,18 @@ public class ArdInputRulesTests
         Assert.True(ArdRemoteClipboard.IsEchoOfOwnPush(AppleClipboardCodec.ToMacText("a\r\nb"), "a\r\nb"));
         Assert.False(ArdRemoteClipboard.IsEchoOfOwnPush("other", "a"));
         Assert.Equal(ArdRemoteClipboard.MaxAcceptedChars, ArdRemoteClipboard.Cap(new string('x', 300_000)).Length);
+    }
+
+    [Fact]
+    public void TextSentToTheMacIsAWholeZlibStream()
+    {
+        var body = AppleClipboardCodec.BuildSendText("a\r\nb");
+        var inner = AppleClipboardCodec.Decompress(body.AsSpan(16));
+        Assert.Equal(AppleClipboardCodec.TryParseSendHeader(body)!.Value.UncompressedSize, inner.Length);
+        Assert.Equal("a\nb", AppleClipboardCodec.TryExtractText(AppleClipboardCodec.ParseItems(inner)));
+        // The stream is closed: it ends with the Adler-32 of what it carries.
+        uint a = 1, b = 0;
+        foreach (var value in inner) { a = (a + value) % 65521; b = (b + a) % 65521; }
+        Assert.Equal(b << 16 | a, BinaryPrimitives.ReadUInt32BigEndian(body.AsSpan(body.Length - 4)));
     }
 }
