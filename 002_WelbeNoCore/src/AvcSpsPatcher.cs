@@ -376,7 +376,7 @@ public static class AvcSpsPatcher
 					// _reorder is always set whenever contained is true, since both are read in
 					// the same block.
 					WriteUe(_reorder!.Value);
-					WriteUe(maxDecFrameBuffering);
+					WriteUe(Math.Max(maxDecFrameBuffering, Math.Max(_refs, LowDelayDpb)));
 				}
 
 				return;
