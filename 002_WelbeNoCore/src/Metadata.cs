@@ -195,7 +195,7 @@ public sealed record HevcAccessUnit(
     IReadOnlyList<uint> Ssrcs)
 {
     /// <summary>
-    /// IRAP types 16 to 21 mark a key frame; picture types also include the slice types 0 to 7.
+    /// IRAP types 16 to 21 mark a key frame; picture types also include the slice types 0 to 9.
     /// </summary>
     public bool ContainsIrap => Units.Any(unit =>
     {
@@ -206,7 +206,7 @@ public sealed record HevcAccessUnit(
     public bool ContainsPicture => Units.Any(unit =>
     {
         var type = HevcNalType(unit);
-        return type is (>= 0 and <= 7) or (>= 16 and <= 21);
+        return type is (>= 0 and <= 9) or (>= 16 and <= 21);
     });
 
     static int HevcNalType(HevcNalUnit unit) =>
