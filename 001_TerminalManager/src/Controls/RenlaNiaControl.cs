@@ -1077,12 +1077,17 @@ public sealed class RenlaNiaControl : UserControl, IRemoteDisplaySession, IDispo
             win.Focus();
             int b = ButtonOf(e.ChangedButton);
             if (b == 0) return;
+            // As on the main control, capture keeps a drag going past the window's edge.
+            win.CaptureMouse();
             var (rx, ry) = MapMonitor(canvas, e, idx);
             _session?.MouseButton(b, true, rx, ry);
         };
         win.MouseUp += (_, e) => {
             int b = ButtonOf(e.ChangedButton);
             if (b == 0) return;
+            if (e.LeftButton != MouseButtonState.Pressed && e.MiddleButton != MouseButtonState.Pressed
+                && e.RightButton != MouseButtonState.Pressed)
+                win.ReleaseMouseCapture();
             var (rx, ry) = MapMonitor(canvas, e, idx);
             _session?.MouseButton(b, false, rx, ry);
         };
