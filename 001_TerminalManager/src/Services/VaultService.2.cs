@@ -2199,7 +2199,8 @@ public static class VaultService
         }
         catch
         {
-            // Best effort: the settings' copy still opens the vault.
+            // The caller clears the settings' copy after this, so a failed copy must stop it.
+            throw;
         }
     }
 
