@@ -294,7 +294,7 @@ public partial class MainWindow : Window
     private async Task RefreshAiFeatureVisibilityAsync()
     {
         var enabled = SettingsService.Load().AiAssistantEnabled && _vm.Db.AiEnabledForCurrentUser();
-        foreach (var state in _tabs)
+        foreach (var state in _tabs.ToList())
         {
             if (state.AiButton == null) continue;
             if (!enabled)
