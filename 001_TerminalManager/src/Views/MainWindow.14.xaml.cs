@@ -374,7 +374,8 @@ public partial class MainWindow
                 SetTabStatus(state, TabStatus.Disconnected);
                 // The short pause lets the disconnected status show before the loss is handled.
                 await Task.Delay(400);
-                SessionLost(state, ConnectionLoss.DisplayLost(), reason);
+                if (_tabs.Contains(state))
+                    SessionLost(state, ConnectionLoss.DisplayLost(), reason);
             });
             ConnectionTabsCtrl.Items.Add(state.TabItem);
             _tabs.Add(state);
