@@ -935,6 +935,10 @@ namespace TerminalManager.Views
                 Protocol = _protocol
             };
             Result = result;
+            // A key or passphrase cleared by hand takes its protected copy with it, so a queued save
+            // does not bring it back.
+            if (string.IsNullOrEmpty(result.SshKey) && !result.SshKeyUnavailable) result.ProtectedSshKey = null;
+            if (string.IsNullOrEmpty(result.SshKeyPassphrase) && !result.KeyPassphraseUnavailable) result.ProtectedKeyPassphrase = null;
             ApplyMarksTo(result);
             // A connection through a relay agent uses neither a jump host nor a gateway.
             if (_linkAgents != null && result.LinkAgentId != null)
