@@ -51,9 +51,9 @@ public static class AppleMediaAnswerParser
         // positive backing size on both sides.
         if (parsed.IsReady || !isMessage2 || layout is not { BackingWidth: > 0, BackingHeight: > 0 })
             return parsed;
-        // 16384 matches the image ceiling; a layout past it is reported in the note but never
+        // A layout past the image ceiling is reported in the note but never
         // used, so the empty parsed canvas is returned.
-        if (layout.BackingWidth > 16384 || layout.BackingHeight > 16384)
+        if (layout.BackingWidth > MaximumImageWidth || layout.BackingHeight > MaximumImageHeight)
         {
             note = $"the answer carries no canvas, and the display layout's "
                 + $"{layout.BackingWidth}x{layout.BackingHeight} is past the texture ceiling";
