@@ -181,7 +181,7 @@ public static class AppleMediaOfferBuilder
             : Environment.OSVersion.VersionString.Length > 127 ? "Windows"u8.ToArray() : Encoding.UTF8.GetBytes(Environment.OSVersion.VersionString);
         var remote = Fields(VarintField(1, 0), VarintField(2, 1), BytesField(3, platform), BytesField(4, "OblaVia"u8.ToArray()), BytesField(5, osVersion));
         root.Add("avcMediaStreamOptionRemoteEndpointInfo", new NSData(remote));
-        root.Add("avcMediaStreamNegotiatorMode", (long)mode);
+        root.Add("avcMediaStreamNegotiatorMode", mode);
         root.Add("avcMediaStreamNegotiatorMediaBlob", new NSData(gzip.ToArray()));
         // Each plist gets its own fresh uppercase GUID, distinct from the call ID written in the
         // offer header.

@@ -22,7 +22,7 @@ internal static class AppleRateControlReport
         output[0] = 0x80;
         output[1] = 204;
         // The RTCP length is in 32-bit words minus one: 32 / 4 - 1 = 7.
-        BinaryPrimitives.WriteUInt16BigEndian(output.AsSpan(2), (ushort)(Length / 4 - 1));
+        BinaryPrimitives.WriteUInt16BigEndian(output.AsSpan(2), Length / 4 - 1);
         BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(4), senderSsrc);
         "RCTL"u8.CopyTo(output.AsSpan(8));
         var body = output.AsSpan(12);
@@ -110,7 +110,7 @@ internal sealed class AppleRateControl
             // The first accepted frame pins the arrival and RTP origin, and every later sample is
             // measured against it.
             var (firstArrival, firstRtp) = _base ??= (arrivalSeconds, rtpTimestamp);
-            var units = unchecked((uint)(rtpTimestamp - firstRtp)) / (double)VideoClockHz;
+            var units = unchecked(rtpTimestamp - firstRtp) / (double)VideoClockHz;
             // Delay is the arrival time elapsed minus the media time elapsed since the origin;
             // only changes in it are meaningful.
             var sampleDelay = arrivalSeconds - firstArrival - units;
