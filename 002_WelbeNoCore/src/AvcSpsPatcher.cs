@@ -172,11 +172,11 @@ public static class AvcSpsPatcher
 			// buffer stays within what the declared level allows.
 			Write(8, _rewrite ? LowDelayLevel : _level);
 			CopyUe();
-			int chromaFormat = 0;
+			int chromaFormat;
 			switch (_profile)
 			{
 				// Only these high profiles carry the chroma format, bit depths and scaling
-				// matrices; for other profiles chroma format stays 0.
+				// matrices.
 				case 44:
 				case 83:
 				case 86:
