@@ -164,7 +164,7 @@ public static class AppleMessages
     private const int ScrollPointsPerLine = 10;
     private const uint ScrollContinuous = 2;
 
-    private static readonly (int Width, int Height, int Pixels, int PointHeight)[] NativeDisplayModes =
+    private static readonly (int Width, int Height, int PointWidth, int PointHeight)[] NativeDisplayModes =
     [
         (3840, 2160, 1920, 1080),
         (2880, 1800, 1440, 900),
@@ -276,20 +276,20 @@ public static class AppleMessages
         {
             // Modes cycle through the native table, so when modeCount exceeds its five entries the
             // table's sizes repeat.
-            var (nativeW, nativeH, nativePx, nativePt) = NativeDisplayModes[i % NativeDisplayModes.Length];
+            var (_, _, nativePointWidth, nativePointHeight) = NativeDisplayModes[i % NativeDisplayModes.Length];
             // Native point sizes are scaled by the requested size relative to 1920x1080 and
             // rounded. For 2560x1440, 1440 * 1.333 gives 1920.
-            var areWidth = Math.Max((int)(nativePx * factorW + 0.5), MinDisplayWidth);
-            var areHeight = Math.Max((int)(nativePt * factorH + 0.5), MinDisplayHeight);
+            var pointWidth = Math.Max((int)(nativePointWidth * factorW + 0.5), MinDisplayWidth);
+            var pointHeight = Math.Max((int)(nativePointHeight * factorH + 0.5), MinDisplayHeight);
             // The backing size is the point size times the HiDPI factor, 1 or 2, from
             // DisplayScale.
-            var backingWidth = areWidth * hidpiFactor;
-            var backingHeight = areHeight * hidpiFactor;
+            var backingWidth = pointWidth * hidpiFactor;
+            var backingHeight = pointHeight * hidpiFactor;
             var offset = 156 + (28 * i);
             BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(offset), (uint)backingWidth);
             BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(offset + 4), (uint)backingHeight);
-            BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(offset + 8), (uint)areWidth);
-            BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(offset + 12), (uint)areHeight);
+            BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(offset + 8), (uint)pointWidth);
+            BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(offset + 12), (uint)pointHeight);
             BinaryPrimitives.WriteDoubleBigEndian(record.AsSpan(offset + 16), refreshRate);
             BinaryPrimitives.WriteUInt32BigEndian(record.AsSpan(offset + 24), hdrFlag);
         }
