@@ -44,7 +44,7 @@ public partial class DatabaseService
         user.CanManageSnippets = CloudCatalog().CanManageSnippets;
     }
 
-    // ---- AI key / enablement (FenneNex.md v3) ------------------------------------------------
+    // ---- AI key / enablement ------------------------------------------------
     //
     // A user's AI keys are a per-user list (not one row): several providers at once, one active,
     // all sealed under that user's DEK. Only one can be active — enforced here in SQL, by clearing

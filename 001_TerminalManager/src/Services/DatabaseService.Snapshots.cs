@@ -9,12 +9,12 @@ public partial class DatabaseService
     // v2: users table; v3: sessions table; v4: salt+created_at migration;
     // v5: must_change_password on users; v6: encrypted passwords on clients and sessions;
     // v7: credentials table + clients.credential_id for multi-client credential reuse;
-    // v8: cred_folders table for empty credential vault folders (Phase 2);
-    // v9: clients.is_favorite, clients.tags, clients.last_connected_at, clients.last_connected_by (Phase 3.0);
-    // v10: clients.ssh_* columns for full SSH support (Phase 3.0C);
-    // v11: clients.terminal_right_click_mode (Phase 3.0B);
-    // v12: clients.item_uid foundation for Drive (Phase 3.2);
-    // v13: clients.rdp_options for per-client RDP settings (Phase 3.3);
+    // v8: cred_folders table for empty credential vault folders;
+    // v9: clients.is_favorite, clients.tags, clients.last_connected_at, clients.last_connected_by;
+    // v10: clients.ssh_* columns for full SSH support;
+    // v11: clients.terminal_right_click_mode;
+    // v12: clients.item_uid foundation for Drive;
+    // v13: clients.rdp_options for per-client RDP settings;
 
     // ---- Backend ------------------------------------------------------------------------
 
