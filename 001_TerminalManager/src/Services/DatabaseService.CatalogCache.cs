@@ -470,7 +470,7 @@ public partial class DatabaseService
         var genAtStart = _store?.Generation ?? 0;
         var invalidationsAtStart = Volatile.Read(ref _cloudInvalidations);
         var fetched = await FetchCloudCatalogAsync();
-        string before, after, ubefore, uafter;
+        string before, after, usageBefore, usageAfter;
         lock (_catalogLock)
         {
             // A catalog change OR a cache drop that ran during the request makes
@@ -496,18 +496,18 @@ public partial class DatabaseService
                 ? _catalogCache
                 : LoadCachedCatalog() ?? _catalogCache;
             before = shown == null ? null : CatalogFingerprint(shown);
-            ubefore = shown == null ? null : UsageFingerprint(shown);
+            usageBefore = shown == null ? null : UsageFingerprint(shown);
             fetched = WithQueuedRows(fetched, () => shown);
             _catalogCache = fetched;
             PersistCloudCatalog(fetched);
             after = CatalogFingerprint(fetched);
-            uafter = UsageFingerprint(fetched);
+            usageAfter = UsageFingerprint(fetched);
         }
         // A full change raises only CatalogChanged; the usage event fires only when nothing else
         // changed. No event is raised when there was no earlier catalog to compare with.
         if (before != null && before != after)
             _sync?.NotifyCatalogChanged();
-        else if (ubefore != null && ubefore != uafter)
+        else if (usageBefore != null && usageBefore != usageAfter)
             _sync?.NotifyUsageChanged();
     }
 

@@ -584,8 +584,8 @@ public partial class DatabaseService : IDisposable
     /// <summary>Whether a stored group path is the folder itself or lies below it (ignoring case).</summary>
     private static bool PathReachesFolder(string stored, string norm)
     {
-        var match = new FolderPathMatch { norm = norm };
-        return queuedPathHit(stored, ref match);
+        var match = new FolderPathMatch { Normalized = norm };
+        return IsAtOrUnderFolder(stored, ref match);
     }
 
     /// <summary>Replaces the row with the same id (or adds it), keeping the list's order.</summary>

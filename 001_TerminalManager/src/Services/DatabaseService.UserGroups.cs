@@ -324,17 +324,17 @@ namespace TerminalManager.Services
 
         /// <summary>Protects a password with the given key, or for the current Windows user when
         /// there is no key.</summary>
-        internal static string? protectCloud(byte[]? key, string? pwd, in SecretRef secret) =>
+        internal static string? ProtectPassword(byte[]? key, string? pwd, in SecretRef secret) =>
             (key is null) ? CryptoService.ProtectForCurrentWindowsUser(pwd)
                           : CryptoService.ProtectWith(key, pwd, secret);
 
-        private static bool queuedPathHit(string stored, ref FolderPathMatch a)
+        private static bool IsAtOrUnderFolder(string stored, ref FolderPathMatch folder)
         {
             var n = NormalizeFolderPath(stored);
             // Matches the folder itself or anything below it, ignoring case. For example, "A\B"
             // matches "a\b\c" but not "A\BC".
-            return string.Equals(n, a.norm, StringComparison.OrdinalIgnoreCase)
-                || n.StartsWith(a.norm + "\\", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(n, folder.Normalized, StringComparison.OrdinalIgnoreCase)
+                || n.StartsWith(folder.Normalized + "\\", StringComparison.OrdinalIgnoreCase);
         }
 
         public readonly record struct StoredSecret(string Slot, int Id, string? Uid, string? Blob)

@@ -4,5 +4,5 @@ namespace TerminalManager.Services;
 internal struct FolderPathMatch
 {
     /// <summary>The path as DatabaseService.NormalizeFolderPath returns it.</summary>
-    public string norm;
+    public string Normalized;
 }

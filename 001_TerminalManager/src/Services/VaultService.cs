@@ -520,14 +520,14 @@ public static class VaultService
                 return;
             }
             id = DbIdentity(db);
-            Action<SyncStatus>? startle = null;
+            Action<SyncStatus>? staleWaiter = null;
             bool held = false;
             lock (CloudSealGate)
             {
                 // A waiter from the database that is no longer open must not fire.
                 if (_cloudSealWaiter is { } old && !string.Equals(old.Id, id, StringComparison.Ordinal))
                 {
-                    startle = old.Waiter;
+                    staleWaiter = old.Waiter;
                     _cloudSealWaiter = null;
                 }
                 if (CloudSealHeld.ContainsKey(id))
@@ -566,10 +566,10 @@ public static class VaultService
             }
             // The handler is unsubscribed outside the gate. Removing it from the sync engine while
             // holding CloudSealGate could deadlock against a handler that is taking the gate.
-            if (startle != null)
+            if (staleWaiter != null)
             {
                 // Outside the gate.
-                SyncEngine.StatusChanged -= startle;
+                SyncEngine.StatusChanged -= staleWaiter;
             }
             // A held seal reports NotStarted and is not queued. The holder schedules it again when
             // it is done.
