@@ -390,7 +390,7 @@ public static class VaultService
             }
             // A fresh 16-byte salt: CloudWrapTagBytes is 16 and serves here only as the length.
             byte[] newSalt = RandomNumberGenerator.GetBytes(CloudWrapTagBytes);
-            byte[]? newKey = CryptoService.DeriveKey(newPassword, newSalt, 600000);
+            byte[]? newKey = CryptoService.DeriveKey(newPassword, newSalt, CryptoService.DefaultKdfIterations);
             try
             {
                 string saltHex = Convert.ToHexString(newSalt);
@@ -1211,7 +1211,7 @@ public static class VaultService
             byte[] key = Convert.FromBase64String(payload);
             // A data key is exactly 32 bytes. A payload that decodes to any other length is
             // treated as a wrap that does not open.
-            if (key.Length != 32)
+            if (key.Length != DataKeyBytes)
             {
                 return false;
             }
@@ -1613,7 +1613,7 @@ public static class VaultService
     /// <summary>The KDF spec written for every new derivation.</summary>
     private static string WriteKdfSpec()
     {
-        return "pbkdf2-sha256:" + 600000.ToString();
+        return "pbkdf2-sha256:" + CryptoService.DefaultKdfIterations.ToString();
     }
 
     /// <summary>The PBKDF2 iterations a stored KDF spec asks for; an empty spec is the legacy default, an unbounded one is refused.</summary>
@@ -1622,7 +1622,7 @@ public static class VaultService
         // A vault written before the spec was stored uses the legacy 210000 iterations.
         if (string.IsNullOrEmpty(kdf))
         {
-            return 210000;
+            return CryptoService.LegacyKdfIterations;
         }
         if (kdf.StartsWith("pbkdf2-sha256:", StringComparison.Ordinal)
             && int.TryParse(kdf.AsSpan("pbkdf2-sha256:".Length), out int iterations))
@@ -2260,7 +2260,7 @@ public static class VaultService
             var exportedDb = new DatabaseService(destination);
             byte[] salt = RandomNumberGenerator.GetBytes(CloudWrapTagBytes);
             string saltHex = Convert.ToHexString(salt);
-            wrappingKey = CryptoService.DeriveKey(masterPassword, salt, 600000);
+            wrappingKey = CryptoService.DeriveKey(masterPassword, salt, CryptoService.DefaultKdfIterations);
             byte[] sealingKey = RandomNumberGenerator.GetBytes(DataKeyBytes);
             dataKey = sealingKey;
             string wrap = WrapDataKey(wrappingKey, sealingKey, SecretRef.VaultWrap(PassphraseMethod, saltHex));
@@ -2462,11 +2462,11 @@ public static class VaultService
         // A second pass at 210000 iterations covers a vault whose spec was raised while its wrap
         // was still written at the legacy count. This costs up to three more derivations, one per
         // password form.
-        if (keyState.Version >= KeyHierarchyVersion && iterations != 210000)
+        if (keyState.Version >= KeyHierarchyVersion && iterations != CryptoService.LegacyKdfIterations)
         {
             foreach (string form in PasswordForms(masterPassword))
             {
-                byte[] derived = CryptoService.DeriveKey(form, salt, 210000);
+                byte[] derived = CryptoService.DeriveKey(form, salt, CryptoService.LegacyKdfIterations);
                 if (TryUnwrapDataKey(derived, keyState.Wrap, SecretRef.VaultWrap(PassphraseMethod, saltHex), out byte[]? dataKey)
                     && dataKey != null)
                 {
@@ -3020,7 +3020,7 @@ public static class VaultService
             }
 
             byte[] newSalt = RandomNumberGenerator.GetBytes(CloudWrapTagBytes);
-            newKey = CryptoService.DeriveKey(newPassword, newSalt, 600000);
+            newKey = CryptoService.DeriveKey(newPassword, newSalt, CryptoService.DefaultKdfIterations);
             string saltHex2 = Convert.ToHexString(newSalt);
             string verifier2 = CryptoService.ProtectWith(newKey, VerifierToken, SecretRef.Verifier(saltHex2));
             string kdf2 = WriteKdfSpec();
@@ -3220,7 +3220,7 @@ public static class VaultService
         AssertNothingWaitingToSync(db);
 
         byte[] salt2 = RandomNumberGenerator.GetBytes(CloudWrapTagBytes);
-        byte[] key = CryptoService.DeriveKey(masterPassword, salt2, 600000);
+        byte[] key = CryptoService.DeriveKey(masterPassword, salt2, CryptoService.DefaultKdfIterations);
         string saltHex = Convert.ToHexString(salt2);
         byte[] dataKey = RandomNumberGenerator.GetBytes(DataKeyBytes);
         string wrap = WrapDataKey(key, dataKey, SecretRef.VaultWrap(PassphraseMethod, saltHex));
@@ -3290,7 +3290,7 @@ public static class VaultService
         CloudSecretCells cells = db.GetCloudSecretCells();
         MigrationPlan plan = CloudSecretSeal.Plan(cells, SecretMigration.ThisMachine, vaultOn: false);
         byte[] salt2 = RandomNumberGenerator.GetBytes(CloudWrapTagBytes);
-        byte[] key = CryptoService.DeriveKey(masterPassword, salt2, 600000);
+        byte[] key = CryptoService.DeriveKey(masterPassword, salt2, CryptoService.DefaultKdfIterations);
         string saltHex = Convert.ToHexString(salt2);
         List<SecretWrite> inClear;
         List<SecretWrite> own;
@@ -3377,7 +3377,7 @@ public static class VaultService
     {
         byte[] salt = RandomNumberGenerator.GetBytes(CloudWrapTagBytes);
         string saltHex = Convert.ToHexString(salt);
-        byte[] wrappingKey = CryptoService.DeriveKey(newPassword, salt, 600000);
+        byte[] wrappingKey = CryptoService.DeriveKey(newPassword, salt, CryptoService.DefaultKdfIterations);
         try
         {
             string wrap = WrapDataKey(wrappingKey, dataKey, SecretRef.VaultWrap(PassphraseMethod, saltHex));
