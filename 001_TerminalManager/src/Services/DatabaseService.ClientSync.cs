@@ -18,9 +18,9 @@ public partial class DatabaseService
         // throwing.
         var (currentOwner, currentOwnerName) = isCredential
             ? (catalog?.Credentials ?? new List<BraromexCloudCredentialDto>()).FirstOrDefault(x => x.Id == id) is { } cred
-                ? ((int?)cred.CreatedBy, cred.CreatedByName) : default
+                ? (cred.CreatedBy, cred.CreatedByName) : default
             : (catalog?.Connections ?? new List<BraromexCloudConnectionDto>()).FirstOrDefault(x => x.Id == id) is { } conn
-                ? ((int?)conn.CreatedBy, conn.CreatedByName) : default;
+                ? (conn.CreatedBy, conn.CreatedByName) : default;
         var change = OwnerChange.Compute(currentOwner, currentOwnerName, owner, ownerName);
         // An unchanged owner leaves created_by out entirely, so the payload never resends the
         // owner it already has.
@@ -89,7 +89,7 @@ public partial class DatabaseService
             ["ssh_keepalive_seconds"] = c.SshKeepAliveSeconds,
             ["ssh_connect_timeout_seconds"] = c.SshConnectTimeoutSeconds,
             ["ssh_jump_host_id"] = c.SshJumpHostId,
-            ["ssh_is_jump_host"] = c.SshIsJumpHost == true ? 1 : 0,
+            ["ssh_is_jump_host"] = c.SshIsJumpHost ? 1 : 0,
             ["terminal_right_click_mode"] = string.IsNullOrWhiteSpace(c.TerminalRightClickMode) ? "copy" : c.TerminalRightClickMode,
             ["link_agent_id"] = string.IsNullOrWhiteSpace(c.LinkAgentId) ? null : c.LinkAgentId,
             ["rdp_options"] = System.Text.Json.JsonSerializer.Serialize(c.Rdp ?? new Models.RdpOptions()),

@@ -217,7 +217,7 @@ public partial class DatabaseService
         var mirror = PgMirrorSql(false);
         if (mirror == null) return false;
         // Nulling $baseVersion turns the WHERE into an unconditional write.
-        mirror.Execute(update, args.Select(a => a.Name == "$baseVersion" ? new SqlArg("$baseVersion", (string?)null) : a).ToArray());
+        mirror.Execute(update, args.Select(a => a.Name == "$baseVersion" ? new SqlArg("$baseVersion", null) : a).ToArray());
         return true;
     }
 

@@ -275,7 +275,7 @@ public static class VaultService
         AssertVaultOpOnline(db);
         // The online check comes before the owner check, so an offline owner is told to reconnect.
         RequireCloudOwner(db);
-        (bool enabled, string? saltHex, string? verifier, string? kdf) = CloudVaultForRecovery(db);
+        (_, string? saltHex, string? verifier, string? kdf) = CloudVaultForRecovery(db);
         byte[] derived;
         if (currentPassword != null)
         {
@@ -334,7 +334,7 @@ public static class VaultService
         AssertVaultOpOnline(db);
         RequireCloudOwner(db);
         RequireStrongMasterPassword(newPassword);
-        (bool enabled, string? saltHex, string? verifier, string? kdf) = CloudVaultForRecovery(db);
+        (_, string? saltHex, string? verifier, _) = CloudVaultForRecovery(db);
         // The wrap is read from the portal's meta, and must match this vault's salt.
         byte[] passwordKey = OpenCloudRecovery(recoveryKey, db.GetMetaValue(MetaCloudWrapRecovery), saltHex!, verifier!);
         try
@@ -1479,7 +1479,7 @@ public static class VaultService
                     waitSeconds));
         }
         RequireStrongMasterPassword(newPassword);
-        (bool enabled, string? saltHex, string? verifier, string? kdf) = LoadState(db);
+        (bool enabled, string? saltHex, string? verifier, _) = LoadState(db);
         if (!enabled || string.IsNullOrWhiteSpace(saltHex) || string.IsNullOrWhiteSpace(verifier))
         {
             throw new InvalidOperationException("No master password is set for this database.");
