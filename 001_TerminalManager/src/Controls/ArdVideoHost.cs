@@ -311,13 +311,13 @@ public sealed class ArdVideoHost : HwndHost
             bV5Height = -shape.Height,
             bV5Planes = 1,
             bV5BitCount = 32,
-            bV5Compression = 3, // BI_BITFIELDS: explicit ARGB masks, the 32-bit layout CreateIconIndirect expects.
+            bV5Compression = BiBitfields, // BI_BITFIELDS: explicit ARGB masks, the 32-bit layout CreateIconIndirect expects.
             bV5RedMask = 0x00FF0000,
             bV5GreenMask = 0x0000FF00,
             bV5BlueMask = 0x000000FF,
             bV5AlphaMask = 0xFF000000,
         };
-        var color = CreateDIBSection(nint.Zero, ref header, 0, out var bits, nint.Zero, 0);
+        var color = CreateDIBSection(nint.Zero, ref header, DibRgbColors, out var bits, nint.Zero, 0);
         if (color == nint.Zero) return nint.Zero;
         if (bits == nint.Zero) { DeleteObject(color); return nint.Zero; }
         // Copies exactly Width*Height*4 bytes. For example, a 32x32 shape copies 4096 bytes, and

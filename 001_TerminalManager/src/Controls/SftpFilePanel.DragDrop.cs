@@ -626,7 +626,7 @@ namespace TerminalManager.Controls
         {
             // Recursion is capped at 64 levels below the first folder, so a very deep or looping
             // tree fails with an IOException instead of overflowing the stack.
-            if (depth > 64)
+            if (depth > MaxLocalWalkDepth)
             {
                 throw new IOException("Folder nesting limit exceeded.");
             }
@@ -814,7 +814,7 @@ namespace TerminalManager.Controls
         // copy and each source folder, so a later delete of the source has something to compare with.
         private static void CopyLocalPathRecording(string source, string target, int depth, List<(string, long, DateTime)> files, List<string> directories)
         {
-            if (depth > 64)
+            if (depth > MaxLocalWalkDepth)
             {
                 throw new IOException("Folder nesting limit exceeded.");
             }

@@ -415,13 +415,12 @@ public partial class SftpFilePanel : UserControl, IDisposable
     // up front with the remote left untouched.
     private void PlanRemoteRemoval(string path, int depth, List<(string Path, bool Directory)> order)
     {
-        const int MaxRemoteDepth = 64;
         // Depth counts from 0 at the folder being deleted, so up to 65 levels are accepted before
         // the plan is refused.
-        if (depth > MaxRemoteDepth)
+        if (depth > MaxRemoteWalkDepth)
             throw new IOException(LocalizationService.T(
                 "This folder is nested more than {0} levels deep — refusing to keep going.",
-                MaxRemoteDepth));
+                MaxRemoteWalkDepth));
         // "." and ".." are excluded; recursing into them would loop or climb out of the folder
         // being deleted.
         foreach (ISftpFile file in _sftp!.ListDirectory(path).Where(x => x.Name is not "." and not ".."))

@@ -424,8 +424,8 @@ public partial class SftpFilePanel
         CancellationToken stop)
     {
         // A fixed depth limit stops a looping or very deep tree from recursing without end.
-        if (depth > 64)
-            throw new IOException(LocalizationService.T("This folder is nested more than {0} levels deep — refusing to keep going.", 64));
+        if (depth > MaxRemoteWalkDepth)
+            throw new IOException(LocalizationService.T("This folder is nested more than {0} levels deep — refusing to keep going.", MaxRemoteWalkDepth));
         // CR, LF or NUL would break the FTP command line, so such a path is refused as if it did
         // not exist.
         if (path.IndexOfAny(new[] { '\r', '\n', '\0' }) >= 0)
@@ -506,8 +506,8 @@ public partial class SftpFilePanel
     {
         lock (_remoteClientSync)
         {
-        if (depth > 64)
-            throw new IOException(LocalizationService.T("This folder is nested more than {0} levels deep — refusing to keep going.", 64));
+        if (depth > MaxRemoteWalkDepth)
+            throw new IOException(LocalizationService.T("This folder is nested more than {0} levels deep — refusing to keep going.", MaxRemoteWalkDepth));
         if (_ssh is { IsConnected: true } ssh)
         {
             // `--` ends the option list, so a name starting with a dash is read as a path. `-a`

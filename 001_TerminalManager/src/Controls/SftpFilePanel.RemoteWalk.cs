@@ -14,8 +14,8 @@ namespace TerminalManager.Controls
 
         async Task ExpandRemoteToJobsAsync(RemoteEntry item, string localDir, List<Job> jobs, int depth, bool deleteSource, DirectoryMove? group, bool directoryReplacementConsented)
         {
-            if (depth > 64)
-                throw new IOException(LocalizationService.T("This folder is nested more than {0} levels deep — refusing to keep going.", new object[] { 64 }));
+            if (depth > MaxRemoteWalkDepth)
+                throw new IOException(LocalizationService.T("This folder is nested more than {0} levels deep — refusing to keep going.", new object[] { MaxRemoteWalkDepth }));
             if (jobs.Count >= MaxRemoteWalkEntries)
                 throw new IOException(LocalizationService.T("This download covers more than {0} entries — refusing to keep going.", new object[] { MaxRemoteWalkEntries }));
 

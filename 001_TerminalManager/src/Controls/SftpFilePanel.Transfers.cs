@@ -12,7 +12,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
 {
     private static void CopyLocalPath(string source, string target, int depth)
     {
-        if (depth > 64)
+        if (depth > MaxLocalWalkDepth)
             throw new IOException("Folder nesting limit exceeded.");
 
         if (File.Exists(source))
@@ -360,12 +360,12 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
                 return;
             }
 
-            if (depth >= 64 && group == null)
+            if (depth >= MaxLocalWalkDepth && group == null)
                 throw new InvalidOperationException(Localization.LocalizationService.T(
                     "This folder is nested more than {0} levels deep — refusing to keep going.",
-                    64));
+                    MaxLocalWalkDepth));
             dirs.Add(remote);
-            if (depth >= 64)
+            if (depth >= MaxLocalWalkDepth)
             {
                 group?.NoteSkipped();
                 return;

@@ -563,7 +563,7 @@ namespace TerminalManager.Controls
             // chunk.
             int length = (int)(uint)InvokeSession(CalculateOptimalWriteLengthMethod!, session, bufferSize, handle)!;
             var pending = new Queue<Task<TimeSpan>>();
-            int window = 2;
+            int window = UploadWritesStart;
             byte[] buffer = new byte[length];
             try
             {
@@ -589,7 +589,7 @@ namespace TerminalManager.Controls
                             // then 2, then 1.
                             window = Math.Max(1, window / 2);
                         }
-                        else if (answered < UploadAnswerFast && window < 64)
+                        else if (answered < UploadAnswerFast && window < UploadWritesInFlight)
                         {
                             // A fast answer widens the window by one at a time, capped at 64
                             // requests in flight.
@@ -666,7 +666,7 @@ namespace TerminalManager.Controls
                 short previousMode = SshNetPermissionMode(attributes);
                 // SetPermissions takes the octal digits written as a decimal number, so 600 means
                 // owner read and write only.
-                attributes.SetPermissions(600);
+                attributes.SetPermissions(RestrictedStagingMode);
                 RequestFSetStatMethod.Invoke(session, new object[] { file.Handle, attributes });
                 return previousMode;
             }
