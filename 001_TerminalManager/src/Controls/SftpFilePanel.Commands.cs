@@ -21,7 +21,6 @@ using TerminalManager.Models;
 using TerminalManager.Services;
 using PamGateway = TerminalManager.Services.PamGateway;
 using TerminalManager.Views;
-using WpfMessageBox = TerminalManager.Views.AppDialog;
 
 namespace TerminalManager.Controls;
 
@@ -481,7 +480,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
                 SetStatus(LocalizationService.T("Directories already match by name and size."));
                 return;
             }
-            var answer = WpfMessageBox.Show(
+            var answer = AppDialog.Show(
                 LocalizationService.N(
                     "Upload {0} missing or different item from the local panel? No files will be deleted.|Upload {0} missing or different items from the local panel? No files will be deleted.",
                     toUpload.Count),
@@ -501,7 +500,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
                 SetStatus(LocalizationService.T("Directories already match by name and size."));
                 return;
             }
-            var answer = WpfMessageBox.Show(
+            var answer = AppDialog.Show(
                 LocalizationService.N(
                     "Download {0} missing or different item from the remote panel? No files will be deleted.|Download {0} missing or different items from the remote panel? No files will be deleted.",
                     toDownload.Count),
@@ -543,7 +542,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
 
     private void CommanderHelp_Click(object sender, RoutedEventArgs e)
     {
-        WpfMessageBox.Show(
+        AppDialog.Show(
             LocalizationService.T(
                 "Tab  Switch panel\n" +
                 "F2  Rename\n" +
@@ -568,7 +567,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
         // The parent-directory row has no properties to show and is ignored, as is an empty
         // selection.
         if (LocalFilesList.SelectedItem is not LocalFileEntry entry || entry.IsParent) return;
-        WpfMessageBox.Show(
+        AppDialog.Show(
             LocalizationService.T("Name: {0}\nPath: {1}\nType: {2}\nSize: {3}\nModified: {4}",
                 entry.Name, entry.FullName,
                 entry.IsDirectory ? LocalizationService.T("Folder") : entry.TypeDisplay,

@@ -21,7 +21,6 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
 using Timer = System.Threading.Timer;
-using MessageBox = TerminalManager.Views.AppDialog;
 using TerminalManager.Localization;
 using TerminalManager.Services;
 using PamGateway = TerminalManager.Services.PamGateway;
@@ -554,7 +553,7 @@ namespace TerminalManager.Controls
                     }
                 });
                 if (exists
-                    && MessageBox.Show(LocalizationService.T("\"{0}\" already exists. Overwrite it?", name),
+                    && AppDialog.Show(LocalizationService.T("\"{0}\" already exists. Overwrite it?", name),
                                        LocalizationService.T("New File"), MessageBoxButton.YesNo, MessageBoxImage.Warning)
                        != MessageBoxResult.Yes) return;
                 await Task.Run(() =>
