@@ -20,7 +20,7 @@ internal static class ArdPointerButtons
             NativePointerAction.Up => ((byte)(mask & ~ToBit(button)), true),
             // Lost capture - everything is released no matter what. If nothing was held,
             // there is nothing to send.
-            NativePointerAction.CaptureLost => ((byte)0, mask != 0),
+            NativePointerAction.CaptureLost => (0, mask != 0),
             _ => (mask, false),
         };
 

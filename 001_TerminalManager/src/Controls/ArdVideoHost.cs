@@ -407,7 +407,7 @@ public sealed class ArdVideoHost : HwndHost
     // Whether a mouse button is still reported down. When one remains held this release does not give
     // up ownership of the mouse.
     internal static bool AnotherButtonHeld(nint keyState)
-        => ((long)keyState & (MkLButton | MkRButton | MkMButton)) != 0;
+        => (keyState & (MkLButton | MkRButton | MkMButton)) != 0;
 
     /// <summary>
     /// Always returns 0; the handled flag decides whether WPF's default processing also runs.

@@ -314,13 +314,13 @@ public partial class SftpFilePanel : UserControl, IDisposable
     {
         var list = ActiveList();
         // Selection is flipped on the items themselves, so rows scrolled out of view are included.
-        var selected = new HashSet<object>(((System.Windows.Controls.ListBox)list).SelectedItems.Cast<object>(), ReferenceEqualityComparer.Instance);
+        var selected = new HashSet<object>(list.SelectedItems.Cast<object>(), ReferenceEqualityComparer.Instance);
         list.UnselectAll();
         for (int i = 0; i < list.Items.Count; i++)
         {
             if (!selected.Contains(list.Items[i]))
             {
-                ((System.Windows.Controls.ListBox)list).SelectedItems.Add(list.Items[i]);
+                list.SelectedItems.Add(list.Items[i]);
             }
         }
     }
@@ -345,7 +345,7 @@ public partial class SftpFilePanel : UserControl, IDisposable
             string name = item is RemoteEntry r ? r.Name : (item is LocalFileEntry l ? l.Name : "");
             if (string.Equals(Path.GetExtension(name), extension, StringComparison.OrdinalIgnoreCase))
             {
-                ((System.Windows.Controls.ListBox)list).SelectedItems.Add(item);
+                list.SelectedItems.Add(item);
             }
         }
     }
@@ -526,18 +526,18 @@ public partial class SftpFilePanel : UserControl, IDisposable
             string name = item is RemoteEntry r ? r.Name : (item is LocalFileEntry l ? l.Name : "");
             if (name.Contains(pattern, StringComparison.OrdinalIgnoreCase))
             {
-                ((System.Windows.Controls.ListBox)list).SelectedItems.Add(item);
+                list.SelectedItems.Add(item);
             }
         }
         // The view scrolls to the first match only when there is one; the status line reports the
         // count either way, including zero.
-        if (((System.Windows.Controls.ListBox)list).SelectedItems.Count > 0)
+        if (list.SelectedItems.Count > 0)
         {
-            list.ScrollIntoView(((System.Windows.Controls.ListBox)list).SelectedItems[0]!);
+            list.ScrollIntoView(list.SelectedItems[0]!);
         }
         SetStatus(LocalizationService.N(
             "Found {0} item in the current directory.|Found {0} items in the current directory.",
-            ((System.Windows.Controls.ListBox)list).SelectedItems.Count));
+            list.SelectedItems.Count));
     }
 
     private void CommanderHelp_Click(object sender, RoutedEventArgs e)

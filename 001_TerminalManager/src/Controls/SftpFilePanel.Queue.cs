@@ -449,7 +449,7 @@ namespace TerminalManager.Controls
                 return;
             }
             if (Dispatcher.CheckAccess()) ShowFailures();
-            else Dispatcher.BeginInvoke((Action)ShowFailures);
+            else Dispatcher.BeginInvoke(ShowFailures);
 
             void ShowFailures()
             {

@@ -60,7 +60,7 @@ namespace TerminalManager.Controls
             };
             jobs.Add(job);
             // An entry with no modified time is queued without a source stamp.
-            group?.NoteQueued(item.FullName, item.ModifiedAt == default ? (SourceStamp?)null : new SourceStamp(item.Length, item.ModifiedAt), job.Id);
+            group?.NoteQueued(item.FullName, item.ModifiedAt == default ? null : new SourceStamp(item.Length, item.ModifiedAt), job.Id);
         }
     }
 }

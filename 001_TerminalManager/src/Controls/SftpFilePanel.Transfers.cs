@@ -64,8 +64,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
         if (!showOptions)
             return new TerminalManager.Views.SftpTransferOptions(destination, true, false);
 
-        var error = "";
-        var settings = SettingsService.Load(out error);
+        var settings = SettingsService.Load(out var profileDir);
         if (!settings.SftpShowTransferOptions)
             return new TerminalManager.Views.SftpTransferOptions(destination, settings.SftpTransferInBackground, false);
 
@@ -83,7 +82,7 @@ public partial class SftpFilePanel : System.Windows.Controls.UserControl, IDispo
             settings.SftpShowTransferOptions = false;
         // The dialog is authoritative once shown: the result below goes to the jobs whether or not
         // it managed to be remembered.
-        if (SettingsWriteFailures.TrySave(settings, error, "Settings"))
+        if (SettingsWriteFailures.TrySave(settings, profileDir, "Settings"))
             ShowTransferOptionsMenuItem.IsChecked = settings.SftpShowTransferOptions;
         return result;
     }

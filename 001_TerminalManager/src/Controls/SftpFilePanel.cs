@@ -54,7 +54,7 @@ namespace TerminalManager.Controls
 
                 var dialog = new PlaintextFtpWarningDialog(config.Host, config.Port) { Owner = owner };
                 // An answer given after the panel closed or the owner went away counts as no.
-                bool proceed = dialog.ShowDialog() == true && DialQuestion.AnsweredTooLate(owner, () => _disposed) == false;
+                bool proceed = dialog.ShowDialog() == true && !DialQuestion.AnsweredTooLate(owner, () => _disposed);
                 if (proceed && dialog.SuppressFutureWarnings)
                 {
                     // A failed save has nowhere to show itself — this is a panel.

@@ -366,7 +366,7 @@ public sealed class SidebarTreeDrag
 
     private (SidebarRow? Row, FrameworkElement? Element) RowAt(Point p)
     {
-        var hit = System.Windows.Media.VisualTreeHelper.HitTest(_list, p)?.VisualHit as DependencyObject;
+        var hit = System.Windows.Media.VisualTreeHelper.HitTest(_list, p)?.VisualHit;
         return RowFrom(hit);
     }
 

@@ -177,7 +177,7 @@ internal sealed class OutgoingFileWorker
         {
             // Each size is capped at half of long.MaxValue so one addition cannot wrap past the
             // check below; a wrapped sum turns negative and is reported as long.MaxValue.
-            budget += (long)Math.Min(entry.Size, (ulong)(long.MaxValue / 2)) + SizeReplyBytes;
+            budget += (long)Math.Min(entry.Size, long.MaxValue / 2) + SizeReplyBytes;
             if (budget < 0) return long.MaxValue;
         }
         return budget;
@@ -350,7 +350,7 @@ internal sealed class OutgoingFileWorker
                             $"no local path resolved for entry {request.Index}");
                     // The reply is at most ChunkSize bytes whatever length was requested; the
                     // caller has to ask again for the rest.
-                    var buffer = new byte[(int)Math.Min(request.Length, (uint)ChunkSize)];
+                    var buffer = new byte[(int)Math.Min(request.Length, ChunkSize)];
                     using var stream = new FileStream(LocalFileOpen.OpenListed(target), FileAccess.Read);
                     // The offset comes from the request. Past the end of the file the read returns
                     // zero bytes rather than failing.
