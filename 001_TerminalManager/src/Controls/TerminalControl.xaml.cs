@@ -1119,7 +1119,7 @@ if (HL_ON) {
 }
 
 // REP (CSI Ps b) repeats the preceding character Ps times, and xterm.js does not bound Ps:
-// one 'a CSI 2147483647 b' held this page 38.9 s (A-2611P S-R03). A REP longer than the
+// one 'a CSI 2147483647 b' held this page 38.9 s. A REP longer than the
 // whole screen is dropped. It cannot be shortened instead: the public parser API hands a
 // handler a COPY of the parameters, the character to repeat is private, and the parser
 // forgets it after every CSI. Up to cols x rows nothing changes. Same rule as Universal
@@ -1131,8 +1131,8 @@ term.parser.registerCsiHandler({ final:'b' }, function(params) {
 
 // Each of REP, IL, DL, SU, SD and DECALN costs up to a whole screen for a few bytes, and the
 // handler above bounds only ONE: a 1 MB stream of 'a CSI 1919 b' (each within cols x rows)
-// held 5.3.0 2.8 s and 14 s on 200x60, IL / DL churn 4.3 s, DECALN 1.5 s (final review GAP-S06,
-// harness-S/fix-stage/s06-measure.out). Each is charged its cells against 2 000 000 a second;
+// held 5.3.0 2.8 s and 14 s on 200x60, IL / DL churn 4.3 s, DECALN 1.5 s.
+// Each is charged its cells against 2 000 000 a second;
 // past that, the rest of the second's are dropped. REP n: min(n, cols x rows); IL, DL, SU, SD n:
 // min(n, rows) x cols; DECALN: cols x rows. Same rule and numbers as Universal
 // (app/src/terminalGuards.ts, limitAmplification).
@@ -1148,7 +1148,7 @@ term.parser.registerCsiHandler({ final:'b' }, function(params) {
   term.parser.registerCsiHandler({ final:'b' }, function(p) { return charge(Math.min(count(p), term.cols * term.rows)); });
   // More than a screen of lines is dropped outright, as a REP past the screen is above: xterm runs
   // IL / DL / SU / SD once per count, unclamped — 'CSI 10000000 S' (11 bytes) held a page for
-  // seconds, the largest count for half an hour (S-0270, harness-S/fix-stage/bigcount-*.out).
+  // seconds, the largest count for half an hour.
   ['L', 'M', 'S', 'T'].forEach(function(f) {
     term.parser.registerCsiHandler({ final:f }, function(p) { return count(p) > term.rows || charge(Math.min(count(p), term.rows) * term.cols); });
   });
@@ -1163,8 +1163,8 @@ term.parser.registerCsiHandler({ final:'b' }, function(params) {
 // OSC 8 hyperlinks are dropped (taken, nothing done; the text prints as usual). Each line a link
 // covers gets a buffer marker and every scroll walks every marker, so a link held open over a
 // flood is quadratic: inside one, 4 KB of 'a CSI 1919 b' held 5.3.0 4.2 s, 256 KB of plain lines
-// 2.4 s — the budget above cannot see it (final review GAP-S06, found by the S-0183 fuzz;
-// harness-S/fix-stage/osc8-*.out). Nothing is lost: links were never clickable here (the
+// 2.4 s — the budget above cannot see it.
+// Nothing is lost: links were never clickable here (the
 // linkHandler above does nothing). Universal: terminalGuards.ts dropHyperlinks.
 term.parser.registerOscHandler(8, function() { return true; });
 
@@ -1172,7 +1172,7 @@ term.parser.registerOscHandler(8, function() { return true; });
 // onData carries the person's input AND the emulator's replies (DA, CPR, DECRQM, OSC colour
 // queries, focus reports). Only xterm's core tells them apart: CoreService fires onUserInput
 // just before onData for the person's data. Not public API, read from _core as the fit addon
-// does; broadcast sends a reply to the server that asked only (A-2611P S-R07; Universal:
+// does; broadcast sends a reply to the server that asked only (Universal:
 // terminalGuards.ts, userInputTracker). Without the event everything counts as input.
 var fromUser = false, userInputKnown = false;
 try {
@@ -1181,10 +1181,10 @@ try {
 } catch (e) { }
 // Mouse reports, and the arrow keys xterm makes of a wheel turn on the alternate screen, also
 // come through triggerDataEvent(x, true): they look typed, and a scroll or a click in one tmux
-// tab went into every other session. They are sent as r too — to this session only (final
-// review GAP-S03; Universal: terminalGuards.ts broadcastable / wheelTracker). onBinary is not
+// tab went into every other session. They are sent as r too — to this session only
+// (Universal: terminalGuards.ts broadcastable / wheelTracker). onBinary is not
 // wired: it carries only X10 DEFAULT-encoding reports past column 95, which programs avoid by
-// asking for SGR (1006), and this bridge is text (recorded, S-0144).
+// asking for SGR (1006), and this bridge is text.
 var MOUSE_REPORT = /^(?:\x1b\[M[\s\S]{3}|\x1b\[<\d+;\d+;\d+[Mm]|\x1b\[\d+;\d+;\d+M)+$/;
 var wheel = false, wheelTimer = null;
 term.element.addEventListener('wheel', function() {

@@ -6,8 +6,8 @@ using TerminalManager.Services;
 namespace TerminalManager.Controls.ClipboardFiles;
 
 /// <summary>
-/// The dedicated STA thread that owns the Windows clipboard for the RDP file transfer — see
-/// §11.12.14. OLE finishes a deferred <c>IDataObject.GetData</c> call on the thread that OWNS the clipboard
+/// The dedicated STA thread that owns the Windows clipboard for the RDP file transfer.
+/// OLE finishes a deferred <c>IDataObject.GetData</c> call on the thread that OWNS the clipboard
 /// object, which must therefore be alive for the whole time the Windows client may read the data: the
 /// caller's own STA thread runs a WPF dispatcher, so a paste blocks on it and cannot be received, while a
 /// thread that returns right after <c>OleSetClipboard</c> lets RPC_E_DISCONNECTED tear the clipboard down
@@ -23,7 +23,7 @@ namespace TerminalManager.Controls.ClipboardFiles;
 public sealed class ClipboardOwnerThread
 {
     // Bounded clipboard work: these never make the app's stop/teardown path wait for clipboard data
-    // (§11.12.14's deferred read is released by kill, not by this thread's exit).
+    // (the deferred read is released by kill, not by this thread's exit).
     private static readonly TimeSpan StopJoinTimeout = TimeSpan.FromSeconds(31);
     /// <summary>
     /// Bounds how long EnsureStarted, while still holding the start lock, waits for the new thread
@@ -149,7 +149,7 @@ public sealed class ClipboardOwnerThread
     /// Teardown needs this SYNCHRONOUSLY: a clipboard owner must stay alive until the clipboard is
     /// overwritten (Microsoft), so an asynchronous release that lost to the end of the process would
     /// leave a stale deferred clipboard naming this host — the next paste would then reconnect to a
-    /// host that is gone and hang on the dead server (§13.3 step 3). The round trip is bounded: the
+    /// host that is gone and hang on the dead server. The round trip is bounded: the
     /// only thing it waits behind is the OLE call itself, and the held <see cref="IDataObject"/>'s
     /// kill already released any deferred read it was serving.
     /// </remarks>
@@ -258,7 +258,7 @@ public sealed class ClipboardOwnerThread
         });
 
         // Bounded like every clipboard call here (StopJoinTimeout): a wedged COM call must not hang
-        // the thread that asked (§13.3 step 3 — a clipboard owner must not delay teardown).
+        // the thread that asked (a clipboard owner must not delay teardown).
         if (!done.Wait(StopJoinTimeout))
         {
             throw new TimeoutException("the RDP clipboard owner thread did not respond");

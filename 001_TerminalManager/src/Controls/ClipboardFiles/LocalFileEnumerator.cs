@@ -7,7 +7,7 @@ namespace TerminalManager.Controls.ClipboardFiles;
 
 /// <summary>
 /// Flattens a copied local file set into the RDP transfer layout — the flattening the
-/// DLL's <see cref="IRenlaNiaFileObject"/> contract expects (§11.12.14). Pure, synchronous, no Windows
+/// DLL's <see cref="IRenlaNiaFileObject"/> contract expects. Pure, synchronous, no Windows
 /// dependencies, so the WSL suite covers it directly.
 /// 
 /// Names are relative to the parent of each copied root ("Folder\sub\file.txt").
