@@ -18,8 +18,6 @@ namespace TerminalManager.Controls;
 
 public partial class SftpFilePanel : UserControl, IDisposable
 {
-    private sealed partial record FtpConnectionConfig;
-
     /// <summary>
     /// Signals a remote copy that may still be in progress on the server; it derives from
     /// IOException so handlers that catch IOException still catch it.
