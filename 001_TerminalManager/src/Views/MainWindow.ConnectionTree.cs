@@ -281,7 +281,7 @@ namespace TerminalManager.Views
             CreateFolder(null);
         }
 
-        /// <summary>The heading of the folder being created (DLG-10). Root or subfolder reads
+        /// <summary>The heading of the folder being created. Root or subfolder reads
         /// straight in its language; the ellipsis and trailing spacing go.</summary>
         private static string NewFolderTitle(bool isRoot) =>
             LocalizationService.T(isRoot ? "New root folder..." : "New subfolder...")
@@ -442,7 +442,7 @@ namespace TerminalManager.Views
                 await OpenInSplitAsync(item);
         }
 
-        /// <summary>The single SFTP-browser entry (§30/T-4): select the row so the connect
+        /// <summary>The single SFTP-browser entry: select the row so the connect
         /// path resolves server-aware credentials, then open the browser through HandleConnect.</summary>
         private void OpenSftpBrowser(Client client)
         {
@@ -541,7 +541,7 @@ namespace TerminalManager.Views
             if (CopyJumpHost.DropHidden(copy, _vm.VisibleClients))
                 NoticeJumpHostNotCopied(src.Name);
             bool canReveal = _vm.CanRevealPassword(src);
-            bool commandTyped = false;   // FU-18: the *first* save decides the pin
+            bool commandTyped = false;   // The *first* save decides the pin
             await EditorRounds.RunAsync(copy, async shown =>
             {
                 var owners = _vm.OwnersFor(false, shown.Group, shown.Id);
@@ -580,7 +580,7 @@ namespace TerminalManager.Views
                 DeleteClientOrShow(item);
         }
 
-        /// <summary>The separate MSTSC entry (T-8).</summary>
+        /// <summary>The separate MSTSC entry.</summary>
         private void OpenMstsc_Click(object sender, RoutedEventArgs e)
         {
             if (TagClient(sender) is not Client item) return;

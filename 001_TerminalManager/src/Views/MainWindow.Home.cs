@@ -25,7 +25,7 @@ namespace TerminalManager.Views
             // Close any session windows so no stray dialog outlives the main window.
             CloseSessionWindows();
             EndDialsForGood();
-            // Sprint 128: detach the local server card's handlers before disposal.
+            // Detach the local server card's handlers before disposal.
             LocalServersUi.RunningChanged -= OnLocalServersRunningChanged;
             LocalizationService.Instance.LanguageChanged -= OnLocalServersLanguageChanged;
             StopAutoReconnect();
@@ -74,7 +74,7 @@ namespace TerminalManager.Views
                     var aiPanel = state.AiPanel;
                     if (aiPanel is not null && ssh is not null)
                     {
-                        // Deterministic order (Sprint 44 C-14): AgentAbortAndWait → SshDetach
+                        // Deterministic order: AgentAbortAndWait → SshDetach
                         // → SshSessionDispose. Agent cannot read a detached/closed SSH.
                         DisposeAiPanelThenSshAsync(aiPanel, ssh);
                     }
@@ -98,7 +98,7 @@ namespace TerminalManager.Views
                     state.WinRmSession = null;
                     state.WebTab?.Dispose();
                     state.SftpFileTab?.Dispose();
-                    // Sprint 59 INC-060: disposing a VNC/ARD state also disposes its core and its owned Link.
+                    // Disposing a VNC/ARD state also disposes its core and its owned Link.
                     state.VncTab?.Dispose();
                     state.ArdTab?.Dispose();
                     state.RdpSession?.Dispose();
@@ -160,7 +160,7 @@ namespace TerminalManager.Views
             else if (followTreeSelection && openState is not null && !ReferenceEquals(ConnectionTabsCtrl.SelectedItem, openState.TabItem))
             {
                 var current = _tabs.FirstOrDefault(t => ReferenceEquals(t.TabItem, ConnectionTabsCtrl.SelectedItem));
-                // Sprint 30 CRIT-4 second guard: if the current active tab is for the SAME
+                // Second guard: if the current active tab is for the SAME
                 // client (a duplicate tab from the same server), don't hijack — the user
                 // explicitly opened a second tab and should stay on it.
                 if (current is null || current.Client.Id != client!.Id)
@@ -187,7 +187,7 @@ namespace TerminalManager.Views
             BackToSessionsBtnCred.Visibility = detail;
             RefreshHomeIfShown();
             UpdateStatusBar();
-            UpdateViewedTab();   // Sprint 104: follow the selected tab for the shared viewer
+            UpdateViewedTab();   // Follow the selected tab for the shared viewer
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace TerminalManager.Views
         }
 
         /// <summary>
-        /// Sprint 88 N1/F02: schedule, at most once per pass, a Home refresh AFTER the tab
+        /// Schedule, at most once per pass, a Home refresh AFTER the tab
         /// set changed. IsSelected flips while items are still being added, so a same-tick
         /// refresh only ever saw tab #1.
         /// </summary>
@@ -365,7 +365,7 @@ namespace TerminalManager.Views
                 Content = content,
                 Style = (Style)Application.Current.FindResource("TerminalTabItem"),
             };
-            // Sprint 129: name the Home tab by its header so FlaUI/UIA consumers can
+            // Name the Home tab by its header so FlaUI/UIA consumers can
             // address it without coordinate clicks.
             TabAutomationName.FollowTitle(tab, title);
             OnMiddleClick(tab, () => CloseHomeTabForSession());
@@ -396,7 +396,7 @@ namespace TerminalManager.Views
         /// <summary>What's still visible from the last session's ids, with each one's mode.</summary>
         private List<RestorableSession> ResolveLastSessions(AppSettings settings)
         {
-            // Sprint 102 (G13): prefer the ordered list with per-client mode; fall back to
+            // Prefer the ordered list with per-client mode; fall back to
             // the legacy id-only list, read as "default".
             var entries = settings.LastOpenSessions is { Count: > 0 }
                 ? settings.LastOpenSessions
@@ -457,7 +457,7 @@ namespace TerminalManager.Views
 
             RefreshWelcomeStatus();
 
-            // Sprint 100 (G12): the Link agent's status line.
+            // The Link agent's status line.
             LoadLinkAgentInfoAsync(false);
         }
 
@@ -476,7 +476,7 @@ namespace TerminalManager.Views
 
         private void RefreshWelcomeStatus()
         {
-            // Sprint 104 (G14): a PAM gateway session shows its own status instead of
+            // A PAM gateway session shows its own status instead of
             // the vault's, which would otherwise mislabel it as "locked".
             try
             {
@@ -518,7 +518,7 @@ namespace TerminalManager.Views
             bool canManageUsers = CanManageUsers(user);
             // The role-management cell gates itself on the current user.
             HomeRoleCell.IsEnabled = canManageUsers;
-            // The strip's + follows CanEdit (Sprint 31): starting a new session is an
+            // The strip's + follows CanEdit: starting a new session is an
             // editor action, but tabs stay where they are.
             bool canEdit = user is null || user.EffectiveCanEdit;
             ApplyNewTabButton(canEdit);

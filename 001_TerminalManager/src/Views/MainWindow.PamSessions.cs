@@ -373,7 +373,7 @@ public partial class MainWindow
         }
 
         // Opening the browser: the capability check, its own acknowledgement and WebSocket - the part
-        // that can fail after a good ticket (C-14).
+        // that can fail after a good ticket.
         PamWebSession web;
         try
         {
@@ -405,7 +405,7 @@ public partial class MainWindow
         }
         // The answer may come in after the window started closing, after the session was signed out,
         // or while a web tab for this client is already open; no tab is created then, and the session
-        // the gateway has just opened is closed instead (C-15).
+        // the gateway has just opened is closed instead.
         if (_windowClosed ||
             _vm.Db?.PamSession is not { IsEnded: false } ||
             !openedInPlace &&
