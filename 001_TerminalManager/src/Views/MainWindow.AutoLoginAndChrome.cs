@@ -305,8 +305,8 @@ namespace TerminalManager.Views
                         {
                             // Two seconds bound this second try, so a dead network does not hold
                             // up start-up much longer.
-                            using var engaged = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(2));
-                            var (catalog, _) = await BraromexCloudApi.TryRestoreSessionAsync(cached, engaged.Token);
+                            using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(2));
+                            var (catalog, _) = await BraromexCloudApi.TryRestoreSessionAsync(cached, timeout.Token);
                             if (catalog?.Databases.Count > 0)
                             {
                                 AppLog.Write("auth", "deferred sign-in kept: signed in as " + u + ", without touching one of the banks: " + ex.Message);

@@ -24,7 +24,7 @@ namespace TerminalManager.Views
 {
     public partial class MainWindow : Window
     {
-        #region Construction and shell chrome
+        #region Connect, hotkeys and Quick Connect
 
         /// <summary>
         /// Dials one saved connection: the access and routing checks come first, then a credential

@@ -261,14 +261,14 @@ public partial class MainWindow
         // always updated.
         if (_vm.Db?.IsPamGateway != true)
         {
-            var show = RowWrites(row is not null && !_vm.CanEditRow(row));
-            DetailEditBtn.Visibility = show;
-            DetailDeleteBtn.Visibility = show;
-            FavoriteToggleBtn.Visibility = show;
+            var connectionButtons = RowWrites(row is not null && !_vm.CanEditRow(row));
+            DetailEditBtn.Visibility = connectionButtons;
+            DetailDeleteBtn.Visibility = connectionButtons;
+            FavoriteToggleBtn.Visibility = connectionButtons;
         }
-        var show2 = RowWrites(credential is not null && !_vm.CanEditCredential(credential));
-        CredDetailEditBtn.Visibility = show2;
-        CredDetailDeleteBtn.Visibility = show2;
+        var credentialButtons = RowWrites(credential is not null && !_vm.CanEditCredential(credential));
+        CredDetailEditBtn.Visibility = credentialButtons;
+        CredDetailDeleteBtn.Visibility = credentialButtons;
     }
 
     private void CtxCopyTotp_Click(object sender, RoutedEventArgs e)

@@ -257,8 +257,8 @@ public partial class MainWindow
             // working order; otherwise it goes right after its predecessor in that order.
             if (_fsOrder.IndexOf(dragged) <= 0)
             {
-                var succ = _fsOrder.FirstOrDefault(s => s != dragged);
-                pos = succ != null ? Math.Max(0, ConnectionTabsCtrl.Items.IndexOf(succ.TabItem)) : ConnectionTabsCtrl.Items.Count;
+                var successor = _fsOrder.FirstOrDefault(s => s != dragged);
+                pos = successor != null ? Math.Max(0, ConnectionTabsCtrl.Items.IndexOf(successor.TabItem)) : ConnectionTabsCtrl.Items.Count;
             }
             else
                 pos = ConnectionTabsCtrl.Items.IndexOf(_fsOrder[_fsOrder.IndexOf(dragged) - 1].TabItem) + 1;

@@ -224,7 +224,7 @@ public partial class MainWindow : Window
       pane.InputHandler = data => SendTerminalInput( data, () => pane.Ssh?.SendInput( data ) );
       // The handler is kept on the pane so CloseSecondPane and PromoteSecondPane can unsubscribe
       // the same delegate.
-      pane.ResizeHandler = ( b, c2 ) => pane.Ssh?.Resize( b, c2 );
+      pane.ResizeHandler = ( columns, lines ) => pane.Ssh?.Resize( columns, lines );
       pane.Terminal.InputReceived += pane.InputHandler;
       pane.Terminal.ResizeReceived += pane.ResizeHandler;
 

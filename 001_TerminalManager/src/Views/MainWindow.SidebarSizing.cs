@@ -404,9 +404,9 @@ public partial class MainWindow : Window
                 button.ClearValue(Button.PaddingProperty);
         }
 
-        var icongap = new Thickness(0, 0, compact ? 3 : 5, 0);
-        Named<FrameworkElement>("FavFilterIcon").Margin = icongap;
-        Named<FrameworkElement>("RecentFilterIcon").Margin = icongap;
+        var iconGap = new Thickness(0, 0, compact ? 3 : 5, 0);
+        Named<FrameworkElement>("FavFilterIcon").Margin = iconGap;
+        Named<FrameworkElement>("RecentFilterIcon").Margin = iconGap;
         Named<FrameworkElement>("AllFilterCount").Margin =
             new Thickness(compact ? 4 : 6, 0, 0, 0);
     }

@@ -156,9 +156,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// darkInk chooses dark text for the light amber background and white for the darker colours.
     /// </summary>
-    private void PaintSyncBanner(Color ground, bool darkInk)
+    private void PaintSyncBanner(Color background, bool darkInk)
     {
-        SyncBanner.Background = new SolidColorBrush(ground);
+        SyncBanner.Background = new SolidColorBrush(background);
         var ink = darkInk ? new SolidColorBrush(Color.FromRgb(0x17, 0x20, 0x33)) : Brushes.White;
         SyncBannerText.Foreground = ink;
         SyncBannerIcon.Foreground = ink;

@@ -239,9 +239,9 @@ public partial class MainWindow
 
         ToggleButton? broadcastBtn = null;
         // Broadcast applies to the terminal session types: ssh, telnet, serial and winrm.
-        bool broadcastabbleType = terminalTools
+        bool broadcastableType = terminalTools
             && c.Type is "ssh" or "telnet" or "serial" or "winrm";
-        if (broadcastabbleType)
+        if (broadcastableType)
         {
             broadcastBtn = new ToggleButton { Content = LocalizationService.T("Broadcast"),
                 Style = (Style)Application.Current.FindResource("TerminalToggleBtn"), Margin = new Thickness(0, 0, 8, 0),
@@ -451,9 +451,9 @@ public partial class MainWindow
                 ResizeDirection = GridResizeDirection.Columns,
                 ResizeBehavior = GridResizeBehavior.PreviousAndNext,
                 ShowsPreview = true }.Bind(Panel.BackgroundProperty, "Brush.Border");
-            var aiCol2 = new ColumnDefinition { Width = new GridLength(0) };
-            sideGrid.ColumnDefinitions.Add(aiCol2);
-            aiColumn = aiCol2;
+            var aiCol = new ColumnDefinition { Width = new GridLength(0) };
+            sideGrid.ColumnDefinitions.Add(aiCol);
+            aiColumn = aiCol;
             aiColumnSplitter = aiSplitterLocal;
 
             aiPanel.Visibility = Visibility.Collapsed;
@@ -469,8 +469,8 @@ public partial class MainWindow
             aiBtn.Checked += (_, _) =>
             {
                 if (!EnsureAiKeyConfigured(aiBtn)) return;
-                aiCol2.MinWidth = 280;
-                aiCol2.Width = new GridLength(LoadAiPanelWidth(aiPanelKey));
+                aiCol.MinWidth = 280;
+                aiCol.Width = new GridLength(LoadAiPanelWidth(aiPanelKey));
                 aiSplitterLocal.Visibility = Visibility.Visible;
                 panelLocal.Visibility = Visibility.Visible;
                 if (tabState != null)
@@ -486,14 +486,14 @@ public partial class MainWindow
             {
                 // The width is saved before the column is zeroed, for the same reason as in the
                 // side-panel layout.
-                PersistAiPanelWidth(aiPanelKey, aiCol2.ActualWidth);
+                PersistAiPanelWidth(aiPanelKey, aiCol.ActualWidth);
                 // This resets the minimum so the zero width really hides the column.
-                aiCol2.MinWidth = 0;
-                aiCol2.Width = new GridLength(0);
+                aiCol.MinWidth = 0;
+                aiCol.Width = new GridLength(0);
                 aiSplitterLocal.Visibility = Visibility.Collapsed;
                 panelLocal.Visibility = Visibility.Collapsed;
             };
-            aiSplitterLocal.DragCompleted += (_, _) => PersistAiPanelWidth(aiPanelKey, aiCol2.ActualWidth);
+            aiSplitterLocal.DragCompleted += (_, _) => PersistAiPanelWidth(aiPanelKey, aiCol.ActualWidth);
         }
 
         var hostHeaderRow = new Grid { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Margin = new Thickness(0) };
