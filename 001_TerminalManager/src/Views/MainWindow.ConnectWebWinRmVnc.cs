@@ -518,7 +518,7 @@ public partial class MainWindow
         if (await WakeBeforeConnect.IsReachableAsync(c.Host, port, TimeSpan.FromSeconds(2), ard.Lifetime)) return null;
 
         ard.ShowStage(LocalizationService.T("Waking the Mac and waiting for it to answer…"));
-        return await WakeBeforeConnect.WakeAndWaitAsync(c.Host, port, mac, TimeSpan.FromSeconds(60),
+        return await WakeBeforeConnect.WakeAndWaitAsync(c.Host, port, mac, TimeSpan.FromSeconds(WakeBeforeConnect.WaitSeconds),
             line => AppLog.Write("ard", line), ard.Lifetime, true);
     }
 

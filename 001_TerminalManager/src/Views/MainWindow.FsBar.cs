@@ -116,7 +116,7 @@ public partial class MainWindow
         if (_fsBarShown || _fsBarWin == null) return;
         if (_fsDwell == null)
         {
-            _fsDwell = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(240) };
+            _fsDwell = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(FsBarDwellMs) };
             _fsDwell.Tick += FsDwell_Tick;
         }
         // Restarting resets the 240 ms dwell, so the bar appears only after the mouse has rested
