@@ -472,7 +472,7 @@ namespace TerminalManager.Views
             ShowMaximizeMark();
             // Later than anything else the window does at start-up, so an
             // interrupted save is never reported over a window still loading.
-            Dispatcher.BeginInvoke((Action)SettingsUnreadable.WarnOnce, DispatcherPriority.ApplicationIdle);
+            Dispatcher.BeginInvoke(SettingsUnreadable.WarnOnce, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>The middle button swaps its mark for the state the window is in now.</summary>
@@ -534,7 +534,7 @@ namespace TerminalManager.Views
             Visibility beforeCreds = CredTabBtn.Visibility;
             CredTabBtn.Visibility = hasCreds ? Visibility.Visible : Visibility.Collapsed;
             if (beforeCreds != CredTabBtn.Visibility)
-                Dispatcher.BeginInvoke((Action)FitSidebarTabs, DispatcherPriority.Loaded);
+                Dispatcher.BeginInvoke(FitSidebarTabs, DispatcherPriority.Loaded);
             // Everybody signed in reaches the users page: an admin manages the
             // users, anyone else their own account.
             UsersNavBtn.Visibility = user != null ? Visibility.Visible : Visibility.Collapsed;

@@ -174,14 +174,14 @@ public partial class MainWindow
             // A saved selection that pointed at the dead row now means the fresh row. A saved row
             // that has since closed falls back to the fresh tab, and so does an empty one.
             object? selectAfter = ReferenceEquals(entry.SelectionToRestore, dead.TabItem)
-                ? (object)fresh.TabItem
+                ? fresh.TabItem
                 : entry.SelectionToRestore;
             if (selectAfter is not null && !this.ConnectionTabsCtrl.Items.Contains(selectAfter))
             {
                 selectAfter = fresh.TabItem;
             }
 
-            this.ConnectionTabsCtrl.SelectedItem = selectAfter ?? (object)fresh.TabItem;
+            this.ConnectionTabsCtrl.SelectedItem = selectAfter ?? fresh.TabItem;
         }
         finally
         {

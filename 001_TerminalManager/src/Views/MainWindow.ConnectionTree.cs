@@ -427,7 +427,7 @@ namespace TerminalManager.Views
         }
 
         private static Client? TagClient(object sender) =>
-            ((FrameworkElement)(MenuItem)sender).Tag as Client;
+            ((MenuItem)sender).Tag as Client;
 
         private void ContextConnect_Click(object sender, RoutedEventArgs e)
         {

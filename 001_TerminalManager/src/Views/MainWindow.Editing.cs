@@ -348,7 +348,7 @@ public partial class MainWindow
         if (held) {
             // Focus is captured before the window is disabled, because disabling it can move
             // keyboard focus away and the element would be lost.
-            _focusBeforeCredentialWrite = Keyboard.FocusedElement as IInputElement;
+            _focusBeforeCredentialWrite = Keyboard.FocusedElement;
             IsEnabled                   = false;
             Mouse.OverrideCursor        = Cursors.Wait;
             return;
@@ -730,7 +730,7 @@ public partial class MainWindow
             return;
         }
 
-        if (AppDialog.Show(LocalizationService.T("Delete credential folder \"{0}\"?\n\n{1}", [FolderLeaf(path), (object)LocalizationService.T("This empty folder will be removed.", [])]), LocalizationService.T("Delete Credential Folder", []), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) {
+        if (AppDialog.Show(LocalizationService.T("Delete credential folder \"{0}\"?\n\n{1}", [FolderLeaf(path), LocalizationService.T("This empty folder will be removed.", [])]), LocalizationService.T("Delete Credential Folder", []), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) {
             return;
         }
         try {

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
                     HandleConnect(row, false);
                 },
                 RunFiles = (row.Type == "ssh" && !pam)
-                    ? (Action)(() => { LeaveDetailPage(); HandleConnect(row, true); })
+                    ? () => { LeaveDetailPage(); HandleConnect(row, true); }
                     : null,
                 Edit = pam ? null : _vm.CanEditRow(row)
                     ? () => { _vm.SelectedClient = row; Edit_Click(this, new RoutedEventArgs()); }
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
             && !t.AutoReplacing);
         if (existing != null) { ShowTab(existing); return; }
 
-        var rule = PamConnectRules.ForConnect(row, rememberedAccount == Guid.Empty ? (Guid?)null : rememberedAccount);
+        var rule = PamConnectRules.ForConnect(row, rememberedAccount == Guid.Empty ? null : rememberedAccount);
         // Only an interactive attempt, one with no ambient reconnect gate, refreshes the catalogue
         // once and then evaluates the rule again against the fresh row.
         if (rule.Outcome == PamConnectOutcome.ShowSentence && AutoReconnectGate.Ambient == null)
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
             session = fresh;
             // The row can be missing after the refresh; the check below reports it as unavailable.
             row = _vm.Db.PamRowFor(c);
-            rule = PamConnectRules.ForConnect(row, rememberedAccount == Guid.Empty ? (Guid?)null : rememberedAccount);
+            rule = PamConnectRules.ForConnect(row, rememberedAccount == Guid.Empty ? null : rememberedAccount);
         }
         if (rule.Outcome == PamConnectOutcome.Unavailable || row == null)
         {

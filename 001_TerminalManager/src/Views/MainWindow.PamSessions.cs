@@ -508,7 +508,7 @@ public partial class MainWindow
         }
         FailPamTab(state, error.Message, LocalizationService.T("PAM Gateway"), MessageBoxImage.Warning,
             PamRequestTree.OffersRequestAfter(error, _vm.Db?.PamRequestable, row.ServerId)
-                ? row.ServerId : (Guid?)null);
+                ? row.ServerId : null);
     }
 
     /// <summary>Open the PAM Gateway's files ticket (Phase D.6).</summary>

@@ -542,7 +542,7 @@ public partial class MainWindow : Window
         // Hidden overlays: the trigger is disabled and the bar forced down.
         if (otherAppInFront || minimized) return (false, false);
         // An unpinned bar gets a null target, leaving its visibility to the hover logic.
-        return (true, pinned ? true : (bool?)null);
+        return (true, pinned ? true : null);
     }
 
     private void ApplyFsOverlays()
