@@ -12,8 +12,8 @@ namespace TerminalManager.Views;
 
 /// <summary>
 /// The settings window's start: the fields the rest of the window reads, the UI built in code
-/// (SettingsWindow.7), its texts and choices, and every control loaded from the settings as they
-/// are now. Save (SettingsWindow.5) writes them back.
+/// (SettingsWindow.Layout), its texts and choices, and every control loaded from the settings as they
+/// are now. Save (SettingsWindow.Save) writes them back.
 /// </summary>
 public partial class SettingsWindow
 {
@@ -293,7 +293,7 @@ public partial class SettingsWindow
 
     /// <summary>
     /// Gives every element stacked on a page (inside its vertical sections) the SetField style,
-    /// which is what the settings search (SettingsWindow.8) takes for a setting row.
+    /// which is what the settings search (SettingsWindow.SearchIndex) takes for a setting row.
     /// </summary>
     private void MarkSettingRows(Panel stack)
     {

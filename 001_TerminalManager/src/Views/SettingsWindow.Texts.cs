@@ -7,7 +7,7 @@ namespace TerminalManager.Views;
 
 public partial class SettingsWindow
 {
-    /// <summary>The words on every label, box and button of the window built in SettingsWindow.7.</summary>
+    /// <summary>The words on every label, box and button of the window built in SettingsWindow.Layout.</summary>
     private void LoadTexts()
     {
         // Rail and footer
