@@ -131,9 +131,9 @@ public partial class VncSettingsDialog : Window
         if (int.TryParse(TimeoutBox.Text.Trim(), out int timeout) && timeout > 0 && timeout <= 120)
             Result.ConnectTimeoutSeconds = timeout;
         Result.ShareDesktop = ShareCheck.IsChecked == true;
-        var enc2 = TagOf(EncryptionBox);
+        var encryption = TagOf(EncryptionBox);
         // Any unrecognised encryption tag is stored as "off".
-        Result.Encryption = enc2 is "prefer" or "require" ? enc2 : "off";
+        Result.Encryption = encryption is "prefer" or "require" ? encryption : "off";
 
         var warn = WarnPlaintextBox.IsChecked == true; // checked = warn = NOT suppressed
         bool suppress = !warn;
