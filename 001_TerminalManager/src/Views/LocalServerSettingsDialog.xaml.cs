@@ -200,7 +200,7 @@ public partial class LocalServerSettingsDialog : Window
     {
         int length = password.Length;
         // For example, "" and "abcdefgh" pass and "abc" fails.
-        return length > 0 && length < 8;
+        return length > 0 && length < LocalServerDefaults.MinPasswordLength;
     }
 
     private void Fail(string message)

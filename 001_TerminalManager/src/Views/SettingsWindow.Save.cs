@@ -99,9 +99,9 @@ public partial class SettingsWindow : Window
                 s.DatabasePath = path;
 
             // Passwords must be 8–128 characters. An empty or non-numeric entry stops the save.
-            if (!int.TryParse(MinPasswordLengthBox.Text.Trim(), out var minimumPasswordLength) || minimumPasswordLength is < 8 or > 128)
+            if (!int.TryParse(MinPasswordLengthBox.Text.Trim(), out var minimumPasswordLength) || minimumPasswordLength is < SettingsService.MinPasswordLengthFloor or > SettingsService.MinPasswordLengthCeiling)
             {
-                AppDialog.Show(LocalizationService.T("Minimum password length must be between {0} and {1}.", 8, 128), LocalizationService.T("Validation"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppDialog.Show(LocalizationService.T("Minimum password length must be between {0} and {1}.", SettingsService.MinPasswordLengthFloor, SettingsService.MinPasswordLengthCeiling), LocalizationService.T("Validation"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             s.MinimumPasswordLength = minimumPasswordLength;
