@@ -112,7 +112,7 @@ public partial class CredentialDialog : Window
         base.OnContentRendered(e);
         Control? target = FocusSlot switch
         {
-            "credentials" => PasswordBox.Visibility == Visibility.Visible ? (Control)PasswordBox : PasswordText,
+            "credentials" => PasswordBox.Visibility == Visibility.Visible ? PasswordBox : PasswordText,
             "credentials#totp" => TotpBox,
             "credentials#privkey" => PrivateKeyBox,
             "credentials#keypass" => KeyPassphraseBox,
@@ -319,7 +319,7 @@ public partial class CredentialDialog : Window
     private void ApplyNoVaultToResult(Credential r)
     {
         bool newRec = _cred.Id == 0;
-        bool changed = false;
+        bool changed;
         if (_cred.IsSshKey)
         {
             bool keep = newRec || NoVaultPanel.IsCleared(SecretKeyId);

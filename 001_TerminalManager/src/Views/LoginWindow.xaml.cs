@@ -468,7 +468,7 @@ public partial class LoginWindow : Window
         InitializeComponent();
         Icon = AppIcon.Default;
         ContentRendered += (_, _) =>
-            Dispatcher.BeginInvoke((Action)SettingsUnreadable.WarnOnce,
+            Dispatcher.BeginInvoke(SettingsUnreadable.WarnOnce,
                 System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 
         MonitorWorkAreas.CapHeightToMonitor(this);
