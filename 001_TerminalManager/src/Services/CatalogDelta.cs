@@ -140,10 +140,10 @@ public static class CatalogDelta
     private static bool TryWhole(JsonNode? node, out long value)
     {
         value = 0;
-        if (node is not JsonValue value0 || value0.GetValueKind() != JsonValueKind.Number) return false;
+        if (node is not JsonValue jsonValue || jsonValue.GetValueKind() != JsonValueKind.Number) return false;
         // Values built in code rather than parsed do not hold a JsonElement, so they are
         // serialized to one first; fractions or out-of-range numbers fail TryGetInt64.
-        var number = value0.TryGetValue<JsonElement>(out var raw) ? raw : JsonSerializer.SerializeToElement(value0);
+        var number = jsonValue.TryGetValue<JsonElement>(out var raw) ? raw : JsonSerializer.SerializeToElement(jsonValue);
         return number.TryGetInt64(out value);
     }
 }

@@ -416,12 +416,12 @@ public static class ProfilePaths
 	private static IEnumerable<(string Identity, string Folder)> OfflineCandidates(string direct,
 		string username, Func<string, AppSettings?> peek)
 	{
-		var direcFolder = FolderFor(direct, username);
-		if (Directory.Exists(direcFolder))
-			yield return (direct, direcFolder);
+		var directFolder = FolderFor(direct, username);
+		if (Directory.Exists(directFolder))
+			yield return (direct, directFolder);
 		foreach (var folder in FoldersFor(username))
 		{
-			if (string.Equals(Path.GetFileName(folder), Path.GetFileName(direcFolder), StringComparison.Ordinal))
+			if (string.Equals(Path.GetFileName(folder), Path.GetFileName(directFolder), StringComparison.Ordinal))
 				continue;
 			var peeked = peek(folder);
 			if (peeked is null)

@@ -139,8 +139,8 @@ public sealed class RdpAiAgent : AiAgentBase, IDisposable
             // Counted only while the turn runs so the token estimate includes attachments not yet
             // replaced by their persisted text; the finally block resets it to zero.
             Interlocked.Exchange(ref _liveAttachmentBytes, attachments.Sum(x => x.Size));
-            string col = Protect(text);
-            attachmentMessage = AddScreenMessage(ChatRole.User, col, attachments, persistedUserText);
+            string protectedText = Protect(text);
+            attachmentMessage = AddScreenMessage(ChatRole.User, protectedText, attachments, persistedUserText);
             PublishContext();
             int actions = 0, calls = 0;
             // Two counters bound the loop: calls counts model round trips that produced tool
@@ -157,16 +157,16 @@ public sealed class RdpAiAgent : AiAgentBase, IDisposable
                 var response = updates.ToChatResponse();
                 _history.AddRange(response.Messages);
                 PublishContext();
-                var calls2 = response.Messages.SelectMany(x => x.Contents)
+                var functionCalls = response.Messages.SelectMany(x => x.Contents)
                     .OfType<FunctionCallContent>().ToList();
-                if (calls2.Count == 0)
+                if (functionCalls.Count == 0)
                 {
                     ReportCutOff(response);
                     completed = true;
                     return;
                 }
                 var results = new List<AIContent>();
-                foreach (var call in calls2)
+                foreach (var call in functionCalls)
                 {
                     // Calls past the limit still get a result so every FunctionCallContent stays
                     // answered; an unanswered call would be removed by DropDanglingToolTail on the

@@ -737,8 +737,8 @@ public sealed class BraromexLinkSession : IDisposable
 			// exception reach native code.
 			try
 			{
-				if (ex is BraromexCloudApiException cartel)
-					tunnel.LastPassRefusal = cartel;
+				if (ex is BraromexCloudApiException refusal)
+					tunnel.LastPassRefusal = refusal;
 				var code = PassErrorCode(ex);
 				AppLog.Write("bursulink", $"pass refused: {code} (agent {Short(tunnel.AgentId)}, connection {connectionId}, {Describe(ex)})");
 				return code;

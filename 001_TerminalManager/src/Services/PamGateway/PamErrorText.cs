@@ -62,7 +62,7 @@ public static class PamErrorText
                     : LocalizationService.T("The gateway refused the request ({0}).", code),
                 // No fix: the code alone cannot tell which door, so the sentence is the directory's
                 // own words when they were written and the console's sentence when they were not.
-                _ => DirectorysPasswordSentence(serverMessage) ?? ConsolePasswordChange(),
+                _ => DirectoryPasswordSentence(serverMessage) ?? ConsolePasswordChange(),
             },
             "directory.unavailable" => LocalizationService.T(
                 "The directory is not available. Try again later or contact the administrator."),
@@ -435,7 +435,7 @@ public static class PamErrorText
                 "console" => true,
                 "directory" => false,
                 // No fix: the console's button follows the sentence For would produce.
-                _ => DirectorysPasswordSentence(serverMessage) is null,
+                _ => DirectoryPasswordSentence(serverMessage) is null,
             },
             _ => false,
         };
@@ -452,7 +452,7 @@ public static class PamErrorText
 
     /// The sentence the directory gave when its words were not the console's own ones; null when
     /// there were none or they were the console's.
-    private static string? DirectorysPasswordSentence(string? serverMessage)
+    private static string? DirectoryPasswordSentence(string? serverMessage)
     {
         // Blank or fully dropped text counts as no sentence.
         string? text = Clean(serverMessage);
