@@ -4,7 +4,7 @@ using TerminalManager.Models;
 namespace TerminalManager.Services;
 
 /// <summary>
-/// The decisions around the startup hand-off to the PAM gateway (SPEC §20), out
+/// The decisions around the startup hand-off to the PAM gateway, out
 /// of the form so they are testable.
 /// </summary>
 internal static class PamStartup

@@ -5,7 +5,7 @@ using TerminalManager.Services.PamGateway;
 namespace TerminalManager.Services;
 
 /// <summary>
-/// The gateway's command control on a terminal (SPEC §20.10.1), the decisions
+/// The gateway's command control on a terminal, the decisions
 /// around it out of the form and the factory so they are testable: what a
 /// connection to an account that demands it gives up, and what words carry the
 /// fact on the tab where the operator reads it.
@@ -21,8 +21,8 @@ public static class PamTerminalCommandControl
     public const string TooltipKey = "Command control is on: the gateway checks the commands typed on this server, and tmux is off for this connection. This app types nothing into the shell here, so Files does not follow the shell's folder and the AI assistant has no command marks.";
 
     /// <summary>
-    /// An ssh connection's options with command control applied (SPEC
-    /// §20.10.2): on a command-controlled account tmux stays out of the shell
+    /// An ssh connection's options with command control applied:
+    /// on a command-controlled account tmux stays out of the shell
     /// and command control is marked on; otherwise it is marked off.
     /// </summary>
     /// <param name="options">What the endpoint and its group would choose on their own.</param>

@@ -25,7 +25,7 @@ internal static class PamVncPin
     /// <summary>
     /// Lowercase hex SHA-256 of the certificate's SubjectPublicKeyInfo: the
     /// same function as backend/.../TlsPin.cs, so a pin taken here reads exactly
-    /// like one the console logged (SEC-01A-B).
+    /// like one the console logged.
     /// </summary>
     public static string SpkiSha256(X509Certificate certificate)
     {

@@ -5,7 +5,7 @@ using System.Text;
 namespace TerminalManager.Services;
 
 /// <summary>
-/// The startup command a saved SSH connection can type once it has a prompt (CONNECTIONS.md §3.3): the text, hashed for the operator's once-per-value acknowledgment,
+/// The startup command a saved SSH connection can type once it has a prompt: the text, hashed for the operator's once-per-value acknowledgment,
 /// and the one boundary by which a stored command becomes bytes on a wire.
 /// </summary>
 public static class SshStartupCommand
@@ -57,7 +57,7 @@ public static class SshStartupCommand
     public static bool IsRefused(string? stored) => Clean(stored) is null && !IsBlank(stored);
 
     /// <summary>The keystrokes that type the connection's startup command at its prompt — its command with one carriage return on the end — or <c>null</c> when the command may not
-    /// be typed (CONNECTIONS.md §3.3 §7 §8): the connection attaches to a session BurSuite manages, or to a command-control channel, or its host key is pinned; or the command is
+    /// be typed: the connection attaches to a session BurSuite manages, or to a command-control channel, or its host key is pinned; or the command is
     /// not one <see cref="Clean"/> will pass.</summary>
     public static string? LineToType(SshConnectOptions opt)
     {

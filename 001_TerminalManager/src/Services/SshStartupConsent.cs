@@ -2,12 +2,12 @@ using System.Linq;
 
 namespace TerminalManager.Services;
 
-/// <summary>One startup command that awaits its operator's saying-so (CONNECTIONS.md §7 §8): the text they will see and act on, its <see cref="SshStartupCommand.Hash"/> — its
+/// <summary>One startup command that awaits its operator's saying-so: the text they will see and act on, its <see cref="SshStartupCommand.Hash"/> — its
 /// whole question-and-answer identity — and the saved connections sharing that value, for the answer to reach all of them.</summary>
 public sealed record StartupCommandQuestion(string Command, string Hash, IReadOnlyList<int> ConnectionIds);
 
 /// <summary>
-/// The ask-before-first-use gate (CONNECTIONS.md §7 §8) for an SSH connection's startup command: which command, if any, should the operator be asked about before the next
+/// The ask-before-first-use gate for an SSH connection's startup command: which command, if any, should the operator be asked about before the next
 /// connect, how the existing acknowledgments for it read, and the group-level pass over the saved connections — the decisions, not the dialog.
 /// </summary>
 public static class SshStartupConsent
@@ -61,7 +61,7 @@ public static class SshStartupConsent
     }
 
     /// <summary>
-    /// What committing the editor's text yields (CONNECTIONS.md §7 §8). When the text is still what was loaded, the stored value is taken as-is, whatever it is (control
+    /// What committing the editor's text yields. When the text is still what was loaded, the stored value is taken as-is, whatever it is (control
     /// characters, padding): committing a connection without touching this field keeps its stored value. Otherwise the text's cleaned command, and <c>false</c> when the text
     /// is a refused command.
     /// </summary>
@@ -82,7 +82,7 @@ public static class SshStartupConsent
     }
 
     /// <summary>
-    /// Whether what Save is about to write may stand saved, and under which hash (CONNECTIONS.md §7 §8). An edit takes the hash of the saved command; when the text was left as
+    /// Whether what Save is about to write may stand saved, and under which hash. An edit takes the hash of the saved command; when the text was left as
     /// it was loaded (<paramref name="edited"/> false), <paramref name="carriedPin"/> is kept only if it still names the saved command. Returns <c>false</c> when the text was
     /// not edited and no pin stands.
     /// </summary>
@@ -95,7 +95,7 @@ public static class SshStartupConsent
     }
 
     /// <summary>
-    /// The commands among the saved connections the operator should be asked about (CONNECTIONS.md §7 §8), with <see cref="Question"/> as the test: grouped by the command's
+    /// The commands among the saved connections the operator should be asked about, with <see cref="Question"/> as the test: grouped by the command's
     /// hash in the order first seen, each with the ids of the connections sharing it.
     /// </summary>
     public static IReadOnlyList<StartupCommandQuestion> Questions(

@@ -15,7 +15,7 @@ using System.Text.RegularExpressions;
 namespace TerminalManager.Services;
 
 /// <summary>
-/// "Problem report" (#169). A report is one JSON document keyed by a
+/// "Problem report". A report is one JSON document keyed by a
 /// client-generated id.
 ///
 /// Built here — not by the caller — so consent is enforced in a single place and
@@ -40,7 +40,7 @@ public static class SupportReport
     /// <summary>Total attachment budget.</summary>
     private const int AttachmentBudget = 10 * 1024 * 1024;
 
-    /// <summary>Attachment count the contract allows (§5).</summary>
+    /// <summary>Attachment count the contract allows.</summary>
     public const int MaxAttachments = 5;
 
     /// <summary>Whether the report flows are offered at all by this client.
@@ -393,7 +393,7 @@ public static class SupportReport
     }
 
     // ------------------------------------------------------------------
-    // Privacy (#169: "clean secrets before anything leaves")
+    // Privacy ("clean secrets before anything leaves")
     // ------------------------------------------------------------------
 
     /// <summary>Applies the active consent switches. Secrets are always removed;
@@ -416,7 +416,7 @@ public static class SupportReport
         if (string.IsNullOrEmpty(text)) return "";
         text = AiSecretRedactor.Redact(text, null).Text;
         // Keeps the stable [REDACTED] marker on inline key=value / key: value
-        // secret shapes (#197).
+        // secret shapes.
         return InlineSecret.Replace(text, m => m.Groups["prefix"].Value + "[REDACTED]");
     }
 

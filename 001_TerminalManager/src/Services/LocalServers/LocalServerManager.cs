@@ -12,13 +12,13 @@ namespace TerminalManager.Services.LocalServers {
 	/// <see cref="ILocalServerHost"/> instances.
 	/// </summary>
 	public sealed class LocalServerManager : IAsyncDisposable {
-		/// <summary>The event ring's capacity (requirement 11.1).</summary>
+		/// <summary>The event ring's capacity.</summary>
 		public const int LogCapacity = 500;
 		/// <summary>The category written to <c>Diagnostics</c>.</summary>
 		private const string LogCategory = "LocalServers";
 		/// <summary>How many entries one sweep looks at before giving up.</summary>
 		private const int SweepEntryCap = 10000;
-		/// <summary>Upload parts older than this are removed when a server starts (requirement 2.3).</summary>
+		/// <summary>Upload parts older than this are removed when a server starts.</summary>
 		private static readonly TimeSpan StalePartAge = TimeSpan.FromHours(24);
 
 		/// <summary>The process-wide instance, created on first use with the production settings.</summary>
@@ -46,12 +46,12 @@ namespace TerminalManager.Services.LocalServers {
 			public string? Password;
 			public string? Custom;
 			public string? Fingerprint;
-			/// <summary>The port a failed start tried, for requirement 3.10.</summary>
+			/// <summary>The port a failed start tried.</summary>
 			public int? TriedPort;
 		}
 		private readonly object _lock = new();
 		private readonly Dictionary<LocalServerKind, Slot> _slots = [];
-		/// <summary>The ring, oldest at <see cref="_ringStart"/> (requirement 11.1).</summary>
+		/// <summary>The ring, oldest at <see cref="_ringStart"/>.</summary>
 		private readonly LocalServerEvent[] _ring = new LocalServerEvent[LogCapacity];
 		private int _ringStart, _ringCount;
 		/// <summary>
@@ -61,7 +61,7 @@ namespace TerminalManager.Services.LocalServers {
 		private bool _disposed;
 
 		/// <summary>
-		/// A stop reason for <see cref="StopAllAsync(string)"/> (requirement 5.5).
+		/// A stop reason for <see cref="StopAllAsync(string)"/>.
 		/// </summary>
 		public const string SignedOutReason = "signedOut";
 		private readonly string _settingsFile;
@@ -74,7 +74,7 @@ namespace TerminalManager.Services.LocalServers {
 		/// <summary>Every recorded event, from the calling thread, after it entered the ring.</summary>
 		public event Action<LocalServerEvent>? Logged;
 
-		/// <summary>How many servers are running (requirement 1.10).</summary>
+		/// <summary>How many servers are running.</summary>
 		public int RunningCount {
 			get { lock (_lock) return _slots.Values.Count(s => s.State == LocalServerState.Running); }
 		}
@@ -94,13 +94,13 @@ namespace TerminalManager.Services.LocalServers {
 				_slots[kind] = new Slot(stored.TryGetValue(kind, out var o) ? o : LocalServerOptions.Default(kind));
 		}
 
-		/// <summary>The four servers in kind order, with their status (requirements 1.1, 3.10).</summary>
+		/// <summary>The four servers in kind order, with their status.</summary>
 		public IReadOnlyList<LocalServerStatus> List() {
 			lock (_lock)
 				return Enum.GetValues<LocalServerKind>().Select(SnapshotLocked).ToList();
 		}
 
-		/// <summary>The event ring, oldest first. Never exposed; this is a snapshot (requirement 11.3).</summary>
+		/// <summary>The event ring, oldest first. Never exposed; this is a snapshot.</summary>
 		public IReadOnlyList<LocalServerEvent> RecentLog() {
 			lock (_lock) {
 				var list = new List<LocalServerEvent>(_ringCount);
@@ -110,12 +110,12 @@ namespace TerminalManager.Services.LocalServers {
 			}
 		}
 
-		/// <summary> Starts the server on its configured port (requirement 1.2). </summary>
+		/// <summary> Starts the server on its configured port. </summary>
 		public Task<LocalServerStatus> StartAsync(LocalServerKind kind) => StartAsync(kind, null);
 
 		/// <summary>
 		/// Starts the server on <paramref name="port"/> when one is given. Only a start that
-		/// succeeds remembers the port; a port is never stored as a guess (requirement 3.7): a
+		/// succeeds remembers the port; a port is never stored as a guess: a
 		/// failed start owns nothing afterwards.
 		/// </summary>
 		public async Task<LocalServerStatus> StartAsync(LocalServerKind kind, int? port) {
@@ -124,7 +124,7 @@ namespace TerminalManager.Services.LocalServers {
 			// for short synchronous sections inside it.
 			await slot.Gate.WaitAsync().ConfigureAwait(false);
 			try {
-				// Validate before creating the folder, so a bad port creates nothing (requirement 1.3).
+				// Validate before creating the folder, so a bad port creates nothing.
 				LocalServerOptions options;
 				string? custom;
 				lock (_lock) {
@@ -143,7 +143,7 @@ namespace TerminalManager.Services.LocalServers {
 				ILocalServerHost? host = null;
 				try {
 					Directory.CreateDirectory(options.Folder);
-					// Fire-and-forget (requirement 2.3).
+					// Fire-and-forget.
 					_ = SweepStaleParts(options.Folder, _clock.GetUtcNow().UtcDateTime - StalePartAge);
 					var jail = new RootJail(options.Folder);
 					// Each start without a chosen password gets a newly generated one. That
@@ -184,7 +184,7 @@ namespace TerminalManager.Services.LocalServers {
 						// Error holds a message only for Failed. For PortBusy and NeedsPrivilege
 						// the state itself is the explanation.
 						slot.Error = state == LocalServerState.Failed ? e.Message : null;
-						// Only these two name a port; the field is never saved (requirement 3.10).
+						// Only these two name a port; the field is never saved.
 						slot.TriedPort = port is not null && state is LocalServerState.PortBusy or LocalServerState.NeedsPrivilege
 							? options.Port : null;
 						slot.Password = null;
@@ -202,7 +202,7 @@ namespace TerminalManager.Services.LocalServers {
 			return Publish(kind);
 		}
 
-		/// <summary>Releases the endpoint; a lifetime failure is logged, not thrown (requirement 1.8).</summary>
+		/// <summary>Releases the endpoint; a lifetime failure is logged, not thrown.</summary>
 		public async Task<LocalServerStatus> StopAsync(LocalServerKind kind) {
 			var slot = SlotOf(kind);
 			await slot.Gate.WaitAsync().ConfigureAwait(false);
@@ -224,7 +224,7 @@ namespace TerminalManager.Services.LocalServers {
 					slot.Error = null;
 					slot.TriedPort = null;
 					// A freshly generated password dies with its server, like every connection; an
-					// operator-chosen one is the user's to show (requirement 3.8).
+					// operator-chosen one is the user's to show.
 					slot.Password = null;
 					slot.Fingerprint = null;
 				}
@@ -237,7 +237,7 @@ namespace TerminalManager.Services.LocalServers {
 		/// <summary>
 		/// Drops every operator-chosen server password, stops every running server and waits for
 		/// each to return, then empties the ring and records one stop event per server that was
-		/// running (requirements 5.4, 5.6): across a user switch the new one sees neither the old
+		/// running: across a user switch the new one sees neither the old
 		/// user's traffic nor her server logins.
 		/// </summary>
 		/// <returns>How many servers were running, so Settings can say how many stopped.</returns>
@@ -268,7 +268,7 @@ namespace TerminalManager.Services.LocalServers {
 			return running.Count;
 		}
 
-		/// <summary>Saves a new configuration; a running server keeps the old one until restart (requirement 1.4).</summary>
+		/// <summary>Saves a new configuration; a running server keeps the old one until restart.</summary>
 		public LocalServerStatus Configure(LocalServerOptions options) {
 			ArgumentNullException.ThrowIfNull(options);
 			// Validation runs before the gate is taken, so bad options throw without touching the
@@ -276,7 +276,7 @@ namespace TerminalManager.Services.LocalServers {
 			var v = Validate(options);
 			var slot = SlotOf(options.Kind);
 			// Never invalidate a start in flight: its result is built from the options it read, so
-			// this save would record one server while another runs (requirement 1.7).
+			// this save would record one server while another runs.
 			if (!slot.Gate.Wait(0))
 				throw new InvalidOperationException($"The {options.Kind} server is starting or stopping: try again when it has.");
 			try {
@@ -296,7 +296,7 @@ namespace TerminalManager.Services.LocalServers {
 			return Publish(options.Kind);
 		}
 
-		/// <summary>Replaces a login server's password (requirements 3.8).</summary>
+		/// <summary>Replaces a login server's password.</summary>
 		public LocalServerStatus SetPassword(LocalServerKind kind, string password) {
 			if (!LocalServerDefaults.HasLogin(kind))
 				throw new ArgumentException($"The {kind} server has no login.", nameof(kind));
@@ -310,7 +310,7 @@ namespace TerminalManager.Services.LocalServers {
 			return Publish(kind);
 		}
 
-		/// <summary>Returns a chosen password to the server-generated default (requirements 3.8).</summary>
+		/// <summary>Returns a chosen password to the server-generated default.</summary>
 		public LocalServerStatus ClearPassword(LocalServerKind kind) {
 			if (!LocalServerDefaults.HasLogin(kind))
 				throw new ArgumentException($"The {kind} server has no login.", nameof(kind));
@@ -332,7 +332,7 @@ namespace TerminalManager.Services.LocalServers {
 		private LocalServerStatus SnapshotLocked(LocalServerKind kind) {
 			var s = _slots[kind];
 			// A running server's password is the one it will accept: a custom one saved meanwhile
-			// takes effect on the next start (requirement 3.8).
+			// takes effect on the next start.
 			var password = s.State == LocalServerState.Running ? s.Password : s.Custom;
 			return new(kind, s.State, s.Options, password, s.Fingerprint, s.Error, s.TriedPort);
 		}
@@ -344,13 +344,13 @@ namespace TerminalManager.Services.LocalServers {
 			return status;
 		}
 
-		/// <summary>Walks the exception chain: the socket error is usually an inner one (requirements 3.6, 3.7).</summary>
+		/// <summary>Walks the exception chain: the socket error is usually an inner one.</summary>
 		internal static LocalServerState Classify(Exception e) {
 			// This walks the whole InnerException chain and takes the first SocketException. Any
 			// other socket error, or no socket error at all, ends as Failed.
 			for (var x = e; x is not null; x = x.InnerException)
 				if (x is SocketException se) switch (se.SocketErrorCode) {
-					// Windows: probably an excluded port range, not a rival (requirement 3.6).
+					// Windows: probably an excluded port range, not a rival.
 					case SocketError.AccessDenied:
 						// Classify maps AccessDenied to PortBusy on Windows and to NeedsPrivilege
 						// elsewhere, because on other systems it usually means a port below 1024
@@ -364,7 +364,7 @@ namespace TerminalManager.Services.LocalServers {
 
 		/// <summary>
 		/// The log line for a start that failed instead of serving: its type and socket error,
-		/// never its message, which can name a path or an address (requirement 3.6).
+		/// never its message, which can name a path or an address.
 		/// </summary>
 		internal static string StartFailureLine(LocalServerKind kind, Exception e) {
 			var line = $"{kind} start failed: {e.GetType().Name}";
@@ -425,7 +425,7 @@ namespace TerminalManager.Services.LocalServers {
 
 		/// <summary>
 		/// Normalizes and validates an options record. Throws before any directory or socket exists,
-		/// and returns the normalized record without touching <paramref name="o"/> (requirement 1.3).
+		/// and returns the normalized record without touching <paramref name="o"/>.
 		/// </summary>
 		private static LocalServerOptions Validate(LocalServerOptions o) {
 			if (!Enum.IsDefined(o.Kind)) throw new ArgumentException("Unknown server kind.", nameof(o));

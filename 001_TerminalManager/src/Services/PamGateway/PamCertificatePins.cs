@@ -68,7 +68,7 @@ public sealed class PamCertificatePins
     }
 
     /// <summary>Trusted for this application run only, either because the operator chose that or
-    /// because the store is read-only (TM-0075).</summary>
+    /// because the store is read-only.</summary>
     public void TrustForThisRun(string pinKey, string sha256Hex)
     {
         lock (Gate)

@@ -1,6 +1,6 @@
 namespace TerminalManager.Services.PamGateway;
 
-/// <summary>Lifecycle phase of one request (spec 03 §Consequences 4).</summary>
+/// <summary>Lifecycle phase of one request.</summary>
 public enum PamRequestPhase
 {
     /// <summary>
@@ -18,7 +18,7 @@ public enum PamRequestPhase
     Revoked = 8,
 }
 
-/// <summary>How a target requires a startup ticket (spec 03 §Consequences 5.3).</summary>
+/// <summary>How a target requires a startup ticket.</summary>
 public enum PamTicketMode
 {
     None = 0,
@@ -34,7 +34,7 @@ public enum PamShellKind
     Cmd = 2,
 }
 
-/// <summary>File-manager actions the gateway allows (spec 03 §Consequences 7, step 2).</summary>
+/// <summary>File-manager actions the gateway allows.</summary>
 public enum PamFileAction
 {
     List = 0,
@@ -58,7 +58,7 @@ public enum PamFileAction
     Open = 12,
 }
 
-/// <summary>Verdict of the grant-time TLS probe (spec 03 §Consequences 3).</summary>
+/// <summary>Verdict of the grant-time TLS probe.</summary>
 public enum PamTlsVerdict
 {
     /// <summary>Issuer recognised as one of ours — stream allowed.</summary>
@@ -79,8 +79,7 @@ public enum PamTlsVerdict
 /// <summary>
 /// Why a session draft cannot be submitted yet. The page disables the
 /// activate control and shows the Czech text itself, so the operator sees
-/// <em>what</em> is wrong instead of a greyed-out button (spec 03
-/// §Consequences 5.4, 10).
+/// <em>what</em> is wrong instead of a greyed-out button.
 /// </summary>
 public enum PamDraftProblem
 {
@@ -101,12 +100,12 @@ public enum PamDraftProblem
 }
 
 /// <summary>
-/// The database-password phase the operator currently owes the account
-/// (spec 09 §3, ADR 0004). The control plane owns the <em>when</em> — this
+/// The database-password phase the operator currently owes the account.
+/// The control plane owns the <em>when</em> — this
 /// never <em>computes</em> it. Closed: whatever the browser reports that is
 /// not one of these three is read as <see cref="FirstUse"/>, the state that
 /// forbids nothing, so a request can neither farm a stronger phase nor throttle
-/// another account on the target (spec 11 §3).
+/// another account on the target.
 /// </summary>
 public enum PamDbPassPhase
 {

@@ -5,11 +5,11 @@ using System.Security.Cryptography;
 namespace TerminalManager.Services.PamGateway;
 
 /// <summary>
-/// The closed vocabulary of Kerberos-start reasons (S8 §6.4) — the way a
+/// The closed vocabulary of Kerberos-start reasons — the way a
 /// gateway's refusal travels in proxy-auth (the GSSAPI token itself cannot say
 /// WHY the GSS library refused), and what the 401 challenge is tagged with.
 /// Naming a reason we never built goes through <see cref="Known"/>. Lower-case
-/// snake_case per S8 §8.
+/// snake_case.
 /// </summary>
 public static class PamKerberosReasons
 {
@@ -20,7 +20,7 @@ public static class PamKerberosReasons
     public const string Unavailable = "unavailable";
     /// <summary>A gateway with no Negotiate offer: NTLM/plain/Basic — nothing here.</summary>
     public const string Ntlm = "ntlm";
-    /// <summary>The client clock is beyond the ticket window (S7 L1 – client
+    /// <summary>The client clock is beyond the ticket window (client
     /// side: this machine's clock is off, not the ticket).</summary>
     public const string ClockSkew = "clock_skew";
     /// <summary>The ticket held does not cover the gateway's SPN.</summary>
@@ -50,13 +50,13 @@ public static class PamKerberosReasons
 }
 
 /// <summary>
-/// The client's Kerberos pre-check for a PAM gateway (S8 §11).
+/// The client's Kerberos pre-check for a PAM gateway.
 /// </summary>
 public static class PamKerberos
 {
     /// <summary>Whether Kerberos is offered on the client's operating system —
     /// Windows SSPI and Linux GSSAPI; every other system stays HONESTLY
-    /// unavailable (S8 §11).</summary>
+    /// unavailable.</summary>
     public static bool IsSupported => SupportedOn(OperatingSystem.IsWindows() ? "windows"
         : OperatingSystem.IsLinux() ? "linux" : "other");
 
@@ -65,7 +65,7 @@ public static class PamKerberos
     /// cells, not the only input the decision has ever had.</summary>
     public static bool SupportedOn(string os) => os is "windows" or "linux";
 
-    /// <summary>Whether Kerberos may be OFFERED on a machine's start (S8 §11):
+    /// <summary>Whether Kerberos may be OFFERED on a machine's start:
     /// the operating system supports it, the operator has not just signed out
     /// explicitly, and no held token is usable. Whether GSSAPI exists and a
     /// ticket is held is the ANSWER's, in <see cref="PreCheckAsync"/>.</summary>
@@ -73,7 +73,7 @@ public static class PamKerberos
         => IsSupported && !signedOutExplicitly && !tokenUsable;
 
     /// <summary>
-    /// An OPINION, never a claim (S8 L1, L2): a reason is a reason to PREFER
+    /// An OPINION, never a claim: a reason is a reason to PREFER
     /// NTLM on this machine; null means a Kerberos token could be formed. The
     /// SPN is host-based and built ONE way here — <c>HTTP/&lt;canonical name&gt;</c>:
     /// the hostname's canonical form as the operating system's resolver

@@ -3,8 +3,8 @@ using TerminalManager.Localization;
 namespace TerminalManager.Services.PamGateway;
 
 /// <summary>
-/// A <c>fennenex-pam://</c> link's argument (S8 §12): the gateway it names, a
-/// server, an account. Addressed BY gateway, exactly as RDP files are (S6 §6)
+/// A <c>fennenex-pam://</c> link's argument: the gateway it names, a
+/// server, an account. Addressed BY gateway, exactly as RDP files are
 /// — a link is more conspicuous than a mailbox and names where it points.
 ///
 /// The wire:
@@ -28,13 +28,13 @@ public sealed record PamOpenLink(string Gateway, Guid ServerId, Guid AccountId)
 
     /// <summary>Does this link name the gateway this client talks to? The
     /// comparison is the pins' ONE rule (<see cref="PamGatewayAddress.PinKey"/>
-    /// — S8 §6.3: lower-case host, explicit port), and against an unset
+    /// — lower-case host, explicit port), and against an unset
     /// gateway nothing is named rather than everything.</summary>
     public bool Names(PamGatewayAddress address)
         => address is not null && string.Equals(Gateway, address.PinKey, StringComparison.Ordinal);
 
-    /// <summary>The orchestrator's decision table for a delivered link
-    /// (S8 §12): null when it may be acted on, otherwise the sentence to
+    /// <summary>The orchestrator's decision table for a delivered link:
+    /// null when it may be acted on, otherwise the sentence to
     /// show.</summary>
     public static string? Refusal(string raw, bool pamMode, string gatewayUrl,
         out PamOpenLink? link)

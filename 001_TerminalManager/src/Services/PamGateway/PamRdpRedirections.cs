@@ -1,7 +1,7 @@
 namespace TerminalManager.Services.PamGateway;
 
 /// <summary>
-/// What clients honor (S8 §6.3): {clipboard, drives, printers, smartcards,
+/// What clients honor: {clipboard, drives, printers, smartcards,
 /// audio in, audio out}.
 ///
 /// Narrowing is the ONLY operation and it happens here: server ∩ client. A

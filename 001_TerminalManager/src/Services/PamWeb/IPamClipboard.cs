@@ -2,7 +2,7 @@ namespace TerminalManager.Services.PamWeb;
 
 /// <summary>
 /// Clipboard writer that asks clipboard history (Windows 11 Win+V) not to
-/// keep what we put there (spec 03 §Consequences 6.3).
+/// keep what we put there.
 /// </summary>
 public interface IPamClipboard
 {

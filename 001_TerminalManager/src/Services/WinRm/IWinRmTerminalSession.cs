@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace TerminalManager.Services.WinRm;
 
 /// <summary>
-/// An interactive endpoint running wherever a filesystem and a shell live (spec 08 §4.6).
+/// An interactive endpoint running wherever a filesystem and a shell live.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -1,8 +1,7 @@
 namespace TerminalManager.Services.WinRm.Psrp;
 
 /// <summary>
-/// MS-PSRP message type — the 32-bit type field of every PSRP message
-/// (spec 08 §4.7).
+/// MS-PSRP message type — the 32-bit type field of every PSRP message.
 /// </summary>
 public enum PsrpMessageType : uint
 {
