@@ -302,7 +302,7 @@ namespace TerminalManager.Services.LocalServers {
 				throw new ArgumentException($"The {kind} server has no login.", nameof(kind));
 			ArgumentException.ThrowIfNullOrEmpty(password);
 			// The length is counted in UTF-16 code units.
-			if (password.Length < 8)
+			if (password.Length < LocalServerDefaults.MinPasswordLength)
 				throw new ArgumentException("The password must be at least 8 characters long.", nameof(password));
 			var slot = SlotOf(kind);
 			// A password set while the server runs takes effect only on the next start.
