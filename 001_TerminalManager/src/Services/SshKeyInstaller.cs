@@ -384,7 +384,7 @@ public static class SshKeyInstaller
             : (SshKeyInstallResult.Failed, Words(after));
 
         }
-        catch (Exception ex) when (answer.IsCancellationRequested && !ct.IsCancellationRequested)
+        catch (Exception) when (answer.IsCancellationRequested && !ct.IsCancellationRequested)
         {
             // Only the per-step ceiling gets this far as a fault: the caller's own
             // cancellation is MEANT to surface as such, below, not as this wording.

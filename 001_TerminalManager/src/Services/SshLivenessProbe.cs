@@ -327,7 +327,7 @@ internal sealed class SshLivenessProbe : IDisposable
                 {
                     // InboundPacketSequence is a uint, and it is widened to long so that the
                     // reading fits the Func<long> signature.
-                    return (long)(uint)p.GetValue(session)!;
+                    return (uint)p.GetValue(session)!;
                 }
                 catch
                 {

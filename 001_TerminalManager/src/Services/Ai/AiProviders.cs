@@ -100,7 +100,7 @@ namespace TerminalManager.Services.Ai
             decimal outputRate = pro ? 0.87m : 0.28m;
             // The rates are per million tokens. For example, with the non-pro rates, 1,000,000
             // cached, 500,000 miss and 200,000 output tokens give 0.0028 + 0.07 + 0.056 = 0.1288.
-            return ((decimal)cached * inputRate + (decimal)miss * missRate + (decimal)output * outputRate)
+            return (cached * inputRate + miss * missRate + output * outputRate)
                    / 1_000_000m;
         }
 

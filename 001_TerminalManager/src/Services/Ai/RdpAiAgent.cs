@@ -602,7 +602,7 @@ public sealed class RdpAiAgent : AiAgentBase, IDisposable
             // A checkpoint is made only for mutating commands with affected files and a
             // verification command the transaction accepts; old checkpoints are cleaned up first.
             if (action.Mutates &&
-                action.AffectedFiles is { Count: > 0 } files &&
+                action.AffectedFiles is { Count: > 0 } &&
                 RdpPowerShellTransaction.IsSafeVerification(action.VerificationCommand))
             {
                 await CleanupCheckpointsAsync(ct);

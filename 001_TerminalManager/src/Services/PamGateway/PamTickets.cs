@@ -32,7 +32,7 @@ public sealed record PamVncTicket(
     {
         // Ticket is printed as a fixed mask. Notice is not listed, so adding a property means
         // extending this line by hand or it stays hidden.
-        builder.Append("Ticket = ***, ExpiresAt = ").Append((object)ExpiresAt).Append(", Kind = ").Append(Kind).Append(", VncHost = ").Append(VncHost).Append(", VncPort = ").Append(VncPort).Append(", VncUser = ").Append(VncUser).Append(", GatewayCertSpkiSha256 = ").Append(GatewayCertSpkiSha256).Append(", Clipboard = ").Append(Clipboard).Append(", RemoteInput = ").Append((object?)RemoteInput);
+        builder.Append("Ticket = ***, ExpiresAt = ").Append(ExpiresAt).Append(", Kind = ").Append(Kind).Append(", VncHost = ").Append(VncHost).Append(", VncPort = ").Append(VncPort).Append(", VncUser = ").Append(VncUser).Append(", GatewayCertSpkiSha256 = ").Append(GatewayCertSpkiSha256).Append(", Clipboard = ").Append(Clipboard).Append(", RemoteInput = ").Append(RemoteInput);
         return true;
     }
 }
@@ -54,7 +54,7 @@ public sealed record PamWebTicket(
     /// </summary>
     private bool PrintMembers(System.Text.StringBuilder builder)
     {
-        builder.Append("Ticket = ***, ExpiresAt = ").Append((object)ExpiresAt).Append(", Kind = ").Append(Kind).Append(", WebHost = ").Append(WebHost).Append(", WebPort = ").Append(WebPort).Append(", GatewayCertSpkiSha256 = ").Append(GatewayCertSpkiSha256).Append(", StartUrl = ").Append(StartUrl).Append(", ServerName = ").Append(ServerName).Append(", AccountName = ").Append(AccountName);
+        builder.Append("Ticket = ***, ExpiresAt = ").Append(ExpiresAt).Append(", Kind = ").Append(Kind).Append(", WebHost = ").Append(WebHost).Append(", WebPort = ").Append(WebPort).Append(", GatewayCertSpkiSha256 = ").Append(GatewayCertSpkiSha256).Append(", StartUrl = ").Append(StartUrl).Append(", ServerName = ").Append(ServerName).Append(", AccountName = ").Append(AccountName);
         return true;
     }
 }

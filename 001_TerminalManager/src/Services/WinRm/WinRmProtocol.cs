@@ -495,7 +495,7 @@ public sealed partial class WinRmProtocol: IDisposable
     StringBuilder stdout = new();
     StringBuilder stderr = new();
     List<(bool IsError, string Text)> chunks = new();
-    bool done = false;
+    bool done;
     int exitCode = -1;
 
     foreach (XElement stream in document.Descendants(Rsp + "Stream"))
