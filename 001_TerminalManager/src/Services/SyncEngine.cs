@@ -9,7 +9,7 @@ using Timer = System.Threading.Timer;
 
 namespace TerminalManager.Services;
 
-public sealed partial class SyncEngine
+public sealed class SyncEngine
 {
     public static event Action<SyncStatus>? StatusChanged;
 
