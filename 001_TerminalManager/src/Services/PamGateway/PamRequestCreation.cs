@@ -17,7 +17,7 @@ internal sealed record PamCreateRequestBody(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] Guid? Extends);
 
 /// <summary>
-/// Окно выдачи grant'а. P38 Ч51: <c>StartsAt</c> и <c>EndsAt</c> вычисляются
+/// Окно выдачи grant'а. <c>StartsAt</c> и <c>EndsAt</c> вычисляются
 /// gateway'ем (на auto/manual — <c>[Now+3s; Now+duration]</c>; на scheduled —
 /// <c>[Start−leadTime; End]</c>). Клиент получает их в ответе POST.
 /// </summary>
@@ -25,9 +25,9 @@ public sealed record PamGrantWindow(DateTimeOffset StartsAt, DateTimeOffset Ends
 
 /// <summary>
 /// Ответ POST /api/v1/requests. Используется в `pam request new` —
-/// печатает <c>Number</c> и <c>id</c> для последующего Review-шага (Ч33)
-/// и в JSON-режиме отдаёт всё тело. P38 Ч51: <c>Grant</c> — окно
-/// <c>[StartsAt, EndsAt]</c>, в печать пользователю (мастер Ч50 Шаг 6).
+/// печатает <c>Number</c> и <c>id</c> для последующего Review-шага
+/// и в JSON-режиме отдаёт всё тело. <c>Grant</c> — окно
+/// <c>[StartsAt, EndsAt]</c>, в печать пользователю.
 /// </summary>
 public sealed record PamCreatedRequest(
     Guid Id,

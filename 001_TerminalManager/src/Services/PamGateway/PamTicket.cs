@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace TerminalManager.Services.PamGateway;
 
 /// <summary>
-/// PAM-протокол (фаза 1) + расширения фазы 8/11/12/14 (additive).
+/// PAM-протокол + расширения (additive).
 /// Продукт отдаёт JSON в формате PamJson (camelCase). Расширения — новые необязательные поля
 /// в конце списка параметров, базовые поля неизменны.
 /// </summary>
@@ -18,15 +18,15 @@ public sealed record PamTicket(
     string? Files = null,
     bool? Terminal = null,
     string? Notice = null,
-    // --- PAM-расширение 1.1 (фаза 8, аддитивно) ---
+    // --- PAM-расширение 1.1 (аддитивно) ---
     string? RdpHost = null,
     int? RdpPort = null,
     string? RdpUser = null,
     string? GatewayRdpCertFingerprint = null,
-    // --- PAM-расширение 1.1.2 (фаза 11, аддитивно) ---
+    // --- PAM-расширение 1.1.2 (аддитивно) ---
     string? Clipboard = null,
     IReadOnlyList<string>? Devices = null,
-    // --- PAM-расширение 1.1.3 (фаза 12a, аддитивно) ---
+    // --- PAM-расширение 1.1.3 (аддитивно) ---
     PamTicketApp? App = null
 )
 {
@@ -58,8 +58,8 @@ public sealed record PamTicket(
 }
 
 /// <summary>
-/// Описание приложения для режима app (фаза 12a, PAM-расширение 1.1.3).
-/// App=null ⇒ рабочий стол (режим десктоп, фаза 8) без изменений.
+/// Описание приложения для режима app (PAM-расширение 1.1.3).
+/// App=null ⇒ рабочий стол (режим десктоп) без изменений.
 /// </summary>
 /// <param name="Name">Логическое имя приложения (из каталога PAM), для заголовка/лога.</param>
 /// <param name="Kind">«auto» | «file» | «exe».</param>
@@ -67,7 +67,7 @@ public sealed record PamTicket(
 public sealed record PamTicketApp(string? Name = null, string? Kind = null, string? Mode = null);
 
 /// <summary>
-/// PAM-расширение db (фаза 14, аддитивно): разовый пропуск к ресурсу-БД.
+/// PAM-расширение db (аддитивно): разовый пропуск к ресурсу-БД.
 /// ssh/rdp/app-тикеты этим форму не меняют.
 /// </summary>
 public sealed record PamDbPass(
@@ -112,7 +112,7 @@ public sealed record PamDbPass(
 /// after reading the end message, so callers must check before use.
 /// </summary>
 public sealed record PamTicketEnd(
-    // Продукт шлёт для end null-поля — ДОЛЖНЫ быть nullable-десериализуемы (фаза-9 null-fix).
+    // Продукт шлёт для end null-поля — ДОЛЖНЫ быть nullable-десериализуемы.
     string? State = null,
     string? Reason = null
 );
