@@ -2177,31 +2177,24 @@ public static class VaultService
         return opened;
     }
 
-    /// <summary>Copies the master-password state an older build kept in the settings into a local database that has none.</summary>
+    /// <summary>Copies the master-password state an older build kept in the settings into a local database that has none.
+    /// A failed copy is passed on, since the caller clears the settings' copy after this.</summary>
     public static void MigrateLegacyMetadataToDatabase(DatabaseService db)
     {
-        try
+        if (db.IsCloud)
         {
-            if (db.IsCloud)
-            {
-                return;
-            }
-            AppSettings settings = SettingsService.Load();
-            if (string.IsNullOrWhiteSpace(settings.MasterSalt) || string.IsNullOrWhiteSpace(settings.MasterVerifier))
-            {
-                return;
-            }
-            if (LoadState(db).Enabled)
-            {
-                return;
-            }
-            SaveState(db, settings.MasterSalt, settings.MasterVerifier, settings.MasterKdf ?? LegacyKdfSpec);
+            return;
         }
-        catch
+        AppSettings settings = SettingsService.Load();
+        if (string.IsNullOrWhiteSpace(settings.MasterSalt) || string.IsNullOrWhiteSpace(settings.MasterVerifier))
         {
-            // The caller clears the settings' copy after this, so a failed copy must stop it.
-            throw;
+            return;
         }
+        if (LoadState(db).Enabled)
+        {
+            return;
+        }
+        SaveState(db, settings.MasterSalt, settings.MasterVerifier, settings.MasterKdf ?? LegacyKdfSpec);
     }
 
     /// <summary>
