@@ -38,8 +38,7 @@ public sealed class VaultMetadataDamagedException : VaultKdfUnsupportedException
     /// </summary>
     public VaultMetadataDamagedException(string what)
         : base(LocalizationService.T(
-                   "The master-password data of this database is damaged, so it cannot be unlocked. Restore the database from a backup.",
-                   Array.Empty<object>()),
+                   "The master-password data of this database is damaged, so it cannot be unlocked. Restore the database from a backup."),
                what)
     {
     }

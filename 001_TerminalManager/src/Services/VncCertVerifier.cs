@@ -93,7 +93,7 @@ public static class VncCertVerifier
 
             string kind = DescribeCert(cert as X509Certificate2);
             var info = new HostKeyPromptInfo(host, port, fingerprint,
-                LocalizationService.T("VNC certificate", Array.Empty<object>()), 0, known);
+                LocalizationService.T("VNC certificate"), 0, known);
 
             // Prompt on the UI thread: SslStream validation runs synchronously on this background
             // connect thread. Fall back to the application's dispatcher when there is no owner.

@@ -23,13 +23,13 @@ namespace TerminalManager.Views
             // so the border and margin rules below count only the rows that remain.
             var rows = new[]
             {
-                ("Ctrl + T", LocalizationService.T("New connection", Array.Empty<object>())),
-                ("Ctrl + W", LocalizationService.T("Close current tab", Array.Empty<object>())),
-                ("Ctrl + Tab / Ctrl + PgDn", LocalizationService.T("Next tab", Array.Empty<object>())),
-                ("Ctrl + Shift + Tab / Ctrl + PgUp", LocalizationService.T("Previous tab", Array.Empty<object>())),
-                ("Ctrl + 1 … 9", LocalizationService.T("Jump to tab 1–9", Array.Empty<object>())),
-                ("Ctrl + F", LocalizationService.T("Focus the search box", Array.Empty<object>())),
-                ("Ctrl + L", LocalizationService.T("Lock the master-password vault", Array.Empty<object>())),
+                ("Ctrl + T", LocalizationService.T("New connection")),
+                ("Ctrl + W", LocalizationService.T("Close current tab")),
+                ("Ctrl + Tab / Ctrl + PgDn", LocalizationService.T("Next tab")),
+                ("Ctrl + Shift + Tab / Ctrl + PgUp", LocalizationService.T("Previous tab")),
+                ("Ctrl + 1 … 9", LocalizationService.T("Jump to tab 1–9")),
+                ("Ctrl + F", LocalizationService.T("Focus the search box")),
+                ("Ctrl + L", LocalizationService.T("Lock the master-password vault")),
             }.Where(r => !pam || (r.Item1 != "Ctrl + T" && r.Item1 != "Ctrl + L")).ToArray();
             // The panel is cleared first, so calling this again, for example after a language
             // change, rebuilds the legend instead of appending duplicates.

@@ -134,7 +134,7 @@ namespace TerminalManager.Views
                 // An empty hint clears an earlier "not found" or error message once databases do
                 // load.
                 BraromexCloudDatabaseHint.Text = BraromexCloudDatabaseBox.Items.Count == 0
-                    ? TerminalManager.Localization.LocalizationService.T("No BURSUcloud databases were found for this account.", Array.Empty<object>())
+                    ? TerminalManager.Localization.LocalizationService.T("No BURSUcloud databases were found for this account.")
                     : "";
             }
             catch (Exception ex)
@@ -176,9 +176,9 @@ namespace TerminalManager.Views
             bool isAdmin  = AuthService.CurrentUser?.IsAdmin ?? false;
 
             MasterPwdStatus.Text = !enabled
-                ? TerminalManager.Localization.LocalizationService.T("Master password: off", Array.Empty<object>())
-                : unlocked ? TerminalManager.Localization.LocalizationService.T("Master password: unlocked", Array.Empty<object>())
-                           : TerminalManager.Localization.LocalizationService.T("Master password: locked", Array.Empty<object>());
+                ? TerminalManager.Localization.LocalizationService.T("Master password: off")
+                : unlocked ? TerminalManager.Localization.LocalizationService.T("Master password: unlocked")
+                           : TerminalManager.Localization.LocalizationService.T("Master password: locked");
 
             // The badge pulls its colour from the shared state palette: grey when off, amber
             // while locked, green once unlocked.
@@ -196,13 +196,13 @@ namespace TerminalManager.Views
             // text wins for a database that is both.
             MasterPwdManageDesc.Text = _db.IsBraromexCloud
                 ? enabled
-                    ? TerminalManager.Localization.LocalizationService.T("Cloud databases keep master-password vaults portable across your devices.", Array.Empty<object>())
-                    : TerminalManager.Localization.LocalizationService.T("This cloud database has no master password yet. Set one to encrypt every stored password. It is created on this device - the server only ever receives encrypted data, never the password itself.", Array.Empty<object>())
+                    ? TerminalManager.Localization.LocalizationService.T("Cloud databases keep master-password vaults portable across your devices.")
+                    : TerminalManager.Localization.LocalizationService.T("This cloud database has no master password yet. Set one to encrypt every stored password. It is created on this device - the server only ever receives encrypted data, never the password itself.")
                 : _db.IsCloud
-                    ? TerminalManager.Localization.LocalizationService.T("On a shared database the master password is required: every saved password is encrypted with it.", Array.Empty<object>())
+                    ? TerminalManager.Localization.LocalizationService.T("On a shared database the master password is required: every saved password is encrypted with it.")
                     : enabled
-                    ? TerminalManager.Localization.LocalizationService.T("Every stored password is encrypted with the master password. If it is forgotten, the recovery key opens the database.", Array.Empty<object>())
-                    : TerminalManager.Localization.LocalizationService.T("This database has no master password yet, so passwords are not saved in it - you type them each time you connect.", Array.Empty<object>());
+                    ? TerminalManager.Localization.LocalizationService.T("Every stored password is encrypted with the master password. If it is forgotten, the recovery key opens the database.")
+                    : TerminalManager.Localization.LocalizationService.T("This database has no master password yet, so passwords are not saved in it - you type them each time you connect.");
 
             // The unlock panel only shows when there is actually something to unlock.
             UnlockVaultPanel.Visibility = locked ? Visibility.Visible : Visibility.Collapsed;
@@ -226,7 +226,7 @@ namespace TerminalManager.Views
             // The owner hint appears where the Set button would otherwise just be absent.
             bool offerHint = MasterPasswordSetup.OffersOwnerHint(
                 AuthService.CurrentUser, _db.IsBraromexCloud, enabled);
-            DatabaseOwnerHint.Text = TerminalManager.Localization.LocalizationService.T(MasterPasswordSetup.OwnerHintText(_db.IsBraromexCloud), Array.Empty<object>());
+            DatabaseOwnerHint.Text = TerminalManager.Localization.LocalizationService.T(MasterPasswordSetup.OwnerHintText(_db.IsBraromexCloud));
             DatabaseOwnerHint.Visibility = offerHint ? Visibility.Visible : Visibility.Collapsed;
 
             // The admin hint and the owner hint are mutually exclusive, so at most one explanation
@@ -288,8 +288,8 @@ namespace TerminalManager.Views
             if (MayChangeMasterPassword(isAdmin: false)) return true;
 
             AppDialog.Show(
-                TerminalManager.Localization.LocalizationService.T("Only the owner of this database can change its master password or recovery key.", Array.Empty<object>()),
-                TerminalManager.Localization.LocalizationService.T("Permission denied", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Information);
+                TerminalManager.Localization.LocalizationService.T("Only the owner of this database can change its master password or recovery key."),
+                TerminalManager.Localization.LocalizationService.T("Permission denied"), MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
         }
 
@@ -368,8 +368,8 @@ namespace TerminalManager.Views
                     if (waitSeconds > 0)
                     {
                         AppDialog.Show(
-                            TerminalManager.Localization.LocalizationService.N("Too many attempts. Try again in {0} second.|Too many attempts. Try again in {0} seconds.", waitSeconds, Array.Empty<object>()),
-                            TerminalManager.Localization.LocalizationService.T("Unlock vault", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                            TerminalManager.Localization.LocalizationService.N("Too many attempts. Try again in {0} second.|Too many attempts. Try again in {0} seconds.", waitSeconds),
+                            TerminalManager.Localization.LocalizationService.T("Unlock vault"), MessageBoxButton.OK, MessageBoxImage.Warning);
                         // While throttled the box is not cleared or reselected, so the user can
                         // retry the same entry once the wait ends.
                         return;
@@ -378,14 +378,14 @@ namespace TerminalManager.Views
             }
             catch (VaultKdfUnsupportedException ex)
             {
-                AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Unlock vault", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Unlock vault"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             if (!unlocked)
             {
-                AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Incorrect master password.", Array.Empty<object>()),
-                    TerminalManager.Localization.LocalizationService.T("Unlock vault", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Incorrect master password."),
+                    TerminalManager.Localization.LocalizationService.T("Unlock vault"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 UnlockPasswordBox.SelectAll();
                 UnlockPasswordBox.Focus();
                 return;
@@ -419,20 +419,20 @@ namespace TerminalManager.Views
                 AppLog.Write("rdp", $"reset engine choice: stopped after {cleared} connection(s): {ex.Message}");
                 AppDialog.Show(
                     TerminalManager.Localization.LocalizationService.T("Could not clear every connection: {0}\n\n{1} were cleared.", new object[] { ex.Message, cleared }),
-                    TerminalManager.Localization.LocalizationService.T("Settings", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    TerminalManager.Localization.LocalizationService.T("Settings"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             string message = cleared == 0
-                ? TerminalManager.Localization.LocalizationService.T("No connection had a remembered RDP engine, so the chooser already appears for each one.", Array.Empty<object>())
-                : TerminalManager.Localization.LocalizationService.N("Cleared the remembered RDP engine on {0} connection. The chooser will appear again for it.|Cleared the remembered RDP engine on {0} connections. The chooser will appear again for each of them.", cleared, Array.Empty<object>());
+                ? TerminalManager.Localization.LocalizationService.T("No connection had a remembered RDP engine, so the chooser already appears for each one.")
+                : TerminalManager.Localization.LocalizationService.N("Cleared the remembered RDP engine on {0} connection. The chooser will appear again for it.|Cleared the remembered RDP engine on {0} connections. The chooser will appear again for each of them.", cleared);
             // The skipped count is appended to either message, including the "nothing to clear"
             // one. Rows the user cannot edit are reported, not hidden.
             if (skipped > 0)
                 message += Environment.NewLine + Environment.NewLine
                     + TerminalManager.Localization.LocalizationService.T("{0} left unchanged — no edit access.", new object[] { skipped });
             AppDialog.Show(message,
-                TerminalManager.Localization.LocalizationService.T("Settings", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Information);
+                TerminalManager.Localization.LocalizationService.T("Settings"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         /// <summary>
@@ -510,8 +510,8 @@ namespace TerminalManager.Views
             if (MasterPasswordSetup.MaySet(AuthService.CurrentUser, cloud: true)) return true;
 
             AppDialog.Show(
-                TerminalManager.Localization.LocalizationService.T("Only the owner of this database can set the master password. Ask the owner to set it.", Array.Empty<object>()),
-                TerminalManager.Localization.LocalizationService.T("Permission denied", Array.Empty<object>()),
+                TerminalManager.Localization.LocalizationService.T("Only the owner of this database can set the master password. Ask the owner to set it."),
+                TerminalManager.Localization.LocalizationService.T("Permission denied"),
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
         }
@@ -531,26 +531,26 @@ namespace TerminalManager.Views
             try { VaultService.AssertNothingWaitingToSync(_db); }
             catch (InvalidOperationException ex)
             {
-                AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Change Master Password", Array.Empty<object>()),
+                AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Change Master Password"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             // Step 1: verify the current master password.
             var verify = new DatabasePasswordDialog(
-                TerminalManager.Localization.LocalizationService.T("Enter master password", Array.Empty<object>()),
-                TerminalManager.Localization.LocalizationService.T("Enter your current master password to continue.", Array.Empty<object>()),
-                TerminalManager.Localization.LocalizationService.T("Continue", Array.Empty<object>())) { Owner = this };
+                TerminalManager.Localization.LocalizationService.T("Enter master password"),
+                TerminalManager.Localization.LocalizationService.T("Enter your current master password to continue."),
+                TerminalManager.Localization.LocalizationService.T("Continue")) { Owner = this };
             if (verify.ShowDialog() != true) return;
             string current;
             // The current password is checked before the new one is asked for. A wrong or
             // unsupported current password stops the change with nothing re-keyed.
-            try { current = verify.Password; bool ok = VaultService.VerifyMasterPassword(_db, current); if (!ok) { AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Current master password is incorrect.", Array.Empty<object>()), TerminalManager.Localization.LocalizationService.T("Error", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Error); return; } }
-            catch (VaultKdfUnsupportedException ex) { AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Error", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            try { current = verify.Password; bool ok = VaultService.VerifyMasterPassword(_db, current); if (!ok) { AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Current master password is incorrect."), TerminalManager.Localization.LocalizationService.T("Error"), MessageBoxButton.OK, MessageBoxImage.Error); return; } }
+            catch (VaultKdfUnsupportedException ex) { AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Error"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
             // Step 2: collect new password and recovery option.
             var change = new ChangePasswordDialog(MasterPasswordSetup.Subtitle(_db.IsBraromexCloud), 12)
-                { Owner = this, Title = TerminalManager.Localization.LocalizationService.T("Change Master Password", Array.Empty<object>()) };
+                { Owner = this, Title = TerminalManager.Localization.LocalizationService.T("Change Master Password") };
             if (change.ShowDialog() != true) return;
 
             try
@@ -559,17 +559,17 @@ namespace TerminalManager.Views
                 // The re-key runs behind a wait overlay.
                 var issued = SecretMoveFlow.RekeyBehindWait(this, _db,
                     TerminalManager.Localization.LocalizationService.T(
-                        "Change Master Password", Array.Empty<object>()),
+                        "Change Master Password"),
                     () => VaultService.ChangeMasterPassword(_db, current, newPassword));
                 VaultStateChanged = true;
                 // Show the newly issued recovery key.
                 RecoveryKeyDialog.ShowFor(this, issued, _db);
-                AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Master password changed.", Array.Empty<object>()),
-                    TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Information);
+                AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Master password changed."),
+                    TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (DeadAiKeyKeptException) { /* advised in its dialog */ }
-            catch (Exception ex) { AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Could not change master password: {0}", new object[] { TerminalManager.Localization.LocalizationService.T(ex.Message, Array.Empty<object>()) }),
-                TerminalManager.Localization.LocalizationService.T("Error", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Error); }
+            catch (Exception ex) { AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Could not change master password: {0}", new object[] { TerminalManager.Localization.LocalizationService.T(ex.Message) }),
+                TerminalManager.Localization.LocalizationService.T("Error"), MessageBoxButton.OK, MessageBoxImage.Error); }
             // These run after success, failure and the handled exception alike, so the panel
             // reflects what the re-key actually left behind.
             RefreshMasterPwdStatus();
@@ -593,11 +593,11 @@ namespace TerminalManager.Views
 
             bool remembered = VaultService.IsRememberedOnThisComputer;
             RememberMasterStatus.Text = remembered
-                ? TerminalManager.Localization.LocalizationService.T("Saved on this computer - the master password is not asked at startup.", Array.Empty<object>())
-                : TerminalManager.Localization.LocalizationService.T("The master password is asked every time the app starts.", Array.Empty<object>());
+                ? TerminalManager.Localization.LocalizationService.T("Saved on this computer - the master password is not asked at startup.")
+                : TerminalManager.Localization.LocalizationService.T("The master password is asked every time the app starts.");
             RememberMasterBtn.Content = remembered
-                ? TerminalManager.Localization.LocalizationService.T("Update remembered key...", Array.Empty<object>())
-                : TerminalManager.Localization.LocalizationService.T("Remember master password...", Array.Empty<object>());
+                ? TerminalManager.Localization.LocalizationService.T("Update remembered key...")
+                : TerminalManager.Localization.LocalizationService.T("Remember master password...");
 
             // Saving needs the key in memory, so Remember is disabled while locked. The click
             // handler still covers locked vaults if the button is reached.
@@ -614,8 +614,8 @@ namespace TerminalManager.Views
             if (!VaultEnabledForCurrentDb())
             {
                 AppDialog.Show(
-                    TerminalManager.Localization.LocalizationService.T("This database has no master password to remember.", Array.Empty<object>()),
-                    TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Information);
+                    TerminalManager.Localization.LocalizationService.T("This database has no master password to remember."),
+                    TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
                 RefreshRememberMasterState(false);
                 return;
             }
@@ -626,8 +626,8 @@ namespace TerminalManager.Views
                 // asked again—the key already in memory is the one that gets saved.
                 if (!VaultService.RememberCurrentKey())
                 {
-                    AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Could not save the master password on this computer.", Array.Empty<object>()),
-                        TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Could not save the master password on this computer."),
+                        TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 VaultStateChanged = true;
@@ -635,9 +635,9 @@ namespace TerminalManager.Views
             else
             {
                 var dlg = new DatabasePasswordDialog(
-                    TerminalManager.Localization.LocalizationService.T("Remember master password", Array.Empty<object>()),
-                    TerminalManager.Localization.LocalizationService.T("Enter the master password to save it on this computer.", Array.Empty<object>()),
-                    TerminalManager.Localization.LocalizationService.T("Save", Array.Empty<object>())) { Owner = this };
+                    TerminalManager.Localization.LocalizationService.T("Remember master password"),
+                    TerminalManager.Localization.LocalizationService.T("Enter the master password to save it on this computer."),
+                    TerminalManager.Localization.LocalizationService.T("Save")) { Owner = this };
                 if (dlg.ShowDialog() != true) return;
 
                 bool unlocked;
@@ -646,13 +646,13 @@ namespace TerminalManager.Views
                 try { unlocked = VaultService.Unlock(_db, dlg.Password, rememberOnThisComputer: false); }
                 catch (VaultKdfUnsupportedException ex)
                 {
-                    AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppDialog.Show(ex.Message, TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 if (!unlocked)
                 {
-                    AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Incorrect master password.", Array.Empty<object>()),
-                        TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Incorrect master password."),
+                        TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 // A successful typed unlock ends the lockout sequence on this machine.
@@ -666,8 +666,8 @@ namespace TerminalManager.Views
                 // so there is nothing left to enter incorrectly.
                 if (!VaultService.RememberCurrentKey(_db))
                 {
-                    AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Could not save the master password on this computer.", Array.Empty<object>()),
-                        TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    AppDialog.Show(TerminalManager.Localization.LocalizationService.T("Could not save the master password on this computer."),
+                        TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     // The vault stays unlocked after a failed save. The status is refreshed so the
                     // pill shows it.
                     RefreshMasterPwdStatus();
@@ -676,8 +676,8 @@ namespace TerminalManager.Views
                 }
             }
 
-            AppDialog.Show(TerminalManager.Localization.LocalizationService.T("The unlocked vault key was saved on this computer.", Array.Empty<object>()),
-                TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Information);
+            AppDialog.Show(TerminalManager.Localization.LocalizationService.T("The unlocked vault key was saved on this computer."),
+                TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
             RefreshMasterPwdStatus();
             RefreshRememberMasterState();
         }
@@ -692,8 +692,8 @@ namespace TerminalManager.Views
                 return;
             }
             AppDialog.Show(
-                TerminalManager.Localization.LocalizationService.T("This computer will ask for the master password again next time.", Array.Empty<object>()),
-                TerminalManager.Localization.LocalizationService.T("Security", Array.Empty<object>()), MessageBoxButton.OK, MessageBoxImage.Information);
+                TerminalManager.Localization.LocalizationService.T("This computer will ask for the master password again next time."),
+                TerminalManager.Localization.LocalizationService.T("Security"), MessageBoxButton.OK, MessageBoxImage.Information);
             RefreshRememberMasterState();
         }
 
