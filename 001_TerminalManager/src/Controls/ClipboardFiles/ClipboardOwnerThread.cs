@@ -23,8 +23,8 @@ namespace TerminalManager.Controls.ClipboardFiles;
 public sealed class ClipboardOwnerThread
 {
     // Bounded clipboard work: these never make the app's stop/teardown path wait for clipboard data
-    // (the deferred read is released by kill, not by this thread's exit).
-    private static readonly TimeSpan StopJoinTimeout = TimeSpan.FromSeconds(31);
+    // (a read parked in the remote is woken by the session's dispose, which runs after these).
+    private static readonly TimeSpan StopJoinTimeout = TimeSpan.FromSeconds(5);
     /// <summary>
     /// Bounds how long EnsureStarted, while still holding the start lock, waits for the new thread
     /// to signal Ready; past it the start throws TimeoutException.
