@@ -287,7 +287,7 @@ internal static class OnePasswordImport
             if (f.Kind == "totp")
             {
                 // Only the first TOTP is taken; any further one is left unconsumed and later
-                // stored as a protected field name.
+                // stored as a protected custom field.
                 if (entry.Otp.Length == 0)
                 {
                     entry.Otp = f.Text;                  // the otpauth URI
@@ -351,12 +351,10 @@ internal static class OnePasswordImport
             // Section title when there is one, id when there is not: a blank
             // label row keeps its value.
             var label = f.Title.Length > 0 ? f.Title : f.Id;
-            // Concealed and TOTP leftovers keep only their label among the protected names; their
-            // text is not stored as a custom field.
+            // Concealed and TOTP leftovers are custom fields whose label is also a protected name.
+            entry.CustomFields.Add(new KeyValuePair<string, string>(label, f.Text));
             if (f.Kind is "concealed" or "totp")
                 entry.ProtectedFieldNames.Add(label);
-            else
-                entry.CustomFields.Add(new KeyValuePair<string, string>(label, f.Text));
         }
         return entry;
     }
