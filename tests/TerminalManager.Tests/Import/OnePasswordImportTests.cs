@@ -23,4 +23,18 @@ public class OnePasswordImportTests
         Assert.Contains(new KeyValuePair<string, string>("Security answer", "blue"), entry.CustomFields);
         Assert.Equal("Security answer", Assert.Single(entry.ProtectedFieldNames));
     }
+
+    [Fact]
+    public void ExtraConcealedLoginFieldKeepsItsValue()
+    {
+        var entry = Item("""
+            {"categoryUuid":"001","overview":{"title":"Portal"},
+             "details":{"loginFields":[{"designation":"username","value":"ann"},
+              {"designation":"password","value":"main"},
+              {"designation":"","name":"pin","fieldType":"P","value":"4321"}]}}
+            """);
+        Assert.Equal(("ann", "main"), (entry.UserName, entry.Password));
+        Assert.Contains(new KeyValuePair<string, string>("pin", "4321"), entry.CustomFields);
+        Assert.Equal("pin", Assert.Single(entry.ProtectedFieldNames));
+    }
 }

@@ -233,12 +233,10 @@ internal static class OnePasswordImport
                     var key = Str(field, "name");
                     if (key.Length == 0)
                         continue;   // a value with no label is noise, not a field
-                    // A concealed login field records only its name among the protected fields;
-                    // its value is not stored as a custom field.
+                    // A concealed login field is a custom field whose name is also a protected name.
+                    entry.CustomFields.Add(new KeyValuePair<string, string>(key, value));
                     if (Str(field, "fieldType") == "P")
                         entry.ProtectedFieldNames.Add(key);
-                    else
-                        entry.CustomFields.Add(new KeyValuePair<string, string>(key, value));
                 }
             }
         }
