@@ -353,9 +353,9 @@ public partial class DatabaseService
         if (!QueueHoldsRow("cred", c.Id) && TryCloudOnline(() =>
         {
             var cloudPayload = CloudCredentialPayload(c);
+            AddOwnerChange(cloudPayload, c.Id, true, c.CreatedBy, c.CreatedByName);
             var r = RunSync(() => _cloud.UpdateCredentialAsync(_cloudDbId, c.Id, WithBase(cloudPayload, CredBase(c))), "CloudUpdateCredential");
             c.RowVersion = r.UpdatedAt ?? c.RowVersion;
-            AddOwnerChange(cloudPayload, c.Id, true, c.CreatedBy, c.CreatedByName);
             ApplyOnlineWrite(r.UpdatedAt, cat => cat with { Credentials = ReplaceRow(cat.Credentials, CredentialToDto(c, r.UpdatedAt) with { CanEdit = CarriedCredentialRight(cat, c.Id) }) });
         })) return;
         RefuseWriteWithoutEditRight();

@@ -81,6 +81,21 @@ public class CloudStoreTests
     }
 
     [Fact]
+    public async Task ACredentialsNewOwnerReachesTheServer()
+    {
+        await using var portal = Portal();
+        var settings = await SignInAsync(portal);
+        var db = new DatabaseService(settings);
+        var credential = new Credential { Name = "deploy", Username = "deploy", Password = "s3cret-pw" };
+        db.InsertCredential(credential);
+
+        credential.CreatedBy = 4242;
+        db.UpdateCredential(credential);
+
+        Assert.Equal(4242, Assert.Single(new DatabaseService(settings).GetAllCredentials()).CreatedBy);
+    }
+
+    [Fact]
     public async Task TheMemberListShowsAMemberJustAdded()
     {
         await using var portal = Portal();
