@@ -4,7 +4,7 @@ namespace TerminalManager.Services;
 
 /// <summary>
 /// The key under which a profile remembers that the master-password question was shown:
-/// the profile's identity, and none in the cloud and PAM gateway modes.
+/// the profile's identity (in the cloud, its database id), and none in the PAM gateway mode.
 /// </summary>
 public static class MasterPasswordAskKey
 {
@@ -12,7 +12,7 @@ public static class MasterPasswordAskKey
     /// Trimming the trailing '|' left by the empty suffix gives the bare identity string.
     /// </summary>
     public static string? For(AppSettings s) =>
-        s.IsBraromexCloudMode || s.IsPamGatewayMode
+        s.IsPamGatewayMode
             ? null
             : ProfilePaths.IdentityFor(s, "").TrimEnd('|');
 

@@ -72,4 +72,18 @@ public sealed class MasterPasswordTests : IDisposable
         Assert.True(VaultService.Unlock(_db, First));
         Assert.Equal("s3cret", _db.GetAllCredentials().Single(c => c.Name == "srv").Password);
     }
+
+    [Fact]
+    public void TheCloudOwnerQuestionIsAskedOnlyOnce()
+    {
+        var s = new AppSettings
+        {
+            DatabaseMode = AppSettings.BraromexCloudDatabaseMode,
+            BraromexCloudDatabaseId = 42,
+        };
+        var mode = MasterPasswordPrompt.ModeOf(false, true, true);
+        MasterPasswordPrompt.MarkAsked(mode, s);
+        Assert.Equal(MasterPasswordPromptKind.None, MasterPasswordPrompt.Decide(
+            mode, MasterPasswordVault.Off, false, false, MasterPasswordPrompt.AskedBefore(mode, s)));
+    }
 }
