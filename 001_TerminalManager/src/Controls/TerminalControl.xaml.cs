@@ -1109,14 +1109,14 @@ function hlOnWrite() {
   }
 }
 
-if (HL_ON) {
-  term.onWriteParsed(hlOnWrite);
-  // A screen clear (clear / reset / tput reset) renumbers the buffer — drop everything.
-  term.parser.registerCsiHandler({ final:'J' }, function(params) {
-    if (params[0] === 2 || params[0] === 3) hlReset();
-    return false;   // let xterm handle the erase itself
-  });
-}
+// Registered even while off: braromexApplyAppearance can turn highlighting on live, and
+// hlOnWrite returns at once while HL_ON is false.
+term.onWriteParsed(hlOnWrite);
+// A screen clear (clear / reset / tput reset) renumbers the buffer — drop everything.
+term.parser.registerCsiHandler({ final:'J' }, function(params) {
+  if (params[0] === 2 || params[0] === 3) hlReset();
+  return false;   // let xterm handle the erase itself
+});
 
 // REP (CSI Ps b) repeats the preceding character Ps times, and xterm.js does not bound Ps:
 // one 'a CSI 2147483647 b' held this page 38.9 s. A REP longer than the
