@@ -89,6 +89,25 @@ public sealed partial class PamGatewayTests : IAsyncLifetime
     }
 
     [Fact]
+    public void ARunPinOutlivesATrustWhoseStoreCannotBeWritten()
+    {
+        var presented = PamTls.Sha256Hex(_gateway.Certificate);
+        TrustGateway();
+        // A folder where the store's temp file goes makes the write fail.
+        Directory.CreateDirectory(_pinFile + ".tmp");
+        try
+        {
+            Assert.Throws<UnauthorizedAccessException>(() => _pins.Trust(_address.PinKey, presented));
+
+            Assert.Equal(presented, _pins.Get(_address.PinKey));
+        }
+        finally
+        {
+            Directory.Delete(_pinFile + ".tmp");
+        }
+    }
+
+    [Fact]
     public async Task TheCatalogueBecomesATreeWithFoldsAndFavouritesKeptAtTheGateway()
     {
         var prod = _gateway.AddFolder("Prod");

@@ -58,12 +58,12 @@ public sealed class PamCertificatePins
             // The check runs inside the same lock as the write, so no other writer can pin a
             // different value between check and write.
             RefuseDifferentPin(pinKey, sha256Hex);
-            // Once the pin is stored, the run entry is redundant. The check above ensures it held
-            // the same value.
-            ThisRun.TryRemove(RunKey(pinKey), out _);
             var all = Read();
             all[pinKey.Trim().ToLowerInvariant()] = sha256Hex;
             Write(all);
+            // Once the pin is stored, the run entry is redundant. The check above ensures it held
+            // the same value.
+            ThisRun.TryRemove(RunKey(pinKey), out _);
         }
     }
 
