@@ -153,17 +153,23 @@ public sealed class AppleHevcTileAssembler
             .OrderBy(static pair => pair.Value.Arrival)
             .ToArray())
         {
-            _pending.Remove(entry.Key);
             var ordered = OrderBySequence(entry.Value.Packets);
             if (ordered.Length == 0 || !ordered[^1].Marker || !IsContiguous(ordered))
             {
                 // A group that does not end on its marker or has a sequence
-                // gap is incomplete; drop it and latch recovery so the
-                // decoder restarts at the next complete access unit.
-                Interlocked.Increment(ref _droppedIncompleteAccessUnits);
-                Interlocked.Exchange(ref _recoveryNeeded, 1);
+                // gap is incomplete. A packet reordered behind the marker may
+                // still fill it, so it waits until a later group of its SSRC
+                // has its marker too; then it is dropped and recovery latched
+                // so the decoder restarts at the next complete access unit.
+                if (_pending.Any(pair => pair.Key.Ssrc == entry.Key.Ssrc &&
+                    pair.Value.Arrival > entry.Value.Arrival &&
+                    pair.Value.Packets.Any(static packet => packet.Marker)))
+                {
+                    Drop(entry.Key);
+                }
                 continue;
             }
+            _pending.Remove(entry.Key);
             var nal = new List<HevcNalUnit>();
             foreach (var packet in ordered)
             {

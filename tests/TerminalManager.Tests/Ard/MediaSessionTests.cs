@@ -52,6 +52,22 @@ public class MediaSessionTests
     }
 
     [Fact]
+    public void AMarkerThatOvertakesAnEarlierPacketOfItsFrameWaitsForIt()
+    {
+        // One tile, single-NAL packets of one timestamp; the marker arrives before the middle one.
+        var assembler = new AppleHevcTileAssembler(1);
+        DecryptedRtpPacket Packet(ushort sequence, bool marker) =>
+            new(96, marker, sequence, 3000, 0x1000, sequence, [0x02, 0x01, 0, (byte)sequence, 0xAA]);
+
+        Assert.Null(assembler.Push(Packet(1, false)));
+        Assert.Null(assembler.Push(Packet(3, true)));
+        var unit = assembler.Push(Packet(2, false));
+
+        Assert.Equal([1, 2, 3], unit!.Units.Select(nal => (int)nal.Donl));
+        Assert.Equal(0, assembler.DroppedIncompleteAccessUnits);
+    }
+
+    [Fact]
     public async Task FourTileStreamsDecodeIntoOnePicture()
     {
         var clip = VideoDecoderTests.Clip("TM_TEST_HEVC_CLIP");
