@@ -653,7 +653,7 @@ public static class ProfilePaths
 					.Where(d => Path.GetFileName(d).Length == FolderNameFor("", owner).Length)
 					.Where(Free).ToList();
 				// Without an exact folder, only a single free folder for this owner qualifies;
-				// zero or several leave the data in place.
+				// with zero or several there is none, and the personal part is dropped.
 				if (free.Count != 1)
 					return null;
 				folder = free[0];
